@@ -1,5 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
+using ValheimClassObelisk;
 
 /// <summary>
 /// The class-picking panel's hero art: a gallery of hero portraits, five to a row, each

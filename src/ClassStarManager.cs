@@ -526,7 +526,7 @@ public static class ClassStarManager {
         // The saved share multiplies with the rank. For example, base 0.8 gives 0.6 at rank 2 and
         // 0.4 at rank 3, and base 0.5 at rank 3 floors at 0.
         if (def.Rule == StarRule.Discount) star = Mathf.Max(0f, 1f - (1f - baseValue) * rank);
-        else if (def.Rule == StarRule.ZeroAtMax) star = baseValue * ((float)(MaxRank - rank + 1) / MaxRank);
+        else if (def.Rule == StarRule.Descending) star = baseValue * ((float)(MaxRank - rank + 1) / MaxRank);
         else if (def.Rule == StarRule.Duration) star = baseValue * DurationFactor(rank);
         else if (def.Rule == StarRule.Diminishing) star = baseValue * DiminishingFactor(rank);
         else if (def.Rule == StarRule.Steps)
@@ -713,7 +713,7 @@ public static class ClassStarManager {
             // The saved share (1 - base) grows with the rank; the multiplier never drops below zero.
             star = Mathf.Max(0f, 1f - (1f - baseValue) * rank);
         }
-        else if (def.Rule == StarRule.ZeroAtMax)
+        else if (def.Rule == StarRule.Descending)
         {
             // Each rank above 1 takes one MaxRank-th of the base away.
             star = baseValue * ((float)(MaxRank - rank + 1) / MaxRank);

@@ -1,6 +1,7 @@
 using UnityEngine;
 using TMPro;
 using UnityEngine.UI;
+using ValheimClassObelisk;
 
 /// <summary>
 /// A perk proc's life, drawn as two layers of soft-edged mist

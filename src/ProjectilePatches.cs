@@ -10,6 +10,8 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using ValheimClassObelisk;
+using Marks = ValheimClassObelisk.Marks;
+using Fx = ValheimClassObelisk.Fx;
 
 [HarmonyPatch]
 public static class ProjectilePatches

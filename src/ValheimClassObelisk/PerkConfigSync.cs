@@ -84,6 +84,7 @@ namespace ValheimClassObelisk
                 if (changed == null || !ByKey().TryGetValue(changed.Definition.Key, out ConfigEntryBase entry) || !ReferenceEquals(entry, changed)) return;
                 object v = entry.BoxedValue;
                 if (v != null) PerkConfig.SetOverride(PerkConfig.NameOf(entry) ?? changed.Definition.Key, v);
+                PushToAll();
             }
             catch (Exception e)
             {

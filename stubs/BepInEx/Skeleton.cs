@@ -3,8 +3,6 @@ namespace BepInEx
 {
     public partial class BaseUnityPlugin : UnityEngine.MonoBehaviour { }
     public partial class BepInPlugin : System.Attribute { }
-    public partial class BepInDependency : System.Attribute { }
-    public partial class BepInProcess : System.Attribute { }
     public static partial class Paths { }
     public partial class PluginInfo { }
 }
@@ -15,7 +13,7 @@ namespace BepInEx.Configuration
     public partial class ConfigEntry<T> : ConfigEntryBase { }
     public partial class ConfigDefinition { }
     public partial class ConfigDescription { }
-    public partial class AcceptableValueBase { }
+    public abstract partial class AcceptableValueBase { }
     public partial class AcceptableValueRange<T> : AcceptableValueBase { }
     public partial class AcceptableValueList<T> : AcceptableValueBase { }
     public partial class SettingChangedEventArgs : System.EventArgs { }

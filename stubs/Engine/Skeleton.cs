@@ -87,42 +87,17 @@ namespace UnityEngine
     public partial struct LayerMask { }
     public partial struct Ray { }
     public partial struct Plane { }
-    public enum PrimitiveType { }
-    public enum TextureFormat { }
-    public enum TextureWrapMode { }
-    public enum FilterMode { }
-    public enum LightType { }
-    public enum LightShadows { }
-    public enum LightRenderMode { }
-    public enum ParticleSystemRenderMode { }
-    public enum ParticleSystemShapeType { }
     public enum ParticleSystemShapeMultiModeValue { }
-    public enum ParticleSystemScalingMode { }
-    public enum ParticleSystemSimulationSpace { }
-    public enum LineTextureMode { }
-    public enum LineAlignment { }
-    public enum HumanBodyBones { }
-    public enum Space { }
-    public enum ForceMode { }
-    public enum QueryTriggerInteraction { }
     public enum KeyCode { }
-    public enum HideFlags { }
     public enum RigidbodyInterpolation { }
-    public enum CollisionDetectionMode { }
-    public enum RigidbodyConstraints { }
-    public enum TextAnchor { }
-    public enum FontStyle { }
     public enum RenderMode { }
     public partial class Font : Object { }
 }
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { }
-    public enum MeshUpdateFlags { }
     public enum BlendMode { }
     public enum CompareFunction { }
     public enum CullMode { }
-    public enum IndexFormat { }
 }
 namespace UnityEngine.UI
 {
@@ -135,7 +110,6 @@ namespace UnityEngine.UI
     public partial class Button : Selectable { }
     public partial class VertexHelper { }
     public partial class LayoutElement : UnityEngine.MonoBehaviour { }
-    public partial class Outline : UnityEngine.MonoBehaviour { }
     public partial class Shadow : UnityEngine.MonoBehaviour { }
     public partial class ScrollRect : UnityEngine.MonoBehaviour { }
     public partial class Mask : UnityEngine.MonoBehaviour { }
@@ -157,7 +131,6 @@ namespace TMPro
     public partial class TMP_Text : UnityEngine.UI.MaskableGraphic { }
     public partial class TextMeshProUGUI : TMP_Text { }
     public partial class TMP_FontAsset : UnityEngine.Object { }
-    public enum TextAlignmentOptions { }
     public enum FontStyles { }
 }
 namespace UnityEngine.Playables
@@ -174,4 +147,19 @@ namespace UnityEngine.Animations
 namespace UnityEngine.Experimental.Animations
 {
     public partial interface IAnimationJob { }
+}
+namespace UnityEngine
+{
+    public partial class ParticleSystem
+    {
+        public partial struct Burst { }
+        public partial struct EmissionModule { }
+        public partial struct EmitParams { }
+        public partial struct LightsModule { }
+        public partial struct MainModule { }
+        public partial struct MinMaxCurve { }
+        public partial struct MinMaxGradient { }
+        public partial struct Particle { }
+        public partial struct ShapeModule { }
+    }
 }

@@ -7,7 +7,6 @@ namespace Jotunn.Managers
 {
     public partial class PrefabManager { }
     public partial class PieceManager { }
-    public partial class ItemManager { }
     public partial class SynchronizationManager { }
     public partial class GUIManager { }
     public partial class CommandManager { }
@@ -24,13 +23,16 @@ namespace Jotunn.Configs
 }
 namespace Jotunn.Utils
 {
+    // The plug-in names this namespace in using lines only; nothing in it is called.
     public static partial class AssetUtils { }
 }
 namespace Jotunn.Extensions
 {
+    // The plug-in names this namespace in using lines only; nothing in it is called.
     public static partial class GameObjectExtensions { }
 }
 namespace Jotunn.GUI
 {
-    public partial class GuiMarker_ { }
+    // The plug-in names this namespace in using lines only; this type just keeps the namespace.
+    public static class GuiNamespace { }
 }

@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using HarmonyLib;
 using Jotunn;
 using UnityEngine;
+using ValheimClassObelisk.View;
 using Logger = Jotunn.Logger;
 
 namespace ValheimClassObelisk.Compat
@@ -369,7 +370,7 @@ namespace ValheimClassObelisk.Compat
 
             // ReleasedAt restarts only after a gap longer than FramesApart or straight after a
             // Settle, so a run of Release frames keeps one start time.
-            if (action == HeadLatchAction.Release && (!frameSkipped || turn.Action == HeadLatchAction.Settle))
+            if (action == HeadLatchAction.Release && (!frameSkipped || turn.Action == HeadLatchAction.Leave))
             {
                 turn.ReleasedAt = Time.time;
             }
@@ -442,7 +443,7 @@ namespace ValheimClassObelisk.Compat
             float faceError = Mathf.DeltaAngle(Mathf.Atan2(onFace.x, onFace.z) * Mathf.Rad2Deg, aimYaw);
             float bodyError = Mathf.DeltaAngle(owner.transform.eulerAngles.y, aimYaw);
             // Anything other than Settle or Lend is written as "Re".
-            string action = turn.Action == HeadLatchAction.Settle ? "Lv" : turn.Action == HeadLatchAction.Lend ? "Ld" : "Re";
+            string action = turn.Action == HeadLatchAction.Leave ? "Lv" : turn.Action == HeadLatchAction.Lend ? "Ld" : "Re";
 
             // Example sample: "1.25gRec1.0f-3b12" for 1.25 s, on ground, Release, captured, pose
             // 1.0, face error -3, body error 12.

@@ -93,7 +93,7 @@ namespace ValheimClassObelisk.Fx
         {
             float shaft;
             // BuildFree may give null, and then nothing is drawn for this outcome.
-            GameObject stub = StuckProjectiles.BuildFree(projectile, ammo, tip, direction, out shaft, Size, overhang: true);
+            GameObject stub = StuckProjectiles.BuildFree(projectile, ammo, tip, direction, out shaft, Size, arrow: true);
             if (stub == null) return;
             // The removal is scheduled right after building, so every later path still drops the
             // stub after Seconds.
@@ -125,7 +125,7 @@ namespace ValheimClassObelisk.Fx
             float shaft;
             // Built ShieldSink short of the tip, so the copy starts outside the stone; the shield
             // case adds it instead.
-            GameObject copy = StuckProjectiles.BuildFree(projectile, ammo, tip - direction * ShieldSink, direction, out shaft, Size, overhang: true);
+            GameObject copy = StuckProjectiles.BuildFree(projectile, ammo, tip - direction * ShieldSink, direction, out shaft, Size, arrow: true);
             // Even with no copy, the snapped-off bits are still shown at the tip.
             if (copy == null) { BrokenArrow.Snapped(tip, -direction); return; }
             UnityEngine.Object.Destroy(copy, Seconds);
@@ -162,7 +162,7 @@ namespace ValheimClassObelisk.Fx
             Transform arm = ShieldOf(owner);
             float shaft;
             // ShieldSink past the contact, into the shield.
-            GameObject copy = StuckProjectiles.BuildFree(projectile, ammo, tip + direction * ShieldSink, direction, out shaft, Size, overhang: true);
+            GameObject copy = StuckProjectiles.BuildFree(projectile, ammo, tip + direction * ShieldSink, direction, out shaft, Size, arrow: true);
             if (copy == null) return;
             UnityEngine.Object.Destroy(copy, Seconds);
             float along, across;

@@ -69,7 +69,7 @@ namespace ValheimClassObelisk.Fx
             if (FxAttachment.Refresh(player, "shadow_veil", seconds, 1) != null) return;
 
             Body body = Body.Of(player);
-            GameObject root = Fx.Root("shadow_veil", body.Centre, 0f, player.transform, follow: true);
+            GameObject root = Fx.Root("shadow_veil", body.Centre, 0f, player.transform);
             if (root == null) return;
             // It is registered straight after the root exists, so the next call finds it through
             // Refresh.

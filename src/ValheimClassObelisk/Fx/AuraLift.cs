@@ -62,7 +62,7 @@ namespace ValheimClassObelisk.Fx
         /// Adds the spot manager to the root, or to a new child of it when the root already
         /// carries one.
         /// </summary>
-        public static BodySpots Spots(GameObject root, Player player, FxAttachment attachment, int spots, System.Predicate<BodyAnchors.Anchor> fits = null)
+        public static BodySpots Spots(GameObject root, Player player, FxAttachment attachment, int spots = 0, System.Predicate<BodyAnchors.Anchor> fits = null)
         {
             GameObject holder = root;
             // GetComponent would find the first manager, so a second one gets its own child

@@ -14,7 +14,7 @@ namespace ValheimClassObelisk.Fx
         private Vector3 _direction;
 
         public static GameObject Create(GameObject root, string name, Transform body, Transform bone,
-            Vector3 offset, Vector3 direction)
+            Vector3 offset = default, Vector3 direction = default)
         {
             var go = new GameObject("ClassFx_" + name);
             go.transform.SetParent(root.transform, false);

@@ -51,7 +51,7 @@ namespace ValheimClassObelisk.Fx
             var chest = Body.Of(player);
             // Lifetime is 0 here and the root tracks the player; the only duration given is the
             // seconds passed to the attachment below.
-            var root = Fx.Root("rage", chest.Centre, 0f, player.transform, followParent: true);
+            var root = Fx.Root("rage", chest.Centre, 0f, player.transform);
             if (root == null) return;
             var attachment = FxAttachment.Create(player, "rage", seconds, 1, root);
 

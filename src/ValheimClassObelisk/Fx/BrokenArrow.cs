@@ -130,7 +130,7 @@ namespace ValheimClassObelisk.Fx
                 float len;
                 end = StuckProjectiles.BuildFree(projectile, ammo,
                     stub.transform.position, stub.transform.forward,
-                    out len, sizeScale: 1f, genuine: true);
+                    out len, size: 1f, arrow: true);
                 if (end != null)
                 {
                     // The timed destroy is set first, so the piece expires after Seconds whichever

@@ -140,7 +140,7 @@ namespace ValheimClassObelisk.Fx
             // ClearReverbCharge stops the attachment under the same key.
             if (FxAttachment.Refresh(player, "reverb", 600f, 1) != null) return; // already holding
             var anchor = Fxh.Hand(player);
-            var root = Fx.Root("reverb_charged", anchor.position, 0f, anchor, followParent: true);
+            var root = Fx.Root("reverb_charged", anchor.position, 0f, anchor);
             if (root == null) return;
             var attachment = FxAttachment.Create(player, "reverb", 600f, 1, root);
             // Keyed by the status effect's stable name hash. The shield below watches the same

@@ -95,7 +95,7 @@ namespace ValheimClassObelisk.Fx
             Body b = Body.Of(target);
             FxGroundCircle.Pulse(Fx.Ground(target.transform.position), b.Radius * 0.5f, b.Radius + 1.2f, 0.4f, Pal.Frost, 0.12f, 1.3f);
             // Status visuals always get five stacks and last for the given seconds.
-            StatusVisuals.Apply(target, Element.Frost, seconds, stacks: 5);
+            StatusVisuals.Apply(target, Element.Frost, seconds, level: 5);
             GameObject g = Fx.Root("freeze", b.Centre, 1.4f);
             // Only the rime burst below depends on Root. The ground ring and status visuals above
             // are already applied when it returns null.

@@ -22,7 +22,7 @@ namespace ValheimClassObelisk.Fx
             // An active drip attachment is extended rather than duplicated.
             if (FxAttachment.Refresh(player, "rending_drips", seconds, 1) != null) return;
 
-            GameObject root = Fx.Root("rending_drips", player.transform.position, 0f, player.transform, follow: true);
+            GameObject root = Fx.Root("rending_drips", player.transform.position, 0f, player.transform);
             if (root == null) return;
             // The new attachment is handed the rending status hash to watch, in addition to its
             // duration.

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ValheimClassObelisk.Gui;
 using UnityEngine;
 using Rendering = UnityEngine.Rendering;
 using Rng = UnityEngine.Random;

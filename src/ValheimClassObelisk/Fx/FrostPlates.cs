@@ -1,5 +1,4 @@
 using UnityEngine;
-using ValheimClassObelisk.Visuals;
 
 namespace ValheimClassObelisk.Fx
 {

@@ -96,7 +96,7 @@ namespace ValheimClassObelisk.Fx
         }
 
         /// <summary>Creates an object that self-destroys after a lifetime; optionally parented to a transform so it follows it.</summary>
-        public static GameObject Root(string name, Vector3 position, float life, Transform follow = null, bool force = false)
+        public static GameObject Root(string name, Vector3 position, float lifeSeconds = 1f, Transform parent = null, bool force = false)
         {
             // force skips the distance and budget checks but still requires a local player and
             // ready assets.
@@ -106,9 +106,9 @@ namespace ValheimClassObelisk.Fx
             }
 
             var obj = new GameObject("ClassFx_" + name);
-            if (follow != null)
+            if (parent != null)
             {
-                obj.transform.SetParent(follow, false);
+                obj.transform.SetParent(parent, false);
                 obj.transform.position = position;
             }
             else
@@ -118,9 +118,9 @@ namespace ValheimClassObelisk.Fx
 
             // With a life of zero or less nothing destroys the root on a timer, so its owner must
             // end it, for example through FxAttachment.End.
-            if (life > 0f)
+            if (lifeSeconds > 0f)
             {
-                Object.Destroy(obj, life);
+                Object.Destroy(obj, lifeSeconds);
             }
 
             return obj;
@@ -447,7 +447,7 @@ namespace ValheimClassObelisk.Fx
         public static AnimationCurve PopShrink() => PopCurve;
 
         /// <summary>A short point light that fades out, destroyed with the parent.</summary>
-        public static void Flash(GameObject root, Color colour, float range, float intensity, float life, float flicker = 0f)
+        public static void Flash(GameObject root, Color colour, float range, float intensity, float life = 0.3f, float flicker = 0f)
         {
             if (root == null)
             {

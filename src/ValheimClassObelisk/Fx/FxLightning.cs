@@ -24,7 +24,7 @@ namespace ValheimClassObelisk.Fx
         internal bool Available => !gameObject.activeSelf;
 
         public static FxLightning Strike(Vector3 from, Vector3 to, Color colour, float width,
-            float life, int branches, Transform poolParent = null, FxLightning reuse = null)
+            float life, int strands, Transform poolParent = null, FxLightning reuse = null)
         {
             if (!Fx.Enabled) return null;
             Material mat = FxAssets.Mat("fx_beam", true, 1.6f);
@@ -42,7 +42,7 @@ namespace ValheimClassObelisk.Fx
             // The array is sized once. A reused strike keeps its first fork count and ignores
             // branches.
             if (strike._lines == null)
-                strike._lines = new LineRenderer[1 + branches];
+                strike._lines = new LineRenderer[1 + strands];
             for (int i = 0; i < strike._lines.Length; i++)
             {
                 // Reused renderers keep their material. Resetting them to opaque white stops the

@@ -185,7 +185,7 @@ namespace ValheimClassObelisk.Fx
                     return true;
 
                 case FxId.Status:
-                    return msg.I1 == (int)Element.InnerRages;
+                    return msg.I1 == (int)Element.Lightning;
             }
             return false;
         }

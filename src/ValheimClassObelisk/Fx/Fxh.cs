@@ -98,7 +98,7 @@ namespace ValheimClassObelisk.Fx
         public static ParticleSystem Decal(GameObject root, string texture, bool additive,
                                            Color colour, float size, float life,
                                            float spin = 0f, float intensity = 1f,
-                                           float grow = 0.6f)
+                                           float grow = 0.6f, float throb = 0f)
         {
             return Fx.Layer(root, new FxSpec
             {
@@ -110,7 +110,7 @@ namespace ValheimClassObelisk.Fx
                 SpeedMin = 0f, SpeedMax = 0f,
                 SizeMin = size, SizeMax = size,
                 ColorA = colour, ColorB = colour,
-                OverLife = Fx.FadeInOut(0.04f, 0.45f),
+                OverLife = throb > 0f ? Throbbing(throb) : Fx.FadeInOut(0.04f, 0.45f),
                 SizeOverLife = Fx.Grow(grow, 1f),
                 Spin = spin,
                 Shape = FxShape.Point,
@@ -118,6 +118,18 @@ namespace ValheimClassObelisk.Fx
                 MaxScreenSize = 50f,
                 Intensity = intensity,
             });
+        }
+
+        // The decal's fade with two beats while it holds: each dips the glow by throb (0..1).
+        private static Gradient Throbbing(float throb)
+        {
+            float low = 1f - Mathf.Clamp01(throb);
+            var gradient = new Gradient();
+            gradient.SetKeys(
+                new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
+                new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, 0.04f), new GradientAlphaKey(low, 0.15f), new GradientAlphaKey(1f, 0.26f),
+                        new GradientAlphaKey(low, 0.37f), new GradientAlphaKey(1f, 0.45f), new GradientAlphaKey(0f, 1f) });
+            return gradient;
         }
 
         /// <summary>
@@ -139,12 +151,12 @@ namespace ValheimClassObelisk.Fx
         /// <summary>
         /// Falls back to the player's transform. Returns null only when the player is null.
         /// </summary>
-        public static Transform Hand(Player player, bool right)
+        public static Transform Hand(Player player, bool weaponSide = false)
         {
             VisEquipment equipment = player != null
                 ? player.GetComponent<VisEquipment>() : null;
             Transform hand = equipment != null
-                ? (right ? equipment.m_rightHand : equipment.m_leftHand) : null;
+                ? (weaponSide ? equipment.m_rightHand : equipment.m_leftHand) : null;
             return hand != null ? hand : (player != null ? player.transform : null);
         }
 

@@ -39,7 +39,7 @@ namespace ValheimClassObelisk.Fx
             float size,
             float intensity,
             float seen,
-            int order)
+            int order = 0)
         {
             Animator animator = player != null ? player.GetComponentInChildren<Animator>() : null;
             Transform head = animator != null && animator.isHuman

@@ -13,9 +13,9 @@ namespace ValheimClassObelisk.Fx
         /// </summary>
         public static void Apply(Character target, Element element,
                                  float seconds = -1f, int level = 1,
-                                 bool watch = true)
+                                 bool watch = true, bool localOnly = false)
         {
-            if (target != null
+            if (target != null && !localOnly
                 && FxNet.Send(new FxMsg
                 {
                     Id = FxId.Status, Z1 = FxNet.IdOf(target),
@@ -105,7 +105,7 @@ namespace ValheimClassObelisk.Fx
         /// receives it as given.
         /// </summary>
         public static void Venom(Character target, float seconds,
-                                 int stacks, int watchHash)
+                                 int stacks, int watchHash = 0)
         {
             if (target != null
                 && FxNet.Send(new FxMsg

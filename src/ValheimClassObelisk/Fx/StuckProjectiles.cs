@@ -185,7 +185,7 @@ namespace ValheimClassObelisk.Fx
 
         /// <summary>The copy, for a caller that does not need to know whether it is held.</summary>
         internal static GameObject Build(Character target, Transform bone, Vector3 point, Vector3 direction, float through,
-                                         int projectile, int item, bool thrown, int which, float stub = 1f)
+                                         int projectile, int item, bool thrown = true, int which = 0, float stub = 1f)
         {
             bool held;
             return Build(target, bone, point, direction, through, projectile, item, thrown, which, out held, stub);
@@ -596,7 +596,7 @@ namespace ValheimClassObelisk.Fx
                 ArrowOutcome? mark = ArrowHooks.Hit(__instance, collider, hitPoint, normal, water, out outcome);
                 // Only a shot that left no other mark, or a stub in a
                 // creature, is copied here.
-                if (mark.HasValue && mark.Value != ArrowOutcome.Cancel && mark.Value != ArrowOutcome.StubInCreature) return;
+                if (mark.HasValue && mark.Value != ArrowOutcome.InCreature && mark.Value != ArrowOutcome.StubInCreature) return;
                 float stub = mark.GetValueOrDefault() == ArrowOutcome.StubInCreature ? 0.4f : 1f;
                 if (water || collider == null) return;
                 // A thrown weapon is handled by its own thrower.

@@ -99,7 +99,7 @@ namespace ValheimClassObelisk.Fx
             }
             FxAttachment.Stop(player, "frostarmor"); // a still-fading previous set melts now, underneath this one
             FxOutline.Attach(player, "frostarmor", new Color(0.2f, 0.5f, 1f), new Color(0.82f, 0.96f, 1f),
-                1.1f, 0.4f, rimlight: false);
+                1.1f, 0.4f, heartbeat: false);
             FrostPlates plates = FrostPlates.Add(player);
             // Retired is assigned, not added to, so this is the only retirement hook on the frost
             // rig. Another assignment would drop the outline removal and the melt.
@@ -271,7 +271,7 @@ namespace ValheimClassObelisk.Fx
             // change together.
             att.Watch("SE_Stormstride".GetStableHashCode());
             // Crackle is gated on the stride's own attachment rather than on the rig.
-            FxCrackle.Add(rig, player, att, Pal.StormCore, headroom: 0.03f, min: 0.15f, max: 0.35f);
+            FxCrackle.Add(rig, player, att, Pal.StormCore, width: 0.03f, minGap: 0.15f, maxGap: 0.35f);
 
             Transform body = player.transform;
             // These bone paths must match the player armature. Transform.Find gives null when a

@@ -5,7 +5,6 @@ using Jotunn.Entities;
 using Jotunn.Extensions;
 using Jotunn.Managers;
 using UnityEngine;
-using ValheimClassObelisk.Arrows;
 using ValheimClassObelisk.Fx;
 
 namespace ValheimClassObelisk.Marks

@@ -432,7 +432,7 @@ namespace ValheimClassObelisk.Marks {
         /// the landing of the waiting flight that started at the same tip.
         /// </summary>
         public static void Flight(Vector3 tip, Vector3 direction, Player to, int projectile, int item,
-                                  Action caught) {
+                                  Action caught = null) {
             // Only the side that owns the catch passes an action. The flight is queued before
             // sending, so a copy that arrives for the local player during the send finds it here
             // and takes over its landing.

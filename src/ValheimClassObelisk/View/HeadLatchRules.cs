@@ -1,19 +1,7 @@
 using System;
+using ValheimClassObelisk.Compat;
 
 namespace ValheimClassObelisk.View;
-
-/// What the head-latch resolve is owed this frame, decided as pure data: the
-/// resolve acts on it, but the decision is Unity-free, so it can be pinned down
-/// by tests instead of argued from a log.
-internal enum HeadLatchAction
-{
-    /// Step aside entirely: forget the reading.
-    Release,
-    /// Lend the skeleton only this frame's pose.
-    Lend,
-    /// Keep holding the captured reading over the skeleton.
-    Leave,
-}
 
 internal static class HeadLatchRules
 {

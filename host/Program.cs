@@ -1,0 +1,31 @@
+// The example host: does the loader's and the game's part, then reads one action a line.
+using System;
+using System.IO;
+
+namespace ClassObeliskHost
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            string root = "run";
+            string script = null;
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--root" && i + 1 < args.Length) root = args[++i];
+                else script = args[i];
+            }
+
+            var session = new HostSession(Console.Out);
+            session.Boot(root);
+            TextReader input = script != null ? new StreamReader(script) : Console.In;
+            string line;
+            while ((line = input.ReadLine()) != null)
+            {
+                if (script != null) Console.WriteLine("> " + line);
+                if (!session.Do(line)) break;
+            }
+            return 0;
+        }
+    }
+}
