@@ -21,6 +21,14 @@ namespace ClassObeliskHost
         private readonly TextWriter _out;
         private readonly Dictionary<string, Func<string[], string>> _verbs;
 
+        // The routed RPCs the plug-in registers.
+        private static readonly string[] RpcNames =
+        {
+            "CO_SetActiveClasses", "CO_AwardClassXP", "CO_SyncPerkConfig", "CO_RequestPerkConfig", "CO_SetStarRanks",
+            "CO_ObeliskClassCounts", "VWC_ClassFx", "VWC_BodyLoot", "VWC_ArrowIn", "VWC_Lodge", "VWC_LodgeOk",
+            "VWC_LodgedGiven", "VWC_LodgedTake", "VWC_ClassKillCredit"
+        };
+
         public ClassObeliskMod Plugin { get; private set; }
         public Player LocalPlayer { get; private set; }
 
@@ -38,10 +46,10 @@ namespace ClassObeliskHost
         /// <summary>Runs <paramref name="action"/> with the console going to this session's output.</summary>
         private void Capture(Action action)
         {
-            TextWriter before = Console.Out;
-            Console.SetOut(_out);
+            TextWriter before = System.Console.Out;
+            System.Console.SetOut(_out);
             try { action(); }
-            finally { Console.SetOut(before); }
+            finally { System.Console.SetOut(before); }
         }
 
         public void Boot(string root)
@@ -58,7 +66,7 @@ namespace ClassObeliskHost
                 // The game's start: item database and scene prefabs, then the modding library's
                 // "vanilla prefabs available" event.
                 GameWorld.CreateDatabases();
-                PrefabManager.Instance.RaiseVanillaPrefabsAvailable();
+                PrefabManager.RaiseVanillaPrefabsAvailable();
 
                 // A world in single-player: this machine is the server.
                 GameWorld.StartServer();
@@ -88,7 +96,7 @@ namespace ClassObeliskHost
                 {
                     answer = "error: " + e;
                 }
-                if (!string.IsNullOrEmpty(answer)) Console.WriteLine(answer);
+                if (!string.IsNullOrEmpty(answer)) System.Console.WriteLine(answer);
             });
             return true;
         }
@@ -132,7 +140,7 @@ namespace ClassObeliskHost
             foreach (string file in Directory.GetFiles(Paths.ConfigPath, "*.cfg").OrderBy(f => f))
                 sb.AppendLine("settings file: " + Path.GetFileName(file));
             if (ZRoutedRpc.instance != null)
-                sb.AppendLine("rpcs: " + string.Join(", ", ZRoutedRpc.instance.RegisteredNames().OrderBy(n => n)));
+                sb.AppendLine("rpcs: " + string.Join(", ", RpcNames.Where(ZRoutedRpc.instance.IsRegistered)));
             return sb.ToString().TrimEnd();
         }
 

@@ -16,13 +16,13 @@ namespace ClassObeliskHost
                 else script = args[i];
             }
 
-            var session = new HostSession(Console.Out);
+            var session = new HostSession(System.Console.Out);
             session.Boot(root);
-            TextReader input = script != null ? new StreamReader(script) : Console.In;
+            TextReader input = script != null ? new StreamReader(script) : System.Console.In;
             string line;
             while ((line = input.ReadLine()) != null)
             {
-                if (script != null) Console.WriteLine("> " + line);
+                if (script != null) System.Console.WriteLine("> " + line);
                 if (!session.Do(line)) break;
             }
             return 0;

@@ -13,9 +13,9 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public bool isHuman => avatar != null && avatar.isHuman;
 
-        // The look-at goal and weights the animator would apply to the head and body.
-        public Vector3 lookAtPosition { get; private set; }
-        public float lookAtWeight { get; private set; }
+        // The look-at goal and weight the animator would apply to the head and body.
+        private Vector3 _lookAtPosition;
+        private float _lookAtWeight;
 
         // The transform below the animator that the avatar names for the human bone.
         public Transform GetBoneTransform(HumanBodyBones humanBoneId)
@@ -30,9 +30,9 @@ namespace UnityEngine
             return null;
         }
 
-        public void SetLookAtPosition(Vector3 lookAtPosition) => this.lookAtPosition = lookAtPosition;
+        public void SetLookAtPosition(Vector3 lookAtPosition) => _lookAtPosition = lookAtPosition;
 
-        public void SetLookAtWeight(float weight, float bodyWeight, float headWeight, float eyesWeight, float clampWeight) => lookAtWeight = weight;
+        public void SetLookAtWeight(float weight, float bodyWeight, float headWeight, float eyesWeight, float clampWeight) => _lookAtWeight = weight;
     }
 
     // A rig description: a human avatar maps human bone names to the rig's transform names.
@@ -62,7 +62,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Playables
 {
-    public enum DirectorUpdateMode { DSPClock, GameTime, UnscaledGameTime, Manual }
+    public enum DirectorUpdateMode { GameTime = 1 }
 
     // A handle onto a graph that holds animation jobs; copies of the handle share the graph.
     public partial struct PlayableGraph
@@ -132,14 +132,14 @@ namespace UnityEngine.Animations
     public partial struct AnimationPlayableOutput
     {
         public Animator target { get; private set; }
-        public AnimationStreamSource sourceMode { get; private set; }
+        private AnimationStreamSource _sourceMode;
         internal AnimationScriptPlayable Source;
 
         public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target) => new AnimationPlayableOutput { target = target };
 
         public void SetSourcePlayable(AnimationScriptPlayable value) => Source = value;
 
-        public void SetAnimationStreamSource(AnimationStreamSource streamSource) => sourceMode = streamSource;
+        public void SetAnimationStreamSource(AnimationStreamSource streamSource) => _sourceMode = streamSource;
     }
 
     public partial struct AnimationStream
@@ -173,5 +173,5 @@ namespace UnityEngine.Experimental.Animations
         void ProcessRootMotion(AnimationStream stream);
     }
 
-    public enum AnimationStreamSource { DefaultValues, PreviousInputs }
+    public enum AnimationStreamSource { PreviousInputs = 1 }
 }

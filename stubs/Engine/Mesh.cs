@@ -16,13 +16,7 @@ namespace UnityEngine
         private Matrix4x4[] _bindposes = new Matrix4x4[0];
         private List<int[]> _subMeshes = new List<int[]> { new int[0] };
 
-        public Mesh()
-        {
-            name = "";
-        }
-
         public bool isReadable => true;
-        public bool isDynamic { get; private set; }
         public Bounds bounds { get; set; }
         public IndexFormat indexFormat { get; set; }
         public int vertexCount => _vertices.Length;
@@ -94,7 +88,8 @@ namespace UnityEngine
             return result;
         }
 
-        public void MarkDynamic() { isDynamic = true; }
+        // Only a hint to the engine's upload; nothing is uploaded here.
+        public void MarkDynamic() { }
 
         public void Clear() => Clear(true);
 

@@ -161,7 +161,7 @@ namespace UnityEngine
         public partial struct MinMaxCurve
         {
             private float _min, _max, _multiplier;
-            private AnimationCurve _curveMin, _curveMax;
+            private AnimationCurve _curveMax;
 
             public ParticleSystemCurveMode mode { get; set; }
 
@@ -192,7 +192,6 @@ namespace UnityEngine
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
 
             public float constant { get => _max; set => _max = value; }
-            public float constantMin { get => _min; set => _min = value; }
             public float constantMax { get => _max; set => _max = value; }
             public AnimationCurve curve { get => _curveMax; set => _curveMax = value; }
 
@@ -219,11 +218,7 @@ namespace UnityEngine
                 {
                     case ParticleSystemCurveMode.Constant: return _max;
                     case ParticleSystemCurveMode.TwoConstants: return Mathf.Lerp(_min, _max, lerp);
-                    case ParticleSystemCurveMode.Curve: return _curveMax != null ? _curveMax.Evaluate(time) * _multiplier : _multiplier;
-                    default:
-                        float low = _curveMin != null ? _curveMin.Evaluate(time) : 0f;
-                        float high = _curveMax != null ? _curveMax.Evaluate(time) : 0f;
-                        return Mathf.Lerp(low, high, lerp) * _multiplier;
+                    default: return _curveMax != null ? _curveMax.Evaluate(time) * _multiplier : _multiplier;
                 }
             }
         }
@@ -231,7 +226,7 @@ namespace UnityEngine
         public partial struct MinMaxGradient
         {
             private Color _min, _max;
-            private Gradient _gradientMin, _gradientMax;
+            private Gradient _gradientMax;
 
             public ParticleSystemGradientMode mode { get; set; }
 
@@ -272,12 +267,8 @@ namespace UnityEngine
                 {
                     case ParticleSystemGradientMode.Color: return _max;
                     case ParticleSystemGradientMode.TwoColors: return Color.Lerp(_min, _max, lerp);
-                    case ParticleSystemGradientMode.Gradient: return _gradientMax != null ? _gradientMax.Evaluate(time) : Color.white;
                     case ParticleSystemGradientMode.RandomColor: return _gradientMax != null ? _gradientMax.Evaluate(lerp) : Color.white;
-                    default:
-                        Color low = _gradientMin != null ? _gradientMin.Evaluate(time) : Color.white;
-                        Color high = _gradientMax != null ? _gradientMax.Evaluate(time) : Color.white;
-                        return Color.Lerp(low, high, lerp);
+                    default: return _gradientMax != null ? _gradientMax.Evaluate(time) : Color.white;
                 }
             }
         }
@@ -450,17 +441,17 @@ namespace UnityEngine
         public Material trailMaterial { get; set; }
     }
 
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
+    public enum ParticleSystemCurveMode { Constant, Curve, TwoConstants = 3 }
+    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, RandomColor = 4 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
-    public enum ParticleSystemNoiseQuality { Low, Medium, High }
-    public enum ParticleSystemAnimationType { WholeSheet, SingleRow }
-    public enum ParticleSystemTrailMode { PerParticle, Ribbon }
-    public enum ParticleSystemTrailTextureMode { Stretch, Tile }
-    public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
+    public enum ParticleSystemStopAction { None }
+    public enum ParticleSystemNoiseQuality { Low, High = 2 }
+    public enum ParticleSystemAnimationType { WholeSheet }
+    public enum ParticleSystemTrailMode { PerParticle }
+    public enum ParticleSystemTrailTextureMode { Stretch }
+    public enum ParticleSystemRenderSpace { View }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Sprite = 19, SpriteRenderer = 20 }
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemSimulationSpace { Local, World }
 }

@@ -311,16 +311,16 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
     }
 
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
-    public enum LineTextureMode { Stretch, Tile }
-    public enum LineAlignment { View, TransformZ }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None }
+    public enum LightRenderMode { Auto, ForcePixel }
+    public enum LineTextureMode { Stretch }
+    public enum LineAlignment { View }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
     public enum LightProbeUsage { Off, BlendProbes }
     public enum ReflectionProbeUsage { Off, BlendProbes }
 }

@@ -101,7 +101,6 @@ namespace UnityEngine
         public Material(Shader shader)
         {
             _shader = shader;
-            name = "";
         }
 
         public Material(Material source)
@@ -224,7 +223,7 @@ namespace UnityEngine
     {
         internal readonly ValueBag<int> Values = new ValueBag<int>();
 
-        public bool isEmpty => Values.Count == 0;
+        internal bool isEmpty => Values.Count == 0;
 
         public void Clear() { Values.Clear(); }
 
@@ -327,8 +326,6 @@ namespace UnityEngine
             if (x < 0 || y < 0 || x >= W || y >= H) return;
             Pixels[y * W + x] = color;
         }
-
-        public Color GetPixel(int x, int y) => Pixels[Math.Min(H - 1, Math.Max(0, y)) * W + Math.Min(W - 1, Math.Max(0, x))];
 
         public Color32[] GetPixels32() => GetPixels32(0);
 
@@ -465,7 +462,6 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default(Vector4))
@@ -478,7 +474,6 @@ namespace UnityEngine
                 texture = texture,
                 rect = rect,
                 pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                pixelsPerUnit = pixelsPerUnit,
                 border = border
             };
         }
@@ -508,14 +503,14 @@ namespace UnityEngine
     }
 
     public enum SpriteMeshType { FullRect, Tight }
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Bilinear = 1, Trilinear = 2 }
     public enum RenderTextureFormat { ARGB32 = 0 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum RenderTextureReadWrite { Linear = 1, sRGB = 2 }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Null = 4, Direct3D11 = 2, Vulkan = 21 }
+    public enum GraphicsDeviceType { Null = 4 }
 }

@@ -13,10 +13,6 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction call) => _listeners.Add(call);
 
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
-
-        public void RemoveAllListeners() => _listeners.Clear();
-
         public void Invoke()
         {
             foreach (UnityAction call in _listeners.ToArray()) call();
@@ -90,7 +86,7 @@ namespace UnityEngine.UI
 
     public partial class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple, Sliced }
 
         public Sprite sprite { get; set; }
         public Type type { get; set; }
@@ -135,13 +131,12 @@ namespace UnityEngine.UI
         public Color pressedColor { get; set; }
         public Color selectedColor { get; set; }
         public Color disabledColor { get; set; }
-        public float colorMultiplier { get; set; }
         public float fadeDuration { get; set; }
     }
 
     public partial class Selectable : MonoBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { ColorTint = 1 }
 
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
@@ -154,7 +149,6 @@ namespace UnityEngine.UI
             pressedColor = new Color(0.78f, 0.78f, 0.78f, 1f),
             selectedColor = new Color(0.96f, 0.96f, 0.96f, 1f),
             disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f),
-            colorMultiplier = 1f,
             fadeDuration = 0.1f
         };
     }
@@ -188,7 +182,6 @@ namespace UnityEngine.UI
         private readonly List<int> _indices = new List<int>();
 
         public int currentVertCount => _positions.Count;
-        public int currentIndexCount => _indices.Count;
 
         public void Clear()
         {

@@ -1,0 +1,80 @@
+// The example host's game world: the item database, the scene's prefabs, the server and the
+// local player, set up in the order the game itself does it.
+using UnityEngine;
+
+namespace ClassObeliskHost
+{
+    public static class GameWorld
+    {
+        public const long LocalPlayerId = 1001;
+
+        private static GameObject _prefabHolder;
+
+        /// <summary>The game's start: the item database and the scene with its prefabs.</summary>
+        public static void CreateDatabases()
+        {
+            // Prefabs live under an inactive holder, so their components do not wake.
+            _prefabHolder = new GameObject("_Prefabs");
+            _prefabHolder.SetActive(false);
+            Object.DontDestroyOnLoad(_prefabHolder);
+
+            // Both components read their lists in Awake, so the object wakes once they are filled.
+            var main = new GameObject("_GameMain");
+            main.SetActive(false);
+            Object.DontDestroyOnLoad(main);
+            main.AddComponent<Game>();
+            main.AddComponent<MessageHud>();
+            ObjectDB db = main.AddComponent<ObjectDB>();
+            ZNetScene scene = main.AddComponent<ZNetScene>();
+            db.m_items.Add(Item("Wood", "$item_wood", 50, 2f));
+            db.m_items.Add(Item("Stone", "$item_stone", 50, 2f));
+            scene.m_prefabs.AddRange(db.m_items);
+            scene.m_prefabs.Add(Ragdoll("Draugr_ragdoll"));
+            main.SetActive(true);
+        }
+
+        private static GameObject Item(string prefab, string name, int stack, float weight)
+        {
+            var go = new GameObject(prefab);
+            go.transform.SetParent(_prefabHolder.transform, false);
+            go.AddComponent<ZNetView>();
+            ItemDrop drop = go.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = name;
+            drop.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
+            drop.m_itemData.m_shared.m_maxStackSize = stack;
+            drop.m_itemData.m_shared.m_weight = weight;
+            return go;
+        }
+
+        private static GameObject Ragdoll(string prefab)
+        {
+            var go = new GameObject(prefab);
+            go.transform.SetParent(_prefabHolder.transform, false);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Ragdoll>();
+            return go;
+        }
+
+        /// <summary>A world in single-player: this machine is the server.</summary>
+        public static void StartServer()
+        {
+            var net = new GameObject("_ZNet");
+            net.SetActive(false);
+            net.AddComponent<ZNet>().m_isServer = true;
+            net.SetActive(true);
+        }
+
+        public static Player SpawnLocalPlayer(string name)
+        {
+            var go = new GameObject("Player");
+            go.transform.position = new Vector3(0f, 0f, 0f);
+            go.AddComponent<ZNetView>();
+            Player player = go.AddComponent<Player>();
+            player.SetPlayerID(LocalPlayerId, name);
+            Game.instance.m_playerProfile = new PlayerProfile(LocalPlayerId, name);
+            player.SetLocalPlayer();
+            player.OnSpawned();
+            return player;
+        }
+    }
+}
