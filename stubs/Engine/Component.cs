@@ -16,10 +16,8 @@ namespace UnityEngine
         public T GetComponent<T>() => m_go.GetComponent<T>();
         public Component GetComponent(Type type) => m_go.GetComponent(type);
         public Component GetComponent(string type) => m_go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_go.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_go.GetComponents<T>();
         public void GetComponents<T>(List<T> results) => m_go.GetComponents(results);
-        public Component[] GetComponents(Type type) => m_go.GetComponents(type);
         public T GetComponentInChildren<T>() => m_go.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => m_go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_go.GetComponentsInChildren<T>();
@@ -28,8 +26,6 @@ namespace UnityEngine
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_go.GetComponentsInChildren(includeInactive, results);
         public T GetComponentInParent<T>() => m_go.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => m_go.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>() => m_go.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => m_go.GetComponentsInParent<T>(includeInactive);
 
         internal override void DestroyNow()
         {

@@ -147,12 +147,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -165,14 +159,6 @@ namespace UnityEngine
             results.Clear();
             foreach (Component c in m_components)
                 if (c is T t) results.Add(t);
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            foreach (Component c in m_components)
-                if (type.IsInstanceOfType(c)) list.Add(c);
-            return list.ToArray();
         }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -229,20 +215,6 @@ namespace UnityEngine
                 if (found != null) return found;
             }
             return default;
-        }
-
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var list = new List<T>();
-            for (Transform t = m_transform; t != null; t = t.m_parent)
-            {
-                if (!includeInactive && !t.m_go.activeInHierarchy) continue;
-                foreach (Component c in t.m_go.m_components)
-                    if (c is T found) list.Add(found);
-            }
-            return list.ToArray();
         }
 
         // ---- look-ups and factories ----

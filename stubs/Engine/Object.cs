@@ -150,7 +150,8 @@ namespace UnityEngine
                 t.localRotation = sourceGo.transform.rotation;
             }
 
-            EngineLoop.Register(root);
+            foreach (object made in map.Values)
+                if (made is GameObject go) EngineLoop.Register(go);
             if (root.activeInHierarchy) root.Activate();
             return original is GameObject ? root : (Object)map[original];
         }

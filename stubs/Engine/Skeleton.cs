@@ -37,13 +37,9 @@ namespace UnityEngine
     public partial class RuntimeAnimatorController : Object { }
     public partial class AssetBundle : Object { }
     public partial class LODGroup : Component { }
-    public partial class Cloth : Component { }
     public partial class ScriptableObject : Object { }
     public partial class Camera : Behaviour { }
-    public partial class Canvas : Behaviour { }
     public partial class CanvasGroup : Behaviour { }
-    public partial class AudioSource : Behaviour { }
-    public partial class AudioClip : Object { }
     public partial class AnimationCurve { }
     public partial class Gradient { }
     public partial class MaterialPropertyBlock { }
@@ -53,26 +49,18 @@ namespace UnityEngine
     public partial class WaitForEndOfFrame : YieldInstruction { }
     public partial class WaitForFixedUpdate : YieldInstruction { }
     public partial class SerializeField : System.Attribute { }
-    public partial class HideInInspector : System.Attribute { }
     public partial class RequireComponent : System.Attribute { }
-    public partial class DisallowMultipleComponent : System.Attribute { }
-    public partial class DefaultExecutionOrder : System.Attribute { }
     public static partial class Mathf { }
     public static partial class Time { }
     public static partial class Random { }
     public static partial class Debug { }
     public static partial class Physics { }
     public static partial class JsonUtility { }
-    public static partial class ImageConversion { }
     public static partial class Application { }
-    public static partial class Input { }
-    public static partial class Screen { }
-    public static partial class Resources { }
     public partial struct Vector2 { }
     public partial struct Vector3 { }
     public partial struct Vector4 { }
     public partial struct Vector2Int { }
-    public partial struct Vector3Int { }
     public partial struct Quaternion { }
     public partial struct Matrix4x4 { }
     public partial struct Color { }
@@ -86,18 +74,11 @@ namespace UnityEngine
     public partial struct GradientAlphaKey { }
     public partial struct LayerMask { }
     public partial struct Ray { }
-    public partial struct Plane { }
-    public enum ParticleSystemShapeMultiModeValue { }
-    public enum KeyCode { }
     public enum RigidbodyInterpolation { }
-    public enum RenderMode { }
     public partial class Font : Object { }
 }
 namespace UnityEngine.Rendering
 {
-    public enum BlendMode { }
-    public enum CompareFunction { }
-    public enum CullMode { }
 }
 namespace UnityEngine.UI
 {
@@ -109,13 +90,7 @@ namespace UnityEngine.UI
     public partial class Selectable : UnityEngine.MonoBehaviour { }
     public partial class Button : Selectable { }
     public partial class VertexHelper { }
-    public partial class LayoutElement : UnityEngine.MonoBehaviour { }
     public partial class Shadow : UnityEngine.MonoBehaviour { }
-    public partial class ScrollRect : UnityEngine.MonoBehaviour { }
-    public partial class Mask : UnityEngine.MonoBehaviour { }
-    public partial class RectMask2D : UnityEngine.MonoBehaviour { }
-    public partial class VerticalLayoutGroup : UnityEngine.MonoBehaviour { }
-    public partial class HorizontalLayoutGroup : UnityEngine.MonoBehaviour { }
     public partial class ContentSizeFitter : UnityEngine.MonoBehaviour { }
 }
 namespace UnityEngine.EventSystems
@@ -123,15 +98,12 @@ namespace UnityEngine.EventSystems
     public partial class PointerEventData { }
     public partial interface IPointerEnterHandler { }
     public partial interface IPointerExitHandler { }
-    public partial interface IPointerClickHandler { }
-    public partial class EventSystem : UnityEngine.MonoBehaviour { }
 }
 namespace TMPro
 {
     public partial class TMP_Text : UnityEngine.UI.MaskableGraphic { }
     public partial class TextMeshProUGUI : TMP_Text { }
     public partial class TMP_FontAsset : UnityEngine.Object { }
-    public enum FontStyles { }
 }
 namespace UnityEngine.Playables
 {

@@ -13,7 +13,7 @@ namespace ValheimClassObelisk.Marks
         private static readonly string[] HardWords =
             { "stone", "rock", "boulder", "cliff", "marble", "grausten", "obsidian", "crystal", "iron", "metal", "copper", "bronze", "silver", "flametal" };
         private static readonly string[] SoftWords =
-            { "wood", "tree", "log", "stump", "beech", "birch", "pine", "oak", "fir", "thatch", "hay", "dirt", "mud", "grass", "bush", "root" };
+            { "wood", "tree", "log", "stump", "beech", "birch", "pine", "oak", "thatch", "hay", "dirt", "mud", "grass", "bush", "root" };
 
         /// <summary>
         /// True for a kept body of a creature made of bone or stone. Takes the body's name as
