@@ -96,8 +96,6 @@ namespace UnityEngine
                 if (!componentType.IsInstanceOfType(m_transform)) ReplaceTransform(componentType);
                 return m_transform;
             }
-            if (componentType.GetCustomAttribute<DisallowMultipleComponent>(true) != null && GetComponent(componentType) != null)
-                return null;
             foreach (RequireComponent req in componentType.GetCustomAttributes<RequireComponent>(true))
                 if (req.m_Type0 != null && GetComponent(req.m_Type0) == null) AddComponent(req.m_Type0);
 
