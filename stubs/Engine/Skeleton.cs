@@ -39,6 +39,7 @@ namespace UnityEngine
     public partial class LODGroup : Component { }
     public partial class ScriptableObject : Object { }
     public partial class Camera : Behaviour { }
+    public partial class Canvas : Behaviour { }
     public partial class CanvasGroup : Behaviour { }
     public partial class AnimationCurve { }
     public partial class Gradient { }
@@ -75,6 +76,7 @@ namespace UnityEngine
     public partial struct LayerMask { }
     public partial struct Ray { }
     public enum RigidbodyInterpolation { }
+    public enum ParticleSystemShapeMultiModeValue { }
     public partial class Font : Object { }
 }
 namespace UnityEngine.Rendering

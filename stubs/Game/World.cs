@@ -245,10 +245,9 @@ public partial class TimedDestruction : MonoBehaviour
     public void DestroyNow() => Destroy(gameObject);
 }
 
-/// <summary>A sound effect object; holds its clips and plays nothing.</summary>
+/// <summary>A sound effect object; plays nothing.</summary>
 public partial class ZSFX : MonoBehaviour
 {
-    public AudioClip[] m_audioClips = new AudioClip[0];
 }
 
 /// <summary>A character's skill levels, raised by use.</summary>
