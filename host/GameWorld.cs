@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace ClassObeliskHost
 {
-    public static class GameWorld
+    public static partial class GameWorld
     {
         public const long LocalPlayerId = 1001;
 
@@ -30,10 +30,23 @@ namespace ClassObeliskHost
             db.m_items.Add(Item("Stone", "$item_stone", 50, 2f));
             scene.m_prefabs.AddRange(db.m_items);
             scene.m_prefabs.Add(Ragdoll("Draugr_ragdoll"));
+            AddBuildPrefabs(db, scene);
+            AddCombatPrefabs(db, scene);
             main.SetActive(true);
         }
 
-        private static GameObject Item(string prefab, string name, int stack, float weight)
+        static partial void AddBuildPrefabs(ObjectDB db, ZNetScene scene);
+        static partial void AddCombatPrefabs(ObjectDB db, ZNetScene scene);
+
+        /// <summary>An object under the inactive prefab holder.</summary>
+        internal static GameObject Prefab(string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(_prefabHolder.transform, false);
+            return go;
+        }
+
+        internal static GameObject Item(string prefab, string name, int stack, float weight)
         {
             var go = new GameObject(prefab);
             go.transform.SetParent(_prefabHolder.transform, false);

@@ -14,7 +14,7 @@ using Object = UnityEngine.Object;
 
 namespace ClassObeliskHost
 {
-    public class HostSession
+    public partial class HostSession
     {
         public const float FrameSeconds = 0.02f;
 
@@ -41,7 +41,12 @@ namespace ClassObeliskHost
                 ["status"] = Status,
                 ["scene"] = Scene,
             };
+            AddObeliskVerbs();
+            AddProgressionVerbs();
         }
+
+        partial void AddObeliskVerbs();
+        partial void AddProgressionVerbs();
 
         /// <summary>Runs <paramref name="action"/> with the console going to this session's output.</summary>
         private void Capture(Action action)
