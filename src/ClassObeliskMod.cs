@@ -24,6 +24,7 @@ public class ClassObeliskMod : BaseUnityPlugin
     public const string PluginVersion = "1.0.0";
 
     internal const string ObeliskPrefabName = "ClassObelisk";
+    private const string ObeliskBasePrefab = "stone_wall_2x1";
 
     public static ConfigEntry<int> MaxActiveClasses;
 
@@ -71,7 +72,9 @@ public class ClassObeliskMod : BaseUnityPlugin
     private void AddObeliskPiece()
     {
         PrefabManager.OnVanillaPrefabsAvailable -= AddObeliskPiece;
-        GameObject prefab = PrefabManager.Instance.CreateEmptyPrefab(ObeliskPrefabName);
+        // A stone piece is the base: ClassObeliskVisuals captures its material, then hides its look.
+        GameObject prefab = PrefabManager.Instance.CreateClonedPrefab(ObeliskPrefabName, ObeliskBasePrefab)
+            ?? PrefabManager.Instance.CreateEmptyPrefab(ObeliskPrefabName);
         var config = new PieceConfig
         {
             Name = "Class Obelisk",

@@ -35,7 +35,7 @@ namespace UnityEngine
 
     public static partial class Application
     {
-        public static bool isBatchMode { get; set; } = true;
+        public static bool isBatchMode { get; set; }
         public static string dataPath { get; set; } = Environment.CurrentDirectory;
     }
 }
