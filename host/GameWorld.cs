@@ -84,6 +84,7 @@ namespace ClassObeliskHost
             go.AddComponent<ZNetView>();
             Player player = go.AddComponent<Player>();
             player.SetPlayerID(LocalPlayerId, name);
+            player.m_baseEitr = 100f; // the eitr of the food the character has eaten
             Game.instance.m_playerProfile = new PlayerProfile(LocalPlayerId, name);
             player.SetLocalPlayer();
             player.OnSpawned();

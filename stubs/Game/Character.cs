@@ -112,6 +112,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         float dt = Time.fixedDeltaTime;
         if (m_nview != null && !m_nview.IsValid()) return;
         m_seman.Update(dt);
+        CheckDeath();
         if (IsDead()) return;
         UpdateWalking(dt);
     }
@@ -186,7 +187,12 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     public void SetHealth(float health)
     {
         m_currentHealth = Mathf.Clamp(health, 0f, GetMaxHealth());
-        if (m_currentHealth <= 0f && !m_dead && (m_nview == null || m_nview.IsOwner())) OnDeath();
+    }
+
+    /// <summary>The owner's character dies in the fixed update after its health has run out, once the hit that did it is done.</summary>
+    private void CheckDeath()
+    {
+        if (!m_dead && GetHealth() <= 0f && (m_nview == null || m_nview.IsOwner())) OnDeath();
     }
 
     public float GetHealthPercentage() => GetMaxHealth() > 0f ? GetHealth() / GetMaxHealth() : 0f;

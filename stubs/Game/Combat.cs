@@ -352,13 +352,17 @@ public partial class SpawnAbility : MonoBehaviour, IProjectile
         {
             if (prefab == null) continue;
             GameObject go = Instantiate(prefab, transform.position, transform.rotation);
-            if (go.GetComponent<Aoe>() is Aoe aoe) SetupAoe(owner, velocity, aoe);
+            // A spawned creature (a summon) is the owner of its own area; a bare area is the caster's.
+            Character summon = go.GetComponent<Character>();
+            Aoe aoe = go.GetComponentInChildren<Aoe>();
+            if (summon != null || aoe != null) SetupAoe(summon != null ? summon : owner, velocity, aoe);
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetupAoe(Character owner, Vector3 velocity, Aoe aoe)
     {
+        if (aoe == null) return;
         aoe.m_owner = owner;
         aoe.m_hitData = m_hitData;
     }

@@ -12,6 +12,7 @@ public partial class Humanoid : Character
     [NonSerialized] protected Attack m_currentAttack;
     [NonSerialized] protected VisEquipment m_visEquipment;
     public ItemDrop.ItemData m_unarmedWeapon;
+    public GameObject[] m_defaultItems = new GameObject[0];
 
     public ItemDrop.ItemData RightItem => m_rightItem;
     public ItemDrop.ItemData LeftItem => m_leftItem;
@@ -26,6 +27,13 @@ public partial class Humanoid : Character
     protected override void Start()
     {
         base.Start();
+        // A creature is given its default items (its weapons) and holds them.
+        if (m_nview == null || !m_nview.IsOwner()) return;
+        foreach (GameObject prefab in m_defaultItems)
+        {
+            ItemDrop.ItemData item = m_inventory.AddItem(prefab, 1);
+            if (item != null) EquipItem(item, false);
+        }
     }
 
     public Inventory GetInventory() => m_inventory;
