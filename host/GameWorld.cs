@@ -24,6 +24,7 @@ namespace ClassObeliskHost
             Object.DontDestroyOnLoad(main);
             main.AddComponent<Game>();
             main.AddComponent<MessageHud>();
+            main.AddComponent<Console>();
             ObjectDB db = main.AddComponent<ObjectDB>();
             ZNetScene scene = main.AddComponent<ZNetScene>();
             db.m_items.Add(Item("Wood", "$item_wood", 50, 2f));
@@ -32,11 +33,18 @@ namespace ClassObeliskHost
             scene.m_prefabs.Add(Ragdoll("Draugr_ragdoll"));
             AddBuildPrefabs(db, scene);
             AddCombatPrefabs(db, scene);
+            AddEffectsPrefabs(db, scene);
+            AddPerksPrefabs(db, scene);
+            AddPerks2Prefabs(db, scene);
             main.SetActive(true);
         }
 
         static partial void AddBuildPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddCombatPrefabs(ObjectDB db, ZNetScene scene);
+        static partial void AddEffectsPrefabs(ObjectDB db, ZNetScene scene);
+        static partial void AddPerks2Prefabs(ObjectDB db, ZNetScene scene);
+        static partial void AddPerksPrefabs(ObjectDB db, ZNetScene scene);
+        static partial void AddPlayerModel(GameObject player);
 
         /// <summary>An object under the inactive prefab holder.</summary>
         internal static GameObject Prefab(string name)
@@ -82,6 +90,7 @@ namespace ClassObeliskHost
             var go = new GameObject("Player");
             go.transform.position = new Vector3(0f, 0f, 0f);
             go.AddComponent<ZNetView>();
+            AddPlayerModel(go);
             Player player = go.AddComponent<Player>();
             player.SetPlayerID(LocalPlayerId, name);
             player.m_baseEitr = 100f; // the eitr of the food the character has eaten

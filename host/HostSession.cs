@@ -42,11 +42,19 @@ namespace ClassObeliskHost
                 ["scene"] = Scene,
             };
             AddObeliskVerbs();
+            AddCommandVerbs();
             AddProgressionVerbs();
+            AddEffectsVerbs();
+            AddPerks2Verbs();
+            AddPerksVerbs();
         }
 
         partial void AddObeliskVerbs();
+        partial void AddCommandVerbs();
         partial void AddProgressionVerbs();
+        partial void AddEffectsVerbs();
+        partial void AddPerks2Verbs();
+        partial void AddPerksVerbs();
 
         /// <summary>Runs <paramref name="action"/> with the console going to this session's output.</summary>
         private void Capture(Action action)
@@ -57,7 +65,8 @@ namespace ClassObeliskHost
             finally { System.Console.SetOut(before); }
         }
 
-        public void Boot(string root)
+        /// <summary>With <paramref name="withCompat"/>, the two other plug-ins the class plug-in looks for load beside it.</summary>
+        public void Boot(string root, bool withCompat = false)
         {
             Capture(() =>
             {
@@ -65,6 +74,7 @@ namespace ClassObeliskHost
                 // The loader adds the plug-in before the game has a world: Awake runs now.
                 var manager = new GameObject("BepInEx_Manager");
                 Object.DontDestroyOnLoad(manager);
+                if (withCompat) LoadCompatPlugins(manager);
                 Plugin = manager.AddComponent<ClassObeliskMod>();
                 Chainloader.Register(Plugin);
 
@@ -77,6 +87,7 @@ namespace ClassObeliskHost
                 GameWorld.StartServer();
                 EngineLoop.Step(FrameSeconds);
                 LocalPlayer = GameWorld.SpawnLocalPlayer("Host");
+                if (withCompat) GivePlayerRig(LocalPlayer);
                 EngineLoop.Step(FrameSeconds);
             });
         }

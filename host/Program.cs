@@ -10,14 +10,16 @@ namespace ClassObeliskHost
         {
             string root = "run";
             string script = null;
+            bool withCompat = false;
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--root" && i + 1 < args.Length) root = args[++i];
+                else if (args[i] == "--with-compat") withCompat = true;
                 else script = args[i];
             }
 
             var session = new HostSession(System.Console.Out);
-            session.Boot(root);
+            session.Boot(root, withCompat);
             TextReader input = script != null ? new StreamReader(script) : System.Console.In;
             string line;
             while ((line = input.ReadLine()) != null)

@@ -59,6 +59,7 @@ public class ClassObeliskMod : BaseUnityPlugin
         WindstrideHeadLatch.Install(_harmony);
 
         LimpBody.Init();
+        DebugCommands.Register();
         PrefabManager.OnVanillaPrefabsAvailable += AddObeliskPiece;
         Logger.LogInfo(PluginName + " " + PluginVersion + " loaded.");
     }

@@ -95,11 +95,11 @@ namespace ClassObeliskTests
             for (int i = 0; i < 13; i++) bar += Do("spawn Fader f8" + i, "hit f8" + i, "kill f8" + i);
             Assert.Contains("Dual Class Unlocked", bar);
             Assert.Contains("Executioner completed cycle 1", bar);
-            Assert.Contains("class bonus x1.23", Do("hit t8"));
+            Assert.Contains("class bonus x1.23", Do("tick 450", "hit t8")); // once the Rending Rhythm stacks have run out
             string raise = Do("star Executioner Executioner|10 2");
             Assert.Contains("1 -> 2 (0 point(s) left)", raise);
             Assert.Contains("rank report from", raise);
-            Assert.Contains("class bonus x1.31", Do("hit t8"));
+            Assert.Contains("class bonus x1.31", Do("tick 450", "hit t8"));
             Assert.Contains("reset 1 perk(s) for 1000 XP (136500 XP spare", Do("star reset Executioner"));
         }
 

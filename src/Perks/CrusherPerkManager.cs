@@ -78,6 +78,59 @@ public static class CrusherPerkManager
         _lastProc = target.m_name + " at " + Time.time.ToString("0.0");
     }
 
+    // A player's hit on a creature (the wave's own splash hits excepted): a blunt club hit marks the
+    // target for Earthshaker before the game staggers it, then sends the Cold Snap wave and adds a
+    // Cold Steel stack; any other frost hit adds half a stack.
+    [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
+    private static class HitPatch
+    {
+        private static Player Striker(Character victim, HitData hit)
+        {
+            Player player = hit != null ? hit.GetAttacker() as Player : null;
+            return player == null || victim == null || victim is Player || ColdSnapPerk.IsSplash(hit) ? null : player;
+        }
+
+        [HarmonyPrefix]
+        private static void Prefix(Character __instance, HitData hit)
+        {
+            Player player = Striker(__instance, hit);
+            if (player != null && hit.m_skill == Skills.SkillType.Clubs && hit.m_damage.m_blunt > 0f && HasCrusherPerk(player, 50))
+                WatchForStagger(player, __instance);
+        }
+
+        [HarmonyPostfix]
+        private static void Postfix(Character __instance, HitData hit)
+        {
+            Player player = Striker(__instance, hit);
+            if (player == null)
+                return;
+            if (hit.m_skill == Skills.SkillType.Clubs)
+            {
+                ColdSnapPerk.OnHit(player, __instance, hit, ClassCombatManager.GetHitWeapon(player, hit), SecondaryAttack.Was(player));
+                if (hit.m_damage.m_blunt > 0f && HasCrusherPerk(player, 40))
+                {
+                    ColdSteelFreeze.OnBluntHit(__instance);
+                    CrusherFx.ColdSteelHit(hit.m_point);
+                }
+            }
+            else if (hit.m_damage.m_frost > 0f && HasCrusherPerk(player, 40))
+            {
+                ColdSteelFreeze.OnFrostHit(__instance);
+            }
+        }
+    }
+
+    // A player who leaves takes their Cold Snap wave timer along.
+    [HarmonyPatch(typeof(Player), "OnDestroy")]
+    private static class LeavePatch
+    {
+        [HarmonyPostfix]
+        private static void Postfix(Player __instance)
+        {
+            ColdSnapPerk.Forget(__instance);
+        }
+    }
+
     [HarmonyPatch(typeof(Character), nameof(Character.Stagger))]
     private static class StaggerPatch
     {

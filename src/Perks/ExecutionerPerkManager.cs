@@ -1,5 +1,6 @@
-// The Executioner's perks: list, level check, and the Rending Rhythm stacks.
+// The Executioner's perks: list, level check, the Rending Rhythm stacks, Hemorrhage and Execute.
 using System.Collections.Generic;
+using HarmonyLib;
 using UnityEngine;
 using ValheimClassObelisk;
 using ValheimClassObelisk.Fx;
@@ -47,11 +48,127 @@ public static class ExecutionerPerkManager
         ExecutionerFx.Rend(point, count, max);
     }
 
+    /// <summary>
+    /// A slashing or piercing hit opens bleeding wounds on a creature that bleeds: stacks (3 from a
+    /// two-handed weapon, else 1) up to the cap, all refreshed; each stack bleeds a share of this
+    /// hit every second.
+    /// </summary>
+    public static void AddHemorrhage(Player player, Character target, HitData hit, bool twoHanded)
+    {
+        if (player == null || target == null || target.IsDead() || !Blood.Of(target).Bleeds)
+            return;
+        int added = twoHanded ? PerkConfig.Int("HEMORRHAGE_STACKS_PER_HEAVY_HIT", 3) : 1;
+        float seconds = PerkConfig.Float("HEMORRHAGE_DURATION", 5f);
+        HemorrhageBleed bleed = target.GetComponent<HemorrhageBleed>();
+        if (bleed == null)
+            bleed = target.gameObject.AddComponent<HemorrhageBleed>();
+        bleed.Attacker = player;
+        bleed.Stacks = Mathf.Min(PerkConfig.Int("HEMORRHAGE_MAX_STACKS", 15), (bleed.Active ? bleed.Stacks : 0) + added);
+        bleed.PerSecond = bleed.Stacks * PerkConfig.Float("HEMORRHAGE_PERCENT", 0.01f) * hit.GetTotalDamage();
+        bleed.Until = Time.time + seconds;
+        float cut = hit.m_damage.m_slash + hit.m_damage.m_pierce;
+        // The icon first: the bleed look watches the target's status.
+        ExecutionerBuffVisibility.ShowBleeding(target, bleed.PerSecond * seconds, seconds);
+        ExecutionerFx.Hemorrhage(target, hit.m_point, bleed.Stacks, seconds, twoHanded, cut > 0f ? hit.m_damage.m_pierce / cut : 0f, hit.m_dir);
+    }
+
+    public static bool IsBleedTick(HitData hit)
+    {
+        return hit != null && ReferenceEquals(hit, HemorrhageBleed.Ticking);
+    }
+
+    // A player's hit on a creature: Execute's low-health bonus before the damage; Rending Rhythm
+    // stacks and Hemorrhage after it. The bleed's own ticks start nothing.
+    [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
+    private static class HitPatch
+    {
+        private static Player Striker(Character victim, HitData hit)
+        {
+            Player player = hit != null ? hit.GetAttacker() as Player : null;
+            return player == null || victim == null || victim is Player || IsBleedTick(hit) ? null : player;
+        }
+
+        [HarmonyPrefix]
+        private static void Prefix(Character __instance, HitData hit)
+        {
+            Player player = Striker(__instance, hit);
+            if (player == null || hit.m_skill != Skills.SkillType.Axes || !HasExecutionerPerk(player, 50)
+                || __instance.GetHealthPercentage() >= PerkConfig.Float("EXECUTE_THRESHOLD", 0.4f))
+                return;
+            hit.m_damage.Modify(1f + PerkConfig.Float("EXECUTE_LOW_HEALTH_BONUS", 0.1f));
+            ExecutionerFx.Execute(hit.m_point);
+        }
+
+        [HarmonyPostfix]
+        private static void Postfix(Character __instance, HitData hit)
+        {
+            Player player = Striker(__instance, hit);
+            if (player == null)
+                return;
+            if (hit.m_skill == Skills.SkillType.Axes && HasExecutionerPerk(player, 30))
+                AddRendingStacks(player, SecondaryAttack.Was(player) ? 2 : 1, hit.m_point);
+            if (hit.m_damage.m_slash + hit.m_damage.m_pierce > 0f && HasExecutionerPerk(player, 40))
+                AddHemorrhage(player, __instance, hit, ClassCombatManager.IsTwoHandedWeapon(ClassCombatManager.GetHitWeapon(player, hit)));
+        }
+    }
+
     /// <summary>The player's live Rending Rhythm stacks; 0 once they ran out.</summary>
     public static int GetRendingStacks(Player player)
     {
         if (player == null || !Rending.TryGetValue(player, out Stacks stacks))
             return 0;
         return Time.time < stacks.Until ? stacks.Count : 0;
+    }
+}
+
+/// <summary>
+/// A creature's Hemorrhage: every second until it runs out, slash damage of the stacks' share of the
+/// opening hit, with the bleed look. The tick carries no skill: it is a share of a hit that already
+/// had the class bonus.
+/// </summary>
+internal sealed class HemorrhageBleed : MonoBehaviour
+{
+    internal static HitData Ticking;
+    internal Player Attacker;
+    internal int Stacks;
+    internal float PerSecond;
+    internal float Until;
+    private float _next;
+    private Character _target;
+
+    internal bool Active => Time.time < Until;
+
+    private void Awake()
+    {
+        _target = GetComponent<Character>();
+        _next = Time.time + 1f;
+    }
+
+    private void Update()
+    {
+        // The last tick falls on the moment the bleed runs out.
+        if (_target == null || _target.IsDead() || _next > Until + 0.001f)
+        {
+            Destroy(this);
+            return;
+        }
+        if (Time.time < _next)
+            return;
+        _next += 1f;
+        HitData hit = new HitData();
+        hit.m_attacker = Attacker != null ? Attacker.GetZDOID() : ZDOID.None;
+        hit.m_damage.m_slash = PerSecond;
+        hit.m_point = _target.GetCenterPoint();
+        HitData before = Ticking;
+        Ticking = hit;
+        try
+        {
+            _target.Damage(hit);
+        }
+        finally
+        {
+            Ticking = before;
+        }
+        ExecutionerFx.BleedTick(_target, Stacks);
     }
 }

@@ -57,6 +57,52 @@ namespace ValheimClassObelisk
             LancerFx.SpearStorm(player, count, max);
         }
 
+        // Stormpoint's hits toward the next discharge, per player.
+        private static readonly Dictionary<Character, int> StormpointHits = new Dictionary<Character, int>();
+
+        /// <summary>
+        /// A spear or polearm hit: a Spear Storm stack (polearms: more stagger per stack), Stormpoint's
+        /// shock and every Nth hit's discharge, and Impaling Momentum on long throws and polearm specials.
+        /// </summary>
+        internal static void OnHit(Player player, Character target, HitData hit, ItemDrop.ItemData weapon, bool secondary)
+        {
+            if (hit.m_skill != Skills.SkillType.Spears && hit.m_skill != Skills.SkillType.Polearms)
+                return;
+            bool polearm = ClassCombatManager.IsPolearmWeapon(weapon);
+            if (HasLancerPerk(player, 30))
+            {
+                AddSpearStormStack(player);
+                if (polearm)
+                    hit.m_staggerMultiplier *= 1f + GetSpearStormStacks(player) * PerkConfig.Float("SPEAR_STORM_PER_STACK", 0.03f);
+            }
+            if (HasLancerPerk(player, 50) && (hit.m_ranged
+                    ? Vector3.Distance(player.transform.position, hit.m_point) > PerkConfig.Float("IMPALING_MOMENTUM_THROW_DISTANCE", 15f)
+                    : polearm && secondary))
+            {
+                hit.m_damage.Modify(1f + PerkConfig.Float("IMPALING_MOMENTUM_BONUS", 0.1f));
+                LancerFx.Impale(hit.m_point, hit.m_dir);
+            }
+            if (HasLancerPerk(player, 40) && !(target is Player))
+            {
+                ShockedDebuff.AddStack(target, PerkConfig.Float("STORMPOINT_LIGHTNING_PERCENT", 0.12f));
+                LancerFx.StormHit(hit.m_point);
+                StormpointHits.TryGetValue(player, out int hits);
+                if (++hits >= PerkConfig.Int("ELECTRIFIED_STACKS_TO_DISCHARGE", 15))
+                {
+                    hits = 0;
+                    hit.m_damage.m_lightning += hit.GetTotalDamage() * PerkConfig.Float("ELECTRIFIED_DISCHARGE_MULTIPLIER", 3f);
+                    LancerFx.Discharge(hit.m_point);
+                }
+                StormpointHits[player] = hits;
+            }
+        }
+
+        internal static void Forget(Player player)
+        {
+            SpearStorm.Remove(player);
+            StormpointHits.Remove(player);
+        }
+
         /// <summary>The player's live Spear Storm stacks; 0 once they ran out.</summary>
         public static int GetSpearStormStacks(Player player)
         {

@@ -1,5 +1,6 @@
 // The Wizard's perks: list, level check, Arcane Surge and the Archmage affinities and auras.
 using System.Collections.Generic;
+using HarmonyLib;
 using UnityEngine;
 using ValheimClassObelisk.Fx;
 
@@ -106,6 +107,18 @@ namespace ValheimClassObelisk
             if (se != null)
                 se.m_tooltip = string.Format("+{0}% Armor", (PerkConfig.Float("FROST_ARMOR_BONUS", 0.25f) * 100f).ToString("0.#"));
             WizardFx.Aura(player, "frost");
+        }
+
+        // Frost Armor: the armour of what the player wears and holds rises while the aura holds.
+        [HarmonyPatch(typeof(Humanoid), "GetBodyArmor")]
+        private static class FrostArmorPatch
+        {
+            [HarmonyPostfix]
+            private static void Postfix(Humanoid __instance, ref float __result)
+            {
+                if (__instance is Player && __result > 0f && PerkStatus.Has(__instance, "SE_FrostArmor"))
+                    __result *= 1f + PerkConfig.Float("FROST_ARMOR_BONUS", 0.25f);
+            }
         }
 
         public static void ApplyImmolationAura(Player player)

@@ -483,8 +483,23 @@ namespace UnityEngine
     {
         private readonly List<Object> _assets = new List<Object>();
 
-        // Bundles are built by the engine's editor, whose format cannot be read here: no bytes load.
-        public static AssetBundle LoadFromMemory(byte[] binary) => null;
+        // Bundles built by the engine's editor cannot be read here. What loads is a text listing,
+        // one asset a line: "Material NAME SHADER" or "Texture2D NAME WIDTH HEIGHT"; else null.
+        public static AssetBundle LoadFromMemory(byte[] binary)
+        {
+            if (binary == null) return null;
+            var bundle = new AssetBundle();
+            foreach (string line in System.Text.Encoding.UTF8.GetString(binary).Split('\n'))
+            {
+                string[] words = line.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length == 3 && words[0] == "Material")
+                    bundle._assets.Add(new Material(Shader.Find(words[2])) { name = words[1] });
+                else if (words.Length == 4 && words[0] == "Texture2D" && int.TryParse(words[2], out int w) && int.TryParse(words[3], out int h))
+                    bundle._assets.Add(new Texture2D(w, h) { name = words[1] });
+                else if (words.Length > 0 && !words[0].StartsWith("#")) return null;
+            }
+            return bundle._assets.Count > 0 ? bundle : null;
+        }
 
         public T LoadAsset<T>(string name) where T : Object
         {
@@ -512,5 +527,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Null = 4 }
+    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
 }

@@ -112,6 +112,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         float dt = Time.fixedDeltaTime;
         if (m_nview != null && !m_nview.IsValid()) return;
         m_seman.Update(dt);
+        if (m_staggerTimer > 0f) m_staggerTimer -= dt;
         CheckDeath();
         if (IsDead()) return;
         UpdateWalking(dt);
@@ -122,6 +123,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     protected virtual void UpdateWalking(float dt)
     {
         float speed = m_crouching ? m_crouchSpeed : m_running ? m_runSpeed : m_walking ? m_walkSpeed : m_speed;
+        speed *= 1f + GetEquipmentMovementModifier();
         m_seman.ApplyStatusEffectSpeedMods(ref speed, m_moveDir);
         m_currentSpeed = m_moveDir.magnitude > 0f ? speed : 0f;
         if (m_body != null) m_body.linearVelocity = m_moveDir.normalized * m_currentSpeed + Vector3.up * m_body.linearVelocity.y;
@@ -220,6 +222,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     {
         if (!m_nview.IsOwner() || IsDead() || GetHealth() <= 0f) return;
         Character attacker = hit.GetAttacker();
+        if (hit.m_blockable && IsBlocking() && this is Humanoid humanoid) humanoid.BlockAttack(hit, attacker);
         if (attacker != null && m_baseAI != null && !m_baseAI.IsAlerted() && hit.m_backstabBonus > 1f && Time.time - m_backstabTime > 300f)
         {
             m_backstabTime = Time.time;
@@ -239,6 +242,8 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     }
 
     protected virtual float GetBodyArmor() => 0f;
+
+    public virtual float GetEquipmentMovementModifier() => 0f;
 
     /// <summary>Health falls by the hit's direct damage (burning, spirit, poison and frost are applied as status effects).</summary>
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)

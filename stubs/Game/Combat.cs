@@ -58,6 +58,7 @@ public partial class Attack
     public string m_attackAnimation = "";
     public float m_attackStamina = 10f;
     public float m_attackEitr;
+    public float m_attackHealth;
     public float m_damageMultiplier = 1f;
     public float m_forceMultiplier = 1f;
     public float m_staggerMultiplier = 1f;
@@ -79,6 +80,8 @@ public partial class Attack
     [NonSerialized] private ItemDrop.ItemData m_weapon;
     [NonSerialized] private ItemDrop.ItemData m_ammoItem;
     [NonSerialized] private bool m_running;
+    [NonSerialized] private float m_time;
+    public float m_attackDuration = 0.4f;
 
     public class HitPoint
     {
@@ -102,32 +105,50 @@ public partial class Attack
         m_weapon = weapon;
         float eitr = GetAttackEitr();
         if (eitr > 0f && !character.HaveEitr(eitr)) return false;
-        if (!character.HaveStamina(m_attackStamina)) return false;
-        character.UseStamina(m_attackStamina);
+        float stamina = GetAttackStamina();
+        if (!character.HaveStamina(stamina)) return false;
+        // A blood-magic attack is paid in health; it cannot spend the last of it.
+        float health = GetAttackHealth();
+        if (health > 0f && character.GetHealth() <= health) return false;
+        character.UseStamina(stamina);
         if (eitr > 0f) character.UseEitr(eitr);
+        if (health > 0f) character.SetHealth(character.GetHealth() - health);
         m_running = true;
+        m_time = 0f;
         m_startEffect.Create(character.transform.position, character.transform.rotation, character.transform);
-        try
+        if (m_attackType == AttackType.Projectile)
         {
-            if (m_attackType == AttackType.Projectile)
+            if (!UseAmmo(out m_ammoItem))
             {
-                if (!UseAmmo(out m_ammoItem)) return false;
-                FireProjectileBurst();
+                m_running = false;
+                return false;
             }
-            else
-            {
-                DoMeleeAttack();
-            }
+            FireProjectileBurst();
         }
-        finally
+        else
         {
-            m_running = false;
+            DoMeleeAttack();
         }
         return true;
     }
 
+    /// <summary>The attack's animation plays on for its duration, at the character's animator speed; then the attack is over.</summary>
+    public void Update(float dt)
+    {
+        if (!m_running) return;
+        Animator animator = m_character.GetComponentInChildren<Animator>();
+        m_time += dt * (animator != null ? animator.speed : 1f);
+        if (m_time >= m_attackDuration) m_running = false;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetAttackEitr() => m_attackEitr;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetAttackStamina() => m_attackStamina;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetAttackHealth() => m_attackHealth;
 
     /// <summary>Takes one ammo of the weapon's ammo type from the inventory (none needed without an ammo type).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -200,9 +221,17 @@ public partial class Attack
             Vector3 point = target.GetCenterPoint() - to.normalized * target.GetRadius();
             AddHitPoint(hits, target.gameObject, target.GetCollider(), point, distance, false);
         }
+        // Trees, logs, rocks and pieces in reach are struck too.
+        foreach (Collider collider in Physics.OverlapSphere(origin, m_attackRange))
+        {
+            if (collider.GetComponentInParent<Character>() != null || collider.GetComponentInParent<IDestructible>() == null) continue;
+            Vector3 point = collider.ClosestPoint(origin);
+            if (Vector3.Angle(forward, point - origin) > m_attackAngle / 2f) continue;
+            AddHitPoint(hits, collider.GetComponentInParent<IDestructible>() is Component part ? part.gameObject : collider.gameObject, collider, point, Vector3.Distance(point, origin), false);
+        }
         foreach (HitPoint hitPoint in hits)
         {
-            IDestructible destructible = hitPoint.go.GetComponent<Character>();
+            IDestructible destructible = hitPoint.go.GetComponent<IDestructible>();
             if (destructible == null) continue;
             HitData hit = MakeHit();
             hit.m_point = hitPoint.avgPoint / hitPoint.count;
@@ -272,6 +301,7 @@ public partial class Projectile : MonoBehaviour, IProjectile
         m_owner = owner;
         m_vel = velocity;
         m_originalHitData = hitData;
+        if (hitData != null) m_skill = hitData.m_skill;
         if (item != null && m_respawnItemOnHit) m_spawnItem = item.Clone();
         if (m_attackForce == 0f && hitData != null) m_attackForce = hitData.m_pushForce;
         if (velocity.sqrMagnitude > 0f) transform.rotation = Quaternion.LookRotation(velocity);
@@ -608,6 +638,12 @@ public partial class CharacterAnimEvent : MonoBehaviour
     {
         m_character = GetComponentInParent<Character>();
         m_animator = GetComponent<Animator>();
+    }
+
+    // A model built before its character finds the character once both are there.
+    protected virtual void Start()
+    {
+        if (m_character == null) m_character = GetComponentInParent<Character>();
     }
 
     protected virtual void FixedUpdate() => CustomFixedUpdate(Time.fixedDeltaTime);

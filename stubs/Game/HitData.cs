@@ -205,6 +205,13 @@ public partial class HitData
 
     public void ApplyModifier(float multiplier) => m_damage.Modify(multiplier);
 
+    /// <summary>A block takes up to its power off the hit; the damage of every type falls in proportion.</summary>
+    public void BlockDamage(float blocked)
+    {
+        float total = GetTotalDamage();
+        if (total > 0f) m_damage.Modify(Mathf.Max(0f, total - blocked) / total);
+    }
+
     public void ApplyArmor(float ac) => m_damage.ApplyArmor(ac);
 
     public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier) =>

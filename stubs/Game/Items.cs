@@ -45,9 +45,16 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public int m_maxQuality = 1;
             public float m_blockPower = 10f;
             public float m_blockPowerPerLevel;
+            public float m_timedBlockBonus = 1.5f;
             public float m_attackForce = 30f;
             public float m_backstabBonus = 4f;
             public float m_armor;
+            public float m_movementModifier;
+            public float m_food;
+            public float m_foodStamina;
+            public float m_foodEitr;
+            public float m_foodBurnTime;
+            public float m_foodRegen;
             public string m_ammoType = "";
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
@@ -82,6 +89,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
         public bool IsEquipable() => IsWeapon() || m_shared.m_itemType == ItemType.Shield || m_shared.m_itemType == ItemType.Tool;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetWeight(int stackOverride = -1) => m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);
 
         public HitData.DamageTypes GetDamage() => GetDamage(m_quality);
@@ -93,6 +101,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return damage;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetBlockPower(float skillFactor = 0f) => m_shared.m_blockPower + Math.Max(0, m_quality - 1) * m_shared.m_blockPowerPerLevel;
 
         public float GetArmor() => m_shared.m_armor;

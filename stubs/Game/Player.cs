@@ -65,6 +65,12 @@ public partial class Humanoid : Character
             UnequipItem(m_leftItem, false);
             m_leftItem = item;
         }
+        else if (type == ItemDrop.ItemData.ItemType.Chest || type == ItemDrop.ItemData.ItemType.Legs || type == ItemDrop.ItemData.ItemType.Helmet)
+        {
+            // Worn armour: one piece of a kind.
+            foreach (ItemDrop.ItemData worn in m_inventory.GetEquippedItems())
+                if (worn.m_shared.m_itemType == type) worn.m_equipped = false;
+        }
         else if (item.IsWeapon() || type == ItemDrop.ItemData.ItemType.Tool)
         {
             if (m_leftItem != null && m_leftItem.IsTwoHanded()) UnequipItem(m_leftItem, false);
@@ -91,6 +97,15 @@ public partial class Humanoid : Character
 
     public override bool InAttack() => m_currentAttack != null && m_currentAttack.IsRunning();
 
+    /// <summary>The running attack plays on; once over, the character may attack again.</summary>
+    protected override void FixedUpdate()
+    {
+        base.FixedUpdate();
+        if (m_currentAttack == null) return;
+        m_currentAttack.Update(Time.fixedDeltaTime);
+        if (!m_currentAttack.IsRunning()) m_currentAttack = null;
+    }
+
     /// <summary>Starts an attack with the current weapon: stamina, then the attack's melee pass or projectile burst.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool StartAttack(Character target, bool secondaryAttack)
@@ -110,6 +125,35 @@ public partial class Humanoid : Character
 
     public void SetBlocking(bool blocking) => m_blocking = blocking;
 
+    // Seconds the block has been held (-1 while not blocking); a hit met within the parry window is a parry.
+    protected float m_blockTimer = -1f;
+    public float m_perfectBlockInterval = 0.25f;
+    public float m_blockStaminaDrain = 10f;
+
+    /// <summary>The shield in the left hand, else the weapon in hand.</summary>
+    public ItemDrop.ItemData GetCurrentBlocker() =>
+        m_leftItem != null && m_leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield ? m_leftItem : GetCurrentWeapon();
+
+    /// <summary>
+    /// A hit from the front against a raised block: the blocker's power (times its timed-block bonus
+    /// for a parry) comes off the hit and stamina pays for it; a parry staggers the attacker, a
+    /// broken guard staggers the blocker.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool BlockAttack(HitData hit, Character attacker)
+    {
+        ItemDrop.ItemData blocker = GetCurrentBlocker();
+        if (blocker == null || Vector3.Dot(hit.m_dir, transform.forward) > 0.5f) return false;
+        bool parry = blocker.m_shared.m_timedBlockBonus > 1f && m_blockTimer >= 0f && m_blockTimer < m_perfectBlockInterval;
+        float power = blocker.GetBlockPower() * (parry ? blocker.m_shared.m_timedBlockBonus : 1f);
+        float damage = hit.GetTotalDamage();
+        UseStamina(m_blockStaminaDrain * Mathf.Clamp01(damage / Mathf.Max(power, 1f)));
+        hit.BlockDamage(power);
+        if (parry && attacker != null) attacker.Stagger(-hit.m_dir);
+        else if (damage > power) Stagger(hit.m_dir);
+        return true;
+    }
+
     public virtual bool HaveStamina(float amount = 0f) => true;
     public virtual void UseStamina(float stamina)
     {
@@ -120,7 +164,23 @@ public partial class Humanoid : Character
     {
     }
 
-    protected override float GetBodyArmor() => 0f;
+    /// <summary>The armour of what the character wears and holds.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected override float GetBodyArmor()
+    {
+        float armor = 0f;
+        foreach (ItemDrop.ItemData item in m_inventory.GetEquippedItems()) armor += item.GetArmor();
+        return armor;
+    }
+
+    /// <summary>The sum of the equipped items' movement modifiers (a heavy weapon or shield slows its carrier).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override float GetEquipmentMovementModifier()
+    {
+        float modifier = 0f;
+        foreach (ItemDrop.ItemData item in m_inventory.GetEquippedItems()) modifier += item.m_shared.m_movementModifier;
+        return modifier;
+    }
 }
 
 public partial class Player : Humanoid
@@ -145,6 +205,20 @@ public partial class Player : Humanoid
     private float m_dodgeTimer;
     [NonSerialized] private Skills m_skills;
 
+    /// <summary>A food the player has eaten: its values hold for its burn time.</summary>
+    public class Food
+    {
+        public ItemDrop.ItemData m_item;
+        public float m_time;
+        public float m_health;
+        public float m_stamina;
+        public float m_eitr;
+    }
+
+    public const float FoodRegenInterval = 10f;
+    private readonly List<Food> m_foods = new List<Food>();
+    private float m_foodRegenTimer;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void Awake()
     {
@@ -155,6 +229,7 @@ public partial class Player : Humanoid
         if (m_skills == null) m_skills = gameObject.AddComponent<Skills>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void OnDestroy()
     {
         s_players.Remove(this);
@@ -167,7 +242,6 @@ public partial class Player : Humanoid
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
         if (m_currentAttack != null && !m_currentAttack.IsRunning()) m_currentAttack = null;
-        if (m_staggerTimer > 0f) m_staggerTimer -= Time.deltaTime;
     }
 
     protected override void FixedUpdate()
@@ -176,11 +250,51 @@ public partial class Player : Humanoid
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || IsDead()) return;
         float dt = Time.fixedDeltaTime;
         UpdateDodge(dt);
+        m_blockTimer = !m_blocking ? -1f : m_blockTimer < 0f ? 0f : m_blockTimer + dt;
+        if (!m_onGround && (m_airTime += dt) >= 0.5f) m_onGround = true;
         float max = GetMaxStamina();
         if (m_stamina < max) m_stamina = Mathf.Min(max, m_stamina + 6f * dt);
         float maxEitr = GetMaxEitr();
-        if (m_eitr < maxEitr) m_eitr = Mathf.Min(maxEitr, m_eitr + 2f * dt);
+        float eitrRegen = 1f;
+        m_seman.ModifyEitrRegen(ref eitrRegen);
+        if (m_eitr < maxEitr) m_eitr = Mathf.Min(maxEitr, m_eitr + 2f * eitrRegen * dt);
+        UpdateFood(dt, false);
     }
+
+    /// <summary>Foods burn down; while any is eaten, the foods set the max health and heal their regeneration every interval.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateFood(float dt, bool forceUpdate)
+    {
+        int before = m_foods.Count;
+        foreach (Food food in m_foods) food.m_time -= dt;
+        m_foods.RemoveAll(food => food.m_time <= 0f);
+        if (m_foods.Count == 0 && before == 0 && !forceUpdate) return;
+        GetTotalFoodValue(out float hp, out float stamina, out float eitr);
+        SetMaxHealth(hp);
+        m_foodRegenTimer += dt;
+        if (m_foodRegenTimer < FoodRegenInterval) return;
+        m_foodRegenTimer = 0f;
+        float regen = 0f;
+        foreach (Food food in m_foods) regen += food.m_item.m_shared.m_foodRegen;
+        float multiplier = 1f;
+        m_seman.ModifyHealthRegen(ref multiplier);
+        if (regen > 0f) Heal(regen * multiplier, true);
+    }
+
+    /// <summary>Eats a consumable: up to three different foods at once; the same food again is renewed.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool EatFood(ItemDrop.ItemData item)
+    {
+        if (item == null || item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Consumable) return false;
+        m_foods.RemoveAll(food => food.m_item.m_shared.m_name == item.m_shared.m_name);
+        if (m_foods.Count >= 3) return false;
+        m_foods.Add(new Food { m_item = item, m_time = item.m_shared.m_foodBurnTime, m_health = item.m_shared.m_food,
+            m_stamina = item.m_shared.m_foodStamina, m_eitr = item.m_shared.m_foodEitr });
+        UpdateFood(0f, true);
+        return true;
+    }
+
+    public List<Food> GetFoods() => m_foods;
 
     /// <summary>A queued dodge starts when there is stamina for it; the dodge lasts 0.5 s and is invincible for its first 0.3 s.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -210,6 +324,20 @@ public partial class Player : Humanoid
     }
 
     public bool InDodge() => m_inDodge;
+    public bool IsDodgeInvincible() => m_dodgeInvincible;
+
+    public float m_jumpStaminaUsage = 10f;
+    private float m_airTime;
+
+    /// <summary>A jump costs stamina; the player lands half a second later.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void Jump(bool force = false)
+    {
+        if ((!IsOnGround() && !force) || !HaveStamina(m_jumpStaminaUsage)) return;
+        UseStamina(m_jumpStaminaUsage);
+        m_airTime = 0f;
+        base.Jump(force);
+    }
 
     /// <summary>The player's input of one frame.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -291,7 +419,11 @@ public partial class Player : Humanoid
     }
 
     public float GetStamina() => m_stamina;
-    public float GetMaxStamina() => m_maxStamina;
+    public float GetMaxStamina()
+    {
+        GetTotalFoodValue(out float hp, out float stamina, out float eitr);
+        return stamina;
+    }
     public override bool HaveStamina(float amount = 0f) => m_stamina > amount || m_maxStamina <= 0f;
     public override void UseStamina(float stamina) => m_stamina = Mathf.Max(0f, m_stamina - stamina);
     public void AddStamina(float v) => m_stamina = Mathf.Clamp(m_stamina + v, 0f, GetMaxStamina());
@@ -306,13 +438,19 @@ public partial class Player : Humanoid
     public override void UseEitr(float eitr) => m_eitr = Mathf.Max(0f, m_eitr - eitr);
     public void AddEitr(float v) => m_eitr = Mathf.Clamp(m_eitr + v, 0f, GetMaxEitr());
 
-    /// <summary>Food values; here the base values only (no food is eaten).</summary>
+    /// <summary>Food values: the character's base values plus those of the foods eaten.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
     {
         hp = m_health;
         stamina = m_maxStamina;
         eitr = m_baseEitr;
+        foreach (Food food in m_foods)
+        {
+            hp += food.m_health;
+            stamina += food.m_stamina;
+            eitr += food.m_eitr;
+        }
     }
 
     /// <summary>Use on another object (hold for a held use).</summary>

@@ -98,6 +98,11 @@ public partial class SEMan
         foreach (StatusEffect effect in m_statusEffects) effect.ModifyStaminaRegen(ref staminaMultiplier);
     }
 
+    public void ModifyHealthRegen(ref float regenMultiplier)
+    {
+        foreach (StatusEffect effect in m_statusEffects) effect.ModifyHealthRegen(ref regenMultiplier);
+    }
+
     public void ModifyEitrRegen(ref float eitrMultiplier)
     {
         foreach (StatusEffect effect in m_statusEffects) effect.ModifyEitrRegen(ref eitrMultiplier);
@@ -183,6 +188,10 @@ public partial class StatusEffect : ScriptableObject
     {
     }
 
+    public virtual void ModifyHealthRegen(ref float regenMultiplier)
+    {
+    }
+
     public virtual void ModifyJump(Vector3 baseJump, ref Vector3 jump)
     {
     }
@@ -194,6 +203,7 @@ public partial class SE_Stats : StatusEffect
     public Vector3 m_jumpModifier;
     public float m_staminaRegenMultiplier = 1f;
     public float m_eitrRegenMultiplier = 1f;
+    public float m_healthRegenMultiplier = 1f;
     public float m_healthOverTime;
     public float m_healthOverTimeInterval = 5f;
     private float m_healthOverTimeTimer;
@@ -214,6 +224,7 @@ public partial class SE_Stats : StatusEffect
     public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) => speed += m_speedModifier;
     public override void ModifyStaminaRegen(ref float staminaRegen) => staminaRegen *= m_staminaRegenMultiplier;
     public override void ModifyEitrRegen(ref float eitrRegen) => eitrRegen *= m_eitrRegenMultiplier;
+    public override void ModifyHealthRegen(ref float regenMultiplier) => regenMultiplier *= m_healthRegenMultiplier;
     public override void ModifyJump(Vector3 baseJump, ref Vector3 jump) =>
         jump = new Vector3(jump.x * (1f + m_jumpModifier.x), jump.y * (1f + m_jumpModifier.y), jump.z * (1f + m_jumpModifier.z));
 }

@@ -1,4 +1,4 @@
-// Stand-in for the modding library's console commands: the plug-in's commands, kept in a list the host runs them from.
+// Stand-in for the modding library's console commands: the plug-in's commands, kept in a list and handed to the game's console.
 using System.Collections.Generic;
 using Jotunn.Entities;
 
@@ -21,6 +21,8 @@ namespace Jotunn.Managers
                 return;
             }
             _commands.Add(cmd);
+            // The game's console runs it by its name, with the words typed after it.
+            Terminal.AddCommand(cmd.Name, cmd.Help, cmd.Run);
         }
     }
 }

@@ -369,7 +369,7 @@ namespace ValheimClassObelisk.Compat
             var action = HeadLatchRules.Decide(turning, airBorne, LandSettleSeconds, turn.GoodKnown, poseSettled);
 
             // ReleasedAt restarts only after a gap longer than FramesApart or straight after a
-            // Settle, so a run of Release frames keeps one start time.
+            // Leave, so a run of Release frames keeps one start time.
             if (action == HeadLatchAction.Release && (!frameSkipped || turn.Action == HeadLatchAction.Leave))
             {
                 turn.ReleasedAt = Time.time;
@@ -442,7 +442,7 @@ namespace ValheimClassObelisk.Compat
             Vector3 onFace = head.rotation * FaceInHead;
             float faceError = Mathf.DeltaAngle(Mathf.Atan2(onFace.x, onFace.z) * Mathf.Rad2Deg, aimYaw);
             float bodyError = Mathf.DeltaAngle(owner.transform.eulerAngles.y, aimYaw);
-            // Anything other than Settle or Lend is written as "Re".
+            // Anything other than Leave or Lend is written as "Re".
             string action = turn.Action == HeadLatchAction.Leave ? "Lv" : turn.Action == HeadLatchAction.Lend ? "Ld" : "Re";
 
             // Example sample: "1.25gRec1.0f-3b12" for 1.25 s, on ground, Release, captured, pose

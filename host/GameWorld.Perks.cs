@@ -1,0 +1,45 @@
+// The example host's prefabs for the perks: a creature that fights back with a weapon (to block and
+// parry), a shield, and the player's model (an animator with spine bones, as the game's player has).
+using UnityEngine;
+
+namespace ClassObeliskHost
+{
+    public static partial class GameWorld
+    {
+        static partial void AddPerksPrefabs(ObjectDB db, ZNetScene scene)
+        {
+            GameObject goblin = Creature<Humanoid>("Goblin", "$enemy_goblin", 300f, Character.Faction.PlainsMonsters, 0.5f, 1.6f);
+            goblin.GetComponent<Humanoid>().m_defaultItems = new[]
+            {
+                Weapon(db, scene, "GoblinSword", "$item_goblin_sword", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords,
+                    new HitData.DamageTypes { m_slash = 8f }, Melee(0f, 1.5f), null)
+            };
+            scene.m_prefabs.Add(goblin);
+            GameObject shield = Item("ShieldWood", "$item_shield_wood", 1, 4f);
+            ItemDrop.ItemData.SharedData shared = shield.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_itemType = ItemDrop.ItemData.ItemType.Shield;
+            shared.m_skillType = Skills.SkillType.Blocking;
+            shared.m_blockPower = 20f;
+            shared.m_timedBlockBonus = 2f;
+            db.m_items.Add(shield);
+            scene.m_prefabs.Add(shield);
+        }
+
+        /// <summary>The player's visual: an animator with the spine chain and the animation events component.</summary>
+        static partial void AddPlayerModel(GameObject player)
+        {
+            var visual = new GameObject("Visual");
+            visual.transform.SetParent(player.transform, false);
+            visual.AddComponent<Animator>();
+            visual.AddComponent<CharacterAnimEvent>();
+            Transform parent = visual.transform;
+            foreach (string bone in new[] { "Hips", "Spine", "Spine1", "Spine2" })
+            {
+                var b = new GameObject(bone);
+                b.transform.SetParent(parent, false);
+                b.transform.localPosition = Vector3.up * (bone == "Hips" ? 1f : 0.15f);
+                parent = b.transform;
+            }
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using Xunit;
+
+namespace ClassObeliskTests
+{
+    [Collection("host")]
+    public class CommandTests
+    {
+        private readonly HostFixture _host;
+        public CommandTests(HostFixture host) { _host = host; }
+
+        [Fact]
+        public void DebugHelpersAnswerFromTheGameConsole()
+        {
+            Assert.Contains("[console] BONEBREAKER_DAMAGE_BONUS rule=Linear base=0.08 scaled=0.08", _host.Do("cmd stars DebugScaled BONEBREAKER_DAMAGE_BONUS 0.08"));
+            Assert.Contains("[console] shocked targets=", _host.Do("cmd perkfx ShockedDebuff.DebugState"));
+            Assert.Contains("DebugState is in more than one class: ShadowVeil.DebugState", _host.Do("cmd perkfx DebugState"));
+            Assert.Contains("[console] buildings safe from own hits: False", _host.Do("cmd guard SetBuildingsSafe false"));
+            Assert.Contains("[console] Loc.ForceLanguage = null", _host.Do("cmd loc ForceLanguage"));
+            Assert.Contains("windstride head latch: not installed", _host.Do("cmd bowtest Describe"));
+            Assert.Contains("wrong arguments for ClassStarManager.DebugScaled(String perkId, Single baseValue)", _host.Do("cmd stars DebugScaled x"));
+        }
+    }
+}

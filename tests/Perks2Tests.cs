@@ -1,0 +1,217 @@
+using System.Collections;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using ValheimClassObelisk;
+using Xunit;
+
+namespace ClassObeliskTests
+{
+    /// <summary>The perks of the Bulwark, Crusher, Executioner, Warlock and Wizard, played through the host.</summary>
+    [Collection("host")]
+    public class Perks2Tests
+    {
+        private readonly HostFixture _host;
+        public Perks2Tests(HostFixture host) { _host = host; }
+
+        private string Do(params string[] lines) => string.Concat(lines.Select(_host.Do));
+
+        /// <summary>A fresh character whose only class is at level 50, without the perks' running state.</summary>
+        private void Level50(string cls)
+        {
+            PlayerClassManager.SetPlayerDataDirectly(1001, new PlayerClassData());
+            foreach (var (type, field) in new[] { (typeof(BulwarkPerkManager), "Reverbs"), (typeof(WarlockPerkManager), "Bloodwell"),
+                         (typeof(ExecutionerPerkManager), "Rending"), (typeof(WizardPerkManager), "Archmage") })
+                ((IDictionary)type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+            foreach (StatusEffect se in Player.m_localPlayer.GetSEMan().GetStatusEffects().ToList())
+                Player.m_localPlayer.GetSEMan().RemoveStatusEffect(se);
+            Do("class " + cls);
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "CO_AwardClassXP", 1001L, cls, 122500f);
+            Do("tick 1");
+        }
+
+        private static float Num(string text, string pattern) => float.Parse(Regex.Match(text, pattern).Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+
+        private static float StaminaChange(string block)
+        {
+            Match m = Regex.Match(block, @"stamina ([\d.]+) -> ([\d.]+)");
+            return float.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) - float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        [Fact]
+        public void BulwarkBlocksHarderForLessStaminaParriesEmpowerAndThornsHurt()
+        {
+            Level50("Bulwark");
+            Do("equip ShieldBanded", "spawn GoblinBrute bw1");
+            Assert.Contains("(equipment 0)", Do("stats"));                    // Shield Bearer: no shield penalty
+            string block = Do("block bw1");
+            // Shield Wall: power 60 x 1.08 holds the 60 blunt; drain 10 x 60/64.8 x 0.92.
+            Assert.Equal(-8.52f, StaminaChange(block), 2);
+            Assert.Contains("health 788/800", Do("stats bw1"));              // Thorns: 20% of 60 as pierce
+            string parry = Do("block perfect bw1");
+            Assert.Contains("SE_PerfectGuard", Do("stats"));
+            Assert.Equal(8f - 5.68f, StaminaChange(parry), 2);                 // refund 8, drain 60/97.2 x 9.2
+        }
+
+        [Fact]
+        public void ReverbChargesAtItsThresholdReleasesOnTheNextBlockThenCoolsDown()
+        {
+            Level50("Bulwark");
+            Do("equip ShieldBanded", "spawn GoblinBrute bw2");
+            Do("block bw2", "block bw2", "block bw2");
+            Assert.Contains("180 / 200 blocked damage", Do("stats"));
+            Do("block bw2");
+            Assert.Contains("SE_ReverbCharged", Do("stats"));
+            float before = Num(Do("stats bw2"), @"health ([\d.]+)/");
+            Do("block bw2");                                                    // the shockwave: 200 blunt (and Thorns 12)
+            Assert.Equal(212f, before - Num(Do("stats bw2"), @"health ([\d.]+)/"), 1);
+            Do("block bw2");
+            string cooling = Do("stats");
+            Assert.Contains("SE_ReverbCooldown", cooling);
+            Assert.DoesNotContain("SE_ReverbBuildup", cooling);
+        }
+
+        [Fact]
+        public void CrusherCarriesLightHitsSendTheColdWaveStackFrostAndStagger()
+        {
+            Level50("Crusher");
+            Do("tick 300", "equip SledgeIron");
+            Assert.Contains("SledgeIron 10", Do("weight"));                  // Colossus: 20 -> 10
+            Assert.Contains("(equipment 0)", Do("stats"));
+            Do("equip Club", "spawn Troll cr1", "behind cr1 Troll cr2", "cmd perkfx ColdSnapPerk.DebugLogging true");
+            string hit = Do("hit cr1");
+            Assert.Contains("[ColdSnap] light splash 10% = 5.9 to 1 target(s)", hit);
+            Assert.Contains("stacks=1", Do("cmd perkfx ColdSteelFreeze.DebugState"));
+            Do("cmd perkfx ColdSnapPerk.DebugLogging false", "spawn Boar cr3", "hit cr3");
+            Assert.Contains("SE_Earthshaker", Do("stats"));                  // the boar staggered under the blow
+        }
+
+        [Fact]
+        public void ColdSteelFreezesAtFiveStacksAndTheNextBluntHitShatters()
+        {
+            Level50("Crusher");
+            Do("tick 300", "equip Club", "spawn Troll cs1", "hit cs1", "hit cs1", "hit cs1", "hit cs1");
+            Assert.Contains("$enemy_troll stacks=4 slow=16%", Do("cmd perkfx ColdSteelFreeze.DebugState"));
+            Assert.Contains("health 496.68 -> 481.92", Do("hit cs1"));
+            Assert.Contains("stacks=5 FROZEN", Do("cmd perkfx ColdSteelFreeze.DebugState"));
+            Assert.Contains("health 481.92 -> 452.4", Do("hit cs1"));            // shattered: 14.76 x 2
+        }
+
+        [Fact]
+        public void ExecutionerCarriesLightChopsHarderRendsBleedsAndExecutes()
+        {
+            Level50("Executioner");
+            Do("equip Battleaxe", "give Wood 10");
+            string weight = Do("weight");
+            Assert.Contains("Battleaxe 12", weight);                         // Woodsman's Carry: axe -20%
+            Assert.Matches(@"Wood x\d+ [\d.]+", weight);
+            Assert.Contains("(equipment 0)", Do("stats"));
+            Assert.Contains("health 200 -> 154", Do("chop Beech1"));         // Chopper's Training: 40 chop +15%
+            Do("spawn GoblinBrute ex1");
+            Assert.Contains("health 800 -> 308", Do("hit ex1"));               // 100 x 1.23, backstab x4
+            Assert.Contains("Rending Rhythm 1/15", Do("stats"));
+            // Execute below 40%: 100 x (1.23 + 1 stack x 0.015) x 1.1.
+            Assert.Contains("class bonus x1.245): health 308 -> 171.05", Do("hit ex1"));
+            Do("spawn Lox ex2", "hit ex2");
+            Assert.Contains("SE_Hemorrhage", Do("stats ex2"));
+        }
+
+        [Fact]
+        public void RendingRhythmAddsOneForALightTwoForASecondaryHitUpToFifteen()
+        {
+            Level50("Executioner");
+            Do("equip Battleaxe", "spawn Fader rr1", "hit rr1", "hit rr1 heavy");
+            Assert.Contains("Rending Rhythm 3/15", Do("stats"));
+            for (int i = 0; i < 7; i++) Do("hit rr1 heavy");
+            Assert.Contains("Rending Rhythm 15/15", Do("stats"));
+        }
+
+        [Fact]
+        public void HemorrhageBleedsItsStacksShareOfTheHitEachSecondForFiveSeconds()
+        {
+            Level50("Executioner");
+            float start = Num(Do("equip Battleaxe", "spawn Lox hm1", "hit hm1"), @"health 1000 -> ([\d.]+)");
+            float later = Num(Do("tick 300", "stats hm1"), @"health ([\d.]+)/");
+            float bled = (1000f - start) * 3 * 0.01f * 5;                   // 3 stacks x 1% of the hit, 5 ticks
+            Assert.InRange(start - later, bled - 0.05f, bled + 0.05f);
+            Do("spawn Troll hm2", "hit hm2");
+            Assert.DoesNotContain("SE_Hemorrhage", Do("stats hm2"));         // bloodless foes do not bleed
+        }
+
+        [Fact]
+        public void WarlockFeastsSacrificesHealthForThePactAndSummonsHitHarder()
+        {
+            Level50("Warlock");
+            string ate = Do("eat CookedMeat");
+            Player player = Player.m_localPlayer;
+            float food = player.GetFoods().Sum(f => f.m_health);
+            Assert.Equal(10f + food * 1.15f, Num(ate, @"max health ([\d.]+)"), 2); // Blood Feast
+            Assert.Contains("+15% health regeneration", Do("stats"));
+            Do("equip StaffSkeleton", "spawn Troll wl1", "tick 500");
+            string cast = Do("cast wl1 health 1");
+            Assert.Contains("the cast cost 1 health", cast);
+            string stats = Do("stats");
+            Assert.Contains("SE_BloodPact", stats);
+            Assert.Contains("1 / 4 Bloodwell charges", stats);
+            Assert.Matches(@"eitr [\d.]+/", stats);
+            Assert.Contains("wl1 is dead", Do("kill wl1 Skeleton_Friendly"));
+        }
+
+        [Fact]
+        public void BloodwellCountsHighSacrificesDoubleAndStartsSanguineAtFour()
+        {
+            Level50("Warlock");
+            Player player = Player.m_localPlayer;
+            WarlockPerkManager.AddBloodwellCharge(player, false);
+            WarlockPerkManager.AddBloodwellCharge(player, false);
+            WarlockPerkManager.AddBloodwellCharge(player, false);
+            Assert.Contains("3 / 4 Bloodwell charges", Do("stats"));
+            WarlockPerkManager.AddBloodwellCharge(player, true);
+            Assert.True(WarlockPerkManager.IsSanguineReclamationActive(player));
+            WarlockPerkManager.AddBloodwellCharge(player, true);
+            Assert.Contains("2 / 4 Bloodwell charges", Do("stats"));
+        }
+
+        [Fact]
+        public void WizardCastsCheaperSurgesEatsForMoreEitrAndWearsFrostArmor()
+        {
+            Level50("Wizard");
+            Do("equip ArmorBronzeChest");
+            Assert.Contains("max eitr 143.75", Do("eat MushroomMagecap"));  // Arcane Nourishment: (100 + 25) x 1.15
+            Do("equip StaffFireball", "spawn Troll wz1", "tick 500");
+            string cast = Do("cast wz1");
+            Assert.Contains("Troll(Clone) health 600 -> ", cast);
+            string stats = Do("stats");
+            Assert.Contains("SE_ArcaneSurge", stats);
+            Assert.Contains("Fire Affinity", stats);
+            WizardPerkManager.ApplyFrostArmor(player: Player.m_localPlayer);
+            Assert.Contains("armor 10", Do("stats"));                        // Frost Armor: 8 x 1.25
+        }
+
+        [Theory]
+        [InlineData("fire", 499f, "SE_ImmolationAura")]
+        [InlineData("frost", 99f, "SE_FrostArmor")]
+        [InlineData("lightning", 199f, "SE_Stormstride")]
+        [InlineData("poison", 99f, "SE_VerdantAura")]
+        public void ArchmageStartsEachElementsAuraAtItsOwnThreshold(string element, float below, string aura)
+        {
+            Level50("Wizard");
+            Player player = Player.m_localPlayer;
+            HitData Hit(float amount)
+            {
+                var hit = new HitData();
+                if (element == "fire") hit.m_damage.m_fire = amount;
+                if (element == "frost") hit.m_damage.m_frost = amount;
+                if (element == "lightning") hit.m_damage.m_lightning = amount;
+                if (element == "poison") hit.m_damage.m_poison = amount;
+                return hit;
+            }
+            foreach (string se in new[] { "SE_ImmolationAura", "SE_FrostArmor", "SE_Stormstride", "SE_VerdantAura" })
+                player.GetSEMan().RemoveStatusEffect(se.GetStableHashCode());
+            WizardPerkManager.AccumulateArchmageDamage(player, Hit(below));
+            Assert.False(player.GetSEMan().HaveStatusEffect(aura.GetStableHashCode()));
+            WizardPerkManager.AccumulateArchmageDamage(player, Hit(1f));
+            Assert.True(player.GetSEMan().HaveStatusEffect(aura.GetStableHashCode()));
+        }
+    }
+}

@@ -1,0 +1,148 @@
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace ClassObeliskTests
+{
+    /// <summary>The Sword Master's, Archer's, Assassin's, Brawler's and Lancer's perks in play, from the host's verbs.</summary>
+    [Collection("host")]
+    public class PerksTests
+    {
+        private readonly HostFixture _host;
+        public PerksTests(HostFixture host) { _host = host; }
+
+        private string Do(params string[] lines) => string.Concat(lines.Select(_host.Do));
+
+        /// <summary>A fresh level-50 character of the class, with the weapon in hand.</summary>
+        private void Level50(string cls, string weapon)
+        {
+            PlayerClassManager.SetPlayerDataDirectly(1001, new PlayerClassData());
+            Do("tick 1100"); // the last fight's buffs and charges run out
+            Do("class " + cls);
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "CO_AwardClassXP", 1001L, cls, XPConfigManager.GetTotalXPForLevel(50));
+            Do("equip " + weapon);
+        }
+
+        /// <summary>The damage each attack line dealt (health before minus after).</summary>
+        private static float[] Dealt(string output) => Regex.Matches(output, @"health ([\d.]+) -> ([\d.]+)")
+            .Select(m => float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) - float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture)).ToArray();
+
+        private static void Near(float expected, float actual) => Assert.InRange(actual, expected - 0.05f, expected + 0.05f);
+
+        [Fact]
+        public void SwordMasterParriesThenStrikesFasterWithFireAndCheaperSwings()
+        {
+            Level50("Sword Master", "SwordIron");
+            string swing = Do("spawn Goblin smA", "tick 2", "attack smA");
+            Near(55f * 1.07f, Dealt(swing)[0]);
+            Assert.Matches("stamina cost 10.8, attack lasted 0.3[46] s at animation speed 1.15", swing);
+            Assert.Contains("SE_RiposteReady \"Riposte Ready\"", Do("block perfect smA", "hud"));
+            string riposte = Do("attack smA");
+            Assert.Contains("Riposte! +30% damage", riposte);
+            Near(55f * 1.17f * 1.3f, Dealt(riposte)[0]);
+            Assert.Contains("Burning \"", Do("hud smA"));
+        }
+
+        [Fact]
+        public void RiposteWaitsForItsWindowAndAPlainBlockGivesNone()
+        {
+            Level50("Sword Master", "SwordIron");
+            Assert.DoesNotContain("SE_RiposteReady", Do("spawn Goblin smB", "tick 2", "block smB", "hud"));
+            Do("block perfect smB", "tick 100");
+            Assert.DoesNotContain("Riposte!", Do("attack smB"));
+        }
+
+        [Fact]
+        public void ArcherShocksChargesAndSlingsFasterArrows()
+        {
+            Level50("Archer", "Bow");
+            string shot = Do("equip ArrowWood", "spawn Fader arA", "tick 2", "attack arA from 10");
+            Near(44f * 1.22f * 1.12f, Dealt(shot)[0]); // the shock is on from the hit that brings it
+            Assert.Contains("Arrow Slinger: 25% faster draw for 6s!", shot);
+            Assert.Contains("SE_ArrowSlinger", Do("hud"));
+            float[] more = Dealt(Do(Enumerable.Repeat("attack arA from 10", 9).ToArray()));
+            Near(3f * more[7], more[8]); // the 10th hit adds twice its damage as lightning
+        }
+
+        [Fact]
+        public void DeadeyeAddsItsBonusOnlyPastItsRange()
+        {
+            Level50("Archer", "Bow");
+            Do("equip ArrowWood", "spawn Troll arB", "tick 2");
+            float near = Dealt(Do("attack arB from 20"))[0], far = Dealt(Do("attack arB from 30"))[0];
+            Near(44f * 1.22f * 1.12f, near);
+            Near(44f * 1.22f * 1.12f * 1.1f, far);
+        }
+
+        [Fact]
+        public void AssassinStrikesUnawareTargetsPoisonsAndTwistsTheKnife()
+        {
+            Level50("Assassin", "KnifeFlint");
+            string stealth = Do("spawn Boar asA", "attack asA");
+            Assert.Contains("(dead)", stealth);
+            Assert.Contains("SE_AssassinationSpeed", Do("hud"));
+            Assert.Contains("animation speed 1.2", Do("spawn Troll asB", "tick 2", "attack asB"));
+            Assert.Contains("Venom (1 stacks)", Do("hud asB"));
+            Near(20f * 1.07f * 1.15f, Dealt(Do("attack asB"))[0]);
+            Assert.Contains("crouch speed 2.6", Do("crouch on", "crouch off"));
+        }
+
+        [Fact]
+        public void BrawlerCombosSpiritFistsAndRage()
+        {
+            Level50("Brawler", "PlayerUnarmed");
+            float[] hits = Dealt(Do("spawn Troll brA", "tick 2", "attack brA", "attack brA", "attack brA"));
+            Near(6f * 1.08f, hits[0]);
+            Near(6f * 1.08f * 1.5f, hits[2]);
+            Assert.Contains("Spirit \"", Do("hud brA"));
+            Assert.Contains("stamina 100 -> 91", Do("tick 200", "jump"));
+        }
+
+        [Fact]
+        public void ComboCountsToThreeAndResetsAfterItsWindow()
+        {
+            Level50("Brawler", "PlayerUnarmed");
+            Assert.Contains("\"One-Two Combo\"", Do("spawn Troll brB", "tick 2", "attack brB", "attack brB", "hud"));
+            float[] hits = Dealt(Do("tick 250", "attack brB"));
+            Near(6f * 1.08f, hits[0]);
+        }
+
+        [Fact]
+        public void RageChargesForTenHitsThenCoolsDown()
+        {
+            Level50("Brawler", "PlayerUnarmed");
+            string hits = Do(new[] { "spawn Troll brC", "tick 2" }.Concat(Enumerable.Repeat("attack brC", 10)).Concat(new[] { "hud" }).ToArray());
+            Assert.Contains("SE_Rage \"Rage\"", hits);
+            Assert.Contains("animation speed 1.2", Do("attack brC"));
+            Assert.DoesNotContain("SE_RageCharge", Do("tick 600", "attack brC", "hud"));
+        }
+
+        [Fact]
+        public void LancerStacksSpearStormShocksAndImpalesLongThrows()
+        {
+            Level50("Lancer", "SpearFlint");
+            string first = Do("spawn Goblin laA", "tick 2", "attack laA");
+            Near(20f * 1.23f * 1.12f, Dealt(first)[0]);
+            Assert.Contains("animation speed 1.03", first);
+            Assert.Contains("animation speed 1.06", Do("attack laA"));
+            string thrown = Do("attack laA secondary from 20");
+            Near(20f * 1.23f * 1.12f * 1.1f, Dealt(thrown)[0]);
+        }
+
+        [Fact]
+        public void AnAttackLeansTheUpperBodyToTheLookPitchAndBack()
+        {
+            Assert.Matches(@"vwc_aim peaked at -3[45][.\d]* degrees, now -?0\b", Do("equip SwordIron", "look -60", "attack"));
+        }
+
+        [Fact]
+        public void SpearStormStopsAtFiveStacksAndRunsOut()
+        {
+            Level50("Lancer", "SpearFlint");
+            string hits = Do(new[] { "spawn Goblin laB", "tick 2" }.Concat(Enumerable.Repeat("attack laB", 7)).ToArray());
+            Assert.EndsWith("animation speed 1.15", hits.Trim());
+            Assert.Contains("animation speed 1.03", Do("tick 300", "attack laB"));
+        }
+    }
+}
