@@ -1,5 +1,6 @@
 // The example host's prefabs for the perks: a creature that fights back with a weapon (to block and
-// parry), a shield, and the player's model (an animator with spine bones, as the game's player has).
+// parry), a shield, the bow's draw and the crossbow's reload, gear that slows (an atgeir, a greatsword),
+// and the player's model (an animator with spine bones, as the game's player has).
 using UnityEngine;
 
 namespace ClassObeliskHost
@@ -23,6 +24,16 @@ namespace ClassObeliskHost
             shared.m_timedBlockBonus = 2f;
             db.m_items.Add(shield);
             scene.m_prefabs.Add(shield);
+
+            // The bow draws for a second before it shoots, the crossbow reloads for two after each bolt;
+            // the atgeir and a greatsword slow their carrier.
+            ItemDrop.ItemData.SharedData Shared(string name) => db.m_items.Find(i => i.name == name).GetComponent<ItemDrop>().m_itemData.m_shared;
+            Shared("Bow").m_attack.m_bowDraw = true;
+            Shared("Bow").m_attack.m_drawDurationMin = 1f;
+            Shared("CrossbowArbalest").m_attack.m_reloadTime = 2f;
+            Shared("AtgeirBronze").m_movementModifier = -0.05f;
+            Weapon(db, scene, "THSwordKrom", "$item_thswordkrom", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Swords,
+                new HitData.DamageTypes { m_slash = 100f }, Melee(20f, 2f), Melee(30f, 2f, 1.5f)).GetComponent<ItemDrop>().m_itemData.m_shared.m_movementModifier = -0.05f;
         }
 
         /// <summary>The player's visual: an animator with the spine chain and the animation events component.</summary>

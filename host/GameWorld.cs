@@ -36,6 +36,7 @@ namespace ClassObeliskHost
             AddEffectsPrefabs(db, scene);
             AddPerksPrefabs(db, scene);
             AddPerks2Prefabs(db, scene);
+            AddMarksPrefabs(db, scene);
             main.SetActive(true);
         }
 
@@ -43,6 +44,7 @@ namespace ClassObeliskHost
         static partial void AddCombatPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddEffectsPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddPerks2Prefabs(ObjectDB db, ZNetScene scene);
+        static partial void AddMarksPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddPerksPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddPlayerModel(GameObject player);
 

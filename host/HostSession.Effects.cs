@@ -62,7 +62,7 @@ namespace ClassObeliskHost
                 aim = target.GetCenterPoint();
             }
             player.SetLookDir(aim - player.GetEyePoint());
-            for (int i = 0; i < 3000 && (player.InAttack() || !player.HaveStamina(attack.m_attackStamina) ||
+            for (int i = 0; i < 3000 && (player.InAttack() || !player.IsWeaponLoaded() || !player.HaveStamina(attack.m_attackStamina) ||
                                          attack.m_attackEitr > 0f && !player.HaveEitr(attack.m_attackEitr)); i++)
                 EngineLoop.Step(FrameSeconds);
 

@@ -1,5 +1,5 @@
-// The example host's verbs for the perks: block [perfect], dodge, jump, crouch on|off, look PITCH,
-// stamina and attack TARGET secondary, each the player's input as the game reads it.
+// The example host's verbs for the perks: block [perfect], dodge, jump, crouch on|off, sneak SECONDS,
+// look PITCH, stamina, attack TARGET secondary and order SUMMON TARGET, each the player's input as the game reads it.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -19,12 +19,15 @@ namespace ClassObeliskHost
             _verbs["stamina"] = args => StaminaText(Player.m_localPlayer);
             _verbs["hud"] = Hud;
             _verbs["attack"] = AttackVerb;
+            _verbs["sneak"] = Sneak;
+            _verbs["order"] = Order;
         }
 
         /// <summary>
         /// attack TARGET [secondary] [from METERS]: the player faces the target (from where it stands,
-        /// or METERS away) and swings, shoots or throws once; prints the damage, the stamina the
-        /// attack cost, and how long the attack played at which animation speed.
+        /// or METERS away) and swings, shoots or throws once (a bow is held until drawn, then let go;
+        /// a crossbow is waited for until it has reloaded); prints the damage, the stamina (and eitr)
+        /// the attack cost, how long the attack played at which animation speed, the draw and the reload.
         /// </summary>
         private string AttackVerb(string[] args)
         {
@@ -47,10 +50,17 @@ namespace ClassObeliskHost
             // A swing is aimed level at the body, a shot or throw from the eye.
             p.SetLookDir(target.GetCenterPoint() - (attack.m_attackType == global::Attack.AttackType.Projectile ? p.GetEyePoint() : p.GetCenterPoint()));
             attack = secondary ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
-            for (int i = 0; i < 3000 && (p.InAttack() || !p.HaveStamina(attack.m_attackStamina)); i++) EngineLoop.Step(FrameSeconds);
-            float health = target.GetHealth(), stamina = p.GetStamina();
-            if (!p.StartAttack(target, secondary)) return "the attack with " + weapon.m_shared.m_name + " did not start";
-            float cost = stamina - p.GetStamina(), seconds = 0f, speed = 1f, after = target.GetHealth();
+            for (int i = 0; i < 3000 && (p.InAttack() || !p.HaveStamina(attack.m_attackStamina) || !p.HaveEitr(attack.m_attackEitr) || !p.IsWeaponLoaded()); i++) EngineLoop.Step(FrameSeconds);
+            float health = target.GetHealth(), drew = 0f;
+            for (int i = 0; i < 500 && attack.m_bowDraw && p.GetAttackDrawPercentage() < 1f; i++, drew += FrameSeconds)
+            {
+                p.SetControls(Vector3.zero, true, true, false, false, false, false, false, false, false, false);
+                EngineLoop.Step(FrameSeconds);
+            }
+            float stamina = p.GetStamina(), eitr = p.GetEitr();
+            if (attack.m_bowDraw) p.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+            if (!(attack.m_bowDraw ? p.InAttack() : p.StartAttack(target, secondary))) return "the attack with " + weapon.m_shared.m_name + " did not start";
+            float cost = stamina - p.GetStamina(), eitrCost = eitr - p.GetEitr(), seconds = 0f, speed = 1f, after = target.GetHealth();
             Animator animator = p.GetComponentInChildren<Animator>();
             // The damage is read the moment it lands (a swing's at once, a projectile's when it arrives), before burning ticks.
             for (int i = 0; i < 200 && (p.InAttack() || (target != null && after == health)); i++)
@@ -60,11 +70,36 @@ namespace ClassObeliskHost
                 if (animator != null && animator.speed != 1f) speed = animator.speed;
                 if (target != null && after == health) after = target.GetHealth();
             }
+            float reload = 0f;
+            for (int i = 0; i < 1000 && !p.IsWeaponLoaded(); i++, reload += FrameSeconds) EngineLoop.Step(FrameSeconds);
             EngineLoop.Step(FrameSeconds);
             return Describe(p) + (secondary ? " secondary-attacks " : " attacks ") + Describe(target) + " from " + N(meters) + " m with " +
                    (weapon.m_dropPrefab != null ? weapon.m_dropPrefab.name : weapon.m_shared.m_name) + ": health " + N(health) + " -> " +
                    N(after) + (target == null || target.IsDead() ? " (dead)" : "") + ", stamina cost " + N(cost) +
-                   ", attack lasted " + N(seconds) + " s at animation speed " + N(speed);
+                   (eitrCost > 0f ? ", eitr cost " + N(eitrCost) : "") + ", attack lasted " + N(seconds) + " s at animation speed " + N(speed) +
+                   (attack.m_bowDraw ? ", drew the bow " + N(drew) + " s" : "") + (attack.m_requiresReload ? ", reloaded in " + N(reload) + " s" : "");
+        }
+
+        /// <summary>sneak SECONDS: the player crouch-walks forward that long; prints the speed and the stamina it cost.</summary>
+        private string Sneak(string[] args)
+        {
+            Player p = Player.m_localPlayer;
+            float seconds = float.Parse(args[0], CultureInfo.InvariantCulture), stamina = p.GetStamina();
+            p.SetControls(Vector3.forward, false, false, false, false, false, false, false, true, false, false);
+            for (int i = 0; i < Mathf.RoundToInt(seconds / FrameSeconds); i++) EngineLoop.Step(FrameSeconds);
+            float speed = HarmonyLib.Traverse.Create(p).Field<float>("m_currentSpeed").Value;
+            p.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+            return "sneaked " + N(seconds) + " s at speed " + N(speed) + ": stamina " + N(stamina) + " -> " + N(p.GetStamina());
+        }
+
+        /// <summary>order SUMMON TARGET: the player's summon (or any creature) attacks the target once; prints the hit and the player's health.</summary>
+        private string Order(string[] args)
+        {
+            Player p = Player.m_localPlayer;
+            Character summon = Find(args[0]);
+            if (summon == null || summon.IsDead()) return "nothing alive named " + args[0];
+            float health = p.GetHealth();
+            return Hit(summon, args.Skip(1).ToArray()) + "; " + Describe(p) + " health " + N(health) + " -> " + N(p.GetHealth());
         }
 
         /// <summary>attack (no target): the attack button, swung where the player looks; prints the lean the attack wrote (vwc_aim).</summary>

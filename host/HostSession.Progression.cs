@@ -65,7 +65,9 @@ namespace ClassObeliskHost
                 return "equipped fists (" + item.m_shared.m_skillType + ")";
             }
             int amount = item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo ? 50 : 1;
-            ItemDrop.ItemData added = player.GetInventory().AddItem(prefab, amount);
+            // A weapon or piece of gear the player already carries is taken from the pack.
+            ItemDrop.ItemData added = (amount > 1 ? null : player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_shared == item.m_shared)) ??
+                                      player.GetInventory().AddItem(prefab, amount);
             if (added == null) return "no room for " + args[0];
             if (amount > 1) return "put " + amount + " " + args[0] + " in the inventory";
             return player.EquipItem(added) ? "equipped " + args[0] + " (" + item.m_shared.m_skillType + ", " + item.m_shared.m_itemType + ")" : "cannot equip " + args[0];
@@ -110,7 +112,7 @@ namespace ClassObeliskHost
             attacker.transform.position = target.transform.position - towards * (target.GetRadius() + 0.5f);
             attacker.transform.rotation = Quaternion.LookRotation(towards);
             attacker.SetLookDir(target.GetCenterPoint() - attacker.GetEyePoint());
-            for (int i = 0; i < 3000 && !(humanoid.HaveStamina(attack.m_attackStamina) && (attack.m_attackEitr <= 0f || humanoid.HaveEitr(attack.m_attackEitr))); i++)
+            for (int i = 0; i < 3000 && !(humanoid.IsWeaponLoaded() && humanoid.HaveStamina(attack.m_attackStamina) && (attack.m_attackEitr <= 0f || humanoid.HaveEitr(attack.m_attackEitr))); i++)
                 EngineLoop.Step(FrameSeconds);
 
             float before = target.GetHealth();

@@ -47,6 +47,7 @@ namespace ClassObeliskHost
             AddEffectsVerbs();
             AddPerks2Verbs();
             AddPerksVerbs();
+            AddMarksVerbs();
         }
 
         partial void AddObeliskVerbs();
@@ -55,6 +56,7 @@ namespace ClassObeliskHost
         partial void AddEffectsVerbs();
         partial void AddPerks2Verbs();
         partial void AddPerksVerbs();
+        partial void AddMarksVerbs();
 
         /// <summary>Runs <paramref name="action"/> with the console going to this session's output.</summary>
         private void Capture(Action action)

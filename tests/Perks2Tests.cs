@@ -2,6 +2,7 @@ using System.Collections;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using UnityEngine;
 using ValheimClassObelisk;
 using Xunit;
 
@@ -154,7 +155,40 @@ namespace ClassObeliskTests
             Assert.Contains("SE_BloodPact", stats);
             Assert.Contains("1 / 4 Bloodwell charges", stats);
             Assert.Matches(@"eitr [\d.]+/", stats);
+            Assert.Contains("health 600 -> 568.25", Do("order Skeleton_Friendly wl1")); // the summon's 25: x(1 + 0.07 + 0.2 pact)
+            Assert.Contains("eitr cost 36", Do("attack wl1 from 10"));                    // Dark Efficiency: 40 x 0.9
+            Assert.Contains("health 568.25 -> 541.5", Do("tick 400", "order Skeleton_Friendly wl1")); // the pact ran out: x1.07
             Assert.Contains("wl1 is dead", Do("kill wl1 Skeleton_Friendly"));
+        }
+
+        [Fact]
+        public void SanguineReclamationHealsFivePercentOfSummonDamageAtMostFiveASecond()
+        {
+            Level50("Warlock");
+            Player player = Player.m_localPlayer;
+            Do("equip StaffSkeleton", "spawn Troll sr1", "cast sr1");
+            WarlockPerkManager.AddBloodwellCharge(player, true);
+            WarlockPerkManager.AddBloodwellCharge(player, true);
+            player.GetFoods().Clear(); // no food heals meanwhile
+            player.SetHealth(1f);
+            Assert.Contains("Host health 1 -> 2.34", Do("order Skeleton_Friendly sr1")); // 5% of 25 x 1.07
+            WarlockPerkManager.Reclaim(player, player, 200f);                           // within the same second: up to 5 in all
+            Assert.Equal(6f, player.GetHealth(), 2);
+            player.SetHealth(player.GetMaxHealth());
+        }
+
+        [Fact]
+        public void APlayerWhoLeavesIsForgottenByThePerkManagers()
+        {
+            Do("peer join Leaver");
+            Player leaver = Player.GetAllPlayers().Last(p => p.GetPlayerName() == "Leaver");
+            WarlockPerkManager.AddBloodwellCharge(leaver, false);
+            WizardPerkManager.AccumulateArchmageDamage(leaver, new HitData { m_damage = { m_fire = 1f } });
+            ExecutionerPerkManager.AddRendingStacks(leaver, 1, Vector3.zero);
+            ZNetScene.instance.Destroy(leaver.gameObject);
+            Do("tick 1");
+            foreach (var (type, field) in new[] { (typeof(WarlockPerkManager), "Bloodwell"), (typeof(WizardPerkManager), "Archmage"), (typeof(ExecutionerPerkManager), "Rending") })
+                Assert.False(((IDictionary)type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Contains(leaver));
         }
 
         [Fact]

@@ -30,6 +30,10 @@ namespace ClassObeliskTests
 
         private static void Near(float expected, float actual) => Assert.InRange(actual, expected - 0.05f, expected + 0.05f);
 
+        /// <summary>The seconds an attack line gives after WHAT (e.g. "drew the bow"), in the first line that has it.</summary>
+        private static float Seconds(string output, string what) =>
+            float.Parse(Regex.Match(output, what + @" ([\d.]+) s").Groups[1].Value, CultureInfo.InvariantCulture);
+
         [Fact]
         public void SwordMasterParriesThenStrikesFasterWithFireAndCheaperSwings()
         {
@@ -42,6 +46,7 @@ namespace ClassObeliskTests
             Assert.Contains("Riposte! +30% damage", riposte);
             Near(55f * 1.17f * 1.3f, Dealt(riposte)[0]);
             Assert.Contains("Burning \"", Do("hud smA"));
+            Assert.Contains("(equipment 0)", Do("equip THSwordKrom", "stats")); // Duelist's Balance: the greatsword's -5% is gone
         }
 
         [Fact]
@@ -60,9 +65,21 @@ namespace ClassObeliskTests
             string shot = Do("equip ArrowWood", "spawn Fader arA", "tick 2", "attack arA from 10");
             Near(44f * 1.22f * 1.12f, Dealt(shot)[0]); // the shock is on from the hit that brings it
             Assert.Contains("Arrow Slinger: 25% faster draw for 6s!", shot);
+            Near(1f, Seconds(shot, "drew the bow"));
             Assert.Contains("SE_ArrowSlinger", Do("hud"));
-            float[] more = Dealt(Do(Enumerable.Repeat("attack arA from 10", 9).ToArray()));
+            string next = Do(Enumerable.Repeat("attack arA from 10", 9).ToArray());
+            Near(0.75f, Seconds(next, "drew the bow")); // Arrow Slinger: the next draw is 25% shorter
+            float[] more = Dealt(next);
             Near(3f * more[7], more[8]); // the 10th hit adds twice its damage as lightning
+        }
+
+        [Fact]
+        public void QuickCrankShortensTheCrossbowsReloadOnlyForAnArcherWhoseBoltHit()
+        {
+            PlayerClassManager.SetPlayerDataDirectly(1001, new PlayerClassData());
+            Near(2f, Seconds(Do("equip CrossbowArbalest", "equip BoltBone", "spawn Troll arC", "tick 2", "attack arC from 10"), "reloaded in"));
+            Level50("Archer", "CrossbowArbalest");
+            Near(1.5f, Seconds(Do("attack arC from 10"), "reloaded in"));
         }
 
         [Fact]
@@ -86,6 +103,7 @@ namespace ClassObeliskTests
             Assert.Contains("Venom (1 stacks)", Do("hud asB"));
             Near(20f * 1.07f * 1.15f, Dealt(Do("attack asB"))[0]);
             Assert.Contains("crouch speed 2.6", Do("crouch on", "crouch off"));
+            Assert.Contains("stamina 100 -> 91.5", Do("tick 200", "sneak 2")); // Silent Hands: 2 s of sneaking at 5 x 0.85 a second
         }
 
         [Fact]
@@ -128,6 +146,7 @@ namespace ClassObeliskTests
             Assert.Contains("animation speed 1.06", Do("attack laA"));
             string thrown = Do("attack laA secondary from 20");
             Near(20f * 1.23f * 1.12f * 1.1f, Dealt(thrown)[0]);
+            Assert.Contains("(equipment 0)", Do("equip AtgeirBronze", "stats")); // Balanced Grip: the atgeir's -5% is gone
         }
 
         [Fact]

@@ -31,6 +31,11 @@ namespace ValheimClassObelisk
 
         private static readonly Dictionary<Character, Reverb> Reverbs = new Dictionary<Character, Reverb>();
 
+        internal static void Forget(Player player)
+        {
+            Reverbs.Remove(player);
+        }
+
         /// <summary>
         /// A block the player made, with the damage it took off the hit: a parry refunds stamina
         /// and empowers the next hit (Perfect Guard), the attacker takes a share back as pierce

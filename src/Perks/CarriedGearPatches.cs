@@ -1,5 +1,6 @@
-// Colossus, Woodsman's Carry and Shield Bearer: lighter blunt weapons, axes and wood, and no movement
-// penalty from blunt weapons, axes and shields, through the game's weight and movement methods.
+// Colossus, Woodsman's Carry, Shield Bearer, Duelist's Balance and Balanced Grip: lighter blunt weapons, axes
+// and wood, and no movement penalty from blunt weapons, axes, shields, swords and polearms, through the game's
+// weight and movement methods.
 using HarmonyLib;
 
 namespace ValheimClassObelisk
@@ -38,7 +39,9 @@ namespace ValheimClassObelisk
                 bool shield = item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield && BulwarkPerkManager.HasBulwarkPerk(player, 20);
                 bool blunt = item.IsWeapon() && item.m_shared.m_skillType == Skills.SkillType.Clubs && CrusherPerkManager.HasCrusherPerk(player, 20);
                 bool axe = ClassCombatManager.IsAxeWeapon(item) && ExecutionerPerkManager.HasExecutionerPerk(player, 20);
-                if (shield || blunt || axe)
+                bool sword = item.IsWeapon() && item.m_shared.m_skillType == Skills.SkillType.Swords && SwordMasterPerkManager.HasSwordMasterPerk(player, 20);
+                bool polearm = ClassCombatManager.IsPolearmWeapon(item) && LancerPerkManager.HasLancerPerk(player, 20);
+                if (shield || blunt || axe || sword || polearm)
                     __result -= item.m_shared.m_movementModifier;
             }
         }

@@ -29,6 +29,14 @@ public static class CrusherPerkManager
     private static readonly Dictionary<Character, Watch> Watched = new Dictionary<Character, Watch>();
     private static string _lastProc = "none";
 
+    // The targets a leaving player was watching are let go.
+    internal static void Forget(Player player)
+    {
+        foreach (Character target in new List<Character>(Watched.Keys))
+            if (Watched[target].Player == player)
+                Watched.Remove(target);
+    }
+
     public static bool HasCrusherPerk(Player player, int level)
     {
         return PerkHook.AtLevel(player, PlayerClass.Crusher, level);

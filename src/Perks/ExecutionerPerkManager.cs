@@ -25,6 +25,11 @@ public static class ExecutionerPerkManager
 
     private static readonly Dictionary<Character, Stacks> Rending = new Dictionary<Character, Stacks>();
 
+    internal static void Forget(Player player)
+    {
+        Rending.Remove(player);
+    }
+
     public static bool HasExecutionerPerk(Player player, int level)
     {
         return PerkHook.AtLevel(player, PlayerClass.Executioner, level);

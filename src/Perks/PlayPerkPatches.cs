@@ -1,5 +1,6 @@
 // Joins the Sword Master's, Archer's, Assassin's, Brawler's and Lancer's perks to the game events that start them:
-// the player's hit, parry, attack and jump stamina, crouch speed, the damage the player takes, and the player leaving.
+// the player's hit, parry, attack, jump and sneak stamina, bow draw and crossbow reload, crouch speed, the damage
+// the player takes, and the player leaving.
 using System;
 using HarmonyLib;
 
@@ -115,6 +116,41 @@ namespace ValheimClassObelisk
             ___m_jumpStaminaUsage = __state;
         }
 
+        /// <summary>Silent Hands: sneaking drains less stamina (the drain is put back after the frame's sneak).</summary>
+        [HarmonyPatch(typeof(Player), "UpdateSneak")]
+        [HarmonyPrefix]
+        private static void Player_UpdateSneak_Prefix(Player __instance, ref float ___m_sneakStaminaDrain, out float __state)
+        {
+            __state = ___m_sneakStaminaDrain;
+            if (AssassinPerkManager.HasAssassinPerk(__instance, 20))
+                ___m_sneakStaminaDrain *= 1f - PerkConfig.Float("SILENT_HANDS_STAMINA_REDUCTION", 0.15f);
+        }
+
+        [HarmonyPatch(typeof(Player), "UpdateSneak")]
+        [HarmonyPostfix]
+        private static void Player_UpdateSneak_Postfix(ref float ___m_sneakStaminaDrain, float __state)
+        {
+            ___m_sneakStaminaDrain = __state;
+        }
+
+        /// <summary>Arrow Slinger: while it holds, the bow draws faster.</summary>
+        [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.GetAttackDrawDuration))]
+        [HarmonyPostfix]
+        private static void Humanoid_GetAttackDrawDuration_Postfix(Humanoid __instance, ref float __result)
+        {
+            if (__instance is Player && PerkStatus.Has(__instance, "SE_ArrowSlinger"))
+                __result *= 1f - PerkConfig.Float("COMBAT_RHYTHM_REDUCTION", 0.25f);
+        }
+
+        /// <summary>Quick Crank: while it holds, the crossbow reloads faster.</summary>
+        [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.GetWeaponReloadTime))]
+        [HarmonyPostfix]
+        private static void Humanoid_GetWeaponReloadTime_Postfix(Humanoid __instance, ref float __result)
+        {
+            if (__instance is Player && PerkStatus.Has(__instance, "SE_QuickCrank"))
+                __result *= 1f - PerkConfig.Float("COMBAT_RHYTHM_REDUCTION", 0.25f);
+        }
+
         /// <summary>Silent Hands: the local player's crouch speed.</summary>
         [HarmonyPatch(typeof(Character), "UpdateWalking")]
         [HarmonyPrefix]
@@ -136,6 +172,11 @@ namespace ValheimClassObelisk
             AssassinPerkManager.Forget(__instance);
             BrawlerPerkManager.Forget(__instance);
             LancerPerkManager.Forget(__instance);
+            BulwarkPerkManager.Forget(__instance);
+            CrusherPerkManager.Forget(__instance);
+            ExecutionerPerkManager.Forget(__instance);
+            WarlockPerkManager.Forget(__instance);
+            WizardPerkManager.Forget(__instance);
         }
     }
 }

@@ -100,6 +100,12 @@ namespace ValheimClassObelisk
 
         private static readonly Dictionary<Character, HealWindow> Healing = new Dictionary<Character, HealWindow>();
 
+        internal static void Forget(Player player)
+        {
+            Bloodwell.Remove(player);
+            Healing.Remove(player);
+        }
+
         /// <summary>While Sanguine Reclamation holds, blood magic and summon damage heals the player a share, up to the cap each second.</summary>
         public static void Reclaim(Player player, Character target, float damage)
         {

@@ -23,6 +23,11 @@ namespace ValheimClassObelisk
         // Each player's elemental damage toward the next aura, in Elements order.
         private static readonly Dictionary<Character, float[]> Archmage = new Dictionary<Character, float[]>();
 
+        internal static void Forget(Player player)
+        {
+            Archmage.Remove(player);
+        }
+
         public static bool HasWizardPerk(Player player, int level)
         {
             return PerkHook.AtLevel(player, PlayerClass.Wizard, level);

@@ -66,6 +66,12 @@ public partial class Attack
     public float m_attackAngle = 90f;
     public float m_maxYAngle;
     public bool m_requiresReload;
+    // A thrown weapon leaves the thrower's hand and inventory as it is fired.
+    public bool m_consumeItem;
+    // A crossbow's reload after each shot, and a bow's draw while the attack is held (seconds).
+    public float m_reloadTime;
+    public bool m_bowDraw;
+    public float m_drawDurationMin;
     public GameObject m_attackProjectile;
     public float m_projectileVel = 10f;
     public int m_projectiles = 1;
@@ -110,6 +116,8 @@ public partial class Attack
         // A blood-magic attack is paid in health; it cannot spend the last of it.
         float health = GetAttackHealth();
         if (health > 0f && character.GetHealth() <= health) return false;
+        // A weapon that must be reloaded fires only loaded.
+        if (m_requiresReload && !character.IsWeaponLoaded()) return false;
         character.UseStamina(stamina);
         if (eitr > 0f) character.UseEitr(eitr);
         if (health > 0f) character.SetHealth(character.GetHealth() - health);
@@ -124,6 +132,12 @@ public partial class Attack
                 return false;
             }
             FireProjectileBurst();
+            if (m_requiresReload) character.SetWeaponLoaded(false);
+            if (m_consumeItem)
+            {
+                character.UnequipItem(weapon, false);
+                character.GetInventory().RemoveItem(weapon);
+            }
         }
         else
         {
@@ -325,6 +339,24 @@ public partial class Projectile : MonoBehaviour, IProjectile
             if (Vector3.Distance(closest, center) > target.GetRadius() + m_rayRadius) continue;
             transform.position = closest;
             OnHit(target.GetCollider(), closest, false, (closest - center).normalized);
+            return;
+        }
+        // Anything solid on the way that is no character (terrain, rocks, pieces, bodies) stops it.
+        Vector3 step = to - from;
+        RaycastHit solid = default;
+        bool struck = false;
+        if (step.sqrMagnitude > 0f)
+            foreach (RaycastHit hit in Physics.RaycastAll(from, step.normalized, step.magnitude))
+                if (hit.collider != null && !hit.collider.isTrigger && hit.collider.GetComponentInParent<Character>() == null &&
+                    !hit.collider.transform.IsChildOf(transform) && (!struck || hit.distance < solid.distance))
+                {
+                    solid = hit;
+                    struck = true;
+                }
+        if (struck)
+        {
+            transform.position = solid.point;
+            OnHit(solid.collider, solid.point, false, solid.normal);
             return;
         }
         transform.position = to;

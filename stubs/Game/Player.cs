@@ -97,10 +97,52 @@ public partial class Humanoid : Character
 
     public override bool InAttack() => m_currentAttack != null && m_currentAttack.IsRunning();
 
-    /// <summary>The running attack plays on; once over, the character may attack again.</summary>
+    // Seconds the bow has been drawn while the attack is held (-1: not drawing); a weapon that must be reloaded after a shot.
+    protected float m_attackDrawTime = -1f;
+    private bool m_weaponLoaded = true;
+    private float m_reloadProgress;
+
+    /// <summary>How far the bow in hand is drawn: 0 (not drawing) to 1 (fully drawn).</summary>
+    public float GetAttackDrawPercentage()
+    {
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (m_attackDrawTime < 0f || weapon == null || !weapon.m_shared.m_attack.m_bowDraw) return 0f;
+        float duration = GetAttackDrawDuration(weapon);
+        return duration > 0f ? Mathf.Clamp01(m_attackDrawTime / duration) : 1f;
+    }
+
+    /// <summary>Seconds a full draw of the bow takes.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetAttackDrawDuration(ItemDrop.ItemData weapon) => weapon.m_shared.m_attack.m_drawDurationMin;
+
+    /// <summary>Seconds a reload of the weapon takes.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetWeaponReloadTime(ItemDrop.ItemData weapon) => weapon.m_shared.m_attack.m_reloadTime;
+
+    public bool IsWeaponLoaded() => m_weaponLoaded;
+
+    public void SetWeaponLoaded(bool loaded)
+    {
+        m_weaponLoaded = loaded;
+        m_reloadProgress = 0f;
+    }
+
+    /// <summary>An unloaded weapon in hand reloads by itself between attacks, over its reload time.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected void UpdateWeaponLoading(ItemDrop.ItemData weapon, float dt)
+    {
+        if (m_weaponLoaded || InAttack() || weapon == null || !weapon.m_shared.m_attack.m_requiresReload) return;
+        float time = GetWeaponReloadTime(weapon);
+        m_reloadProgress += time > 0f ? dt / time : 1f;
+        if (m_reloadProgress >= 1f) SetWeaponLoaded(true);
+    }
+
+    /// <summary>The running attack plays on; once over, the character may attack again. A held draw goes on, a reload too.</summary>
     protected override void FixedUpdate()
     {
         base.FixedUpdate();
+        UpdateWeaponLoading(GetCurrentWeapon(), Time.fixedDeltaTime);
+        if (m_attackDrawTime >= 0f) m_attackDrawTime += Time.fixedDeltaTime;
         if (m_currentAttack == null) return;
         m_currentAttack.Update(Time.fixedDeltaTime);
         if (!m_currentAttack.IsRunning()) m_currentAttack = null;
@@ -253,7 +295,8 @@ public partial class Player : Humanoid
         m_blockTimer = !m_blocking ? -1f : m_blockTimer < 0f ? 0f : m_blockTimer + dt;
         if (!m_onGround && (m_airTime += dt) >= 0.5f) m_onGround = true;
         float max = GetMaxStamina();
-        if (m_stamina < max) m_stamina = Mathf.Min(max, m_stamina + 6f * dt);
+        if (IsCrouching() && m_moveDir.magnitude > 0f) UpdateSneak(dt);
+        else if (m_stamina < max) m_stamina = Mathf.Min(max, m_stamina + 6f * dt);
         float maxEitr = GetMaxEitr();
         float eitrRegen = 1f;
         m_seman.ModifyEitrRegen(ref eitrRegen);
@@ -329,6 +372,16 @@ public partial class Player : Humanoid
     public float m_jumpStaminaUsage = 10f;
     private float m_airTime;
 
+    // Stamina a second of crouch-walking costs.
+    public float m_sneakStaminaDrain = 5f;
+
+    /// <summary>Sneaking drains stamina; none comes back meanwhile.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateSneak(float dt)
+    {
+        UseStamina(m_sneakStaminaDrain * dt);
+    }
+
     /// <summary>A jump costs stamina; the player lands half a second later.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Jump(bool force = false)
@@ -354,7 +407,22 @@ public partial class Player : Humanoid
             m_queuedDodgeTimer = 0.5f;
             m_queuedDodgeDir = movedir.sqrMagnitude > 0f ? movedir.normalized : m_lookDir;
         }
-        if (attack) StartAttack(null, false);
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (weapon != null && weapon.m_shared.m_attack.m_bowDraw)
+        {
+            // A bow draws while the attack is held and shoots when let go fully drawn; let go sooner, the arrow is let down.
+            if (attack || attackHold)
+            {
+                if (m_attackDrawTime < 0f && !InAttack()) m_attackDrawTime = 0f;
+            }
+            else if (m_attackDrawTime >= 0f)
+            {
+                bool drawn = GetAttackDrawPercentage() >= 1f;
+                m_attackDrawTime = -1f;
+                if (drawn) StartAttack(null, false);
+            }
+        }
+        else if (attack) StartAttack(null, false);
         else if (secondaryAttack) StartAttack(null, true);
     }
 
