@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -15,17 +14,8 @@ namespace ClassObeliskTests
         private readonly HostFixture _host;
         public CompatTests(HostFixture host) { _host = host; }
 
-        private string RunCompatHost(string name, params string[] lines)
-        {
-            string root = Path.Combine(_host.Root, name);
-            var start = new ProcessStartInfo("dotnet", "\"" + typeof(HostSession).Assembly.Location + "\" --with-compat --root \"" + root + "\"")
-                { RedirectStandardInput = true, RedirectStandardOutput = true };
-            using Process process = Process.Start(start);
-            process.StandardInput.Write(string.Join("\n", lines) + "\nquit\n");
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return output;
-        }
+        private string RunCompatHost(string name, params string[] lines) =>
+            HostFixture.RunProcess(Path.Combine(_host.Root, name), "--with-compat", lines);
 
         [Fact]
         public void BetterArcheryRetrievalIsOffWhileTheArrowRulesAreOnAndItsFileKeepsThePlayersValue()

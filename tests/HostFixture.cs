@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using ClassObeliskHost;
 using Xunit;
@@ -29,6 +30,18 @@ namespace ClassObeliskTests
         }
 
         public string Do(string line) => HostSession.Run(Session, Output, line);
+
+        /// <summary>A new game process on a run folder, reading the lines as typed input.</summary>
+        public static string RunProcess(string root, string options, params string[] lines)
+        {
+            var start = new ProcessStartInfo("dotnet", "\"" + typeof(HostSession).Assembly.Location + "\" " + options + " --root \"" + root + "\"")
+                { RedirectStandardInput = true, RedirectStandardOutput = true };
+            using Process process = Process.Start(start);
+            process.StandardInput.Write(string.Join("\n", lines) + "\nquit\n");
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return output;
+        }
     }
 
     [CollectionDefinition("host")]

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -20,18 +19,6 @@ namespace ClassObeliskTests
             string all = "";
             foreach (string line in lines) all += _host.Do(line);
             return all;
-        }
-
-        /// <summary>A new game process on a run folder, reading the lines as typed input.</summary>
-        private static string RunHost(string root, params string[] lines)
-        {
-            var start = new ProcessStartInfo("dotnet", "\"" + typeof(HostSession).Assembly.Location + "\" --root \"" + root + "\"")
-                { RedirectStandardInput = true, RedirectStandardOutput = true };
-            using Process process = Process.Start(start);
-            process.StandardInput.Write(string.Join("\n", lines) + "\nquit\n");
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return output;
         }
 
         [Fact]
@@ -59,10 +46,10 @@ namespace ClassObeliskTests
         public void SavedClassDataComesBackInANewSessionAndTheBackupWinsOverEmptyData()
         {
             string root = Path.Combine(_host.Root, "j6");
-            string first = RunHost(root, "save early", "class Archer", "equip Bow", "equip ArrowWood", "spawn Troll t", "hit t", "kill t", "save");
+            string first = HostFixture.RunProcess(root, "", "save early", "class Archer", "equip Bow", "equip ArrowWood", "spawn Troll t", "hit t", "kill t", "save");
             Assert.Contains("\"activeClasses\":[\"Archer\"]", first);
-            Assert.Contains("active class Archer level 4 xp 600", RunHost(root, "load"));
-            string early = RunHost(root, "load early");
+            Assert.Contains("active class Archer level 4 xp 600", HostFixture.RunProcess(root, "", "load"));
+            string early = HostFixture.RunProcess(root, "", "load early");
             Assert.Contains("restored it from the backup", early);
             Assert.Contains("active class Archer level 4 xp 600", early);
         }
