@@ -1,6 +1,7 @@
 // The example host's prefabs for the combat marks: the ground (terrain the whole play area stands
 // on) and the weather, a rock and a roof to put down, a throwing spear the attack gives up as it
-// flies, a deer whose ragdoll keeps its loot, and a blob that leaves no ragdoll of its own.
+// flies, fire arrows, a deer whose ragdoll keeps its loot, and creatures that leave no ragdoll of their own:
+// a blob, a ghost and a skeleton (a biped rig named by its animator's human avatar).
 using UnityEngine;
 
 namespace ClassObeliskHost
@@ -9,12 +10,13 @@ namespace ClassObeliskHost
     {
         static partial void AddMarksPrefabs(ObjectDB db, ZNetScene scene)
         {
-            // The ground: flat terrain at height 0 under the play area; the weather of the world.
+            // The ground: flat terrain at height 0 under the play area (8 km across, as far as the host's
+            // sessions and tests go); the weather of the world.
             var ground = new GameObject("Terrain") { layer = LayerMask.NameToLayer("terrain") };
             Object.DontDestroyOnLoad(ground);
-            ground.AddComponent<Heightmap>().m_width = 400f;
+            ground.AddComponent<Heightmap>().m_width = 8000f;
             BoxCollider soil = ground.AddComponent<BoxCollider>();
-            soil.size = new Vector3(400f, 2f, 400f);
+            soil.size = new Vector3(8000f, 2f, 8000f);
             soil.center = Vector3.down;
             var weather = new GameObject("_Weather");
             Object.DontDestroyOnLoad(weather);
@@ -42,8 +44,11 @@ namespace ClassObeliskHost
             flying.GetComponent<global::Projectile>().m_spawnOffset = new Vector3(0f, 0f, -1f);
             Attack throwing = Shot(flying, 15f, 0f, 25f);
             throwing.m_consumeItem = true;
+            // Like the game's items, the spear on the ground is a rigidbody (a glancing throw sends it sliding on).
             Weapon(db, scene, "SpearBronze", "$item_spear_bronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Spears,
-                new HitData.DamageTypes { m_pierce = 35f }, Melee(10f, 2f, 1f, 30f), throwing);
+                new HitData.DamageTypes { m_pierce = 35f }, Melee(10f, 2f, 1f, 30f), throwing).AddComponent<Rigidbody>().mass = 2f;
+            // Fire arrows: the return table gives wood arrows back for them.
+            Ammo(db, scene, "ArrowFire", "$item_arrow_fire", "$ammo_arrows", Skills.SkillType.Bows, 22f, Projectile("bow_projectile_fire", 0.1f));
 
             // A deer: its death leaves a ragdoll of four parts that holds its loot (hide and meat).
             GameObject hide = Item("DeerHide", "$item_deerhide", 50, 1f);
@@ -72,6 +77,87 @@ namespace ClassObeliskHost
             visual.transform.SetParent(blob.transform, false);
             Shape(visual, "blob_body", Box("blob_mesh", new Vector3(1.2f, 0.8f, 1.2f), Vector3.up * 0.4f));
             scene.m_prefabs.Add(blob);
+
+            // A ghost: no ragdoll either; its body is a glowing mound.
+            GameObject ghost = Creature<Character>("Ghost", "$enemy_ghost", 60f, Character.Faction.Undead, 0.4f, 1.6f);
+            var haze = new GameObject("Visual");
+            haze.transform.SetParent(ghost.transform, false);
+            Shape(haze, "ghost_body", Box("ghost_mesh", new Vector3(0.6f, 1.4f, 0.4f), Vector3.up * 0.9f));
+            scene.m_prefabs.Add(ghost);
+
+            // A skeleton: no ragdoll; its model is a skinned body over a rig its animator's human avatar names.
+            GameObject skeleton = Creature<Humanoid>("Skeleton", "$enemy_skeleton", 40f, Character.Faction.Undead, 0.4f, 1.8f);
+            HumanRig(skeleton);
+            scene.m_prefabs.Add(skeleton);
+        }
+
+        /// <summary>
+        /// A biped's model as the game's creatures have it: an animator whose human avatar maps the human bones
+        /// (Hips, Spine, Chest, Head, upper and lower arms and legs, hands, feet) to the rig's own bone names, and
+        /// one skinned mesh with a box along each bone, weighted wholly to it.
+        /// </summary>
+        private static void HumanRig(GameObject creature)
+        {
+            var model = new GameObject("Visual");
+            model.transform.SetParent(creature.transform, false);
+            // rig bone, human bone, parent (index), position standing, box size
+            var rig = new (string bone, string human, int parent, Vector3 at, Vector3 size)[]
+            {
+                ("Pelvis", "Hips", -1, new Vector3(0f, 0.95f, 0f), new Vector3(0.34f, 0.2f, 0.2f)),
+                ("Spine1", "Spine", 0, new Vector3(0f, 1.1f, 0f), new Vector3(0.3f, 0.2f, 0.18f)),
+                ("Spine2", "Chest", 1, new Vector3(0f, 1.3f, 0f), new Vector3(0.4f, 0.3f, 0.22f)),
+                ("Skull", "Head", 2, new Vector3(0f, 1.6f, 0f), new Vector3(0.22f, 0.26f, 0.24f)),
+                ("L_Arm", "LeftUpperArm", 2, new Vector3(-0.22f, 1.45f, 0f), new Vector3(0.25f, 0.09f, 0.09f)),
+                ("L_Elbow", "LeftLowerArm", 4, new Vector3(-0.47f, 1.45f, 0f), new Vector3(0.25f, 0.08f, 0.08f)),
+                ("L_Hand", "LeftHand", 5, new Vector3(-0.72f, 1.45f, 0f), new Vector3(0.1f, 0.04f, 0.08f)),
+                ("R_Arm", "RightUpperArm", 2, new Vector3(0.22f, 1.45f, 0f), new Vector3(0.25f, 0.09f, 0.09f)),
+                ("R_Elbow", "RightLowerArm", 7, new Vector3(0.47f, 1.45f, 0f), new Vector3(0.25f, 0.08f, 0.08f)),
+                ("R_Hand", "RightHand", 8, new Vector3(0.72f, 1.45f, 0f), new Vector3(0.1f, 0.04f, 0.08f)),
+                ("L_Thigh", "LeftUpperLeg", 0, new Vector3(-0.1f, 0.9f, 0f), new Vector3(0.11f, 0.4f, 0.11f)),
+                ("L_Knee", "LeftLowerLeg", 10, new Vector3(-0.1f, 0.5f, 0f), new Vector3(0.09f, 0.42f, 0.09f)),
+                ("L_Foot", "LeftFoot", 11, new Vector3(-0.1f, 0.08f, 0f), new Vector3(0.1f, 0.06f, 0.2f)),
+                ("R_Thigh", "RightUpperLeg", 0, new Vector3(0.1f, 0.9f, 0f), new Vector3(0.11f, 0.4f, 0.11f)),
+                ("R_Knee", "RightLowerLeg", 13, new Vector3(0.1f, 0.5f, 0f), new Vector3(0.09f, 0.42f, 0.09f)),
+                ("R_Foot", "RightFoot", 14, new Vector3(0.1f, 0.08f, 0f), new Vector3(0.1f, 0.06f, 0.2f)),
+            };
+            var bones = new Transform[rig.Length];
+            var human = new HumanBone[rig.Length];
+            var vertices = new System.Collections.Generic.List<Vector3>();
+            var triangles = new System.Collections.Generic.List<int>();
+            var weights = new System.Collections.Generic.List<BoneWeight>();
+            var bind = new Matrix4x4[rig.Length];
+            for (int b = 0; b < rig.Length; b++)
+            {
+                bones[b] = new GameObject(rig[b].bone).transform;
+                bones[b].SetParent(rig[b].parent < 0 ? model.transform : bones[rig[b].parent], false);
+                bones[b].position = creature.transform.position + rig[b].at;
+                human[b] = new HumanBone { humanName = rig[b].human, boneName = rig[b].bone };
+            }
+            for (int b = 0; b < rig.Length; b++)
+            {
+                // The box runs from the bone halfway to its first child (or sits on a bone with none).
+                int child = System.Array.FindIndex(rig, r => r.parent == b);
+                Vector3 centre = child < 0 ? rig[b].at : (rig[b].at + rig[child].at) / 2f;
+                Mesh part = Box("part", rig[b].size, model.transform.InverseTransformPoint(creature.transform.position + centre));
+                int first = vertices.Count;
+                vertices.AddRange(part.vertices);
+                foreach (int t in part.GetTriangles(0)) triangles.Add(first + t);
+                for (int i = 0; i < part.vertexCount; i++) weights.Add(new BoneWeight { boneIndex0 = b, weight0 = 1f });
+                bind[b] = bones[b].worldToLocalMatrix * model.transform.localToWorldMatrix;
+            }
+            var mesh = new Mesh { name = "skeleton_body" };
+            mesh.SetVertices(vertices);
+            mesh.SetTriangles(triangles, 0);
+            mesh.boneWeights = weights.ToArray();
+            mesh.bindposes = bind;
+            mesh.RecalculateBounds();
+            var skin = new GameObject("body").AddComponent<SkinnedMeshRenderer>();
+            skin.transform.SetParent(model.transform, false);
+            skin.sharedMesh = mesh;
+            skin.bones = bones;
+            skin.rootBone = bones[0];
+            skin.sharedMaterial = new Material(Shader.Find("Custom/Creature")) { name = "skeleton" };
+            model.AddComponent<Animator>().avatar = new Avatar { name = "SkeletonAvatar", humanDescription = new HumanDescription { human = human } };
         }
     }
 }

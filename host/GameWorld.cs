@@ -37,6 +37,7 @@ namespace ClassObeliskHost
             AddPerksPrefabs(db, scene);
             AddPerks2Prefabs(db, scene);
             AddMarksPrefabs(db, scene);
+            AddMarks2Prefabs(db, scene);
             main.SetActive(true);
         }
 
@@ -45,6 +46,9 @@ namespace ClassObeliskHost
         static partial void AddEffectsPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddPerks2Prefabs(ObjectDB db, ZNetScene scene);
         static partial void AddMarksPrefabs(ObjectDB db, ZNetScene scene);
+        static partial void AddMarks2Prefabs(ObjectDB db, ZNetScene scene);
+        static partial void AddPlayerBody(GameObject player);
+        static partial void AddPlayerHitEffects(Player player);
         static partial void AddPerksPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddPlayerModel(GameObject player);
 
@@ -93,7 +97,9 @@ namespace ClassObeliskHost
             go.transform.position = new Vector3(0f, 0f, 0f);
             go.AddComponent<ZNetView>();
             AddPlayerModel(go);
+            AddPlayerBody(go);
             Player player = go.AddComponent<Player>();
+            AddPlayerHitEffects(player);
             player.SetPlayerID(LocalPlayerId, name);
             player.m_baseEitr = 100f; // the eitr of the food the character has eaten
             Game.instance.m_playerProfile = new PlayerProfile(LocalPlayerId, name);

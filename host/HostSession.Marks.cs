@@ -1,5 +1,6 @@
 // The example host's verbs for the combat marks: throw (the equipped weapon's thrown attack), hold
-// (the use key held on a body or creature), walk (the player walks to a point), rain on|off, put
+// (the use key held on a body or creature), walk (the player walks to a point or onto a body, picking
+// up what lies in reach on the way), rain on|off, put
 // (a rock or roof from the scene's prefabs), and marks (the kept bodies, standing arrows and
 // thrown drops with the values the plug-in keeps on them).
 using System;
@@ -70,11 +71,7 @@ namespace ClassObeliskHost
         {
             Player player = Player.m_localPlayer;
             float seconds = args.Length > 1 ? float.Parse(args[1], CultureInfo.InvariantCulture) : 1f;
-            GameObject target = Object.FindObjectsOfType<MonoBehaviour>()
-                .Where(c => (c is Character || c.GetType().Name == "KeptBody") && c.gameObject != player.gameObject &&
-                            (c.name.StartsWith(args[0], StringComparison.OrdinalIgnoreCase) || _named.TryGetValue(args[0], out Character n) && n == c))
-                .Select(c => c.gameObject)
-                .OrderBy(go => Vector3.Distance(go.transform.position, player.transform.position)).FirstOrDefault();
+            GameObject target = Named(args[0]);
             if (target == null) return "nothing named " + args[0];
             // A body is used through its grab (a limb's, or the sphere round it), a creature itself.
             Component grab = target.GetComponentsInChildren<MonoBehaviour>().FirstOrDefault(c => c is Interactable && c.enabled && c.GetType().Name.StartsWith("BodyGrab"));
@@ -87,21 +84,41 @@ namespace ClassObeliskHost
                 player.Interact(used, true, false);
             }
             EngineLoop.Step(FrameSeconds);
-            string got = string.Join(", ", player.GetInventory().GetAllItems()
-                .Where(i => !items.ContainsKey(i) || items[i] != i.m_stack)
-                .Select(i => (i.m_stack - (items.TryGetValue(i, out int was) ? was : 0)) + " " + i.m_dropPrefab?.name));
+            string got = Got(items);
             return "held use on " + used.name + " for " + FxNum(seconds) + " s; got " + (got.Length > 0 ? got : "nothing");
         }
 
-        /// <summary>walk X Z: the player walks there at walking pace, the host moving it as the physics would.</summary>
+        /// <summary>What came into the inventory since it held <paramref name="before"/> (item and stack), e.g. "2 DeerHide".</summary>
+        private static string Got(System.Collections.Generic.Dictionary<ItemDrop.ItemData, int> before) =>
+            string.Join(", ", Player.m_localPlayer.GetInventory().GetAllItems()
+                .Where(i => !before.ContainsKey(i) || before[i] != i.m_stack)
+                .GroupBy(i => i.m_dropPrefab?.name)
+                .Select(g => g.Sum(i => i.m_stack - (before.TryGetValue(i, out int was) ? was : 0)) + " " + g.Key));
+
+        /// <summary>The nearest kept body or creature (not the player) whose name starts with NAME, or the creature spawned as NAME.</summary>
+        private GameObject Named(string name)
+        {
+            Player player = Player.m_localPlayer;
+            return Object.FindObjectsOfType<MonoBehaviour>()
+                .Where(c => (c is Character || c.GetType().Name == "KeptBody") && c.gameObject != player.gameObject &&
+                            (c.name.StartsWith(name, StringComparison.OrdinalIgnoreCase) || _named.TryGetValue(name, out Character n) && n == c))
+                .Select(c => c.gameObject)
+                .OrderBy(go => Vector3.Distance(go.transform.position, player.transform.position)).FirstOrDefault();
+        }
+
+        /// <summary>walk X Z | walk NAME: the player walks there (or onto the nearest body or creature of that name) at walking pace, the host moving it as the physics would.</summary>
         private string Walk(string[] args)
         {
             Player player = Player.m_localPlayer;
-            var to = new Vector3(float.Parse(args[0], CultureInfo.InvariantCulture), 0f, float.Parse(args[1], CultureInfo.InvariantCulture));
+            GameObject onto = args.Length == 1 ? Named(args[0]) : null;
+            if (args.Length == 1 && onto == null) return "nothing named " + args[0];
+            Vector3 to = onto != null ? onto.GetComponentsInChildren<Rigidbody>().Select(r => r.position).DefaultIfEmpty(onto.transform.position).First()
+                : new Vector3(float.Parse(args[0], CultureInfo.InvariantCulture), 0f, float.Parse(args[1], CultureInfo.InvariantCulture));
             Rigidbody body = player.GetComponent<Rigidbody>();
+            var items = player.GetInventory().GetAllItems().ToDictionary(i => i, i => i.m_stack);
             float highest = player.transform.position.y;
             int frames = 0;
-            for (; frames < 1500; frames++)
+            for (; frames < 5000; frames++)
             {
                 Vector3 way = to - player.transform.position;
                 way.y = 0f;
@@ -111,14 +128,17 @@ namespace ClassObeliskHost
                 EngineLoop.Step(FrameSeconds);
                 Vector3 velocity = body != null ? body.linearVelocity : Vector3.zero;
                 Vector3 at = player.transform.position + velocity * FrameSeconds;
-                // Gravity brings the player back to the ground.
+                // Gravity brings the player back to the ground, and takes a rise out of its speed.
                 at.y = Mathf.Max(0f, at.y - (velocity.y > 0f ? 0f : 2f * FrameSeconds));
+                if (body != null && velocity.y > 0f) body.linearVelocity = velocity - Vector3.up * Mathf.Min(velocity.y, 9.81f * FrameSeconds);
                 player.transform.position = at;
                 highest = Mathf.Max(highest, at.y);
             }
             player.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
             EngineLoop.Step(FrameSeconds);
-            return "walked to " + FxVec(player.transform.position) + " in " + FxNum(frames * FrameSeconds) + " s, highest " + FxNum(highest) + " m";
+            string got = Got(items);
+            return "walked to " + FxVec(player.transform.position) + " in " + FxNum(frames * FrameSeconds) + " s, highest " + FxNum(highest) + " m" +
+                   (got.Length > 0 ? "; picked up " + got : "");
         }
 
         /// <summary>put PREFAB [X Z]: a scene prefab (a rock, a roof) at the point, by default where "shoot ground" aims.</summary>
@@ -136,16 +156,32 @@ namespace ClassObeliskHost
         }
 
         /// <summary>marks: the kept bodies (rest, loot, arrows, lodged weapons), standing arrows and thrown drops, as their ZDOs hold them.</summary>
-        private static string Marks(string[] args)
+        private string Marks(string[] args)
         {
             var sb = new StringBuilder();
             foreach (MonoBehaviour kept in Object.FindObjectsOfType<MonoBehaviour>().Where(c => c.GetType().Name == "KeptBody"))
             {
                 ZDO zdo = kept.GetComponent<ZNetView>().GetZDO();
                 object resting = kept.GetType().GetProperty("Resting").GetValue(kept);
+                // A limp body: its jointed parts (capsules with the radius fitted to the skin), or its puddle or mound.
+                MonoBehaviour limp = kept.GetComponents<MonoBehaviour>().FirstOrDefault(c => c.GetType().Name == "LimpBody");
+                bool Flag(string name) => (bool)limp.GetType().GetProperty(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(limp);
+                string shape = limp == null ? "" : Flag("Ooze") ? ", a puddle" : Flag("Ecto") ? ", a mound" :
+                    ", " + kept.GetComponentsInChildren<Rigidbody>().Length + " parts, " + kept.GetComponentsInChildren<CharacterJoint>().Length + " joints (" +
+                    string.Join(" ", kept.GetComponentsInChildren<CapsuleCollider>().Where(c => c.GetComponent<Rigidbody>() != null).Select(c => c.name + " r" + FxNum(c.radius))) + ")";
                 sb.AppendLine("body " + kept.name + " of " + zdo.GetString("vwc_body_name", "?") + " @" + FxVec(kept.transform.position) +
-                              " resting " + resting + ", drops " + zdo.GetInt(ZDOVars.s_drops) + ", arrows \"" + zdo.GetString("vwc_arrows", "") + "\"");
+                              " resting " + resting + ", drops " + zdo.GetInt(ZDOVars.s_drops) + ", arrows \"" + zdo.GetString("vwc_arrows", "") + "\"" + shape);
             }
+            // Living creatures that carry arrows or lodged weapons on their ZDO.
+            foreach (Character creature in Character.GetAllCharacters().Where(c => !(c is Player) && !c.IsDead()))
+            {
+                ZDO zdo = creature.GetComponent<ZNetView>()?.GetZDO();
+                string arrows = zdo?.GetString("vwc_arrows", "") ?? "";
+                if (zdo == null || arrows.Length == 0 && zdo.GetInt("vwc_lodged_rev") == 0) continue;
+                sb.AppendLine("creature " + (_named.FirstOrDefault(n => n.Value == creature).Key ?? creature.name) + " @" + FxVec(creature.transform.position) +
+                              " arrows \"" + arrows + "\", lodged revision " + zdo.GetInt("vwc_lodged_rev"));
+            }
+            int fired = 0;
             foreach (ItemDrop drop in Object.FindObjectsOfType<ItemDrop>().Where(d => d.gameObject.activeInHierarchy))
             {
                 ZDO zdo = drop.GetComponent<ZNetView>()?.GetZDO();
@@ -153,9 +189,13 @@ namespace ClassObeliskHost
                 bool arrow = zdo.GetBool("vwc_arrow"), stands = zdo.GetInt("vwc_stand") != 0;
                 long thrower = zdo.GetLong("vwc_thrower");
                 if (!arrow && !stands && thrower == 0) continue;
+                if (arrow) fired++;
+                Rigidbody rb = drop.GetComponent<Rigidbody>();
                 sb.AppendLine((arrow ? "arrow " : "thrown ") + drop.name + " @" + FxVec(drop.transform.position) + (stands ? " standing" : " lying") +
-                              (thrower != 0 ? " thrower " + thrower : "") + (drop.GetComponentsInChildren<Transform>().Any(t => t.name.Contains("thrown_glow")) ? " glowing" : ""));
+                              (thrower != 0 ? " thrower " + thrower : "") + (drop.GetComponentsInChildren<Transform>().Any(t => t.name.Contains("thrown_glow")) ? " glowing" : "") +
+                              (rb != null && rb.linearVelocity.sqrMagnitude > 0f ? " sliding " + FxVec(rb.linearVelocity) + " m/s" : ""));
             }
+            if (fired > 0) sb.AppendLine("fired arrows in the world: " + fired);
             return sb.Length == 0 ? "no marks" : sb.ToString().TrimEnd();
         }
     }

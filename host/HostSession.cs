@@ -48,6 +48,7 @@ namespace ClassObeliskHost
             AddPerks2Verbs();
             AddPerksVerbs();
             AddMarksVerbs();
+            AddMarks2Verbs();
         }
 
         partial void AddObeliskVerbs();
@@ -57,6 +58,10 @@ namespace ClassObeliskHost
         partial void AddPerks2Verbs();
         partial void AddPerksVerbs();
         partial void AddMarksVerbs();
+        partial void AddMarks2Verbs();
+
+        /// <summary>What <c>scene</c> adds after a component's name, by the component's type name.</summary>
+        private static readonly Dictionary<string, Func<Component, string>> SceneDetails = new Dictionary<string, Func<Component, string>>();
 
         /// <summary>Runs <paramref name="action"/> with the console going to this session's output.</summary>
         private void Capture(Action action)
@@ -176,7 +181,8 @@ namespace ClassObeliskHost
             bool show = filter == null || t.name.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0;
             if (show)
             {
-                string components = string.Join(", ", t.GetComponents<Component>().Where(c => !(c is Transform)).Select(c => c.GetType().Name));
+                string components = string.Join(", ", t.GetComponents<Component>().Where(c => !(c is Transform)).Select(c => c.GetType().Name +
+                    (SceneDetails.TryGetValue(c.GetType().Name, out Func<Component, string> detail) ? " " + detail(c) : "")));
                 sb.AppendLine(new string(' ', depth * 2) + t.name + " @" + t.position + (t.gameObject.activeSelf ? "" : " (inactive)") +
                               (components.Length > 0 ? " [" + components + "]" : ""));
             }

@@ -66,6 +66,10 @@ namespace UnityEngine
             foreach (Component c in m_components.ToArray())
                 if (c is MonoBehaviour mb && Alive(mb) && mb.m_go == this && activeInHierarchy)
                     mb.WakeAndEnable();
+            // A particle system set to play on awake starts as its object comes alive.
+            foreach (Component c in m_components.ToArray())
+                if (c is ParticleSystem ps && !ps.isPlaying && ps.main.playOnAwake && activeInHierarchy)
+                    ps.Play(false);
             foreach (Transform child in m_transform.m_children.ToArray())
                 child.m_go.Activate();
         }

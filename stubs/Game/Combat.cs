@@ -235,10 +235,10 @@ public partial class Attack
             Vector3 point = target.GetCenterPoint() - to.normalized * target.GetRadius();
             AddHitPoint(hits, target.gameObject, target.GetCollider(), point, distance, false);
         }
-        // Trees, logs, rocks and pieces in reach are struck too.
+        // Trees, logs, rocks, pieces and loose bodies in reach are struck too (only what can take damage is damaged).
         foreach (Collider collider in Physics.OverlapSphere(origin, m_attackRange))
         {
-            if (collider.GetComponentInParent<Character>() != null || collider.GetComponentInParent<IDestructible>() == null) continue;
+            if (collider.isTrigger || collider.GetComponentInParent<Character>() != null) continue;
             Vector3 point = collider.ClosestPoint(origin);
             if (Vector3.Angle(forward, point - origin) > m_attackAngle / 2f) continue;
             AddHitPoint(hits, collider.GetComponentInParent<IDestructible>() is Component part ? part.gameObject : collider.gameObject, collider, point, Vector3.Distance(point, origin), false);

@@ -110,13 +110,18 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public ItemData m_itemData = new ItemData();
     public bool m_autoPickup = true;
     [NonSerialized] private ZNetView m_nview;
+    // The drops lying in the world, for the players' auto-pickup.
+    internal static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
 
     protected virtual void Awake()
     {
+        s_instances.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_itemData.m_dropPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
         if (m_nview != null && m_nview.IsValid()) Load();
     }
+
+    protected virtual void OnDestroy() => s_instances.Remove(this);
 
     public string GetHoverText() => m_itemData.m_shared.m_name + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "");
     public string GetHoverName() => m_itemData.m_shared.m_name;

@@ -1,4 +1,4 @@
-// Stand-in for the game's Humanoid (inventory, equipped items, attacks) and Player (local player, id and name, stamina/eitr, messages, controls, save/load).
+// Stand-in for the game's Humanoid (inventory, equipped items, attacks) and Player (local player, id and name, stamina/eitr, messages, controls, auto-pickup, save/load).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -284,6 +284,20 @@ public partial class Player : Humanoid
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
         if (m_currentAttack != null && !m_currentAttack.IsRunning()) m_currentAttack = null;
+        AutoPickup();
+    }
+
+    public float m_autoPickupRange = 2f;
+
+    /// <summary>Drops that may be picked up by walking over them go into the inventory once they lie within reach of the player's middle.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void AutoPickup()
+    {
+        if (IsDead()) return;
+        Vector3 centre = transform.position + Vector3.up;
+        foreach (ItemDrop item in ItemDrop.s_instances.ToArray())
+            if (item != null && item.m_autoPickup && Vector3.Distance(item.transform.position, centre) < m_autoPickupRange)
+                item.Pickup(this);
     }
 
     protected override void FixedUpdate()
