@@ -33,6 +33,23 @@ namespace ClassObeliskHost
         private static string FxNum(float v) => v.ToString("0.##", CultureInfo.InvariantCulture);
         private static string FxVec(Vector3 v) => "(" + FxNum(v.x) + ", " + FxNum(v.y) + ", " + FxNum(v.z) + ")";
 
+        /// <summary>The player faces the target from 8 m, or with no target looks at the ground 6 m ahead; returns the point aimed at.</summary>
+        private static Vector3 AimFrom8m(Player player, Character target)
+        {
+            Vector3 aim = player.transform.position + player.transform.forward * 6f;
+            if (target != null)
+            {
+                Vector3 away = player.transform.position - target.transform.position;
+                away.y = 0f;
+                if (away.sqrMagnitude < 0.01f) away = Vector3.back;
+                player.transform.position = target.transform.position + away.normalized * 8f;
+                player.transform.rotation = Quaternion.LookRotation(-away.normalized);
+                aim = target.GetCenterPoint();
+            }
+            player.SetLookDir(aim - player.GetEyePoint());
+            return aim;
+        }
+
         /// <summary>
         /// shoot TARGET|ground, cast TARGET|ground [health COST]: the player stands 8 m from the target
         /// (or looks at the ground 6 m ahead) and attacks with the equipped bow, crossbow or staff;
@@ -50,18 +67,7 @@ namespace ClassObeliskHost
             float cost = args.Length > 2 && args[1].Equals("health", StringComparison.OrdinalIgnoreCase)
                 ? float.Parse(args[2], CultureInfo.InvariantCulture) : 0f;
 
-            Vector3 aim;
-            if (ground) aim = player.transform.position + player.transform.forward * 6f;
-            else
-            {
-                Vector3 away = player.transform.position - target.transform.position;
-                away.y = 0f;
-                if (away.sqrMagnitude < 0.01f) away = Vector3.back;
-                player.transform.position = target.transform.position + away.normalized * 8f;
-                player.transform.rotation = Quaternion.LookRotation(-away.normalized);
-                aim = target.GetCenterPoint();
-            }
-            player.SetLookDir(aim - player.GetEyePoint());
+            Vector3 aim = AimFrom8m(player, target);
             for (int i = 0; i < 3000 && (player.InAttack() || !player.IsWeaponLoaded() || !player.HaveStamina(attack.m_attackStamina) ||
                                          attack.m_attackEitr > 0f && !player.HaveEitr(attack.m_attackEitr)); i++)
                 EngineLoop.Step(FrameSeconds);

@@ -39,17 +39,7 @@ namespace ClassObeliskHost
             bool ground = args.Length == 0 || args[0].Equals("ground", StringComparison.OrdinalIgnoreCase);
             Character target = ground ? null : Find(args[0]);
             if (!ground && (target == null || target.IsDead())) return "nothing alive named " + args[0];
-            Vector3 aim = player.transform.position + player.transform.forward * 6f;
-            if (!ground)
-            {
-                Vector3 away = player.transform.position - target.transform.position;
-                away.y = 0f;
-                if (away.sqrMagnitude < 0.01f) away = Vector3.back;
-                player.transform.position = target.transform.position + away.normalized * 8f;
-                player.transform.rotation = Quaternion.LookRotation(-away.normalized);
-                aim = target.GetCenterPoint();
-            }
-            player.SetLookDir(aim - player.GetEyePoint());
+            Vector3 aim = AimFrom8m(player, target);
             for (int i = 0; i < 3000 && (player.InAttack() || !player.HaveStamina(attack.m_attackStamina)); i++) EngineLoop.Step(FrameSeconds);
             var before = FxEverything();
             if (!player.StartAttack(target, true)) return "the throw with " + weapon.m_dropPrefab?.name + " did not start";
