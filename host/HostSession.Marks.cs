@@ -27,6 +27,39 @@ namespace ClassObeliskHost
             };
             _verbs["put"] = Put;
             _verbs["marks"] = Marks;
+            _verbs["restart"] = Restart;
+        }
+
+        /// <summary>
+        /// restart: the world's drops go as a session end takes them (their ZDOs stored, as a world save keeps them)
+        /// and come back from those ZDOs as loading the world brings them; says whether each was dressed again.
+        /// </summary>
+        private string Restart(string[] args)
+        {
+            var stored = new System.Collections.Generic.List<ZDO>();
+            foreach (ItemDrop drop in Object.FindObjectsOfType<ItemDrop>().Where(d => d.gameObject.activeInHierarchy))
+            {
+                ZDO zdo = drop.GetComponent<ZNetView>()?.GetZDO();
+                ZNetScene.instance.Unload(drop.gameObject);
+                if (zdo != null && zdo.Persistent) stored.Add(zdo);
+            }
+            EngineLoop.Step(FrameSeconds);
+            var sb = new StringBuilder("the drops went with the session: " + stored.Count);
+            foreach (ZDO zdo in stored)
+            {
+                GameObject go = ZNetScene.instance.CreateObject(zdo);
+                if (go == null)
+                {
+                    sb.Append("\nno prefab for a stored drop (" + zdo.GetPrefab() + ")");
+                    continue;
+                }
+                bool dressed = go.GetComponents<MonoBehaviour>().Any(c => c.GetType().Name == "ThrownItem");
+                Rigidbody rb = go.GetComponent<Rigidbody>();
+                sb.Append("\nre-created " + go.name + " @" + FxVec(go.transform.position) + (dressed ? " dressed" : " plain") +
+                          (zdo.GetInt("vwc_stand") != 0 ? " standing" : " lying") + (rb != null && rb.isKinematic ? " kinematic" : "") +
+                          (go.GetComponentsInChildren<Transform>().Any(t => t.name.Contains("thrown_glow")) ? " glowing" : ""));
+            }
+            return sb.ToString();
         }
 
         /// <summary>throw TARGET|ground: the player faces the target from 8 m (or the ground ahead) and throws the equipped weapon.</summary>

@@ -75,6 +75,15 @@ namespace ClassObeliskTests
         }
 
         [Fact]
+        public void AThrownSpearStandingInTheGroundIsDressedAgainAfterARestart()
+        {
+            Fresh(3600f);
+            Do("equip SpearBronze", "throw ground");
+            Assert.Matches(@"re-created SpearBronze\(Clone\) @\(0, [\d.]+, 36[\d.]+\) dressed standing kinematic glowing", Do("restart"));
+            Assert.Matches(@"thrown SpearBronze\(Clone\) @\(0, [\d.]+, 36[\d.]+\) standing thrower 1001 glowing", Do("tick 60", "marks"));
+        }
+
+        [Fact]
         public void AnArrowStandsInSoftGroundAndOffStoneBouncesOrBreaks()
         {
             Fresh(2400f);

@@ -217,6 +217,8 @@ public partial class ZRoutedRpc
 public partial class ZNetView : MonoBehaviour
 {
     public static bool m_forceDisableInit;
+    /// <summary>The stored ZDO the next ZNetView wakes with (set by ZNetScene.CreateObject around its Instantiate).</summary>
+    internal static ZDO m_initZDO;
 
     public bool m_persistent = true;
     [NonSerialized] private ZDO m_zdo;
@@ -226,8 +228,17 @@ public partial class ZNetView : MonoBehaviour
     protected virtual void Awake()
     {
         if (m_forceDisableInit || ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
-        m_zdo.Persistent = m_persistent;
+        if (m_initZDO != null)
+        {
+            m_zdo = m_initZDO;
+            m_initZDO = null;
+        }
+        else
+        {
+            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+            m_zdo.SetRotation(transform.rotation);
+            m_zdo.Persistent = m_persistent;
+        }
         if (ZNetScene.instance != null) ZNetScene.instance.AddInstance(m_zdo, this);
     }
 
@@ -311,6 +322,35 @@ public partial class ZNetScene : MonoBehaviour
     /// <summary>Spawns a prefab; its ZNetView gets a new ZDO in Awake.</summary>
     public GameObject Spawn(GameObject prefab, Vector3 position, Quaternion rotation) =>
         UnityEngine.Object.Instantiate(prefab, position, rotation);
+
+    /// <summary>Creates the object of a stored ZDO, as loading the world does: its prefab at the ZDO's position and rotation, its ZNetView waking with that ZDO.</summary>
+    public GameObject CreateObject(ZDO zdo)
+    {
+        GameObject prefab = GetPrefab(zdo.GetPrefab());
+        if (prefab == null) return null;
+        ZNetView.m_initZDO = zdo;
+        try { return UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation()); }
+        finally { ZNetView.m_initZDO = null; }
+    }
+
+    /// <summary>
+    /// Takes an object out of the scene as a session end does: its ZDO stays stored if persistent (as a world save
+    /// keeps it, with the position and rotation the owner kept synced), else it goes with the object.
+    /// </summary>
+    public void Unload(GameObject go)
+    {
+        ZNetView view = go.GetComponent<ZNetView>();
+        ZDO zdo = view != null ? view.GetZDO() : null;
+        if (zdo != null)
+        {
+            zdo.SetPosition(go.transform.position);
+            zdo.SetRotation(go.transform.rotation);
+            m_instances.Remove(zdo);
+            view.ResetZDO();
+            if (!zdo.Persistent && ZDOMan.instance != null) ZDOMan.instance.DestroyZDO(zdo);
+        }
+        UnityEngine.Object.Destroy(go);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Destroy(GameObject go)
