@@ -145,12 +145,11 @@ namespace ValheimClassObelisk
                 Player player = __instance as Player;
                 if (player == null || !HasBulwarkPerk(player, 10))
                     return;
-                ItemDrop.ItemData blocker = player.GetCurrentBlocker();
                 __state = new BlockState
                 {
                     Before = hit.GetTotalDamage(),
                     Drain = player.m_blockStaminaDrain,
-                    Parry = blocker != null && blocker.m_shared.m_timedBlockBonus > 1f && ___m_blockTimer >= 0f && ___m_blockTimer < player.m_perfectBlockInterval,
+                    Parry = PlayPerkPatches.IsParry(player, ___m_blockTimer),
                 };
                 player.m_blockStaminaDrain *= 1f - PerkConfig.Float("SHIELD_WALL_STAMINA_REDUCTION", 0.08f);
             }

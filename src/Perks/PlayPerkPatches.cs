@@ -58,13 +58,17 @@ namespace ValheimClassObelisk
         }
 
         /// <summary>A parry is a block met while the block is still inside the game's timed window.</summary>
+        internal static bool IsParry(Humanoid blocker, float blockTimer)
+        {
+            ItemDrop.ItemData item = blocker.GetCurrentBlocker();
+            return item != null && item.m_shared.m_timedBlockBonus > 1f && blockTimer >= 0f && blockTimer < blocker.m_perfectBlockInterval;
+        }
+
         [HarmonyPatch(typeof(Humanoid), "BlockAttack")]
         [HarmonyPrefix]
         private static void Humanoid_BlockAttack_Prefix(Humanoid __instance, float ___m_blockTimer, out bool __state)
         {
-            ItemDrop.ItemData blocker = __instance.GetCurrentBlocker();
-            __state = blocker != null && blocker.m_shared.m_timedBlockBonus > 1f
-                && ___m_blockTimer >= 0f && ___m_blockTimer < __instance.m_perfectBlockInterval;
+            __state = IsParry(__instance, ___m_blockTimer);
         }
 
         [HarmonyPatch(typeof(Humanoid), "BlockAttack")]
