@@ -102,6 +102,10 @@ namespace ClassObeliskTests
             Assert.Contains("animation speed 1.2", Do("spawn Troll asB", "tick 2", "attack asB"));
             Assert.Contains("Venom (1 stacks)", Do("hud asB"));
             Near(20f * 1.07f * 1.15f, Dealt(Do("attack asB"))[0]);
+            Do("cmd stars DebugGrantCycles Assassin 1", "cmd stars DebugSetRank Assassin Assassin|40 2", "attack asB", "tick 300");
+            // Venom Coating: each hit poisons for its own damage times its stacks (1, 1, then 2).
+            float hit = 20f * 1.07f, twist = hit * 1.15f;
+            Near(600f - (hit + 2f * twist) - (hit + twist + 2f * twist), float.Parse(Regex.Match(Do("stats asB"), @"health ([\d.]+)/").Groups[1].Value, CultureInfo.InvariantCulture));
             Assert.Contains("crouch speed 2.6", Do("crouch on", "crouch off"));
             Assert.Contains("stamina 100 -> 91.5", Do("tick 200", "sneak 2")); // Silent Hands: 2 s of sneaking at 5 x 0.85 a second
         }

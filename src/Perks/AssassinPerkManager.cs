@@ -85,7 +85,10 @@ public static class AssassinPerkManager
         SE_Stats venom = PerkStatus.Seat(target, VenomEffect, Loc.F("Venom ({0} stacks)", stacks), VenomSeconds);
         if (venom != null)
             venom.m_tooltip = Loc.F("Taking poison damage over time. {0}/{1} stacks", stacks, cap);
+        // No setting names the venom's amount: one stack poisons for the knife hit's own damage, through the game's poison.
+        hit.m_damage.m_poison += stacks * hit.GetTotalDamage();
         AssassinFx.VenomHit(hit.m_point, hit.m_dir);
+        StatusVisuals.Venom(target, VenomSeconds, stacks, VenomEffect.GetStableHashCode());
     }
 
     /// <summary>Silent Hands' crouch speed, or the game's own without the perk.</summary>
