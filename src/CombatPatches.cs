@@ -56,7 +56,8 @@ using Jotunn.Configs;
         {
             try
             {
-                if (hit.m_skill == Skills.SkillType.None)
+                // The Cold Snap splash is a share of a hit that already had the class bonus.
+                if (hit.m_skill == Skills.SkillType.None || ValheimClassObelisk.ColdSnapPerk.IsSplash(hit))
                 {
                     return;
                 }

@@ -82,6 +82,7 @@ namespace ClassObeliskTests
             Do("equip Club", "spawn Troll cr1", "behind cr1 Troll cr2", "cmd perkfx ColdSnapPerk.DebugLogging true");
             string hit = Do("hit cr1");
             Assert.Contains("[ColdSnap] light splash 10% = 5.9 to 1 target(s)", hit);
+            Assert.Contains("health 594.1/600", Do("stats cr2"));               // the plain share, as frost that costs health
             Assert.Contains("stacks=1", Do("cmd perkfx ColdSteelFreeze.DebugState"));
             Do("cmd perkfx ColdSnapPerk.DebugLogging false", "spawn Boar cr3", "hit cr3");
             Assert.Contains("SE_Earthshaker", Do("stats"));                  // the boar staggered under the blow

@@ -245,12 +245,12 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
 
     public virtual float GetEquipmentMovementModifier() => 0f;
 
-    /// <summary>Health falls by the hit's direct damage (burning, spirit, poison and frost are applied as status effects).</summary>
+    /// <summary>Health falls by the hit's direct damage, frost included (burning, spirit and poison are applied as status effects; frost also slows).</summary>
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
         if (IsDead()) return;
         HitData.DamageTypes d = hit.m_damage;
-        float damage = d.m_damage + d.m_blunt + d.m_slash + d.m_pierce + d.m_chop + d.m_pickaxe + d.m_lightning;
+        float damage = d.m_damage + d.m_blunt + d.m_slash + d.m_pierce + d.m_chop + d.m_pickaxe + d.m_lightning + d.m_frost;
         if (triggerEffects && damage > 0f) m_hitEffects.Create(hit.m_point, Quaternion.identity, transform);
         if (damage <= 0f) return;
         SetHealth(GetHealth() - damage);
