@@ -34,6 +34,8 @@ namespace ClassObeliskHost
             Shared("AtgeirBronze").m_movementModifier = -0.05f;
             Weapon(db, scene, "THSwordKrom", "$item_thswordkrom", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Swords,
                 new HitData.DamageTypes { m_slash = 100f }, Melee(20f, 2f), Melee(30f, 2f, 1.5f)).GetComponent<ItemDrop>().m_itemData.m_shared.m_movementModifier = -0.05f;
+            Shared("AtgeirBronze").m_animationState = ItemDrop.ItemData.AnimationState.Atgeir;
+            Shared("THSwordKrom").m_animationState = ItemDrop.ItemData.AnimationState.Greatsword;
         }
 
         /// <summary>The player's visual: an animator with the spine chain and the animation events component.</summary>

@@ -30,10 +30,12 @@ namespace ClassObeliskHost
                 Melee(20f, 2f), Melee(30f, 2f, 1.5f));
             sledge.GetComponent<ItemDrop>().m_itemData.m_shared.m_movementModifier = -0.05f;
             sledge.GetComponent<ItemDrop>().m_itemData.m_shared.m_weight = 20f;
+            sledge.GetComponent<ItemDrop>().m_itemData.m_shared.m_animationState = ItemDrop.ItemData.AnimationState.TwoHandedClub;
             GameObject battleaxe = Weapon(db, scene, "Battleaxe", "$item_battleaxe", twoHand, Skills.SkillType.Axes,
                 new HitData.DamageTypes { m_slash = 60f, m_chop = 40f }, Melee(18f, 2f), Melee(28f, 2f, 1.5f));
             battleaxe.GetComponent<ItemDrop>().m_itemData.m_shared.m_movementModifier = -0.05f;
             battleaxe.GetComponent<ItemDrop>().m_itemData.m_shared.m_weight = 15f;
+            battleaxe.GetComponent<ItemDrop>().m_itemData.m_shared.m_animationState = ItemDrop.ItemData.AnimationState.TwoHandedAxe;
             GameObject shield = Item("ShieldBanded", "$item_shield_banded", 1, 10f);
             ItemDrop.ItemData.SharedData guard = shield.GetComponent<ItemDrop>().m_itemData.m_shared;
             guard.m_itemType = ItemDrop.ItemData.ItemType.Shield;

@@ -138,6 +138,8 @@ namespace ClassObeliskTests
             Assert.InRange(start - later, bled - 0.05f, bled + 0.05f);
             Do("spawn Troll hm2", "hit hm2");
             Assert.DoesNotContain("SE_Hemorrhage", Do("stats hm2"));         // bloodless foes do not bleed
+            Do("equip CrossbowArbalest", "equip BoltBone", "spawn Lox hm3", "attack hm3 from 10");
+            Assert.Contains("Bleeding: 5 slash damage over 5s", Do("stats hm3")); // a bolt adds 1 stack: 1% of 92 for 5 s
         }
 
         [Fact]

@@ -55,8 +55,8 @@ public static class ExecutionerPerkManager
 
     /// <summary>
     /// A slashing or piercing hit opens bleeding wounds on a creature that bleeds: stacks (3 from a
-    /// two-handed weapon, else 1) up to the cap, all refreshed; each stack bleeds a share of this
-    /// hit every second.
+    /// slashing hit of a slow two-handed weapon, else 1) up to the cap, all refreshed; each stack
+    /// bleeds a share of this hit every second.
     /// </summary>
     public static void AddHemorrhage(Player player, Character target, HitData hit, bool twoHanded)
     {
@@ -75,6 +75,15 @@ public static class ExecutionerPerkManager
         // The icon first: the bleed look watches the target's status.
         ExecutionerBuffVisibility.ShowBleeding(target, bleed.PerSecond * seconds, seconds);
         ExecutionerFx.Hemorrhage(target, hit.m_point, bleed.Stacks, seconds, twoHanded, cut > 0f ? hit.m_damage.m_pierce / cut : 0f, hit.m_dir);
+    }
+
+    // A slow two-handed melee weapon, by the animation the item is wielded with: bows, crossbows,
+    // dual axes, dual knives and claws are none.
+    private static bool IsSlowTwoHander(ItemDrop.ItemData weapon)
+    {
+        ItemDrop.ItemData.AnimationState state = weapon != null ? weapon.m_shared.m_animationState : ItemDrop.ItemData.AnimationState.Unarmed;
+        return state == ItemDrop.ItemData.AnimationState.TwoHandedAxe || state == ItemDrop.ItemData.AnimationState.Greatsword
+            || state == ItemDrop.ItemData.AnimationState.TwoHandedClub || state == ItemDrop.ItemData.AnimationState.Atgeir;
     }
 
     public static bool IsBleedTick(HitData hit)
@@ -113,7 +122,7 @@ public static class ExecutionerPerkManager
             if (hit.m_skill == Skills.SkillType.Axes && HasExecutionerPerk(player, 30))
                 AddRendingStacks(player, SecondaryAttack.Was(player) ? 2 : 1, hit.m_point);
             if (hit.m_damage.m_slash + hit.m_damage.m_pierce > 0f && HasExecutionerPerk(player, 40))
-                AddHemorrhage(player, __instance, hit, ClassCombatManager.IsTwoHandedWeapon(ClassCombatManager.GetHitWeapon(player, hit)));
+                AddHemorrhage(player, __instance, hit, hit.m_damage.m_slash > 0f && IsSlowTwoHander(ClassCombatManager.GetHitWeapon(player, hit)));
         }
     }
 

@@ -31,6 +31,16 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             TwoHandedWeaponLeft,
         }
 
+        /// <summary>The animation set an item is wielded with: it tells weapons of one type and skill apart.</summary>
+        public enum AnimationState
+        {
+            Unarmed,
+            TwoHandedClub,
+            Atgeir,
+            TwoHandedAxe,
+            Greatsword,
+        }
+
         [Serializable]
         public partial class SharedData
         {
@@ -38,6 +48,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public string m_description = "";
             public ItemType m_itemType = ItemType.Misc;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
+            public AnimationState m_animationState;
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
             public float m_weight = 1f;
