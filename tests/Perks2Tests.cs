@@ -223,6 +223,9 @@ namespace ClassObeliskTests
             Assert.Contains("Fire Affinity", stats);
             WizardPerkManager.ApplyFrostArmor(player: Player.m_localPlayer);
             Assert.Contains("armor 10", Do("stats"));                        // Frost Armor: 8 x 1.25
+            Do("spawn Troll wz2", "behind wz2 Troll wz3", "walk wz2", "cmd classfx ClassFxDebug.RealAura immolation", "tick 1100");
+            Assert.Contains("health 279/600", Do("stats wz3"));              // Immolation: 20 pulses of 15 x 1.07, then it ends
+            Assert.DoesNotContain("SE_ImmolationAura", Do("stats"));
         }
 
         [Theory]

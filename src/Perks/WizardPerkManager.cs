@@ -173,8 +173,15 @@ namespace ValheimClassObelisk
     internal sealed class ArchmageAuraTicker : MonoBehaviour
     {
         private const float Interval = 1f;
+        // The aura's own hit while it resolves: it counts toward no affinity.
+        private static HitData _burning;
         private Player _player;
         private float _next;
+
+        internal static bool IsAuraHit(HitData hit)
+        {
+            return hit != null && ReferenceEquals(_burning, hit);
+        }
 
         internal static void For(Player player)
         {
@@ -217,7 +224,9 @@ namespace ValheimClassObelisk
                 hit.m_point = target.transform.position;
                 hit.m_dir = (target.transform.position - centre).normalized;
                 hit.m_skill = Skills.SkillType.ElementalMagic;
+                _burning = hit;
                 target.Damage(hit);
+                _burning = null;
                 WizardFx.Burn(target);
             }
             WizardFx.ImmolationPulse(_player, radius);

@@ -29,8 +29,8 @@ public static class WizardPerkPatches
                 {
                     WizardPerkManager.TriggerArcaneSurge(player);
                 }
-                // Only hits tied to a skill or carrying poison damage build toward the perk.
-                if (WizardPerkManager.HasWizardPerk(player, 50) && (hit.m_skill != Skills.SkillType.None || hit.m_damage.m_poison > 0f))
+                // Only hits tied to a skill or carrying poison damage build toward the perk; the aura's own do not.
+                if (WizardPerkManager.HasWizardPerk(player, 50) && (hit.m_skill != Skills.SkillType.None || hit.m_damage.m_poison > 0f) && !ArchmageAuraTicker.IsAuraHit(hit))
                 {
                     WizardPerkManager.AccumulateArchmageDamage(player, hit);
                 }
