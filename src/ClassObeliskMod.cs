@@ -27,6 +27,7 @@ public class ClassObeliskMod : BaseUnityPlugin
     private const string ObeliskBasePrefab = "stone_wall_2x1";
 
     public static ConfigEntry<int> MaxActiveClasses;
+    public static ConfigEntry<string> CreatureXPTable;
 
     // Read by reflection under this name (ClassStarManager.SyncWithServer).
     private static ConfigSync ClassSync;
@@ -50,6 +51,9 @@ public class ClassObeliskMod : BaseUnityPlugin
             new ConfigDescription("How many classes a player can have active at once, once the second class is unlocked.",
                 new AcceptableValueRange<int>(1, 10)));
         ClassSync.AddConfigEntry(MaxActiveClasses);
+        CreatureXPTable = Config.Bind("00 - General", "Creature XP Table", "",
+            "Kill XP of creature prefabs, as Prefab:XP entries separated by commas (e.g. Boar:10,Troll:600). A creature not listed gives XP from its health.");
+        ClassSync.AddConfigEntry(CreatureXPTable);
         ResetRange.ResetOutOfRange(Config, raw);
 
         ClassStarManager.Initialize();

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 /// <summary>
 /// The class XP curve and the kill values.
@@ -29,11 +30,22 @@ public static class XPConfigManager
     }
 
     /// <summary>
-    /// Kill XP of a creature prefab from the creature XP table. No table is configured, so every
-    /// creature is unknown and the caller falls back to its health-based XP.
+    /// Kill XP of a creature prefab from the creature XP table (the Creature XP Table setting,
+    /// "Prefab:XP" entries separated by commas). A prefab not listed is unknown, and the caller
+    /// falls back to its health-based XP.
     /// </summary>
     public static float GetBaseXPForCreature(string prefab, out bool known)
     {
+        foreach (string entry in (ClassObeliskMod.CreatureXPTable?.Value ?? string.Empty).Split(','))
+        {
+            string[] parts = entry.Split(':');
+            if (parts.Length == 2 && parts[0].Trim() == prefab
+                && float.TryParse(parts[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float xp))
+            {
+                known = true;
+                return xp;
+            }
+        }
         known = false;
         return 0f;
     }

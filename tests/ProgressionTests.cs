@@ -38,8 +38,12 @@ namespace ClassObeliskTests
             Assert.DoesNotContain("Crusher: +", Do("kill x5d"));
             Assert.Contains("Crusher: +600 XP", Do("respawn"));
 
-            Do("class none", "class Warlock", "equip StaffSkeleton", "spawn Boar x5b", "hit x5b");
-            Assert.Contains("Warlock: +10 XP", Do("kill x5b Skeleton_Friendly"));
+            // A creature in the XP table pays its listed XP times the star multiplier, with no warning.
+            Do("class none", "class Warlock", "equip StaffSkeleton", "config Creature XP Table Boar:7", "spawn Boar x5b 2", "hit x5b");
+            string listed = Do("kill x5b Skeleton_Friendly");
+            ClassObeliskMod.CreatureXPTable.Value = "";
+            Assert.Contains("Warlock: +21 XP", listed);
+            Assert.DoesNotContain("creature XP table", listed);
         }
 
         [Fact]
