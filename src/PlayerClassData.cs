@@ -202,7 +202,9 @@ public class PlayerClassData
         Flatten(classLevels, _levelKeys = new List<string>(), _levelValues = new List<int>());
         Flatten(classXP, _xpKeys = new List<string>(), _xpValues = new List<float>());
         Flatten(starRanks, _starKeys = new List<string>(), _starRanks = new List<int>());
-        Flatten(starCycles, _cycleKeys = new List<string>(), _cycleCounts = new List<int>());
+        // Every class with cycles or XP toward its next cycle, so a first cycle's XP is kept too.
+        _cycleKeys = starCycles.Keys.Union(cycleXP.Keys).ToList();
+        _cycleCounts = _cycleKeys.Select(key => starCycles.TryGetValue(key, out int cycles) ? cycles : 0).ToList();
         _cycleXP = _cycleKeys.Select(key => cycleXP.TryGetValue(key, out float xp) ? xp : 0f).ToList();
     }
 

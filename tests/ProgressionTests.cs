@@ -56,6 +56,10 @@ namespace ClassObeliskTests
             string early = HostFixture.RunProcess(root, "", "load early");
             Assert.Contains("restored it from the backup", early);
             Assert.Contains("active class Archer level 4 xp 600", early);
+
+            // XP past the level-50 bar toward a first star cycle comes back too.
+            HostFixture.RunProcess(root, "", "load", "config Creature XP Table Fader:172500,Boar:72500", "equip Bow", "spawn Fader f", "hit f", "kill f", "save");
+            Assert.Contains("Archer completed cycle 1", HostFixture.RunProcess(root, "", "load", "equip Bow", "spawn Boar b", "hit b", "kill b"));
         }
 
         [Fact]
