@@ -1,4 +1,4 @@
-// The Class Obelisk's use: hover text, and the class panel (hero gallery, class detail with its perks, activate/deactivate, Perk Upgrades).
+// The Class Obelisk's use: hover text, and the class panel (hero gallery with the Active Classes section, class detail with its perks, activate/deactivate, Perk Upgrades).
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
@@ -29,6 +29,7 @@ public class ClassObeliskInteract : MonoBehaviour, Hoverable, Interactable
     private static Text _perks;
     private static Text _status;
     private static Text _toggleLabel;
+    private static Text _section;
 
     public static bool IsOpen => _root != null;
 
@@ -67,6 +68,9 @@ public class ClassObeliskInteract : MonoBehaviour, Hoverable, Interactable
         MakeLabel(panel.transform, Loc.T("Select a Class"), new Vector2(0.5f, 1f), new Vector2(0f, -40f), 26, 500f, 50f);
         ClassHeroArt.CreateGallery(panel.transform, player,
             (cell, className, x, y, width, height) => UiStone.CreateNameplate(cell, className, player, x, y, width), Show);
+        // The Active Classes section sits above the gallery's top left and hides with it.
+        _section = MakeLabel(panel.transform.Find("HeroGallery"), ActiveClasses(PlayerClassManager.GetPlayerData(player)), new Vector2(0.1f, 1f), new Vector2(0f, 65f), 14, 400f, 110f);
+        _section.alignment = TextAnchor.UpperLeft;
 
         Transform detail = ClassHeroArt.CreateDetail(panel.transform);
         _info = MakeLabel(detail, Loc.T("Select a class to view its description..."), new Vector2(0.68f, 0.8f), Vector2.zero, 17, 760f, 120f);
@@ -75,7 +79,7 @@ public class ClassObeliskInteract : MonoBehaviour, Hoverable, Interactable
         _status = MakeLabel(detail, string.Empty, new Vector2(0.68f, 0.2f), Vector2.zero, 16, 760f, 40f);
         _toggleLabel = MakeButton(detail, Loc.T("Activate"), new Vector2(0.5f, 0.1f), new Vector2(-230f, 0f), Toggle);
         MakeButton(detail, Loc.T("Perk Upgrades"), new Vector2(0.5f, 0.1f), Vector2.zero, () => StarPanel.OpenFor(_class));
-        MakeButton(detail, Loc.T("Back"), new Vector2(0.5f, 0.1f), new Vector2(230f, 0f), () => ClassHeroArt.ShowGallery(Player.m_localPlayer));
+        MakeButton(detail, Loc.T("Back"), new Vector2(0.5f, 0.1f), new Vector2(230f, 0f), ShowGallery);
         MakeButton(panel.transform, Loc.T("Close"), new Vector2(0.5f, 0.06f), new Vector2(560f, 0f), Close);
     }
 
@@ -118,6 +122,40 @@ public class ClassObeliskInteract : MonoBehaviour, Hoverable, Interactable
         _toggleLabel.text = Loc.T(active ? "Deactivate" : "Activate");
         _perks.text = PerkDescriptionBuilder.Build(_class, PerksOf(_class), data != null ? data.GetClassLevel(_class) : 0);
         ClassHeroArt.Refresh(player);
+    }
+
+    // Back to the gallery, its Active Classes section brought up to date.
+    private static void ShowGallery()
+    {
+        ClassHeroArt.ShowGallery(Player.m_localPlayer);
+        _section.text = ActiveClasses(PlayerClassManager.GetPlayerData(Player.m_localPlayer));
+    }
+
+    // The header, each active class's level and XP toward the next one, and a free class slot.
+    private static string ActiveClasses(PlayerClassData data)
+    {
+        var lines = new List<string> { Loc.T("Active Classes") };
+        List<string> active = data != null ? data.activeClasses : new List<string>();
+        if (active.Count == 0)
+            lines.Add(Loc.T("No active class selected. Visit a Class Obelisk to choose one."));
+        foreach (string cls in active)
+        {
+            int level = data.GetClassLevel(cls);
+            lines.Add(Loc.F("<color=yellow>{0} — Level {1}</color>", Loc.T(cls), level));
+            if (level >= XPConfigManager.GetMaxLevel())
+            {
+                lines.Add(Loc.T("<color=#00FFFF>Max Level Reached</color>"));
+                continue;
+            }
+            var (progress, next) = XPCurveHelper.GetXPProgress(data.GetClassXP(cls), level);
+            lines.Add(Loc.F("<color=#00FFFF>XP: {0} / {1} ({2}%) to next level</color>", progress.ToString("F0"), next.ToString("F0"), (progress / next * 100f).ToString("F0")));
+        }
+        int max = data != null ? data.GetMaxActiveClasses() : 1;
+        if (active.Count > 0 && active.Count < max && data.CanSelectSecondClass())
+            lines.Add(Loc.T(max == 2
+                ? "<color=#FFD700><b>★ A second class slot is available — visit a Class Obelisk to activate one! ★</b></color>"
+                : "<color=#FFD700><b>★ A class slot is available — visit a Class Obelisk to activate another class! ★</b></color>"));
+        return string.Join("\n", lines);
     }
 
     // Activates the shown class, or drops it when it is active.

@@ -80,20 +80,28 @@ namespace ClassObeliskTests
             Assert.Contains("used ClassObelisk", _host.Do("interact ClassObelisk"));
             string gallery = _host.Do("ui");
             Assert.Equal(10, gallery.Split('\n').Count(l => l.Contains("[Hero_")));
+            Assert.Contains("Active Classes\n  No active class selected.", gallery);
 
             _host.Do("click Hero_Sword Master");
             Assert.Contains("• Lv10</color> – ???", _host.Do("ui"));
             _host.Do("click Activate");
             Assert.True(PlayerClassManager.GetPlayerData(Me).IsClassActive("Sword Master"));
+            AwardXp("Sword Master", 150f);
 
             // A second class needs a class at level 50.
             _host.Do("click Back");
+            Assert.Contains("Sword Master — Level 2</color>\n  <color=#00FFFF>XP: 50 / 200 (25%) to next level", _host.Do("ui"));
             _host.Do("click Hero_Archer");
             _host.Do("click Activate");
             Assert.Contains("Reach level 50 to unlock a second active class.", _host.Do("ui"));
             Assert.False(PlayerClassManager.GetPlayerData(Me).IsClassActive("Archer"));
 
             AwardXp("Sword Master", XPConfigManager.GetTotalXPForLevel(50));
+            _host.Do("click Back");
+            string section = _host.Do("ui");
+            Assert.Contains("Level 50</color>\n  <color=#00FFFF>Max Level Reached", section);
+            Assert.Contains("A second class slot is available", section);
+            _host.Do("click Hero_Archer");
             _host.Do("click Activate");
             Assert.True(PlayerClassManager.GetPlayerData(Me).IsClassActive("Archer"));
             _host.Do("click Back");
