@@ -120,7 +120,7 @@ public static class StarPanel
     private static void Reopen(string className, bool done, string message)
     {
         OpenFor(className);
-        Text flash = ClassObeliskInteract.MakeLabel(_panel.transform, message ?? string.Empty, new Vector2(0.5f, 0f), new Vector2(0f, 90f), 17, 900f, 30f);
+        Text flash = ClassObeliskInteract.MakeLabel(_panel.transform, Loc.T(message) ?? string.Empty, new Vector2(0.5f, 0f), new Vector2(0f, 90f), 17, 900f, 30f);
         flash.color = done ? new Color(0.52f, 0.94f, 0.56f, 1f) : new Color(1f, 0.55f, 0.45f, 1f);
         flash.gameObject.AddComponent<StarPanelFlash>();
     }
