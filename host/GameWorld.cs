@@ -82,12 +82,12 @@ namespace ClassObeliskHost
             return go;
         }
 
-        /// <summary>A world in single-player: this machine is the server.</summary>
-        public static void StartServer()
+        /// <summary>A world in single-player: this machine is the server (or, with <paramref name="server"/> false, a client).</summary>
+        public static void StartServer(bool server = true)
         {
             var net = new GameObject("_ZNet");
             net.SetActive(false);
-            net.AddComponent<ZNet>().m_isServer = true;
+            net.AddComponent<ZNet>().m_isServer = server;
             net.SetActive(true);
         }
 

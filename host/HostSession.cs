@@ -72,8 +72,9 @@ namespace ClassObeliskHost
             finally { System.Console.SetOut(before); }
         }
 
-        /// <summary>With <paramref name="withCompat"/>, the two other plug-ins the class plug-in looks for load beside it.</summary>
-        public void Boot(string root, bool withCompat = false)
+        /// <summary>With <paramref name="withCompat"/>, the two other plug-ins the class plug-in looks for load beside it; with
+        /// <paramref name="server"/>, this game is a client of a server peer of that name.</summary>
+        public void Boot(string root, bool withCompat = false, string server = null)
         {
             Capture(() =>
             {
@@ -90,8 +91,9 @@ namespace ClassObeliskHost
                 GameWorld.CreateDatabases();
                 PrefabManager.RaiseVanillaPrefabsAvailable();
 
-                // A world in single-player: this machine is the server.
-                GameWorld.StartServer();
+                // A world in single-player: this machine is the server; or a client of the server peer.
+                GameWorld.StartServer(server == null);
+                if (server != null) ZNet.instance.AddPeer(_peers[server] = new ZNetPeer { m_uid = 90000, m_playerName = server, m_server = true });
                 EngineLoop.Step(FrameSeconds);
                 LocalPlayer = GameWorld.SpawnLocalPlayer("Host");
                 if (withCompat) GivePlayerRig(LocalPlayer);

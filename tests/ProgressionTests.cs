@@ -71,6 +71,14 @@ namespace ClassObeliskTests
             string refused = Do("peer rpc Ed2 CO_SyncPerkConfig \"L50 Rage Duration=99\"");
             Assert.Contains("delivered", refused);
             Assert.DoesNotContain("Server controls perk balance", refused);
+
+            // The client half: this game a client of the server peer Srv.
+            string client = HostFixture.RunProcess(Path.Combine(_host.Root, "j2"), "--client Srv", "peer join Ed3",
+                "peer rpc Ed3 CO_SyncPerkConfig \"L50 Rage Duration=99\"", "peer rpc Srv CO_SyncPerkConfig \"L50 Rage Duration=99\"");
+            Assert.Contains("Requested perk settings from the host", client);
+            int plain = client.IndexOf("CO_SyncPerkConfig from Ed3 delivered");
+            Assert.DoesNotContain("Server controls perk balance", client.Substring(0, plain));
+            Assert.Contains("Server controls perk balance: applied 1 value(s)", client.Substring(plain));
         }
 
         [Fact]
