@@ -179,7 +179,8 @@ namespace ClassObeliskHost
             player.Save(pkg);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllBytes(file, pkg.GetArray());
-            string backup = Path.Combine(Paths.ConfigPath, "ValheimWeaponClasses", "classes-" + player.GetPlayerID() + ".json");
+            string backup = (string)typeof(ClassObeliskMod).Assembly.GetType("ValheimClassObelisk.ClassDataBackup").GetMethod("PathFor", Inside)
+                .Invoke(null, new object[] { player.GetPlayerID() });
             return "saved " + player.GetPlayerName() + " to " + file + " (" + pkg.GetArray().Length + " bytes); class backup " +
                    (File.Exists(backup) ? backup + ": " + File.ReadAllText(backup) : "none");
         }
