@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using UnityEngine;
 
@@ -15,6 +16,8 @@ namespace ClassObeliskHost
     {
         private const string FxRpc = "VWC_ClassFx";
         private static readonly Type FxIds = typeof(ClassObeliskMod).Assembly.GetType("ValheimClassObelisk.Fx.FxId");
+        /// <summary>The plug-in's effect message: its fields in the order FxNet sends and reads them (the id a byte, the list a count and its ids).</summary>
+        private static readonly FieldInfo[] FxFieldOrder = FxIds.Assembly.GetType("ValheimClassObelisk.Fx.FxMsg").GetFields();
 
         partial void AddEffectsVerbs()
         {
@@ -161,19 +164,21 @@ namespace ClassObeliskHost
                 return c != null ? c.GetZDOID() : ZDOID.None;
             }
             var pkg = new ZPackage();
-            pkg.Write(Convert.ToByte(Enum.Parse(FxIds, args[2], true)));
-            pkg.Write(Vec("A", sender.transform.position + Vector3.up));
-            pkg.Write(Vec("B", Vector3.zero));
-            pkg.Write(Id("Z1", sender));
-            pkg.Write(Id("Z2", null));
-            pkg.Write(float.Parse(Get("F1", "0"), CultureInfo.InvariantCulture));
-            pkg.Write(float.Parse(Get("F2", "0"), CultureInfo.InvariantCulture));
-            pkg.Write(int.Parse(Get("I1", "0")));
-            pkg.Write(int.Parse(Get("I2", "0")));
-            pkg.Write(Get("Flag", "0") == "1" || Get("Flag", "").Equals("true", StringComparison.OrdinalIgnoreCase));
-            string[] many = Get("Many", "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-            pkg.Write(many.Length);
-            foreach (string who in many) pkg.Write(Find(who)?.GetZDOID() ?? ZDOID.None);
+            foreach (FieldInfo field in FxFieldOrder)
+            {
+                string key = field.Name;
+                if (field.FieldType == FxIds) pkg.Write(Convert.ToByte(Enum.Parse(FxIds, args[2], true)));
+                else if (field.FieldType == typeof(Vector3)) pkg.Write(Vec(key, key == "A" ? sender.transform.position + Vector3.up : Vector3.zero));
+                else if (field.FieldType == typeof(ZDOID)) pkg.Write(Id(key, key == "Z1" ? sender : null));
+                else if (field.FieldType == typeof(bool)) pkg.Write(Get(key, "0") == "1" || Get(key, "").Equals("true", StringComparison.OrdinalIgnoreCase));
+                else if (field.FieldType != typeof(List<ZDOID>)) pkg.WriteObject(Convert.ChangeType(Get(key, "0"), field.FieldType, CultureInfo.InvariantCulture));
+                else
+                {
+                    string[] many = Get(key, "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                    pkg.Write(many.Length);
+                    foreach (string who in many) pkg.Write(Find(who)?.GetZDOID() ?? ZDOID.None);
+                }
+            }
 
             int mark = ZRoutedRpc.instance.m_sent.Count;
             HashSet<GameObject> before = FxEverything();
@@ -187,17 +192,19 @@ namespace ClassObeliskHost
         private string FxFields(ZPackage pkg)
         {
             pkg.SetPos(0);
-            string id = Enum.GetName(FxIds, pkg.ReadByte());
-            Vector3 a = pkg.ReadVector3(), b = pkg.ReadVector3();
-            ZDOID z1 = pkg.ReadZDOID(), z2 = pkg.ReadZDOID();
-            float f1 = pkg.ReadSingle(), f2 = pkg.ReadSingle();
-            int i1 = pkg.ReadInt(), i2 = pkg.ReadInt();
-            bool flag = pkg.ReadBool();
-            int count = pkg.ReadInt();
-            var many = new List<string>();
-            for (int i = 0; i < count; i++) many.Add(FxWho(pkg.ReadZDOID()));
-            return id + " A=" + FxVec(a) + " B=" + FxVec(b) + " Z1=" + FxWho(z1) + " Z2=" + FxWho(z2) + " F1=" + FxNum(f1) + " F2=" + FxNum(f2) +
-                   " I1=" + i1 + " I2=" + i2 + " Flag=" + flag + (count > 0 ? " Many=" + string.Join(",", many) : "");
+            var sb = new StringBuilder();
+            foreach (FieldInfo field in FxFieldOrder)
+            {
+                if (field.FieldType == FxIds) sb.Append(Enum.GetName(FxIds, pkg.ReadByte()));
+                else if (field.FieldType != typeof(List<ZDOID>))
+                {
+                    object v = pkg.ReadObject(field.FieldType);
+                    sb.Append(" " + field.Name + "=" + (v is Vector3 vec ? FxVec(vec) : v is ZDOID id ? FxWho(id) : v is float f ? FxNum(f) : v));
+                }
+                else if (pkg.ReadInt() is int count && count > 0)
+                    sb.Append(" " + field.Name + "=" + string.Join(",", Enumerable.Range(0, count).Select(i => FxWho(pkg.ReadZDOID()))));
+            }
+            return sb.ToString();
         }
 
         private string FxWho(ZDOID id)
