@@ -52,7 +52,7 @@ public class ClassObeliskMod : BaseUnityPlugin
                 new AcceptableValueRange<int>(1, 10)));
         ClassSync.AddConfigEntry(MaxActiveClasses);
         CreatureXPTable = Config.Bind("00 - General", "Creature XP Table", "",
-            "Kill XP of creature prefabs, as Prefab:XP entries separated by commas (e.g. Boar:10,Troll:600). A creature not listed gives XP from its health.");
+            "Kill XP of creature prefabs, as Prefab:XP entries separated by commas. A creature not listed gives XP from its health.");
         ClassSync.AddConfigEntry(CreatureXPTable);
         ResetRange.ResetOutOfRange(Config, raw);
 
