@@ -18,6 +18,8 @@ namespace ClassObeliskTests
             Assert.Contains("[console] Loc.ForceLanguage = null", _host.Do("cmd loc ForceLanguage"));
             Assert.Contains("windstride head latch: not installed", _host.Do("cmd bowtest Describe"));
             Assert.Contains("wrong arguments for ClassStarManager.DebugScaled(String perkId, Single baseValue)", _host.Do("cmd stars DebugScaled x"));
+            Assert.Contains("[console] no axe held", _host.Do("cmd classfx DebugEdge"));
+            Assert.Contains("[console] bits=0", _host.Do("tick 1") + _host.Do("cmd probe DripDebug"));
         }
     }
 }

@@ -7,6 +7,7 @@ using Jotunn.Entities;
 using Jotunn.Managers;
 using ValheimClassObelisk.Compat;
 using ValheimClassObelisk.Fx;
+using ValheimClassObelisk.Marks;
 
 namespace ValheimClassObelisk
 {
@@ -20,8 +21,8 @@ namespace ValheimClassObelisk
     {
         public static void Register()
         {
-            Add("classfx", "class effects: ClassFxDebug, IceShardIcicles",
-                (typeof(ClassFxDebug), "*"), (typeof(IceShardIcicles), "DebugSounds State"));
+            Add("classfx", "class effects: ClassFxDebug, IceShardIcicles, ExecutionerFx.DebugEdge",
+                (typeof(ClassFxDebug), "*"), (typeof(IceShardIcicles), "DebugSounds State"), (typeof(ExecutionerFx), "DebugEdge"));
             Add("stars", "star ranks: ClassStarManager.Debug*", (typeof(ClassStarManager), "Debug*"));
             Add("uistone", "panels and icons: UiStone.Debug*, PerkIcons.DebugAll, ClassObeliskGlow.DebugRunes",
                 (typeof(UiStone), "Debug*"), (typeof(PerkIcons), "DebugAll"), (typeof(ClassObeliskGlow), "DebugRunes"));
@@ -30,11 +31,13 @@ namespace ValheimClassObelisk
                 (typeof(BrawlerBundledFx), "DebugState"), (typeof(ColdSnapPerk), "Debug*"), (typeof(ColdSteelFreeze), "DebugState"),
                 (typeof(ExecutionerBuffVisibility), "DebugState DebugSelfTest"), (typeof(ExecutionerWoodcraft), "Debug"));
             Add("aoe", "area effect previews: AoeVfxPreview", (typeof(AoeVfxPreview), "*"));
-            Add("probe", "what the player holds and bleeds: BloodProbe.Dump, RendererProbe.Held, BloodEdge.DumpHeld",
-                (typeof(BloodProbe), "Dump"), (typeof(RendererProbe), "Held"), (typeof(BloodEdge), "DumpHeld"));
+            Add("probe", "what the player holds and bleeds: BloodProbe.Dump, RendererProbe.Held, BloodEdge.DumpHeld/DripDebug",
+                (typeof(BloodProbe), "Dump"), (typeof(RendererProbe), "Held"), (typeof(BloodEdge), "DumpHeld DripDebug"));
             Add("bowtest", "bow draw and head latch: BowDrawTest.Start, WindstrideHeadLatch.StartRecording/Recorded/Describe",
                 (typeof(BowDrawTest), "Start"), (typeof(WindstrideHeadLatch), "StartRecording Recorded Describe"));
             Add("loc", "translation: Loc.Audit, Loc.ForceLanguage", (typeof(Loc), "Audit ForceLanguage"));
+            Add("marks", "the marks' state: ArrowTip.Describe, ThrownWeapons.Describe, MarksFx.DescribeSparkle",
+                (typeof(ArrowTip), "Describe"), (typeof(ThrownWeapons), "Describe"), (typeof(MarksFx), "DescribeSparkle"));
             Add("guard", "recording guard: RecordingGuard.SetBuildingsSafe", (typeof(RecordingGuard), "SetBuildingsSafe"));
         }
 
