@@ -135,7 +135,12 @@ namespace ClassObeliskHost
         private string Tick(string[] args)
         {
             int frames = args.Length > 0 ? int.Parse(args[0]) : 1;
-            for (int i = 0; i < frames; i++) EngineLoop.Step(FrameSeconds);
+            for (int i = 0; i < frames; i++)
+            {
+                // The game's player controller hands the player its input every frame (no key pressed, crouch held as set).
+                Player.m_localPlayer?.SetControls(Vector3.zero, false, false, false, false, false, false, false, Player.m_localPlayer.IsCrouching(), false, false);
+                EngineLoop.Step(FrameSeconds);
+            }
             return "ticked " + frames + " frame(s); time " + Time.time.ToString("0.00") + " s";
         }
 

@@ -1,3 +1,5 @@
+using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace ClassObeliskTests
@@ -20,6 +22,12 @@ namespace ClassObeliskTests
             Assert.Contains("wrong arguments for ClassStarManager.DebugScaled(String perkId, Single baseValue)", _host.Do("cmd stars DebugScaled x"));
             Assert.Contains("[console] no axe held", _host.Do("cmd classfx DebugEdge"));
             Assert.Contains("[console] bits=0", _host.Do("tick 1") + _host.Do("cmd probe DripDebug"));
+            // The bow test holds the attack through the frames the game runs: one arrow goes.
+            int Arrows() => Regex.Matches(_host.Do("weight"), @"Arrow\w+ x(\d+)").Sum(m => int.Parse(m.Groups[1].Value));
+            _host.Do("equip Bow"); _host.Do("equip ArrowWood");
+            int before = Arrows();
+            _host.Do("cmd bowtest Start 1.2 -1 0"); _host.Do("tick 80");
+            Assert.Equal(before - 1, Arrows());
         }
     }
 }
