@@ -111,7 +111,8 @@ namespace ClassObeliskHost
                 towards = -towards;
             attacker.transform.position = target.transform.position - towards * (target.GetRadius() + 0.5f);
             attacker.transform.rotation = Quaternion.LookRotation(towards);
-            attacker.SetLookDir(target.GetCenterPoint() - attacker.GetEyePoint());
+            // The player's swing is aimed from the body, where its melee attack measures from; a shot or throw, and a creature (as its AI looks), from the eye.
+            attacker.SetLookDir(target.GetCenterPoint() - (attacker is Player && attack.m_attackType != global::Attack.AttackType.Projectile ? attacker.GetCenterPoint() : attacker.GetEyePoint()));
             for (int i = 0; i < 3000 && !(humanoid.IsWeaponLoaded() && humanoid.HaveStamina(attack.m_attackStamina) && (attack.m_attackEitr <= 0f || humanoid.HaveEitr(attack.m_attackEitr))); i++)
                 EngineLoop.Step(FrameSeconds);
 

@@ -40,6 +40,8 @@ namespace ClassObeliskTests
 
             Do("class none", "class Warlock", "equip StaffSkeleton", "spawn Boar x5b", "hit x5b");
             Assert.Contains("Warlock: +10 XP", Do("kill x5b Skeleton_Friendly"));
+            Do("class none", "class Lancer", "equip SpearBronze", "spawn Troll x5s", "hit x5s");
+            Assert.Contains("Lancer: +600 XP", Do("kill x5s")); // a spear's thrust reaches
         }
 
         [Fact]
