@@ -24,8 +24,9 @@ namespace ClassObeliskHost
         }
 
         /// <summary>
-        /// The bones of the player model's upper body, which the bow driver poses. The head bone's
-        /// face runs along its -X, tilted up, so it is turned a quarter about up to face forward.
+        /// The bones of the player model's upper body, which the bow driver poses: the arms and the
+        /// head on the model's own spine. The head bone's face runs along its -X, tilted up, so it is
+        /// turned a quarter about up to face forward.
         /// </summary>
         private static void GivePlayerRig(Player player)
         {
@@ -36,8 +37,7 @@ namespace ClassObeliskHost
                 bone.localPosition = at;
                 return bone;
             }
-            Transform hips = Bone("Hips", Bone("Visual", player.transform, Vector3.zero), new Vector3(0f, 1f, 0f));
-            Transform chest = Bone("Spine2", Bone("Spine1", Bone("Spine", hips, new Vector3(0f, 0.1f, 0f)), new Vector3(0f, 0.15f, 0f)), new Vector3(0f, 0.15f, 0f));
+            Transform chest = player.transform.Find("Visual/Hips/Spine/Spine1/Spine2");
             foreach (string side in new[] { "Left", "Right" })
             {
                 float x = side == "Left" ? -1f : 1f;

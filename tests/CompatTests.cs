@@ -32,11 +32,12 @@ namespace ClassObeliskTests
         public void TheHeadLatchReleasesWhileTurningLendsOnLandingAndLeavesAtRest()
         {
             string output = RunCompatHost("j40", "equip Bow", "tick 30", "cmd bowtest StartRecording", "tick 3", "turn 60 6", "tick 5",
-                "jump", "tick 30", "cmd bowtest Recorded true", "cmd bowtest Describe");
+                "jump", "tick 30", "cmd bowtest Recorded true", "cmd bowtest Describe", "scene Player");
             var actions = Regex.Matches(output, @"\d\.\d\d[ga](Lv|Re|Ld)").Select(m => m.Groups[1].Value);
             string runs = string.Join(" ", actions.Where((a, i) => i == 0 || a != actions.ElementAt(i - 1)));
             Assert.Equal("Lv Re Lv Ld Lv", runs);
             Assert.Matches(@"head latch: installed, held open 9 frames, lent \d+ frames, led [1-9]\d* frames", output);
+            Assert.Single(Regex.Matches(output, @"^  Visual ", RegexOptions.Multiline)); // one rig
         }
 
         private static object Rules(string method, params object[] args) =>
