@@ -48,8 +48,10 @@ namespace ClassObeliskHost
                 Skills.SkillType.Crossbows, new HitData.DamageTypes { m_pierce = 60f }, Shot(null, 10f, 0f, 90f), null);
             crossbow.GetComponent<ItemDrop>().m_itemData.m_shared.m_ammoType = "$ammo_bolts";
             crossbow.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_requiresReload = true;
-            Ammo(db, scene, "ArrowWood", "$item_arrow_wood", "$ammo_arrows", Skills.SkillType.Bows, 22f, Projectile("bow_projectile", 0.1f));
-            Ammo(db, scene, "BoltBone", "$item_bolt_bone", "$ammo_bolts", Skills.SkillType.Crossbows, 32f, Projectile("arbalest_projectile", 0.1f));
+            ModelAmmo(db, scene, "ArrowWood", "$item_arrow_wood", "$ammo_arrows", Skills.SkillType.Bows, 22f, "bow_projectile",
+                Box("arrow_wood_mesh", new Vector3(0.02f, 0.02f, 0.8f), new Vector3(0f, 0f, 0.4f)));
+            ModelAmmo(db, scene, "BoltBone", "$item_bolt_bone", "$ammo_bolts", Skills.SkillType.Crossbows, 32f, "arbalest_projectile",
+                Box("bolt_bone_mesh", new Vector3(0.025f, 0.025f, 0.5f), new Vector3(0f, 0f, 0.25f)));
 
             // Staffs: the fire staff throws a fireball, the blood-magic staff raises a skeleton.
             GameObject fireball = Projectile("staff_fireball_projectile", 0.3f);

@@ -42,13 +42,20 @@ namespace ClassObeliskHost
             flying.GetComponent<global::Projectile>().m_ttl = 2f;
             // The item comes back a metre behind the point, so its head is where the point struck.
             flying.GetComponent<global::Projectile>().m_spawnOffset = new Vector3(0f, 0f, -1f);
+            // The spear and its flight share one model: two metres round the middle, the head a metre ahead along +Z.
+            Mesh spear = Box("spear_bronze_mesh", new Vector3(0.04f, 0.04f, 2f), Vector3.zero);
+            flying.GetComponent<global::Projectile>().m_visual = Shape(flying, "visual", spear);
+            scene.m_prefabs.Add(flying);
             Attack throwing = Shot(flying, 15f, 0f, 25f);
             throwing.m_consumeItem = true;
             // Like the game's items, the spear on the ground is a rigidbody (a glancing throw sends it sliding on).
-            Weapon(db, scene, "SpearBronze", "$item_spear_bronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Spears,
-                new HitData.DamageTypes { m_pierce = 35f }, Melee(10f, 2f, 1f, 30f), throwing).AddComponent<Rigidbody>().mass = 2f;
+            GameObject bronze = Weapon(db, scene, "SpearBronze", "$item_spear_bronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Spears,
+                new HitData.DamageTypes { m_pierce = 35f }, Melee(10f, 2f, 1f, 30f), throwing);
+            bronze.AddComponent<Rigidbody>().mass = 2f;
+            Shape(bronze, "model", spear);
             // Fire arrows: the return table gives wood arrows back for them.
-            Ammo(db, scene, "ArrowFire", "$item_arrow_fire", "$ammo_arrows", Skills.SkillType.Bows, 22f, Projectile("bow_projectile_fire", 0.1f));
+            ModelAmmo(db, scene, "ArrowFire", "$item_arrow_fire", "$ammo_arrows", Skills.SkillType.Bows, 22f, "bow_projectile_fire",
+                Box("arrow_fire_mesh", new Vector3(0.02f, 0.02f, 0.8f), new Vector3(0f, 0f, 0.4f)));
 
             // A deer: its death leaves a ragdoll of four parts that holds its loot (hide and meat).
             GameObject hide = Item("DeerHide", "$item_deerhide", 50, 1f);

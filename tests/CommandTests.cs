@@ -22,6 +22,7 @@ namespace ClassObeliskTests
             Assert.Contains("wrong arguments for ClassStarManager.DebugScaled(String perkId, Single baseValue)", _host.Do("cmd stars DebugScaled x"));
             Assert.Contains("[console] no axe held", _host.Do("cmd classfx DebugEdge"));
             Assert.Contains("[console] bits=0", _host.Do("tick 1") + _host.Do("cmd probe DripDebug"));
+            Assert.Contains("ArrowWood (0.0, 0.0, 1.0) mesh arrow_wood_mesh", _host.Do("cmd marks ArrowTip.Describe"));
             // The bow test holds the attack through the frames the game runs: one arrow goes.
             int Arrows() => Regex.Matches(_host.Do("weight"), @"Arrow\w+ x(\d+)").Sum(m => int.Parse(m.Groups[1].Value));
             _host.Do("equip Bow"); _host.Do("equip ArrowWood");

@@ -51,6 +51,7 @@ namespace ClassObeliskTests
             Fresh(2000f);
             string thrown = Do("spawn Troll m35", "equip SpearBronze", "throw m35");
             Assert.Contains("in hand: nothing, in the inventory: 0", thrown);
+            Assert.Matches(@"made ClassFx_stuck @.* on Troll\(Clone\) holding ClassFx_stuck_part", thrown); // its copy shown
             Assert.Matches("creature m35 .* lodged revision [1-9]", Do("marks"));
             string pulled = Do("hold m35 0.5");
             Assert.Contains("$item_spear_bronze pulled out", pulled);
