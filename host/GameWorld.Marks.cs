@@ -24,6 +24,7 @@ namespace ClassObeliskHost
 
             // A rock (hard) and a wooden roof on posts (it covers what lies under it).
             GameObject rock = Prefab("Rock_stone");
+            rock.layer = LayerMask.NameToLayer("static_solid"); // the game's rocks' layer
             rock.AddComponent<ZNetView>();
             BoxCollider stone = rock.AddComponent<BoxCollider>();
             stone.size = new Vector3(3f, 0.6f, 3f);

@@ -63,12 +63,12 @@ namespace ClassObeliskTests
             try
             {
                 (float x, float z) = Bear("s38");
-                Bear("t38");
-                Do("put wood_roof " + F(x - 1f) + " " + F(z), "equip SwordIron", "hit s38", "hit t38", "tick 150");
+                (float tx, float tz) = Bear("t38");
+                Do("put wood_roof " + F(x - 1f) + " " + F(z), "put Rock_stone " + F(tx) + " " + F(tz), "equip SwordIron", "hit s38", "hit t38", "tick 150");
                 string stains = Do("scene vwc_blood");
                 // Draped on the ground 0.04 m up, 8 spots on the 0.5 m lattice, faded in.
                 Assert.Matches(@"vwc_blood @\([\d.]+, 0\.04, [\d.]+\) \[KeptStain spots 8 roof True weather 0 age [\d.]+ in .*grid \d+x\d+.* shown 1", stains);
-                Assert.Matches(@"KeptStain spots 8 roof False", stains);
+                Assert.Matches(@"KeptStain spots 8 roof False .* \[\([\d.]+, 0\.6, [\d.]+\) across", stains); // draped on the rock
                 Assert.Matches(@"creature Bear\(Clone\): 1 stain\(s\)", Do("stains"));
 
                 Do("rain on", "tick 6050");
