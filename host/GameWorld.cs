@@ -8,16 +8,9 @@ namespace ClassObeliskHost
     {
         public const long LocalPlayerId = 1001;
 
-        private static GameObject _prefabHolder;
-
         /// <summary>The game's start: the item database and the scene with its prefabs.</summary>
         public static void CreateDatabases()
         {
-            // Prefabs live under an inactive holder, so their components do not wake.
-            _prefabHolder = new GameObject("_Prefabs");
-            _prefabHolder.SetActive(false);
-            Object.DontDestroyOnLoad(_prefabHolder);
-
             // Both components read their lists in Awake, so the object wakes once they are filled.
             var main = new GameObject("_GameMain");
             main.SetActive(false);
@@ -52,18 +45,12 @@ namespace ClassObeliskHost
         static partial void AddPerksPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddPlayerModel(GameObject player);
 
-        /// <summary>An object under the inactive prefab holder.</summary>
-        internal static GameObject Prefab(string name)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(_prefabHolder.transform, false);
-            return go;
-        }
+        /// <summary>A prefab: a root object outside the scene, as the game's are, so its components do not wake.</summary>
+        internal static GameObject Prefab(string name) => EngineLoop.Asset(name);
 
         internal static GameObject Item(string prefab, string name, int stack, float weight)
         {
-            var go = new GameObject(prefab);
-            go.transform.SetParent(_prefabHolder.transform, false);
+            GameObject go = Prefab(prefab);
             go.AddComponent<ZNetView>();
             ItemDrop drop = go.AddComponent<ItemDrop>();
             drop.m_itemData.m_shared.m_name = name;
@@ -75,8 +62,7 @@ namespace ClassObeliskHost
 
         private static GameObject Ragdoll(string prefab)
         {
-            var go = new GameObject(prefab);
-            go.transform.SetParent(_prefabHolder.transform, false);
+            GameObject go = Prefab(prefab);
             go.AddComponent<ZNetView>();
             go.AddComponent<Ragdoll>();
             return go;

@@ -27,6 +27,9 @@ namespace UnityEngine
 
         internal static void Unregister(GameObject go) => s_objects.Remove(go);
 
+        // A prefab as the game loads it: a root outside the scene that never wakes; its copies are scene objects.
+        public static GameObject Asset(string name) => new GameObject(name, false) { m_asset = true };
+
         internal static GameObject[] LiveObjects() => s_objects.ToArray();
 
         // The live GameObjects that have no parent, in the order they were made.

@@ -10,6 +10,7 @@ namespace UnityEngine
         internal readonly List<Component> m_components = new List<Component>();
         internal bool m_activeSelf = true;
         internal bool m_dontDestroyOnLoad;
+        internal bool m_asset; // a prefab asset: outside the scene, it and what hangs under it never wake
         Transform m_transform;
 
         public GameObject() : this("New Game Object") { }
@@ -44,7 +45,7 @@ namespace UnityEngine
             get
             {
                 for (Transform t = m_transform; t != null; t = t.m_parent)
-                    if (!t.m_go.m_activeSelf || t.m_go.m_destroyed) return false;
+                    if (!t.m_go.m_activeSelf || t.m_go.m_destroyed || t.m_go.m_asset) return false;
                 return true;
             }
         }
