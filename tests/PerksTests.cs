@@ -122,6 +122,8 @@ namespace ClassObeliskTests
         {
             Level50("Brawler", "PlayerUnarmed");
             Assert.Contains("\"One-Two Combo\"", Do("spawn Troll brB", "tick 2", "attack brB", "attack brB", "hud"));
+            try { Assert.Contains("\"Двоечка\"", Do("lang Russian", "hud")); }
+            finally { Do("lang English"); }
             float[] hits = Dealt(Do("tick 250", "attack brB"));
             Near(6f * 1.08f, hits[0]);
         }
