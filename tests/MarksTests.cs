@@ -94,6 +94,7 @@ namespace ClassObeliskTests
             Assert.Matches("arrow ArrowFlint\\(Clone\\) @.* standing", soft);
             string stone = Do("put Rock_stone", "shoot ground", "shoot ground", "shoot ground");
             Assert.Contains("ClassFx_arrow_snap", stone); // broken on stone (90 %)
+            Assert.Equal(3, Regex.Matches(stone, "made ClassFx_arrow_snap").Count); // each on the stone, none caught by a falling end
         }
 
         [Fact]

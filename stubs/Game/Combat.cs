@@ -341,12 +341,12 @@ public partial class Projectile : MonoBehaviour, IProjectile
             OnHit(target.GetCollider(), closest, false, (closest - center).normalized);
             return;
         }
-        // Anything solid on the way that is no character (terrain, rocks, pieces, bodies) stops it.
+        // Anything solid on the way that is no character (terrain, rocks, pieces, bodies) stops it; items lying about do not.
         Vector3 step = to - from;
         RaycastHit solid = default;
         bool struck = false;
         if (step.sqrMagnitude > 0f)
-            foreach (RaycastHit hit in Physics.RaycastAll(from, step.normalized, step.magnitude))
+            foreach (RaycastHit hit in Physics.RaycastAll(from, step.normalized, step.magnitude, ~LayerMask.GetMask("item")))
                 if (hit.collider != null && !hit.collider.isTrigger && hit.collider.GetComponentInParent<Character>() == null &&
                     !hit.collider.transform.IsChildOf(transform) && (!struck || hit.distance < solid.distance))
                 {
