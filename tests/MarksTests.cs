@@ -51,6 +51,7 @@ namespace ClassObeliskTests
             Fresh(2000f);
             string thrown = Do("spawn Troll m35", "equip SpearBronze", "throw m35");
             Assert.Contains("in hand: nothing, in the inventory: 0", thrown);
+            Assert.Matches(@"made ClassFx_stuck @.* on Troll\(Clone\) holding ClassFx_stuck_part", thrown); // its copy shown
             Assert.Matches("creature m35 .* lodged revision [1-9]", Do("marks"));
             string pulled = Do("hold m35 0.5");
             Assert.Contains("$item_spear_bronze pulled out", pulled);
@@ -93,6 +94,7 @@ namespace ClassObeliskTests
             Assert.Matches("arrow ArrowFlint\\(Clone\\) @.* standing", soft);
             string stone = Do("put Rock_stone", "shoot ground", "shoot ground", "shoot ground");
             Assert.Contains("ClassFx_arrow_snap", stone); // broken on stone (90 %)
+            Assert.Equal(3, Regex.Matches(stone, "made ClassFx_arrow_snap").Count); // each on the stone, none caught by a falling end
         }
 
         [Fact]

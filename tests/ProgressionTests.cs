@@ -44,6 +44,8 @@ namespace ClassObeliskTests
             ClassObeliskMod.CreatureXPTable.Value = "";
             Assert.Contains("Warlock: +21 XP", listed);
             Assert.DoesNotContain("creature XP table", listed);
+            Do("class none", "class Lancer", "equip SpearBronze", "spawn Troll x5s", "hit x5s");
+            Assert.Contains("Lancer: +600 XP", Do("kill x5s")); // a spear's thrust reaches
         }
 
         [Fact]
