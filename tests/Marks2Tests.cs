@@ -48,7 +48,7 @@ namespace ClassObeliskTests
             Assert.True(speeds.Success, blow);
             float[] v = speeds.Groups.Cast<Group>().Skip(1).Select(g => float.Parse(g.Value, CultureInfo.InvariantCulture)).ToArray();
             Assert.Equal(6.6f, (float)Math.Sqrt(v[0] * v[0] + v[2] * v[2]), 1);
-            Assert.Equal(0.7f * 6.6f, (float)Math.Sqrt(v[3] * v[3] + v[4] * v[4]), 1);
+            Assert.InRange(Math.Sqrt(v[3] * v[3] + v[4] * v[4]) / Math.Sqrt(v[0] * v[0] + v[2] * v[2]), 0.69, 0.71);
             Assert.Contains("made vfx_bear_hit", blow);
             Assert.Matches(@"ClassFx_wounds @.* \[BodyWounds 1 wound\(s\): cut on (trunk|head)", Do("scene Bear_ragdoll(Clone)"));
 
