@@ -5,6 +5,13 @@ using UnityEngine;
 using ValheimClassObelisk;
 using ValheimClassObelisk.Fx;
 
+/// <summary>A player's perk stacks and when they run out (Rending Rhythm, Spear Storm).</summary>
+internal sealed class Stacks
+{
+    public int Count;
+    public float Until;
+}
+
 public static class ExecutionerPerkManager
 {
     // The perk window reads these; PerkText rewrites the descriptions with live values before each Build.
@@ -16,12 +23,6 @@ public static class ExecutionerPerkManager
         new PerkInfo(40, "Hemorrhage", "Slashing and piercing hits open bleeding wounds: each stack bleeds 1% of the hit every second for 5s. Up to 15 stacks; a two-handed slashing weapon adds 3 per hit. Bloodless foes do not bleed."),
         new PerkInfo(50, "Execute", "+15% axe damage, and a further +10% against enemies below 40% health."),
     };
-
-    private sealed class Stacks
-    {
-        public int Count;
-        public float Until;
-    }
 
     private static readonly Dictionary<Character, Stacks> Rending = new Dictionary<Character, Stacks>();
 

@@ -17,12 +17,6 @@ namespace ValheimClassObelisk
             new PerkInfo(50, "Impaling Momentum", "+15% damage with spears and polearms, plus +10% damage on throws past 15m, and polearm specials. Throws fly 15% faster."),
         };
 
-        private sealed class Stacks
-        {
-            public int Count;
-            public float Until;
-        }
-
         private static readonly Dictionary<Character, Stacks> SpearStorm = new Dictionary<Character, Stacks>();
 
         public static bool HasLancerPerk(Player player, int level)

@@ -147,17 +147,6 @@ namespace UnityEngine
             }
         }
 
-        public static string LayerToName(int layer)
-        {
-            lock (s_layers)
-            {
-                NameToLayer("Default");
-                foreach (var pair in s_layers)
-                    if (pair.Value == layer) return pair.Key;
-                return "";
-            }
-        }
-
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;

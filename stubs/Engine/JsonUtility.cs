@@ -29,13 +29,6 @@ namespace UnityEngine
             return Fill(target, Parse(json));
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json) || objectToOverwrite == null) return;
-            if (objectToOverwrite.GetType().IsValueType) throw new ArgumentException("Cannot overwrite a struct in place.");
-            Fill(objectToOverwrite, Parse(json));
-        }
-
         static IEnumerable<FieldInfo> Fields(Type type)
         {
             var chain = new List<Type>();

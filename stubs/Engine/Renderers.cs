@@ -278,8 +278,6 @@ namespace UnityEngine
         private LOD[] _lods = new LOD[0];
 
         public LOD[] GetLODs() => (LOD[])_lods.Clone();
-
-        public void SetLODs(LOD[] lods) => _lods = (LOD[])lods.Clone();
     }
 
     public partial class Light : Behaviour

@@ -153,7 +153,6 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     public bool IsTamed() => m_tamed;
     public virtual bool IsDead() => m_dead;
     public bool IsPVPEnabled() => m_pvp;
-    public void SetPVP(bool enabled) => m_pvp = enabled;
     public bool IsMonsterFaction(float time) => !IsTamed() && m_faction != Faction.Players && m_faction != Faction.AnimalsVeg && m_faction != Faction.PlayerSpawned;
     public int GetLevel() => m_level;
     public void SetLevel(int level) => m_level = Math.Max(1, level);

@@ -1,4 +1,4 @@
-// Stand-in for the game's attacks and creatures' parts: Attack (melee pass, projectile burst), Projectile, SpawnAbility, BaseAI/MonsterAI/AnimalAI, Ragdoll, EffectList, CharacterAnimEvent, VisEquipment, Tameable and the destructibles.
+// Stand-in for the game's attacks and creatures' parts: Attack (melee pass, projectile burst), Projectile, SpawnAbility, BaseAI/MonsterAI/AnimalAI, Ragdoll, EffectList, CharacterAnimEvent, VisEquipment and the destructibles.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -572,11 +572,6 @@ public partial class AnimalAI : BaseAI
     protected override bool UpdateAI(float dt) => base.UpdateAI(dt);
 }
 
-public partial class Tameable : MonoBehaviour
-{
-    public float m_tamingTime = 1800f;
-}
-
 /// <summary>A dead creature's body: holds its drops in the ZDO and spills them when it goes.</summary>
 public partial class Ragdoll : MonoBehaviour
 {
@@ -776,14 +771,15 @@ public partial class WearNTear : MonoBehaviour, IDestructible
     public float GetHealthPercentage() => m_currentHealth < 0f ? 1f : Mathf.Clamp01(m_currentHealth / m_health);
 }
 
-/// <summary>A standing tree: chop damage lowers its health.</summary>
-public partial class TreeBase : MonoBehaviour, IDestructible
+/// <summary>A standing tree or a fallen log: chop damage lowers its health.</summary>
+public abstract class Wood : MonoBehaviour, IDestructible
 {
-    public float m_health = 20f;
+    public float m_health;
     public EffectList m_destroyedEffect = new EffectList();
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Damage(HitData hit)
+    public abstract void Damage(HitData hit);
+
+    protected void TakeChop(HitData hit)
     {
         m_health -= hit.m_damage.m_chop + hit.m_damage.m_damage;
         if (m_health > 0f) return;
@@ -792,18 +788,18 @@ public partial class TreeBase : MonoBehaviour, IDestructible
     }
 }
 
-/// <summary>A fallen log: chop damage lowers its health.</summary>
-public partial class TreeLog : MonoBehaviour, IDestructible
+public partial class TreeBase : Wood
 {
-    public float m_health = 60f;
-    public EffectList m_destroyedEffect = new EffectList();
+    public TreeBase() => m_health = 20f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Damage(HitData hit)
-    {
-        m_health -= hit.m_damage.m_chop + hit.m_damage.m_damage;
-        if (m_health > 0f) return;
-        m_destroyedEffect.Create(transform.position, transform.rotation, transform);
-        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
-    }
+    public override void Damage(HitData hit) => TakeChop(hit);
+}
+
+public partial class TreeLog : Wood
+{
+    public TreeLog() => m_health = 60f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void Damage(HitData hit) => TakeChop(hit);
 }

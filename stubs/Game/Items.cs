@@ -98,8 +98,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return type == ItemType.TwoHandedWeapon || type == ItemType.TwoHandedWeaponLeft || type == ItemType.Bow;
         }
 
-        public bool IsEquipable() => IsWeapon() || m_shared.m_itemType == ItemType.Shield || m_shared.m_itemType == ItemType.Tool;
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetWeight(int stackOverride = -1) => m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);
 
@@ -327,8 +325,6 @@ public partial class Inventory
         return count;
     }
 
-    public bool HaveItem(string name) => CountItems(name) > 0;
-
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -422,13 +418,6 @@ public partial class ObjectDB : MonoBehaviour
     {
         foreach (StatusEffect effect in m_StatusEffects)
             if (effect != null && effect.NameHash() == nameHash) return effect;
-        return null;
-    }
-
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (Recipe recipe in m_recipes)
-            if (recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return recipe;
         return null;
     }
 }

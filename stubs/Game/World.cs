@@ -45,7 +45,6 @@ public partial class Game : MonoBehaviour
     public bool IsShuttingDown() => m_shuttingDown;
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
     public static bool IsPaused() => s_paused;
-    public static void Pause(bool paused) => s_paused = paused;
 }
 
 /// <summary>Text lookup: $tokens are replaced from the selected language's table.</summary>
@@ -64,8 +63,6 @@ public partial class Localization
         m_language = language;
         m_translations.Clear();
     }
-
-    public void AddWord(string key, string value) => m_translations[key] = value;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string Localize(string text)
@@ -123,8 +120,6 @@ public partial class Hud : MonoBehaviour
     public static Hud instance;
 
     protected virtual void Awake() => instance = this;
-
-    public static bool IsPieceSelectionVisible() => false;
 }
 
 public partial class Menu : MonoBehaviour
@@ -250,7 +245,7 @@ public partial class ZSFX : MonoBehaviour
 {
 }
 
-/// <summary>A character's skill levels, raised by use.</summary>
+/// <summary>A character's skill levels, saved with the player.</summary>
 public partial class Skills : MonoBehaviour
 {
     public enum SkillType
@@ -273,15 +268,6 @@ public partial class Skills : MonoBehaviour
     }
 
     private readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();
-
-    public float GetSkillLevel(SkillType skill) => m_levels.TryGetValue(skill, out float level) ? level : 0f;
-    public float GetSkillFactor(SkillType skill) => Mathf.Clamp01(GetSkillLevel(skill) / 100f);
-
-    public void RaiseSkill(SkillType skill, float factor = 1f)
-    {
-        if (skill == SkillType.None) return;
-        m_levels[skill] = Mathf.Min(100f, GetSkillLevel(skill) + factor);
-    }
 
     public void Save(ZPackage pkg)
     {

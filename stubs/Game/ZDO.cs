@@ -179,6 +179,4 @@ public partial class ZDOMan
     {
         if (zdo != null) zdo.DataRevision++;
     }
-
-    public List<ZDO> GetAllZDOs() => new List<ZDO>(m_objectsByID.Values);
 }

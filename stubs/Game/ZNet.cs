@@ -50,7 +50,6 @@ public partial class ZNet : MonoBehaviour
     public bool IsDedicated() => m_isDedicated;
     public static long GetUID() => ZDOMan.GetSessionID();
     public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(m_peers);
-    public List<ZNetPeer> GetConnectedPeers() => new List<ZNetPeer>(m_peers);
     public int GetNrOfPlayers() => m_peers.Count + (m_isDedicated ? 0 : 1);
     public double GetTimeSeconds() => Time.time;
     public ZDOID LocalPlayerCharacterID => m_characterID;
@@ -74,11 +73,6 @@ public partial class ZNet : MonoBehaviour
     public void AddPeer(ZNetPeer peer)
     {
         m_peers.Add(peer);
-    }
-
-    public void RemovePeer(ZNetPeer peer)
-    {
-        m_peers.Remove(peer);
     }
 
     public List<PlayerInfo> GetPlayerList()
@@ -129,7 +123,6 @@ public partial class ZRoutedRpc
 
     public static ZRoutedRpc instance;
 
-    private readonly bool m_server;
     private readonly Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
     /// <summary>What went to other peers, in order; the host reads (and may clear) it.</summary>
     public readonly List<RoutedCall> m_sent = new List<RoutedCall>();
@@ -137,15 +130,7 @@ public partial class ZRoutedRpc
     [MethodImpl(MethodImplOptions.NoInlining)]
     public ZRoutedRpc(bool server)
     {
-        m_server = server;
         instance = this;
-    }
-
-    public long GetServerPeerID()
-    {
-        if (m_server || ZNet.instance == null) return ZDOMan.GetSessionID();
-        ZNetPeer server = ZNet.instance.GetServerPeer();
-        return server != null ? server.m_uid : 0L;
     }
 
     public void Register(string name, Action<long> f) => Add(name, (s, p) => f(s));
@@ -260,16 +245,6 @@ public partial class ZNetView : MonoBehaviour
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s);
     public void Register<T>(string name, Action<long, T> f) =>
         m_functions[name.GetStableHashCode()] = (s, p) => f(s, (T)p.ReadObject(typeof(T)));
-
-    /// <summary>Calls this object's own handler (the owner's side) through a ZPackage.</summary>
-    public void InvokeRPC(string method, params object[] parameters)
-    {
-        if (!m_functions.TryGetValue(method.GetStableHashCode(), out Action<long, ZPackage> call)) return;
-        ZPackage pkg = new ZPackage();
-        foreach (object arg in parameters) pkg.WriteObject(arg);
-        pkg.SetPos(0);
-        call(ZDOMan.GetSessionID(), pkg);
-    }
 }
 
 public partial class ZNetScene : MonoBehaviour

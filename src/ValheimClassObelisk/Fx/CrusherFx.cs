@@ -94,7 +94,7 @@ namespace ValheimClassObelisk.Fx
             // target is dereferenced without a null check, so callers must pass a live character.
             Body b = Body.Of(target);
             FxGroundCircle.Pulse(Fx.Ground(target.transform.position), b.Radius * 0.5f, b.Radius + 1.2f, 0.4f, Pal.Frost, 0.12f, 1.3f);
-            // Status visuals always get five stacks and last for the given seconds.
+            // Status visuals always get level five and last for the given seconds.
             StatusVisuals.Apply(target, Element.Frost, seconds, level: 5);
             GameObject g = Fx.Root("freeze", b.Centre, 1.4f);
             // Only the rime burst below depends on Root. The ground ring and status visuals above

@@ -40,7 +40,7 @@ namespace ValheimClassObelisk.Fx
             strike._start = Time.time; strike._life = life;
             strike._width = width; strike._colour = colour;
             // The array is sized once. A reused strike keeps its first fork count and ignores
-            // branches.
+            // strands.
             if (strike._lines == null)
                 strike._lines = new LineRenderer[1 + strands];
             for (int i = 0; i < strike._lines.Length; i++)

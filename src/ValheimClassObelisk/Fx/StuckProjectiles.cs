@@ -594,8 +594,8 @@ namespace ValheimClassObelisk.Fx
                 if (__state || !___m_didHit || __instance == null) return;
                 int outcome;
                 ArrowOutcome? mark = ArrowHooks.Hit(__instance, collider, hitPoint, normal, water, out outcome);
-                // Only a shot that left no other mark, or a stub in a
-                // creature, is copied here.
+                // Only a shot that left no other mark, or a shot or a stub
+                // in a creature, is copied here.
                 if (mark.HasValue && mark.Value != ArrowOutcome.InCreature && mark.Value != ArrowOutcome.StubInCreature) return;
                 float stub = mark.GetValueOrDefault() == ArrowOutcome.StubInCreature ? 0.4f : 1f;
                 if (water || collider == null) return;
