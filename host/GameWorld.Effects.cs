@@ -2,6 +2,7 @@
 // looks and sounds, a creature with a skinned body and named bones ("Greydwarf"), arrows and bolts
 // with a model, and the ice-shard staff with its projectile and launch effects.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -167,6 +168,16 @@ namespace ClassObeliskHost
                 new Vector3(0.4f, 0.3f, 0.25f), new Vector3(0.45f, 0.4f, 0.28f), new Vector3(0.25f, 0.3f, 0.25f),
                 new Vector3(0.12f, 0.5f, 0.12f), new Vector3(0.12f, 0.5f, 0.12f), new Vector3(0.15f, 0.8f, 0.15f), new Vector3(0.15f, 0.8f, 0.15f)
             };
+            BoxSkin(model.transform, bones, bones.Select(b => model.transform.InverseTransformPoint(b.position)).ToArray(), sizes, true, "greydwarf");
+        }
+
+        /// <summary>
+        /// The model's skinned mesh ("body", mesh NAME_body, material NAME): a box of each size around each centre (in the
+        /// model's space), weighted wholly to its bone, the first bone the root; with <paramref name="surface"/>, the boxes'
+        /// normals and uvs too.
+        /// </summary>
+        private static void BoxSkin(Transform model, Transform[] bones, Vector3[] centres, Vector3[] sizes, bool surface, string name)
+        {
             var vertices = new List<Vector3>();
             var normals = new List<Vector3>();
             var uvs = new List<Vector2>();
@@ -175,16 +186,16 @@ namespace ClassObeliskHost
             var bind = new Matrix4x4[bones.Length];
             for (int b = 0; b < bones.Length; b++)
             {
-                Mesh part = Box("part", sizes[b], model.transform.InverseTransformPoint(bones[b].position));
+                Mesh part = Box("part", sizes[b], centres[b]);
                 int first = vertices.Count;
                 vertices.AddRange(part.vertices);
-                normals.AddRange(part.normals);
-                uvs.AddRange(part.uv);
+                if (surface) normals.AddRange(part.normals);
+                if (surface) uvs.AddRange(part.uv);
                 foreach (int t in part.GetTriangles(0)) triangles.Add(first + t);
                 for (int i = 0; i < part.vertexCount; i++) weights.Add(new BoneWeight { boneIndex0 = b, weight0 = 1f });
-                bind[b] = bones[b].worldToLocalMatrix * model.transform.localToWorldMatrix;
+                bind[b] = bones[b].worldToLocalMatrix * model.localToWorldMatrix;
             }
-            var mesh = new Mesh { name = "greydwarf_body" };
+            var mesh = new Mesh { name = name + "_body" };
             mesh.SetVertices(vertices);
             mesh.SetNormals(normals);
             mesh.SetUVs(0, uvs);
@@ -193,11 +204,11 @@ namespace ClassObeliskHost
             mesh.bindposes = bind;
             mesh.RecalculateBounds();
             var skin = new GameObject("body").AddComponent<SkinnedMeshRenderer>();
-            skin.transform.SetParent(model.transform, false);
+            skin.transform.SetParent(model, false);
             skin.sharedMesh = mesh;
             skin.bones = bones;
-            skin.rootBone = hips;
-            skin.sharedMaterial = new Material(Shader.Find("Custom/Creature")) { name = "greydwarf" };
+            skin.rootBone = bones[0];
+            skin.sharedMaterial = new Material(Shader.Find("Custom/Creature")) { name = name };
         }
     }
 }

@@ -2,6 +2,7 @@
 // on) and the weather, a rock and a roof to put down, a throwing spear the attack gives up as it
 // flies, fire arrows, a deer whose ragdoll keeps its loot, and creatures that leave no ragdoll of their own:
 // a blob, a ghost and a skeleton (a biped rig named by its animator's human avatar).
+using System.Linq;
 using UnityEngine;
 
 namespace ClassObeliskHost
@@ -130,41 +131,18 @@ namespace ClassObeliskHost
             };
             var bones = new Transform[rig.Length];
             var human = new HumanBone[rig.Length];
-            var vertices = new System.Collections.Generic.List<Vector3>();
-            var triangles = new System.Collections.Generic.List<int>();
-            var weights = new System.Collections.Generic.List<BoneWeight>();
-            var bind = new Matrix4x4[rig.Length];
+            var centres = new Vector3[rig.Length];
             for (int b = 0; b < rig.Length; b++)
             {
                 bones[b] = new GameObject(rig[b].bone).transform;
                 bones[b].SetParent(rig[b].parent < 0 ? model.transform : bones[rig[b].parent], false);
                 bones[b].position = creature.transform.position + rig[b].at;
                 human[b] = new HumanBone { humanName = rig[b].human, boneName = rig[b].bone };
-            }
-            for (int b = 0; b < rig.Length; b++)
-            {
                 // The box runs from the bone halfway to its first child (or sits on a bone with none).
                 int child = System.Array.FindIndex(rig, r => r.parent == b);
-                Vector3 centre = child < 0 ? rig[b].at : (rig[b].at + rig[child].at) / 2f;
-                Mesh part = Box("part", rig[b].size, model.transform.InverseTransformPoint(creature.transform.position + centre));
-                int first = vertices.Count;
-                vertices.AddRange(part.vertices);
-                foreach (int t in part.GetTriangles(0)) triangles.Add(first + t);
-                for (int i = 0; i < part.vertexCount; i++) weights.Add(new BoneWeight { boneIndex0 = b, weight0 = 1f });
-                bind[b] = bones[b].worldToLocalMatrix * model.transform.localToWorldMatrix;
+                centres[b] = model.transform.InverseTransformPoint(creature.transform.position + (child < 0 ? rig[b].at : (rig[b].at + rig[child].at) / 2f));
             }
-            var mesh = new Mesh { name = "skeleton_body" };
-            mesh.SetVertices(vertices);
-            mesh.SetTriangles(triangles, 0);
-            mesh.boneWeights = weights.ToArray();
-            mesh.bindposes = bind;
-            mesh.RecalculateBounds();
-            var skin = new GameObject("body").AddComponent<SkinnedMeshRenderer>();
-            skin.transform.SetParent(model.transform, false);
-            skin.sharedMesh = mesh;
-            skin.bones = bones;
-            skin.rootBone = bones[0];
-            skin.sharedMaterial = new Material(Shader.Find("Custom/Creature")) { name = "skeleton" };
+            BoxSkin(model.transform, bones, centres, rig.Select(r => r.size).ToArray(), false, "skeleton");
             model.AddComponent<Animator>().avatar = new Avatar { name = "SkeletonAvatar", humanDescription = new HumanDescription { human = human } };
         }
     }
