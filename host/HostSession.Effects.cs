@@ -33,8 +33,7 @@ namespace ClassObeliskHost
             _verbs["peer"] = args => args.Length > 0 && args[0].Equals("send", StringComparison.OrdinalIgnoreCase) ? FxPeerSend(args) : peer(args);
         }
 
-        private static string FxNum(float v) => v.ToString("0.##", CultureInfo.InvariantCulture);
-        private static string FxVec(Vector3 v) => "(" + FxNum(v.x) + ", " + FxNum(v.y) + ", " + FxNum(v.z) + ")";
+        private static string FxVec(Vector3 v) => "(" + N(v.x) + ", " + N(v.y) + ", " + N(v.z) + ")";
 
         /// <summary>The player faces the target from 8 m, or with no target looks at the ground 6 m ahead; returns the point aimed at.</summary>
         private static Vector3 AimFrom8m(Player player, Character target)
@@ -94,9 +93,9 @@ namespace ClassObeliskHost
 
             var sb = new StringBuilder(player.GetPlayerName() + " " + (how == "cast" ? "casts" : "shoots") + " " + weapon.m_dropPrefab?.name +
                                        " at " + (ground ? "the ground at " + FxVec(aim) : Describe(target) + " from 8 m"));
-            if (cost > 0f) sb.Append("; the cast cost " + FxNum(cost) + " health (" + FxNum(own) + " -> " + FxNum(player.GetHealth()) + ")");
+            if (cost > 0f) sb.Append("; the cast cost " + N(cost) + " health (" + N(own) + " -> " + N(player.GetHealth()) + ")");
             if (target != null)
-                sb.Append("; " + Describe(target) + " health " + FxNum(health) + " -> " + FxNum(target.GetHealth()) + "; stuck in it: " +
+                sb.Append("; " + Describe(target) + " health " + N(health) + " -> " + N(target.GetHealth()) + "; stuck in it: " +
                           target.GetComponentsInChildren<Transform>(true).Count(t => t.name == "ClassFx_stuck"));
             return sb + made + FxSends(mark);
         }
@@ -127,10 +126,10 @@ namespace ClassObeliskHost
             target.Damage(hit);
             if (element == "shock") target.GetSEMan().AddStatusEffect(SEMan.s_statusEffectLightning, true);
             EngineLoop.Step(FrameSeconds);
-            var sb = new StringBuilder(Describe(target) + " takes a hit carrying " + FxNum(total) + " " + element + " (health " + FxNum(health) + " -> " +
-                                       FxNum(target.GetHealth()) + ")");
+            var sb = new StringBuilder(Describe(target) + " takes a hit carrying " + N(total) + " " + element + " (health " + N(health) + " -> " +
+                                       N(target.GetHealth()) + ")");
             foreach (StatusEffect se in target.GetSEMan().GetStatusEffects())
-                sb.Append("; status " + se.name + " " + FxNum(se.GetRemaningTime()) + " s left, start effects: " +
+                sb.Append("; status " + se.name + " " + N(se.GetRemaningTime()) + " s left, start effects: " +
                           string.Join(", ", se.m_startEffects.m_effectPrefabs.Select(e => e.m_prefab.name)));
             return sb + FxMade(before) + FxSends(mark);
         }
@@ -199,7 +198,7 @@ namespace ClassObeliskHost
                 else if (field.FieldType != typeof(List<ZDOID>))
                 {
                     object v = pkg.ReadObject(field.FieldType);
-                    sb.Append(" " + field.Name + "=" + (v is Vector3 vec ? FxVec(vec) : v is ZDOID id ? FxWho(id) : v is float f ? FxNum(f) : v));
+                    sb.Append(" " + field.Name + "=" + (v is Vector3 vec ? FxVec(vec) : v is ZDOID id ? FxWho(id) : v is float f ? N(f) : v));
                 }
                 else if (pkg.ReadInt() is int count && count > 0)
                     sb.Append(" " + field.Name + "=" + string.Join(",", Enumerable.Range(0, count).Select(i => FxWho(pkg.ReadZDOID()))));

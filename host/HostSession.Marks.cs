@@ -108,7 +108,7 @@ namespace ClassObeliskHost
             }
             EngineLoop.Step(FrameSeconds);
             string got = Got(items);
-            return "held use on " + used.name + " for " + FxNum(seconds) + " s; got " + (got.Length > 0 ? got : "nothing");
+            return "held use on " + used.name + " for " + N(seconds) + " s; got " + (got.Length > 0 ? got : "nothing");
         }
 
         /// <summary>What came into the inventory since it held <paramref name="before"/> (item and stack), e.g. "2 DeerHide".</summary>
@@ -160,7 +160,7 @@ namespace ClassObeliskHost
             player.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
             EngineLoop.Step(FrameSeconds);
             string got = Got(items);
-            return "walked to " + FxVec(player.transform.position) + " in " + FxNum(frames * FrameSeconds) + " s, highest " + FxNum(highest) + " m" +
+            return "walked to " + FxVec(player.transform.position) + " in " + N(frames * FrameSeconds) + " s, highest " + N(highest) + " m" +
                    (got.Length > 0 ? "; picked up " + got : "");
         }
 
@@ -191,7 +191,7 @@ namespace ClassObeliskHost
                 bool Flag(string name) => (bool)limp.GetType().GetProperty(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(limp);
                 string shape = limp == null ? "" : Flag("Ooze") ? ", a puddle" : Flag("Ecto") ? ", a mound" :
                     ", " + kept.GetComponentsInChildren<Rigidbody>().Length + " parts, " + kept.GetComponentsInChildren<CharacterJoint>().Length + " joints (" +
-                    string.Join(" ", kept.GetComponentsInChildren<CapsuleCollider>().Where(c => c.GetComponent<Rigidbody>() != null).Select(c => c.name + " r" + FxNum(c.radius))) + ")";
+                    string.Join(" ", kept.GetComponentsInChildren<CapsuleCollider>().Where(c => c.GetComponent<Rigidbody>() != null).Select(c => c.name + " r" + N(c.radius))) + ")";
                 sb.AppendLine("body " + kept.name + " of " + zdo.GetString("vwc_body_name", "?") + " @" + FxVec(kept.transform.position) +
                               " resting " + resting + ", drops " + zdo.GetInt(ZDOVars.s_drops) + ", arrows \"" + zdo.GetString("vwc_arrows", "") + "\"" + shape);
             }

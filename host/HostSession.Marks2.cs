@@ -37,9 +37,9 @@ namespace ClassObeliskHost
             SceneDetails["BodyWounds"] = Wounds;
             SceneDetails["KeptBody"] = c => "resting " + Get(c, "Resting") + ", parts moving at " +
                 string.Join(" ", ((Rigidbody[])Get(c, "Parts")).Select(p => FxVec(p.linearVelocity)));
-            SceneDetails["BodyPush"] = c => "weight " + FxNum((float)Get(c, "_weight")) + " kg, share " + FxNum((float)Get(c, "_share")) +
-                                            ", pushed at " + FxNum((float)Get(c, "_pushSpeed")) + " m/s until " + FxNum((float)Get(c, "_until")) + " s";
-            SceneDetails["KeptStain"] = c => c.GetType().GetMethod("Detail").Invoke(c, null) + " shown " + FxNum((float)Get(c, "_shown"));
+            SceneDetails["BodyPush"] = c => "weight " + N((float)Get(c, "_weight")) + " kg, share " + N((float)Get(c, "_share")) +
+                                            ", pushed at " + N((float)Get(c, "_pushSpeed")) + " m/s until " + N((float)Get(c, "_until")) + " s";
+            SceneDetails["KeptStain"] = c => c.GetType().GetMethod("Detail").Invoke(c, null) + " shown " + N((float)Get(c, "_shown"));
             SceneDetails["BloodOwner"] = c => "holds " + ((ICollection)Get(c, "Stains")).Count + " stain(s)";
         }
 
@@ -56,7 +56,7 @@ namespace ClassObeliskHost
                 object anchor = Get(cut, "Anchor");
                 var bone = (Transform)Get(anchor, "Bone");
                 return ((bool)Get(cut, "Hole") ? "hole" : (bool)Get(cut, "Fur") ? "fur cut" : "cut") + " on " + (bone != null ? bone.name : "?") +
-                       " at " + FxVec((Vector3)point.Invoke(null, new[] { anchor })) + " length " + FxNum((float)Get(cut, "Length"));
+                       " at " + FxVec((Vector3)point.Invoke(null, new[] { anchor })) + " length " + N((float)Get(cut, "Length"));
             }));
         }
 
@@ -86,7 +86,7 @@ namespace ClassObeliskHost
             if (!player.StartAttack(null, heavy)) return "the swing with " + weapon.m_dropPrefab?.name + " did not start";
             string made = FxMade(before);
             var sb = new StringBuilder(player.GetPlayerName() + (heavy ? " heavy-swings " : " swings ") + weapon.m_dropPrefab?.name + " (force " +
-                                       FxNum(weapon.m_shared.m_attackForce * attack.m_forceMultiplier) + ") at " + body.name + " from " +
+                                       N(weapon.m_shared.m_attackForce * attack.m_forceMultiplier) + ") at " + body.name + " from " +
                                        FxVec(player.transform.position) + ": " + SceneDetails["KeptBody"](body));
             EngineLoop.Step(FrameSeconds);
             return sb + made + FxMade(before);

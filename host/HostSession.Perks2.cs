@@ -1,7 +1,6 @@
 // The example host's verbs for the Bulwark, Crusher, Executioner, Warlock and Wizard perks: chop a
 // tree or log, eat a food, the inventory's weight, and the player's numbers (stats).
 using System;
-using System.Globalization;
 using System.Linq;
 using System.Text;
 using HarmonyLib;
@@ -11,8 +10,6 @@ namespace ClassObeliskHost
 {
     public partial class HostSession
     {
-        private static string F2(float v) => v.ToString("0.##", CultureInfo.InvariantCulture);
-
         partial void AddPerks2Verbs()
         {
             _verbs["chop"] = Chop;
@@ -43,7 +40,7 @@ namespace ClassObeliskHost
             bool started = player.StartAttack(null, heavy);
             for (int i = 0; i < 25; i++) EngineLoop.Step(FrameSeconds);
             string result = player.GetPlayerName() + (started ? " chops " : " could not swing at ") + args[0] + " with " +
-                            (weapon.m_dropPrefab != null ? weapon.m_dropPrefab.name : weapon.m_shared.m_name) + ": health " + F2(before) + " -> " + F2(health());
+                            (weapon.m_dropPrefab != null ? weapon.m_dropPrefab.name : weapon.m_shared.m_name) + ": health " + N(before) + " -> " + N(health());
             ZNetScene.instance.Destroy(tree);
             return result;
         }
@@ -58,7 +55,7 @@ namespace ClassObeliskHost
             if (!player.EatFood(food)) return "cannot eat " + args[0];
             player.GetInventory().RemoveItem(food, 1);
             player.GetTotalFoodValue(out float hp, out float stamina, out float eitr);
-            return "ate " + args[0] + ": max health " + F2(hp) + ", max stamina " + F2(stamina) + ", max eitr " + F2(eitr) +
+            return "ate " + args[0] + ": max health " + N(hp) + ", max stamina " + N(stamina) + ", max eitr " + N(eitr) +
                    ", foods " + string.Join(", ", player.GetFoods().Select(f => f.m_item.m_shared.m_name));
         }
 
@@ -66,9 +63,9 @@ namespace ClassObeliskHost
         private static string Weight(string[] args)
         {
             Inventory inventory = Player.m_localPlayer.GetInventory();
-            return "total weight " + F2(inventory.GetTotalWeight()) + ": " +
+            return "total weight " + N(inventory.GetTotalWeight()) + ": " +
                    string.Join(", ", inventory.GetAllItems().Select(i => (i.m_dropPrefab != null ? i.m_dropPrefab.name : i.m_shared.m_name) +
-                                                                         (i.m_stack > 1 ? " x" + i.m_stack : "") + " " + F2(i.GetWeight())));
+                                                                         (i.m_stack > 1 ? " x" + i.m_stack : "") + " " + N(i.GetWeight())));
         }
 
         /// <summary>behind TARGET PREFAB NAME: a creature spawns 2.5 m behind the target, as seen from the player.</summary>
@@ -82,7 +79,7 @@ namespace ClassObeliskHost
             Vector3 at = target.transform.position + (away.sqrMagnitude > 0.0001f ? away.normalized : Vector3.forward) * 2.5f;
             Character creature = ZNetScene.instance.Spawn(prefab, at, Quaternion.identity).GetComponent<Character>();
             _named[args[2]] = creature;
-            return "spawned " + args[1] + " as " + args[2] + " (health " + F2(creature.GetMaxHealth()) + ") behind " + args[0] + " at " + at;
+            return "spawned " + args[1] + " as " + args[2] + " (health " + N(creature.GetMaxHealth()) + ") behind " + args[0] + " at " + at;
         }
 
         /// <summary>
@@ -95,7 +92,7 @@ namespace ClassObeliskHost
             {
                 Character c = Find(args[0]);
                 if (c == null) return "nothing named " + args[0];
-                return Describe(c) + " health " + F2(c.GetHealth()) + "/" + F2(c.GetMaxHealth()) + (c.IsDead() ? " (dead)" : "") + Effects(c);
+                return Describe(c) + " health " + N(c.GetHealth()) + "/" + N(c.GetMaxHealth()) + (c.IsDead() ? " (dead)" : "") + Effects(c);
             }
             Player player = Player.m_localPlayer;
             player.SetControls(Vector3.forward, false, false, false, false, player.IsBlocking(), player.IsBlocking(), false, false, false, false);
@@ -103,9 +100,9 @@ namespace ClassObeliskHost
             float speed = Traverse.Create(player).Field<float>("m_currentSpeed").Value;
             player.SetControls(Vector3.zero, false, false, false, false, player.IsBlocking(), player.IsBlocking(), false, false, false, false);
             float armor = Traverse.Create(player).Method("GetBodyArmor").GetValue<float>();
-            var sb = new StringBuilder("health " + F2(player.GetHealth()) + "/" + F2(player.GetMaxHealth()) + ", stamina " + F2(player.GetStamina()) + "/" +
-                                       F2(player.GetMaxStamina()) + ", eitr " + F2(player.GetEitr()) + "/" + F2(player.GetMaxEitr()) + ", armor " + F2(armor) +
-                                       ", speed " + F2(speed) + " (equipment " + F2(player.GetEquipmentMovementModifier()) + ")");
+            var sb = new StringBuilder("health " + N(player.GetHealth()) + "/" + N(player.GetMaxHealth()) + ", stamina " + N(player.GetStamina()) + "/" +
+                                       N(player.GetMaxStamina()) + ", eitr " + N(player.GetEitr()) + "/" + N(player.GetMaxEitr()) + ", armor " + N(armor) +
+                                       ", speed " + N(speed) + " (equipment " + N(player.GetEquipmentMovementModifier()) + ")");
             return sb + Effects(player);
         }
 
@@ -113,7 +110,7 @@ namespace ClassObeliskHost
         {
             var sb = new StringBuilder();
             foreach (StatusEffect se in c.GetSEMan().GetStatusEffects())
-                sb.Append("\n  " + se.name + " \"" + se.m_name + "\"" + (se.m_ttl > 0f ? " " + F2(se.GetRemaningTime()) + " s left" : "") +
+                sb.Append("\n  " + se.name + " \"" + se.m_name + "\"" + (se.m_ttl > 0f ? " " + N(se.GetRemaningTime()) + " s left" : "") +
                           (string.IsNullOrEmpty(se.m_tooltip) ? "" : ": " + se.m_tooltip));
             return sb.ToString();
         }

@@ -124,9 +124,8 @@ namespace ClassObeliskHost
             for (int i = 0; i < 25; i++) EngineLoop.Step(FrameSeconds);
             var sb = new StringBuilder(Describe(attacker) + (heavy ? " heavy-attacks " : " attacks ") + targetName + " with " +
                                        (weapon.m_dropPrefab != null ? weapon.m_dropPrefab.name : weapon.m_shared.m_name) + " (" + weapon.m_shared.m_skillType + ", class bonus x" +
-                                       multiplier.ToString("0.###", CultureInfo.InvariantCulture) + "): health " +
-                                       before.ToString("0.##", CultureInfo.InvariantCulture) + " -> " +
-                                       target.GetHealth().ToString("0.##", CultureInfo.InvariantCulture) + (target.IsDead() || target == null ? " (dead)" : ""));
+                                       multiplier.ToString("0.###", CultureInfo.InvariantCulture) + "): health " + N(before) + " -> " +
+                                       N(target.GetHealth()) + (target.IsDead() || target == null ? " (dead)" : ""));
             foreach (Character made in Character.GetAllCharacters().Skip(characters))
                 sb.Append("; " + made.name + " appeared");
             return sb.ToString();
