@@ -70,9 +70,7 @@ namespace ClassObeliskHost
                 ? float.Parse(args[2], CultureInfo.InvariantCulture) : 0f;
 
             Vector3 aim = AimFrom8m(player, target);
-            for (int i = 0; i < 3000 && (player.InAttack() || !player.IsWeaponLoaded() || !player.HaveStamina(attack.m_attackStamina) ||
-                                         attack.m_attackEitr > 0f && !player.HaveEitr(attack.m_attackEitr)); i++)
-                EngineLoop.Step(FrameSeconds);
+            WaitToAttack(player, attack);
 
             int mark = ZRoutedRpc.instance.m_sent.Count;
             HashSet<GameObject> before = FxEverything();

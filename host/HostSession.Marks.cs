@@ -73,7 +73,7 @@ namespace ClassObeliskHost
             Character target = ground ? null : Find(args[0]);
             if (!ground && (target == null || target.IsDead())) return "nothing alive named " + args[0];
             Vector3 aim = AimFrom8m(player, target);
-            for (int i = 0; i < 3000 && (player.InAttack() || !player.HaveStamina(attack.m_attackStamina)); i++) EngineLoop.Step(FrameSeconds);
+            WaitToAttack(player, attack);
             var before = FxEverything();
             if (!player.StartAttack(target, true)) return "the throw with " + weapon.m_dropPrefab?.name + " did not start";
             string made = FxMade(before);

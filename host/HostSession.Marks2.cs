@@ -80,7 +80,7 @@ namespace ClassObeliskHost
             player.transform.position = new Vector3(centre.x, 0f, centre.z) - towards * 1.2f;
             player.transform.rotation = Quaternion.LookRotation(towards);
             player.SetLookDir(centre + Vector3.up * 0.3f - player.GetEyePoint());
-            for (int i = 0; i < 3000 && (player.InAttack() || !player.HaveStamina(attack.m_attackStamina)); i++) EngineLoop.Step(FrameSeconds);
+            WaitToAttack(player, attack);
 
             HashSet<GameObject> before = FxEverything();
             if (!player.StartAttack(null, heavy)) return "the swing with " + weapon.m_dropPrefab?.name + " did not start";

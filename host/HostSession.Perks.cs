@@ -50,7 +50,7 @@ namespace ClassObeliskHost
             // A swing is aimed level at the body, a shot or throw from the eye.
             p.SetLookDir(target.GetCenterPoint() - (attack.m_attackType == global::Attack.AttackType.Projectile ? p.GetEyePoint() : p.GetCenterPoint()));
             attack = secondary ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
-            for (int i = 0; i < 3000 && (p.InAttack() || !p.HaveStamina(attack.m_attackStamina) || !p.HaveEitr(attack.m_attackEitr) || !p.IsWeaponLoaded()); i++) EngineLoop.Step(FrameSeconds);
+            WaitToAttack(p, attack);
             float health = target.GetHealth(), drew = 0f;
             for (int i = 0; i < 500 && attack.m_bowDraw && p.GetAttackDrawPercentage() < 1f; i++, drew += FrameSeconds)
             {
@@ -105,8 +105,7 @@ namespace ClassObeliskHost
         /// <summary>attack (no target): the attack button, swung where the player looks; prints the lean the attack wrote (vwc_aim).</summary>
         private string Swing(Player p)
         {
-            float cost = p.GetCurrentWeapon()?.m_shared.m_attack.m_attackStamina ?? 0f;
-            for (int i = 0; i < 3000 && (p.InAttack() || !p.HaveStamina(cost)); i++) EngineLoop.Step(FrameSeconds);
+            if (p.GetCurrentWeapon() is ItemDrop.ItemData weapon) WaitToAttack(p, weapon.m_shared.m_attack);
             int key = "vwc_aim".GetStableHashCode();
             ZDO zdo = p.GetComponent<ZNetView>().GetZDO();
             p.SetControls(Vector3.zero, true, false, false, false, false, false, false, false, false, false);

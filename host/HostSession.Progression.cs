@@ -113,8 +113,7 @@ namespace ClassObeliskHost
             attacker.transform.rotation = Quaternion.LookRotation(towards);
             // The player's swing is aimed from the body, where its melee attack measures from; a shot or throw, and a creature (as its AI looks), from the eye.
             attacker.SetLookDir(target.GetCenterPoint() - (attacker is Player && attack.m_attackType != global::Attack.AttackType.Projectile ? attacker.GetCenterPoint() : attacker.GetEyePoint()));
-            for (int i = 0; i < 3000 && !(humanoid.IsWeaponLoaded() && humanoid.HaveStamina(attack.m_attackStamina) && (attack.m_attackEitr <= 0f || humanoid.HaveEitr(attack.m_attackEitr))); i++)
-                EngineLoop.Step(FrameSeconds);
+            WaitToAttack(humanoid, attack);
 
             float before = target.GetHealth();
             string targetName = Describe(target);
@@ -129,6 +128,14 @@ namespace ClassObeliskHost
             foreach (Character made in Character.GetAllCharacters().Skip(characters))
                 sb.Append("; " + made.name + " appeared");
             return sb.ToString();
+        }
+
+        /// <summary>Plays on (a minute at the most) until the character may attack again: its last attack over, its weapon loaded, the stamina and eitr there.</summary>
+        private static void WaitToAttack(Humanoid humanoid, Attack attack)
+        {
+            for (int i = 0; i < 3000 && (humanoid.InAttack() || !humanoid.IsWeaponLoaded() || !humanoid.HaveStamina(attack.m_attackStamina) ||
+                                         attack.m_attackEitr > 0f && !humanoid.HaveEitr(attack.m_attackEitr)); i++)
+                EngineLoop.Step(FrameSeconds);
         }
 
         /// <summary>
