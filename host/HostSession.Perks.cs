@@ -125,11 +125,8 @@ namespace ClassObeliskHost
         {
             Character who = args.Length > 0 ? Find(args[0]) : Player.m_localPlayer;
             if (who == null) return "nothing named " + args[0];
-            // The HUD shows the texts through the game's localization.
-            var lines = who.GetSEMan().GetStatusEffects().Select(se => "  " + se.name + " \"" + Localization.instance.Localize(se.m_name) + "\" icon " +
-                (se.m_icon != null ? se.m_icon.name : "none") + (se.m_ttl > 0f ? ", " + N(se.GetRemaningTime()) + " s left" : "") +
-                (string.IsNullOrEmpty(se.m_tooltip) ? "" : " (" + Localization.instance.Localize(se.m_tooltip) + ")")).ToList();
-            return "status icons of " + Describe(who) + (lines.Count == 0 ? ": none" : ":\n" + string.Join("\n", lines));
+            string icons = Effects(who, true);
+            return "status icons of " + Describe(who) + (icons.Length == 0 ? ": none" : ":" + icons);
         }
 
         private static string N(float v) => v.ToString("0.##", CultureInfo.InvariantCulture);

@@ -106,12 +106,15 @@ namespace ClassObeliskHost
             return sb + Effects(player);
         }
 
-        private static string Effects(Character c)
+        /// <summary>The status effects on the character, a line each; with <paramref name="hud"/>, as the HUD shows them (localized, with the icon).</summary>
+        private static string Effects(Character c, bool hud = false)
         {
             var sb = new StringBuilder();
+            string Text(string text) => hud ? Localization.instance.Localize(text) : text;
             foreach (StatusEffect se in c.GetSEMan().GetStatusEffects())
-                sb.Append("\n  " + se.name + " \"" + se.m_name + "\"" + (se.m_ttl > 0f ? " " + N(se.GetRemaningTime()) + " s left" : "") +
-                          (string.IsNullOrEmpty(se.m_tooltip) ? "" : ": " + se.m_tooltip));
+                sb.Append("\n  " + se.name + " \"" + Text(se.m_name) + "\"" + (hud ? " icon " + (se.m_icon != null ? se.m_icon.name : "none") : "") +
+                          (se.m_ttl > 0f ? (hud ? ", " : " ") + N(se.GetRemaningTime()) + " s left" : "") +
+                          (string.IsNullOrEmpty(se.m_tooltip) ? "" : hud ? " (" + Text(se.m_tooltip) + ")" : ": " + se.m_tooltip));
             return sb.ToString();
         }
     }
