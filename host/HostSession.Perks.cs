@@ -24,10 +24,9 @@ namespace ClassObeliskHost
         }
 
         /// <summary>
-        /// attack TARGET [secondary] [from METERS]: the player faces the target (from where it stands,
-        /// or METERS away) and swings, shoots or throws once (a bow is held until drawn, then let go;
-        /// a crossbow is waited for until it has reloaded); prints the damage, the stamina (and eitr)
-        /// the attack cost, how long the attack played at which animation speed, the draw and the reload.
+        /// attack TARGET [secondary] [from METERS]: the player's attack (<see cref="AttackOnce"/>) from close by, or METERS
+        /// away; prints the damage, the stamina (and eitr) the attack cost, how long the attack played at which animation speed,
+        /// the draw and the reload.
         /// </summary>
         private string AttackVerb(string[] args)
         {
@@ -35,49 +34,9 @@ namespace ClassObeliskHost
             if (args.Length == 0) return Swing(p);
             Character target = Find(args[0]);
             if (target == null || target.IsDead()) return "nothing alive named " + args[0];
-            bool secondary = args.Any(a => a.Equals("secondary", StringComparison.OrdinalIgnoreCase));
             int from = Array.FindIndex(args, a => a.Equals("from", StringComparison.OrdinalIgnoreCase));
-            float meters = from > 0 ? float.Parse(args[from + 1], CultureInfo.InvariantCulture) : target.GetRadius() + 0.5f;
-            ItemDrop.ItemData weapon = p.GetCurrentWeapon();
-            Vector3 towards = target.transform.position - p.transform.position;
-            towards.y = 0f;
-            towards = towards.sqrMagnitude < 0.0001f ? Vector3.forward : towards.normalized;
-            // From afar the player stands north of the target, off the row the creatures spawn in, so nothing else is in the way.
-            if (from > 0) towards = Vector3.back;
-            p.transform.position = target.transform.position - towards * meters;
-            p.transform.rotation = Quaternion.LookRotation(towards);
-            Attack attack = secondary ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
-            // A swing is aimed level at the body, a shot or throw from the eye.
-            p.SetLookDir(target.GetCenterPoint() - (attack.m_attackType == global::Attack.AttackType.Projectile ? p.GetEyePoint() : p.GetCenterPoint()));
-            attack = secondary ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
-            WaitToAttack(p, attack);
-            float health = target.GetHealth(), drew = 0f;
-            for (int i = 0; i < 500 && attack.m_bowDraw && p.GetAttackDrawPercentage() < 1f; i++, drew += FrameSeconds)
-            {
-                p.SetControls(Vector3.zero, true, true, false, false, false, false, false, false, false, false);
-                EngineLoop.Step(FrameSeconds);
-            }
-            float stamina = p.GetStamina(), eitr = p.GetEitr();
-            if (attack.m_bowDraw) p.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
-            if (!(attack.m_bowDraw ? p.InAttack() : p.StartAttack(target, secondary))) return "the attack with " + weapon.m_shared.m_name + " did not start";
-            float cost = stamina - p.GetStamina(), eitrCost = eitr - p.GetEitr(), seconds = 0f, speed = 1f, after = target.GetHealth();
-            Animator animator = p.GetComponentInChildren<Animator>();
-            // The damage is read the moment it lands (a swing's at once, a projectile's when it arrives), before burning ticks.
-            for (int i = 0; i < 200 && (p.InAttack() || (target != null && after == health)); i++)
-            {
-                EngineLoop.Step(FrameSeconds);
-                if (p.InAttack()) seconds += FrameSeconds;
-                if (animator != null && animator.speed != 1f) speed = animator.speed;
-                if (target != null && after == health) after = target.GetHealth();
-            }
-            float reload = 0f;
-            for (int i = 0; i < 1000 && !p.IsWeaponLoaded(); i++, reload += FrameSeconds) EngineLoop.Step(FrameSeconds);
-            EngineLoop.Step(FrameSeconds);
-            return Describe(p) + (secondary ? " secondary-attacks " : " attacks ") + Describe(target) + " from " + N(meters) + " m with " +
-                   (weapon.m_dropPrefab != null ? weapon.m_dropPrefab.name : weapon.m_shared.m_name) + ": health " + N(health) + " -> " +
-                   N(after) + (target == null || target.IsDead() ? " (dead)" : "") + ", stamina cost " + N(cost) +
-                   (eitrCost > 0f ? ", eitr cost " + N(eitrCost) : "") + ", attack lasted " + N(seconds) + " s at animation speed " + N(speed) +
-                   (attack.m_bowDraw ? ", drew the bow " + N(drew) + " s" : "") + (attack.m_requiresReload ? ", reloaded in " + N(reload) + " s" : "");
+            return AttackOnce(p, target, args.Any(a => a.Equals("secondary", StringComparison.OrdinalIgnoreCase)),
+                from > 0 ? float.Parse(args[from + 1], CultureInfo.InvariantCulture) : (float?)null, true);
         }
 
         /// <summary>sneak SECONDS: the player crouch-walks forward that long; prints the speed and the stamina it cost.</summary>

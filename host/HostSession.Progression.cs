@@ -86,45 +86,83 @@ namespace ClassObeliskHost
 
         private static string Describe(Character c) => c is Player p ? p.GetPlayerName() : c.name;
 
-        /// <summary>
-        /// The attacker walks up to the target, faces it, waits for the stamina and eitr the attack
-        /// needs, and attacks with the equipped weapon; projectiles fly until they land.
-        /// </summary>
+        /// <summary>hit TARGET [heavy]: the attacker's attack (<see cref="AttackOnce"/>), printing the class bonus, the health after and who appeared.</summary>
         private string Hit(Character attacker, string[] args)
         {
             Character target = args.Length > 0 ? Find(args[0]) : null;
             if (target == null || target.IsDead()) return "nothing alive named " + (args.Length > 0 ? args[0] : "?");
-            bool heavy = args.Length > 1 && args[1].Equals("heavy", StringComparison.OrdinalIgnoreCase);
+            return AttackOnce(attacker, target, args.Length > 1 && args[1].Equals("heavy", StringComparison.OrdinalIgnoreCase), null, false);
+        }
+
+        /// <summary>
+        /// The attack path of hit and attack: the attacker faces the target (METERS north of it, or close by from a side where no one
+        /// else stands), waits until it may attack, and attacks once with the equipped weapon (a bow is held until drawn, then let go);
+        /// the attack plays until it is over and its damage has landed (a projectile's when it arrives), then a crossbow reloads.
+        /// With <paramref name="measured"/> it prints what attack prints, else what hit prints.
+        /// </summary>
+        private string AttackOnce(Character attacker, Character target, bool secondary, float? from, bool measured)
+        {
             var humanoid = attacker as Humanoid;
             ItemDrop.ItemData weapon = humanoid != null ? humanoid.GetCurrentWeapon() : null;
             if (weapon == null) return Describe(attacker) + " has no weapon";
-            Attack attack = heavy ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
-            if (attack == null) return weapon.m_shared.m_name + " has no " + (heavy ? "heavy" : "light") + " attack";
+            Attack attack = secondary ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
+            if (attack == null) return weapon.m_shared.m_name + " has no " + (secondary ? "heavy" : "light") + " attack";
 
+            float meters = from ?? target.GetRadius() + 0.5f;
             Vector3 towards = target.transform.position - attacker.transform.position;
             towards.y = 0f;
             if (towards.sqrMagnitude < 0.0001f) towards = Vector3.forward;
             towards.Normalize();
-            // Approach from the other side when someone already stands there, so the swing does not catch them.
-            Vector3 spot = target.transform.position - towards * (target.GetRadius() + 0.5f);
-            if (Character.GetAllCharacters().Any(c => c != attacker && c != target && !c.IsDead() && Utils.DistanceXZ(c.transform.position, spot) < 2f))
+            // From afar the attacker stands north of the target, off the row the creatures spawn in, so nothing else is in the way;
+            // close by it comes from the other side when someone already stands there, so the swing does not catch them.
+            Vector3 spot = target.transform.position - towards * meters;
+            if (from != null) towards = Vector3.back;
+            else if (Character.GetAllCharacters().Any(c => c != attacker && c != target && !c.IsDead() && Utils.DistanceXZ(c.transform.position, spot) < 2f))
                 towards = -towards;
-            attacker.transform.position = target.transform.position - towards * (target.GetRadius() + 0.5f);
+            attacker.transform.position = target.transform.position - towards * meters;
             attacker.transform.rotation = Quaternion.LookRotation(towards);
             // The player's swing is aimed from the body, where its melee attack measures from; a shot or throw, and a creature (as its AI looks), from the eye.
             attacker.SetLookDir(target.GetCenterPoint() - (attacker is Player && attack.m_attackType != global::Attack.AttackType.Projectile ? attacker.GetCenterPoint() : attacker.GetEyePoint()));
             WaitToAttack(humanoid, attack);
 
-            float before = target.GetHealth();
-            string targetName = Describe(target);
+            var player = attacker as Player;
+            bool draw = player != null && attack.m_bowDraw;
+            float health = target.GetHealth(), drew = 0f;
+            for (int i = 0; i < 500 && draw && player.GetAttackDrawPercentage() < 1f; i++, drew += FrameSeconds)
+            {
+                player.SetControls(Vector3.zero, true, true, false, false, false, false, false, false, false, false);
+                EngineLoop.Step(FrameSeconds);
+            }
+            float stamina = player?.GetStamina() ?? 0f, eitr = player?.GetEitr() ?? 0f;
+            string targetName = Describe(target), name = weapon.m_dropPrefab != null ? weapon.m_dropPrefab.name : weapon.m_shared.m_name;
             int characters = Character.GetAllCharacters().Count;
-            float multiplier = attacker is Player player ? ClassCombatManager.GetClassDamageMultiplier(player, weapon) : 1f;
-            if (!humanoid.StartAttack(target, heavy)) return Describe(attacker) + "'s attack with " + weapon.m_shared.m_name + " did not start";
-            for (int i = 0; i < 25; i++) EngineLoop.Step(FrameSeconds);
-            var sb = new StringBuilder(Describe(attacker) + (heavy ? " heavy-attacks " : " attacks ") + targetName + " with " +
-                                       (weapon.m_dropPrefab != null ? weapon.m_dropPrefab.name : weapon.m_shared.m_name) + " (" + weapon.m_shared.m_skillType + ", class bonus x" +
-                                       multiplier.ToString("0.###", CultureInfo.InvariantCulture) + "): health " + N(before) + " -> " +
-                                       N(target.GetHealth()) + (target.IsDead() || target == null ? " (dead)" : ""));
+            float multiplier = player != null ? ClassCombatManager.GetClassDamageMultiplier(player, weapon) : 1f;
+            if (draw) player.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+            if (!(draw ? player.InAttack() : humanoid.StartAttack(target, secondary)))
+                return (measured ? "the attack" : Describe(attacker) + "'s attack") + " with " + weapon.m_shared.m_name + " did not start";
+            float cost = stamina - (player?.GetStamina() ?? 0f), eitrCost = eitr - (player?.GetEitr() ?? 0f);
+            float seconds = 0f, speed = 1f, after = target.GetHealth();
+            Animator animator = attacker.GetComponentInChildren<Animator>();
+            // The damage is read the moment it lands (a swing's at once, a projectile's when it arrives), before burning ticks.
+            for (int i = 0; i < 200 && (humanoid.InAttack() || (target != null && after == health)); i++)
+            {
+                EngineLoop.Step(FrameSeconds);
+                if (humanoid.InAttack()) seconds += FrameSeconds;
+                if (animator != null && animator.speed != 1f) speed = animator.speed;
+                if (target != null && after == health) after = target.GetHealth();
+            }
+            float reload = 0f;
+            for (int i = 0; i < 1000 && !humanoid.IsWeaponLoaded(); i++, reload += FrameSeconds) EngineLoop.Step(FrameSeconds);
+            EngineLoop.Step(FrameSeconds);
+            string dead = target == null || target.IsDead() ? " (dead)" : "";
+            if (measured)
+                return Describe(attacker) + (secondary ? " secondary-attacks " : " attacks ") + targetName + " from " + N(meters) + " m with " + name +
+                       ": health " + N(health) + " -> " + N(after) + dead + ", stamina cost " + N(cost) + (eitrCost > 0f ? ", eitr cost " + N(eitrCost) : "") +
+                       ", attack lasted " + N(seconds) + " s at animation speed " + N(speed) + (attack.m_bowDraw ? ", drew the bow " + N(drew) + " s" : "") +
+                       (attack.m_requiresReload ? ", reloaded in " + N(reload) + " s" : "");
+            var sb = new StringBuilder(Describe(attacker) + (secondary ? " heavy-attacks " : " attacks ") + targetName + " with " + name + " (" +
+                                       weapon.m_shared.m_skillType + ", class bonus x" + multiplier.ToString("0.###", CultureInfo.InvariantCulture) +
+                                       "): health " + N(health) + " -> " + N(target.GetHealth()) + dead);
             foreach (Character made in Character.GetAllCharacters().Skip(characters))
                 sb.Append("; " + made.name + " appeared");
             return sb.ToString();
