@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using ClassObeliskHost;
 using Xunit;
 
@@ -29,7 +30,8 @@ namespace ClassObeliskTests
             BootLog = Output.ToString();
         }
 
-        public string Do(string line) => HostSession.Run(Session, Output, line);
+        /// <summary>Types the lines into the host, one after another; gives what they printed.</summary>
+        public string Do(params string[] lines) => string.Concat(lines.Select(line => HostSession.Run(Session, Output, line)));
 
         /// <summary>A new game process on a run folder, reading the lines as typed input.</summary>
         public static string RunProcess(string root, string options, params string[] lines)

@@ -13,14 +13,13 @@ namespace ClassObeliskTests
         private readonly HostFixture _host;
         public Marks2Tests(HostFixture host) { _host = host; }
 
-        private string Do(params string[] lines) => string.Concat(lines.Select(_host.Do));
 
         private static readonly Assembly Plugin = typeof(ClassObeliskMod).Assembly;
 
         /// <summary>Spawns a bear and gives its name and where it stands ("x z").</summary>
         private (float x, float z) Bear(string name)
         {
-            Match at = Regex.Match(Do("spawn Bear " + name), @"at \(([-\d.]+), [-\d.]+, ([-\d.]+)\)");
+            Match at = Regex.Match(_host.Do("spawn Bear " + name), @"at \(([-\d.]+), [-\d.]+, ([-\d.]+)\)");
             return (float.Parse(at.Groups[1].Value, CultureInfo.InvariantCulture), float.Parse(at.Groups[2].Value, CultureInfo.InvariantCulture));
         }
 
@@ -31,8 +30,8 @@ namespace ClassObeliskTests
         {
             PlayerClassManager.SetPlayerDataDirectly(1001, new PlayerClassData());
             (float x, _) = Bear("w37");
-            Do("equip SwordIron", "hit w37", "equip Bow", "equip ArrowWood", "shoot w37");
-            string wounds = Do("scene ClassFx_wounds").Split('\n').First(l => l.StartsWith("ClassFx_wounds @(" + x.ToString("0.00", CultureInfo.InvariantCulture)));
+            _host.Do("equip SwordIron", "hit w37", "equip Bow", "equip ArrowWood", "shoot w37");
+            string wounds = _host.Do("scene ClassFx_wounds").Split('\n').First(l => l.StartsWith("ClassFx_wounds @(" + x.ToString("0.00", CultureInfo.InvariantCulture)));
             // The sword's cut lies 0.18 m before the struck point, toward the swordsman; the arrow's hole where it went in.
             Assert.Matches(@"2 wound\(s\): cut on \w+ at .* length [\d.]+; hole on \w+ at .* length [\d.]+", wounds);
         }
@@ -41,8 +40,8 @@ namespace ClassObeliskTests
         public void ABlowOnAKeptBodyWoundsAndKnocksItAndWalkingIntoItPushesItAndStepsOntoIt()
         {
             (float x, float z) = Bear("b37");
-            Do("kill b37", "tick 200", "walk " + F(x - 2f) + " " + F(z), "equip SwordIron");
-            string blow = Do("swing Bear_ragdoll");
+            _host.Do("kill b37", "tick 200", "walk " + F(x - 2f) + " " + F(z), "equip SwordIron");
+            string blow = _host.Do("swing Bear_ragdoll");
             // Force 30 × 0.25 × the share 0.88 of a 989 kg body: the struck part moves off at 6.6 m/s, the other at 0.7 of that.
             Match speeds = Regex.Match(blow, @"resting False, parts moving at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\) \(([-\d.]+), [-\d.]+, ([-\d.]+)\)");
             Assert.True(speeds.Success, blow);
@@ -50,11 +49,11 @@ namespace ClassObeliskTests
             Assert.Equal(6.6f, (float)Math.Sqrt(v[0] * v[0] + v[2] * v[2]), 1);
             Assert.InRange(Math.Sqrt(v[3] * v[3] + v[4] * v[4]) / Math.Sqrt(v[0] * v[0] + v[2] * v[2]), 0.69, 0.71);
             Assert.Contains("made vfx_bear_hit", blow);
-            Assert.Matches(@"ClassFx_wounds @.* \[BodyWounds 1 wound\(s\): cut on (trunk|head)", Do("scene Bear_ragdoll(Clone)"));
+            Assert.Matches(@"ClassFx_wounds @.* \[BodyWounds 1 wound\(s\): cut on (trunk|head)", _host.Do("scene Bear_ragdoll(Clone)"));
 
-            string walked = Do("tick 300", "walk " + F(x) + " " + F(z + 3f));
+            string walked = _host.Do("tick 300", "walk " + F(x) + " " + F(z + 3f));
             Assert.True(float.Parse(Regex.Match(walked, @"highest ([\d.]+) m").Groups[1].Value, CultureInfo.InvariantCulture) > 0.5f, walked); // on top of the 0.6 m trunk
-            Assert.Contains("BodyPush weight 989 kg, share 0.88, pushed at 2 m/s", Do("scene Bear_ragdoll(Clone)"));
+            Assert.Contains("BodyPush weight 989 kg, share 0.88, pushed at 2 m/s", _host.Do("scene Bear_ragdoll(Clone)"));
         }
 
         [Fact]
@@ -64,26 +63,26 @@ namespace ClassObeliskTests
             {
                 (float x, float z) = Bear("s38");
                 (float tx, float tz) = Bear("t38");
-                Do("put wood_roof " + F(x - 1f) + " " + F(z), "put Rock_stone " + F(tx) + " " + F(tz), "equip SwordIron", "hit s38", "hit t38", "tick 150");
-                string stains = Do("scene vwc_blood");
+                _host.Do("put wood_roof " + F(x - 1f) + " " + F(z), "put Rock_stone " + F(tx) + " " + F(tz), "equip SwordIron", "hit s38", "hit t38", "tick 150");
+                string stains = _host.Do("scene vwc_blood");
                 // Draped on the ground 0.04 m up, 8 spots on the 0.5 m lattice, faded in.
                 Assert.Matches(@"vwc_blood @\([\d.]+, 0\.04, [\d.]+\) \[KeptStain spots 8 roof True weather 0 age [\d.]+ in .*grid \d+x\d+.* shown 1", stains);
                 Assert.Matches(@"KeptStain spots 8 roof False .* \[\([\d.]+, 0\.6, [\d.]+\) across", stains); // draped on the rock
-                Assert.Matches(@"creature Bear\(Clone\): 1 stain\(s\)", Do("stains"));
+                Assert.Matches(@"creature Bear\(Clone\): 1 stain\(s\)", _host.Do("stains"));
 
-                Do("rain on", "tick 6050");
-                string after = Do("scene vwc_blood");
+                _host.Do("rain on", "tick 6050");
+                string after = _host.Do("scene vwc_blood");
                 Assert.Matches(@"KeptStain spots 8 roof True weather 0 ", after);
                 Assert.DoesNotContain("roof False", after); // the open one washed away after 120 s of rain
 
-                Do("rain off", "strike s38 Host", "tick 150");
-                Assert.Matches(@"player 1001: [1-9]\d* stain\(s\)", Do("stains"));
-                Do("kill s38", "tick 100");
-                Assert.Matches(@"body Bear_ragdoll\(Clone\): [1-9]\d* stain\(s\)", Do("stains")); // the bear's blood goes to its body
+                _host.Do("rain off", "strike s38 Host", "tick 150");
+                Assert.Matches(@"player 1001: [1-9]\d* stain\(s\)", _host.Do("stains"));
+                _host.Do("kill s38", "tick 100");
+                Assert.Matches(@"body Bear_ragdoll\(Clone\): [1-9]\d* stain\(s\)", _host.Do("stains")); // the bear's blood goes to its body
             }
             finally
             {
-                Do("rain off");
+                _host.Do("rain off");
                 Player.m_localPlayer.SetHealth(Player.m_localPlayer.GetMaxHealth());
             }
         }

@@ -14,7 +14,6 @@ namespace ClassObeliskTests
         private readonly HostFixture _host;
         public MarksTests(HostFixture host) { _host = host; }
 
-        private string Do(params string[] lines) => string.Concat(lines.Select(_host.Do));
 
         private static readonly Assembly Plugin = typeof(ClassObeliskMod).Assembly;
 
@@ -43,17 +42,17 @@ namespace ClassObeliskTests
         private static string Walk(float x, float z) => FormattableString.Invariant($"walk {x} {z}");
 
         /// <summary>The lines of "marks" about what lies at z = SPOT + 4.</summary>
-        private string MarksAt(float spot) => string.Join("\n", Do("marks").Split('\n').Where(l => l.Contains(", " + (spot + 4f) + ")")));
+        private string MarksAt(float spot) => string.Join("\n", _host.Do("marks").Split('\n').Where(l => l.Contains(", " + (spot + 4f) + ")")));
 
         [Fact]
         public void AThrownSpearLodgesInACreatureAndHoldingUsePullsItOut()
         {
             Fresh(2000f);
-            string thrown = Do("spawn Troll m35", "equip SpearBronze", "throw m35");
+            string thrown = _host.Do("spawn Troll m35", "equip SpearBronze", "throw m35");
             Assert.Contains("in hand: nothing, in the inventory: 0", thrown);
             Assert.Matches(@"made ClassFx_stuck @.* on Troll\(Clone\) holding ClassFx_stuck_part", thrown); // its copy shown
-            Assert.Matches("creature m35 .* lodged revision [1-9]", Do("marks"));
-            string pulled = Do("hold m35 0.5");
+            Assert.Matches("creature m35 .* lodged revision [1-9]", _host.Do("marks"));
+            string pulled = _host.Do("hold m35 0.5");
             Assert.Contains("$item_spear_bronze pulled out", pulled);
             Assert.Contains("got 1 SpearBronze", pulled);
         }
@@ -62,37 +61,37 @@ namespace ClassObeliskTests
         public void AThrownSpearStandsInSoftGroundGlancesOffStoneGlowsAndWithBalancedGripComesBack()
         {
             Fresh(2200f);
-            Do("equip SpearBronze");
-            Assert.Contains("ClassFx_thrown_glow", Do("throw ground"));
-            Assert.Matches("thrown SpearBronze\\(Clone\\) @.* standing thrower 1001 glowing", Do("tick 60", "marks"));
-            Do("put Rock_stone", "equip SpearBronze", "throw ground");
-            Assert.Matches("thrown SpearBronze\\(Clone\\) @.* lying thrower 1001 glowing sliding", Do("marks")); // off the stone
-            Do("class Lancer");
+            _host.Do("equip SpearBronze");
+            Assert.Contains("ClassFx_thrown_glow", _host.Do("throw ground"));
+            Assert.Matches("thrown SpearBronze\\(Clone\\) @.* standing thrower 1001 glowing", _host.Do("tick 60", "marks"));
+            _host.Do("put Rock_stone", "equip SpearBronze", "throw ground");
+            Assert.Matches("thrown SpearBronze\\(Clone\\) @.* lying thrower 1001 glowing sliding", _host.Do("marks")); // off the stone
+            _host.Do("class Lancer");
             ZRoutedRpc.instance.InvokeRoutedRPC(0L, "CO_AwardClassXP", 1001L, "Lancer", XPConfigManager.GetTotalXPForLevel(20));
-            Do("equip SpearBronze", "throw ground");
-            Assert.Contains("$item_spear_bronze returns to you!", Do("tick 400")); // the recall timeout, 6 s
-            Assert.Contains("in hand: SpearBronze", Do("spawn Troll m36", "throw m36")); // flown back and re-equipped
-            Do("class none");
+            _host.Do("equip SpearBronze", "throw ground");
+            Assert.Contains("$item_spear_bronze returns to you!", _host.Do("tick 400")); // the recall timeout, 6 s
+            Assert.Contains("in hand: SpearBronze", _host.Do("spawn Troll m36", "throw m36")); // flown back and re-equipped
+            _host.Do("class none");
         }
 
         [Fact]
         public void AThrownSpearStandingInTheGroundIsDressedAgainAfterARestart()
         {
             Fresh(3600f);
-            Do("equip SpearBronze", "throw ground");
-            Assert.Matches(@"re-created SpearBronze\(Clone\) @\(0, [\d.]+, 36[\d.]+\) dressed standing kinematic glowing", Do("restart"));
-            Assert.Matches(@"thrown SpearBronze\(Clone\) @\(0, [\d.]+, 36[\d.]+\) standing thrower 1001 glowing", Do("tick 60", "marks"));
+            _host.Do("equip SpearBronze", "throw ground");
+            Assert.Matches(@"re-created SpearBronze\(Clone\) @\(0, [\d.]+, 36[\d.]+\) dressed standing kinematic glowing", _host.Do("restart"));
+            Assert.Matches(@"thrown SpearBronze\(Clone\) @\(0, [\d.]+, 36[\d.]+\) standing thrower 1001 glowing", _host.Do("tick 60", "marks"));
         }
 
         [Fact]
         public void AnArrowStandsInSoftGroundAndOffStoneBouncesOrBreaks()
         {
             Fresh(2400f);
-            Do("equip Bow", "equip ArrowFlint");
+            _host.Do("equip Bow", "equip ArrowFlint");
             UnityEngine.Random.InitState(31);
-            string soft = Do("shoot ground", "tick 60", "marks");
+            string soft = _host.Do("shoot ground", "tick 60", "marks");
             Assert.Matches("arrow ArrowFlint\\(Clone\\) @.* standing", soft);
-            string stone = Do("put Rock_stone", "shoot ground", "shoot ground", "shoot ground");
+            string stone = _host.Do("put Rock_stone", "shoot ground", "shoot ground", "shoot ground");
             Assert.Contains("ClassFx_arrow_snap", stone); // broken on stone (90 %)
             Assert.Equal(3, Regex.Matches(stone, "made ClassFx_arrow_snap").Count); // each on the stone, none caught by a falling end
         }
@@ -101,57 +100,57 @@ namespace ClassObeliskTests
         public void ArrowsInACreatureAreCountedAsTheReturnTableSaysAndComeBackAtItsDeath()
         {
             Fresh(2600f);
-            string spawned = Do("equip Bow", "equip ArrowFire", "spawn Troll m31");
+            string spawned = _host.Do("equip Bow", "equip ArrowFire", "spawn Troll m31");
             UnityEngine.Random.InitState(31);
-            Do("shoot m31", "shoot m31", "shoot m31", "shoot m31");
-            Match counted = Regex.Match(Do("marks"), "creature m31 .* arrows \"ArrowWood:(\\d)\"");
+            _host.Do("shoot m31", "shoot m31", "shoot m31", "shoot m31");
+            Match counted = Regex.Match(_host.Do("marks"), "creature m31 .* arrows \"ArrowWood:(\\d)\"");
             Assert.True(counted.Success);
             var (x, z) = At(spawned);
-            Assert.Contains("picked up " + counted.Groups[1].Value + " ArrowWood", Do("kill m31", Walk(x, z)));
+            Assert.Contains("picked up " + counted.Groups[1].Value + " ArrowWood", _host.Do("kill m31", Walk(x, z)));
         }
 
         [Fact]
         public void AtMostSixtyFiredArrowsStand()
         {
             Fresh(2800f);
-            Do("equip Bow", "equip ArrowFlint", "equip ArrowFlint", "equip ArrowFlint");
+            _host.Do("equip Bow", "equip ArrowFlint", "equip ArrowFlint", "equip ArrowFlint");
             // Each shot a little further round, so no arrow lands on the last one.
-            for (int i = 0; i < 150 && !Do("marks").Contains("fired arrows in the world: 60"); i++) Do("turn 4", "shoot ground");
-            Assert.Contains("fired arrows in the world: 60", Do("turn 4", "shoot ground", "turn 4", "shoot ground", "marks"));
+            for (int i = 0; i < 150 && !_host.Do("marks").Contains("fired arrows in the world: 60"); i++) _host.Do("turn 4", "shoot ground");
+            Assert.Contains("fired arrows in the world: 60", _host.Do("turn 4", "shoot ground", "turn 4", "shoot ground", "marks"));
         }
 
         [Fact]
         public void BodiesAreKeptRestWakeWhenTouchedAndGoPastTheLimitOrLeftBehind()
         {
             Fresh(3000f);
-            string spawned = Do("spawn Deer m32a", "spawn Deer m32b");
-            Do("equip SwordIron", "hit m32a", "hit m32b", "tick 200");
+            string spawned = _host.Do("spawn Deer m32a", "spawn Deer m32b");
+            _host.Do("equip SwordIron", "hit m32a", "hit m32b", "tick 200");
             Assert.Equal(2, Regex.Matches(MarksAt(3000f), "body Deer_ragdoll\\(Clone\\) of \\$enemy_deer .* resting True, drops 1").Count);
-            Do("walk Deer_ragdoll");
+            _host.Do("walk Deer_ragdoll");
             Assert.Contains("resting False", MarksAt(3000f)); // woken by the touch
             try
             {
-                Do("config Bodies Kept 1", "tick 60");
+                _host.Do("config Bodies Kept 1", "tick 60");
                 Assert.Single(MarksAt(3000f).Split('\n'));       // the older one went
                 var (x, z) = At(spawned.Split('\n')[1]);
-                Do(Walk(x + 55f, z + 55f), "tick 60");            // 78 m off, the whole reach still loaded
+                _host.Do(Walk(x + 55f, z + 55f), "tick 60");            // 78 m off, the whole reach still loaded
                 Assert.Equal("", MarksAt(3000f));
             }
-            finally { Do("config Bodies Kept 20"); }
+            finally { _host.Do("config Bodies Kept 20"); }
         }
 
         [Fact]
         public void HoldingUseOnABodyWithinReachHandsOverItsLoot()
         {
             Fresh(3200f);
-            string spawned = Do("spawn Deer m33");
-            Do("equip SwordIron", "hit m33", "tick 100");
+            string spawned = _host.Do("spawn Deer m33");
+            _host.Do("equip SwordIron", "hit m33", "tick 100");
             var (x, z) = At(spawned);
-            Do(Walk(x + 25f, z));
-            Assert.Contains("got nothing", Do("hold Deer_ragdoll 0.5"));      // 25 m off: beyond the 20 m reach
+            _host.Do(Walk(x + 25f, z));
+            Assert.Contains("got nothing", _host.Do("hold Deer_ragdoll 0.5"));      // 25 m off: beyond the 20 m reach
             Assert.Contains("drops 1", MarksAt(3200f));
-            Do(Walk(x - 1.5f, z));
-            Assert.Contains("got 2 DeerHide", Do("hold Deer_ragdoll 0.5"));
+            _host.Do(Walk(x - 1.5f, z));
+            Assert.Contains("got 2 DeerHide", _host.Do("hold Deer_ragdoll 0.5"));
             Assert.Contains("drops 0", MarksAt(3200f));
         }
 
@@ -159,7 +158,7 @@ namespace ClassObeliskTests
         public void CreaturesWithoutARagdollLeaveALimpBodyPuddleOrMound()
         {
             Fresh(3400f);
-            Do("spawn Skeleton m34a", "spawn Blob m34b", "spawn Ghost m34c", "kill m34a", "kill m34b", "kill m34c", "tick 5");
+            _host.Do("spawn Skeleton m34a", "spawn Blob m34b", "spawn Ghost m34c", "kill m34a", "kill m34b", "kill m34c", "tick 5");
             string bodies = MarksAt(3400f);
             // Jointed along the rig its avatar names, each limb fitted round its own skin (a 0.11 m thigh: r0.08).
             Assert.Matches("of \\$enemy_skeleton .* 11 parts, 10 joints \\(.*L_Thigh r0.08", bodies);

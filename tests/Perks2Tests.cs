@@ -15,7 +15,6 @@ namespace ClassObeliskTests
         private readonly HostFixture _host;
         public Perks2Tests(HostFixture host) { _host = host; }
 
-        private string Do(params string[] lines) => string.Concat(lines.Select(_host.Do));
 
         /// <summary>A fresh character whose only class is at level 50, without the perks' running state.</summary>
         private void Level50(string cls)
@@ -26,9 +25,9 @@ namespace ClassObeliskTests
                 ((IDictionary)type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             foreach (StatusEffect se in Player.m_localPlayer.GetSEMan().GetStatusEffects().ToList())
                 Player.m_localPlayer.GetSEMan().RemoveStatusEffect(se);
-            Do("class " + cls);
+            _host.Do("class " + cls);
             ZRoutedRpc.instance.InvokeRoutedRPC(0L, "CO_AwardClassXP", 1001L, cls, 122500f);
-            Do("tick 1");
+            _host.Do("tick 1");
         }
 
         private static float Num(string text, string pattern) => float.Parse(Regex.Match(text, pattern).Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
@@ -43,14 +42,14 @@ namespace ClassObeliskTests
         public void BulwarkBlocksHarderForLessStaminaParriesEmpowerAndThornsHurt()
         {
             Level50("Bulwark");
-            Do("equip ShieldBanded", "spawn GoblinBrute bw1");
-            Assert.Contains("(equipment 0)", Do("stats"));                    // Shield Bearer: no shield penalty
-            string block = Do("block bw1");
+            _host.Do("equip ShieldBanded", "spawn GoblinBrute bw1");
+            Assert.Contains("(equipment 0)", _host.Do("stats"));                    // Shield Bearer: no shield penalty
+            string block = _host.Do("block bw1");
             // Shield Wall: power 60 x 1.08 holds the 60 blunt; drain 10 x 60/64.8 x 0.92.
             Assert.Equal(-8.52f, StaminaChange(block), 2);
-            Assert.Contains("health 788/800", Do("stats bw1"));              // Thorns: 20% of 60 as pierce
-            string parry = Do("block perfect bw1");
-            Assert.Contains("SE_PerfectGuard", Do("stats"));
+            Assert.Contains("health 788/800", _host.Do("stats bw1"));              // Thorns: 20% of 60 as pierce
+            string parry = _host.Do("block perfect bw1");
+            Assert.Contains("SE_PerfectGuard", _host.Do("stats"));
             Assert.Equal(8f - 5.68f, StaminaChange(parry), 2);                 // refund 8, drain 60/97.2 x 9.2
         }
 
@@ -58,16 +57,16 @@ namespace ClassObeliskTests
         public void ReverbChargesAtItsThresholdReleasesOnTheNextBlockThenCoolsDown()
         {
             Level50("Bulwark");
-            Do("equip ShieldBanded", "spawn GoblinBrute bw2");
-            Do("block bw2", "block bw2", "block bw2");
-            Assert.Contains("180 / 200 blocked damage", Do("stats"));
-            Do("block bw2");
-            Assert.Contains("SE_ReverbCharged", Do("stats"));
-            float before = Num(Do("stats bw2"), @"health ([\d.]+)/");
-            Do("block bw2");                                                    // the shockwave: 200 blunt (and Thorns 12)
-            Assert.Equal(212f, before - Num(Do("stats bw2"), @"health ([\d.]+)/"), 1);
-            Do("block bw2");
-            string cooling = Do("stats");
+            _host.Do("equip ShieldBanded", "spawn GoblinBrute bw2");
+            _host.Do("block bw2", "block bw2", "block bw2");
+            Assert.Contains("180 / 200 blocked damage", _host.Do("stats"));
+            _host.Do("block bw2");
+            Assert.Contains("SE_ReverbCharged", _host.Do("stats"));
+            float before = Num(_host.Do("stats bw2"), @"health ([\d.]+)/");
+            _host.Do("block bw2");                                                    // the shockwave: 200 blunt (and Thorns 12)
+            Assert.Equal(212f, before - Num(_host.Do("stats bw2"), @"health ([\d.]+)/"), 1);
+            _host.Do("block bw2");
+            string cooling = _host.Do("stats");
             Assert.Contains("SE_ReverbCooldown", cooling);
             Assert.DoesNotContain("SE_ReverbBuildup", cooling);
         }
@@ -76,92 +75,92 @@ namespace ClassObeliskTests
         public void CrusherCarriesLightHitsSendTheColdWaveStackFrostAndStagger()
         {
             Level50("Crusher");
-            Do("tick 300", "equip SledgeIron");
-            Assert.Contains("SledgeIron 10", Do("weight"));                  // Colossus: 20 -> 10
-            Assert.Contains("(equipment 0)", Do("stats"));
-            Do("equip Club", "spawn Troll cr1", "behind cr1 Troll cr2", "cmd perkfx ColdSnapPerk.DebugLogging true");
-            string hit = Do("hit cr1");
+            _host.Do("tick 300", "equip SledgeIron");
+            Assert.Contains("SledgeIron 10", _host.Do("weight"));                  // Colossus: 20 -> 10
+            Assert.Contains("(equipment 0)", _host.Do("stats"));
+            _host.Do("equip Club", "spawn Troll cr1", "behind cr1 Troll cr2", "cmd perkfx ColdSnapPerk.DebugLogging true");
+            string hit = _host.Do("hit cr1");
             Assert.Contains("[ColdSnap] light splash 10% = 5.9 to 1 target(s)", hit);
-            Assert.Contains("health 594.1/600", Do("stats cr2"));               // the plain share, as frost that costs health
-            Assert.Contains("stacks=1", Do("cmd perkfx ColdSteelFreeze.DebugState"));
-            Do("cmd perkfx ColdSnapPerk.DebugLogging false", "spawn Boar cr3", "hit cr3");
-            Assert.Contains("SE_Earthshaker", Do("stats"));                  // the boar staggered under the blow
+            Assert.Contains("health 594.1/600", _host.Do("stats cr2"));               // the plain share, as frost that costs health
+            Assert.Contains("stacks=1", _host.Do("cmd perkfx ColdSteelFreeze.DebugState"));
+            _host.Do("cmd perkfx ColdSnapPerk.DebugLogging false", "spawn Boar cr3", "hit cr3");
+            Assert.Contains("SE_Earthshaker", _host.Do("stats"));                  // the boar staggered under the blow
         }
 
         [Fact]
         public void ColdSteelFreezesAtFiveStacksAndTheNextBluntHitShatters()
         {
             Level50("Crusher");
-            Do("tick 300", "equip Club", "spawn Troll cs1", "hit cs1", "hit cs1", "hit cs1", "hit cs1");
-            Assert.Contains("$enemy_troll stacks=4 slow=16%", Do("cmd perkfx ColdSteelFreeze.DebugState"));
-            Assert.Contains("health 496.68 -> 481.92", Do("hit cs1"));
-            Assert.Contains("stacks=5 FROZEN", Do("cmd perkfx ColdSteelFreeze.DebugState"));
-            Assert.Contains("health 481.92 -> 452.4", Do("hit cs1"));            // shattered: 14.76 x 2
+            _host.Do("tick 300", "equip Club", "spawn Troll cs1", "hit cs1", "hit cs1", "hit cs1", "hit cs1");
+            Assert.Contains("$enemy_troll stacks=4 slow=16%", _host.Do("cmd perkfx ColdSteelFreeze.DebugState"));
+            Assert.Contains("health 496.68 -> 481.92", _host.Do("hit cs1"));
+            Assert.Contains("stacks=5 FROZEN", _host.Do("cmd perkfx ColdSteelFreeze.DebugState"));
+            Assert.Contains("health 481.92 -> 452.4", _host.Do("hit cs1"));            // shattered: 14.76 x 2
         }
 
         [Fact]
         public void ExecutionerCarriesLightChopsHarderRendsBleedsAndExecutes()
         {
             Level50("Executioner");
-            Do("equip Battleaxe", "give Wood 10");
-            string weight = Do("weight");
+            _host.Do("equip Battleaxe", "give Wood 10");
+            string weight = _host.Do("weight");
             Assert.Contains("Battleaxe 12", weight);                         // Woodsman's Carry: axe -20%
             Assert.Matches(@"Wood x\d+ [\d.]+", weight);
-            Assert.Contains("(equipment 0)", Do("stats"));
-            Assert.Contains("health 200 -> 154", Do("chop Beech1"));         // Chopper's Training: 40 chop +15%
-            Do("spawn GoblinBrute ex1");
-            Assert.Contains("health 800 -> 308", Do("hit ex1"));               // 100 x 1.23, backstab x4
-            Assert.Contains("Rending Rhythm 1/15", Do("stats"));
+            Assert.Contains("(equipment 0)", _host.Do("stats"));
+            Assert.Contains("health 200 -> 154", _host.Do("chop Beech1"));         // Chopper's Training: 40 chop +15%
+            _host.Do("spawn GoblinBrute ex1");
+            Assert.Contains("health 800 -> 308", _host.Do("hit ex1"));               // 100 x 1.23, backstab x4
+            Assert.Contains("Rending Rhythm 1/15", _host.Do("stats"));
             // Execute below 40%: 100 x (1.23 + 1 stack x 0.015) x 1.1.
-            Assert.Contains("class bonus x1.245): health 308 -> 171.05", Do("hit ex1"));
-            Do("spawn Lox ex2", "hit ex2");
-            Assert.Contains("SE_Hemorrhage", Do("stats ex2"));
+            Assert.Contains("class bonus x1.245): health 308 -> 171.05", _host.Do("hit ex1"));
+            _host.Do("spawn Lox ex2", "hit ex2");
+            Assert.Contains("SE_Hemorrhage", _host.Do("stats ex2"));
         }
 
         [Fact]
         public void RendingRhythmAddsOneForALightTwoForASecondaryHitUpToFifteen()
         {
             Level50("Executioner");
-            Do("equip Battleaxe", "spawn Fader rr1", "hit rr1", "hit rr1 heavy");
-            Assert.Contains("Rending Rhythm 3/15", Do("stats"));
-            for (int i = 0; i < 7; i++) Do("hit rr1 heavy");
-            Assert.Contains("Rending Rhythm 15/15", Do("stats"));
+            _host.Do("equip Battleaxe", "spawn Fader rr1", "hit rr1", "hit rr1 heavy");
+            Assert.Contains("Rending Rhythm 3/15", _host.Do("stats"));
+            for (int i = 0; i < 7; i++) _host.Do("hit rr1 heavy");
+            Assert.Contains("Rending Rhythm 15/15", _host.Do("stats"));
         }
 
         [Fact]
         public void HemorrhageBleedsItsStacksShareOfTheHitEachSecondForFiveSeconds()
         {
             Level50("Executioner");
-            float start = Num(Do("equip Battleaxe", "spawn Lox hm1", "hit hm1"), @"health 1000 -> ([\d.]+)");
-            float later = Num(Do("tick 300", "stats hm1"), @"health ([\d.]+)/");
+            float start = Num(_host.Do("equip Battleaxe", "spawn Lox hm1", "hit hm1"), @"health 1000 -> ([\d.]+)");
+            float later = Num(_host.Do("tick 300", "stats hm1"), @"health ([\d.]+)/");
             float bled = (1000f - start) * 3 * 0.01f * 5;                   // 3 stacks x 1% of the hit, 5 ticks
             Assert.InRange(start - later, bled - 0.05f, bled + 0.05f);
-            Do("spawn Troll hm2", "hit hm2");
-            Assert.DoesNotContain("SE_Hemorrhage", Do("stats hm2"));         // bloodless foes do not bleed
-            Do("equip CrossbowArbalest", "equip BoltBone", "spawn Lox hm3", "attack hm3 from 10");
-            Assert.Contains("Bleeding: 5 slash damage over 5s", Do("stats hm3")); // a bolt adds 1 stack: 1% of 92 for 5 s
+            _host.Do("spawn Troll hm2", "hit hm2");
+            Assert.DoesNotContain("SE_Hemorrhage", _host.Do("stats hm2"));         // bloodless foes do not bleed
+            _host.Do("equip CrossbowArbalest", "equip BoltBone", "spawn Lox hm3", "attack hm3 from 10");
+            Assert.Contains("Bleeding: 5 slash damage over 5s", _host.Do("stats hm3")); // a bolt adds 1 stack: 1% of 92 for 5 s
         }
 
         [Fact]
         public void WarlockFeastsSacrificesHealthForThePactAndSummonsHitHarder()
         {
             Level50("Warlock");
-            string ate = Do("eat CookedMeat");
+            string ate = _host.Do("eat CookedMeat");
             Player player = Player.m_localPlayer;
             float food = player.GetFoods().Sum(f => f.m_health);
             Assert.Equal(10f + food * 1.15f, Num(ate, @"max health ([\d.]+)"), 2); // Blood Feast
-            Assert.Contains("+15% health regeneration", Do("stats"));
-            Do("equip StaffSkeleton", "spawn Troll wl1", "tick 500");
-            string cast = Do("cast wl1 health 1");
+            Assert.Contains("+15% health regeneration", _host.Do("stats"));
+            _host.Do("equip StaffSkeleton", "spawn Troll wl1", "tick 500");
+            string cast = _host.Do("cast wl1 health 1");
             Assert.Contains("the cast cost 1 health", cast);
-            string stats = Do("stats");
+            string stats = _host.Do("stats");
             Assert.Contains("SE_BloodPact", stats);
             Assert.Contains("1 / 4 Bloodwell charges", stats);
             Assert.Matches(@"eitr [\d.]+/", stats);
-            Assert.Contains("health 600 -> 568.25", Do("order Skeleton_Friendly wl1")); // the summon's 25: x(1 + 0.07 + 0.2 pact)
-            Assert.Contains("eitr cost 36", Do("attack wl1 from 10"));                    // Dark Efficiency: 40 x 0.9
-            Assert.Contains("health 568.25 -> 541.5", Do("tick 400", "order Skeleton_Friendly wl1")); // the pact ran out: x1.07
-            Assert.Contains("wl1 is dead", Do("kill wl1 Skeleton_Friendly"));
+            Assert.Contains("health 600 -> 568.25", _host.Do("order Skeleton_Friendly wl1")); // the summon's 25: x(1 + 0.07 + 0.2 pact)
+            Assert.Contains("eitr cost 36", _host.Do("attack wl1 from 10"));                    // Dark Efficiency: 40 x 0.9
+            Assert.Contains("health 568.25 -> 541.5", _host.Do("tick 400", "order Skeleton_Friendly wl1")); // the pact ran out: x1.07
+            Assert.Contains("wl1 is dead", _host.Do("kill wl1 Skeleton_Friendly"));
         }
 
         [Fact]
@@ -169,12 +168,12 @@ namespace ClassObeliskTests
         {
             Level50("Warlock");
             Player player = Player.m_localPlayer;
-            Do("equip StaffSkeleton", "spawn Troll sr1", "cast sr1");
+            _host.Do("equip StaffSkeleton", "spawn Troll sr1", "cast sr1");
             WarlockPerkManager.AddBloodwellCharge(player, true);
             WarlockPerkManager.AddBloodwellCharge(player, true);
             player.GetFoods().Clear(); // no food heals meanwhile
             player.SetHealth(1f);
-            Assert.Contains("Host health 1 -> 2.34", Do("order Skeleton_Friendly sr1")); // 5% of 25 x 1.07
+            Assert.Contains("Host health 1 -> 2.34", _host.Do("order Skeleton_Friendly sr1")); // 5% of 25 x 1.07
             WarlockPerkManager.Reclaim(player, player, 200f);                           // within the same second: up to 5 in all
             Assert.Equal(6f, player.GetHealth(), 2);
             player.SetHealth(player.GetMaxHealth());
@@ -183,13 +182,13 @@ namespace ClassObeliskTests
         [Fact]
         public void APlayerWhoLeavesIsForgottenByThePerkManagers()
         {
-            Do("peer join Leaver");
+            _host.Do("peer join Leaver");
             Player leaver = Player.GetAllPlayers().Last(p => p.GetPlayerName() == "Leaver");
             WarlockPerkManager.AddBloodwellCharge(leaver, false);
             WizardPerkManager.AccumulateArchmageDamage(leaver, new HitData { m_damage = { m_fire = 1f } });
             ExecutionerPerkManager.AddRendingStacks(leaver, 1, Vector3.zero);
             ZNetScene.instance.Destroy(leaver.gameObject);
-            Do("tick 1");
+            _host.Do("tick 1");
             foreach (var (type, field) in new[] { (typeof(WarlockPerkManager), "Bloodwell"), (typeof(WizardPerkManager), "Archmage"), (typeof(ExecutionerPerkManager), "Rending") })
                 Assert.False(((IDictionary)type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Contains(leaver));
         }
@@ -202,30 +201,30 @@ namespace ClassObeliskTests
             WarlockPerkManager.AddBloodwellCharge(player, false);
             WarlockPerkManager.AddBloodwellCharge(player, false);
             WarlockPerkManager.AddBloodwellCharge(player, false);
-            Assert.Contains("3 / 4 Bloodwell charges", Do("stats"));
+            Assert.Contains("3 / 4 Bloodwell charges", _host.Do("stats"));
             WarlockPerkManager.AddBloodwellCharge(player, true);
             Assert.True(WarlockPerkManager.IsSanguineReclamationActive(player));
             WarlockPerkManager.AddBloodwellCharge(player, true);
-            Assert.Contains("2 / 4 Bloodwell charges", Do("stats"));
+            Assert.Contains("2 / 4 Bloodwell charges", _host.Do("stats"));
         }
 
         [Fact]
         public void WizardCastsCheaperSurgesEatsForMoreEitrAndWearsFrostArmor()
         {
             Level50("Wizard");
-            Do("equip ArmorBronzeChest");
-            Assert.Contains("max eitr 143.75", Do("eat MushroomMagecap"));  // Arcane Nourishment: (100 + 25) x 1.15
-            Do("equip StaffFireball", "spawn Troll wz1", "tick 500");
-            string cast = Do("cast wz1");
+            _host.Do("equip ArmorBronzeChest");
+            Assert.Contains("max eitr 143.75", _host.Do("eat MushroomMagecap"));  // Arcane Nourishment: (100 + 25) x 1.15
+            _host.Do("equip StaffFireball", "spawn Troll wz1", "tick 500");
+            string cast = _host.Do("cast wz1");
             Assert.Contains("Troll(Clone) health 600 -> ", cast);
-            string stats = Do("stats");
+            string stats = _host.Do("stats");
             Assert.Contains("SE_ArcaneSurge", stats);
             Assert.Contains("Fire Affinity", stats);
             WizardPerkManager.ApplyFrostArmor(player: Player.m_localPlayer);
-            Assert.Contains("armor 10", Do("stats"));                        // Frost Armor: 8 x 1.25
-            Do("spawn Troll wz2", "behind wz2 Troll wz3", "walk wz2", "cmd classfx ClassFxDebug.RealAura immolation", "tick 1100");
-            Assert.Contains("health 279/600", Do("stats wz3"));              // Immolation: 20 pulses of 15 x 1.07, then it ends
-            Assert.DoesNotContain("SE_ImmolationAura", Do("stats"));
+            Assert.Contains("armor 10", _host.Do("stats"));                        // Frost Armor: 8 x 1.25
+            _host.Do("spawn Troll wz2", "behind wz2 Troll wz3", "walk wz2", "cmd classfx ClassFxDebug.RealAura immolation", "tick 1100");
+            Assert.Contains("health 279/600", _host.Do("stats wz3"));              // Immolation: 20 pulses of 15 x 1.07, then it ends
+            Assert.DoesNotContain("SE_ImmolationAura", _host.Do("stats"));
         }
 
         [Theory]

@@ -14,38 +14,32 @@ namespace ClassObeliskTests
         private readonly HostFixture _host;
         public ProgressionTests(HostFixture host) { _host = host; }
 
-        private string Do(params string[] lines)
-        {
-            string all = "";
-            foreach (string line in lines) all += _host.Do(line);
-            return all;
-        }
 
         [Fact]
         public void ClassXpCreditsHitsPaysKillsHoldsXpForTheDeadAndCreditsSummons()
         {
             PlayerClassManager.SetPlayerDataDirectly(1001, new PlayerClassData()); // a fresh character
-            string peer = Do("class Crusher", "equip Club", "spawn Troll x5 1", "hit x5", "peer join Bo5");
+            string peer = _host.Do("class Crusher", "equip Club", "spawn Troll x5 1", "hit x5", "peer join Bo5");
             string id = Regex.Match(peer, @"player id (\d+)").Groups[1].Value;
-            string kill = Do("peer rpc Bo5 CO_SetActiveClasses " + id + " Brawler", "peer hit Bo5 x5", "kill x5");
+            string kill = _host.Do("peer rpc Bo5 CO_SetActiveClasses " + id + " Brawler", "peer hit Bo5 x5", "kill x5");
             Assert.Contains("[message] Crusher: +1200 XP", kill);
             Assert.Contains("CO_AwardClassXP(" + id + ", Brawler, 1200)", kill);
-            string levels = Do("spawn Fader x5f", "hit x5f", "kill x5f");
+            string levels = _host.Do("spawn Fader x5f", "hit x5f", "kill x5f");
             Assert.Contains("Crusher Level Up! Level 21", levels);
             Assert.Contains("New Crusher Perk Unlocked! (Level 10)", levels);
 
-            Do("spawn Troll x5d", "hit x5d", "kill Host");
-            Assert.DoesNotContain("Crusher: +", Do("kill x5d"));
-            Assert.Contains("Crusher: +600 XP", Do("respawn"));
+            _host.Do("spawn Troll x5d", "hit x5d", "kill Host");
+            Assert.DoesNotContain("Crusher: +", _host.Do("kill x5d"));
+            Assert.Contains("Crusher: +600 XP", _host.Do("respawn"));
 
             // A creature in the XP table pays its listed XP times the star multiplier, with no warning.
-            Do("class none", "class Warlock", "equip StaffSkeleton", "config Creature XP Table Boar:7", "spawn Boar x5b 2", "hit x5b");
-            string listed = Do("kill x5b Skeleton_Friendly");
+            _host.Do("class none", "class Warlock", "equip StaffSkeleton", "config Creature XP Table Boar:7", "spawn Boar x5b 2", "hit x5b");
+            string listed = _host.Do("kill x5b Skeleton_Friendly");
             ClassObeliskMod.CreatureXPTable.Value = "";
             Assert.Contains("Warlock: +21 XP", listed);
             Assert.DoesNotContain("creature XP table", listed);
-            Do("class none", "class Lancer", "equip SpearBronze", "spawn Troll x5s", "hit x5s");
-            Assert.Contains("Lancer: +600 XP", Do("kill x5s")); // a spear's thrust reaches
+            _host.Do("class none", "class Lancer", "equip SpearBronze", "spawn Troll x5s", "hit x5s");
+            Assert.Contains("Lancer: +600 XP", _host.Do("kill x5s")); // a spear's thrust reaches
         }
 
         [Fact]
@@ -67,8 +61,8 @@ namespace ClassObeliskTests
         [Fact]
         public void ActivatingSendsTheRosterAndAJoiningPeerGetsRosterAndPerkValues()
         {
-            Assert.Contains("sent to everybody: CO_SetActiveClasses(1001, Lancer)", Do("class none", "class Lancer"));
-            string join = Do("peer join Di7");
+            Assert.Contains("sent to everybody: CO_SetActiveClasses(1001, Lancer)", _host.Do("class none", "class Lancer"));
+            string join = _host.Do("peer join Di7");
             Assert.Contains("sent to everybody: CO_SetActiveClasses(1001, Lancer)", join);
             Assert.Contains("sent to Di7: CO_SyncPerkConfig(", join);
         }
@@ -76,9 +70,9 @@ namespace ClassObeliskTests
         [Fact]
         public void AHostSettingReachesClientsAndAPeerSnapshotIsRefused()
         {
-            Do("peer join Ed2");
-            Assert.Contains("the snapshot to Ed2 holds L50 Rage Duration=11", Do("config L50 Rage Duration 11"));
-            string refused = Do("peer rpc Ed2 CO_SyncPerkConfig \"L50 Rage Duration=99\"");
+            _host.Do("peer join Ed2");
+            Assert.Contains("the snapshot to Ed2 holds L50 Rage Duration=11", _host.Do("config L50 Rage Duration 11"));
+            string refused = _host.Do("peer rpc Ed2 CO_SyncPerkConfig \"L50 Rage Duration=99\"");
             Assert.Contains("delivered", refused);
             Assert.DoesNotContain("Server controls perk balance", refused);
 
@@ -95,26 +89,26 @@ namespace ClassObeliskTests
         public void StarCyclesGivePointsRanksScaleResetCostsXpAndReachTheServer()
         {
             PlayerClassManager.SetPlayerDataDirectly(1001, new PlayerClassData()); // a fresh character
-            Do("class Executioner", "equip AxeBronze", "spawn Troll t8", "hit t8");
+            _host.Do("class Executioner", "equip AxeBronze", "spawn Troll t8", "hit t8");
             string bar = "";
-            for (int i = 0; i < 13; i++) bar += Do("spawn Fader f8" + i, "hit f8" + i, "kill f8" + i);
+            for (int i = 0; i < 13; i++) bar += _host.Do("spawn Fader f8" + i, "hit f8" + i, "kill f8" + i);
             Assert.Contains("Dual Class Unlocked", bar);
             Assert.Contains("Executioner completed cycle 1", bar);
-            Assert.Contains("class bonus x1.23", Do("tick 450", "hit t8")); // once the Rending Rhythm stacks have run out
-            string raise = Do("star Executioner Executioner|10 2");
+            Assert.Contains("class bonus x1.23", _host.Do("tick 450", "hit t8")); // once the Rending Rhythm stacks have run out
+            string raise = _host.Do("star Executioner Executioner|10 2");
             Assert.Contains("1 -> 2 (0 point(s) left)", raise);
             Assert.Contains("rank report from", raise);
-            Assert.Contains("class bonus x1.31", Do("tick 450", "hit t8"));
-            Assert.Contains("reset 1 perk(s) for 1000 XP (136500 XP spare", Do("star reset Executioner"));
+            Assert.Contains("class bonus x1.31", _host.Do("tick 450", "hit t8"));
+            Assert.Contains("reset 1 perk(s) for 1000 XP (136500 XP spare", _host.Do("star reset Executioner"));
         }
 
         [Fact]
         public void TheClassDamageBonusMultipliesAClassWeaponsHit()
         {
-            Do("class none", "equip SwordIron", "spawn Troll t9", "hit t9");
-            Assert.Contains("health 380 -> 325", Do("hit t9"));
-            Do("class Sword Master", "spawn Fader f9", "hit f9", "kill f9");
-            Assert.Contains("class bonus x1.07): health 325 -> 266.15", Do("hit t9"));
+            _host.Do("class none", "equip SwordIron", "spawn Troll t9", "hit t9");
+            Assert.Contains("health 380 -> 325", _host.Do("hit t9"));
+            _host.Do("class Sword Master", "spawn Fader f9", "hit f9", "kill f9");
+            Assert.Contains("class bonus x1.07): health 325 -> 266.15", _host.Do("hit t9"));
         }
 
         [Fact]
