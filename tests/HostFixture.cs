@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using ClassObeliskHost;
 using Xunit;
 
@@ -32,6 +34,13 @@ namespace ClassObeliskTests
 
         /// <summary>Types the lines into the host, one after another; gives what they printed.</summary>
         public string Do(params string[] lines) => string.Concat(lines.Select(line => HostSession.Run(Session, Output, line)));
+
+        /// <summary>Where "spawn" put the creature: its x and z.</summary>
+        public static (float x, float z) At(string spawned)
+        {
+            Match at = Regex.Match(spawned, @"at \(([-\d.]+), [-\d.]+, ([-\d.]+)\)");
+            return (float.Parse(at.Groups[1].Value, CultureInfo.InvariantCulture), float.Parse(at.Groups[2].Value, CultureInfo.InvariantCulture));
+        }
 
         /// <summary>A new game process on a run folder, reading the lines as typed input.</summary>
         public static string RunProcess(string root, string options, params string[] lines)

@@ -16,20 +16,13 @@ namespace ClassObeliskTests
 
         private static readonly Assembly Plugin = typeof(ClassObeliskMod).Assembly;
 
-        /// <summary>Spawns a bear and gives its name and where it stands ("x z").</summary>
-        private (float x, float z) Bear(string name)
-        {
-            Match at = Regex.Match(_host.Do("spawn Bear " + name), @"at \(([-\d.]+), [-\d.]+, ([-\d.]+)\)");
-            return (float.Parse(at.Groups[1].Value, CultureInfo.InvariantCulture), float.Parse(at.Groups[2].Value, CultureInfo.InvariantCulture));
-        }
-
         private static string F(float v) => v.ToString("0.##", CultureInfo.InvariantCulture);
 
         [Fact]
         public void ASlashLeavesACutAndAnArrowAHoleWhereTheyLand()
         {
             PlayerClassManager.SetPlayerDataDirectly(1001, new PlayerClassData());
-            (float x, _) = Bear("w37");
+            (float x, _) = HostFixture.At(_host.Do("spawn Bear w37"));
             _host.Do("equip SwordIron", "hit w37", "equip Bow", "equip ArrowWood", "shoot w37");
             string wounds = _host.Do("scene ClassFx_wounds").Split('\n').First(l => l.StartsWith("ClassFx_wounds @(" + x.ToString("0.00", CultureInfo.InvariantCulture)));
             // The sword's cut lies 0.18 m before the struck point, toward the swordsman; the arrow's hole where it went in.
@@ -39,7 +32,7 @@ namespace ClassObeliskTests
         [Fact]
         public void ABlowOnAKeptBodyWoundsAndKnocksItAndWalkingIntoItPushesItAndStepsOntoIt()
         {
-            (float x, float z) = Bear("b37");
+            (float x, float z) = HostFixture.At(_host.Do("spawn Bear b37"));
             _host.Do("kill b37", "tick 200", "walk " + F(x - 2f) + " " + F(z), "equip SwordIron");
             string blow = _host.Do("swing Bear_ragdoll");
             // Force 30 × 0.25 × the share 0.88 of a 989 kg body: the struck part moves off at 6.6 m/s, the other at 0.7 of that.
@@ -61,8 +54,8 @@ namespace ClassObeliskTests
         {
             try
             {
-                (float x, float z) = Bear("s38");
-                (float tx, float tz) = Bear("t38");
+                (float x, float z) = HostFixture.At(_host.Do("spawn Bear s38"));
+                (float tx, float tz) = HostFixture.At(_host.Do("spawn Bear t38"));
                 _host.Do("put wood_roof " + F(x - 1f) + " " + F(z), "put Rock_stone " + F(tx) + " " + F(tz), "equip SwordIron", "hit s38", "hit t38", "tick 150");
                 string stains = _host.Do("scene vwc_blood");
                 // Draped on the ground 0.04 m up, 8 spots on the 0.5 m lattice, faded in.

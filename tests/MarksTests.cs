@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -30,13 +29,6 @@ namespace ClassObeliskTests
             me.UnequipItem(me.LeftItem, false);
             foreach (ItemDrop.ItemData item in me.GetInventory().GetAllItems().ToList()) me.GetInventory().RemoveItem(item);
             me.transform.SetPositionAndRotation(new Vector3(0f, 0f, spot), Quaternion.identity);
-        }
-
-        /// <summary>Where "spawn" put the creature: its x and z.</summary>
-        private static (float x, float z) At(string spawned)
-        {
-            Match at = Regex.Match(spawned, @"at \(([-\d.]+), [-\d.]+, ([-\d.]+)\)");
-            return (float.Parse(at.Groups[1].Value, CultureInfo.InvariantCulture), float.Parse(at.Groups[2].Value, CultureInfo.InvariantCulture));
         }
 
         private static string Walk(float x, float z) => FormattableString.Invariant($"walk {x} {z}");
@@ -105,7 +97,7 @@ namespace ClassObeliskTests
             _host.Do("shoot m31", "shoot m31", "shoot m31", "shoot m31");
             Match counted = Regex.Match(_host.Do("marks"), "creature m31 .* arrows \"ArrowWood:(\\d)\"");
             Assert.True(counted.Success);
-            var (x, z) = At(spawned);
+            var (x, z) = HostFixture.At(spawned);
             Assert.Contains("picked up " + counted.Groups[1].Value + " ArrowWood", _host.Do("kill m31", Walk(x, z)));
         }
 
@@ -132,7 +124,7 @@ namespace ClassObeliskTests
             {
                 _host.Do("config Bodies Kept 1", "tick 60");
                 Assert.Single(MarksAt(3000f).Split('\n'));       // the older one went
-                var (x, z) = At(spawned.Split('\n')[1]);
+                var (x, z) = HostFixture.At(spawned.Split('\n')[1]);
                 _host.Do(Walk(x + 55f, z + 55f), "tick 60");            // 78 m off, the whole reach still loaded
                 Assert.Equal("", MarksAt(3000f));
             }
@@ -145,7 +137,7 @@ namespace ClassObeliskTests
             Fresh(3200f);
             string spawned = _host.Do("spawn Deer m33");
             _host.Do("equip SwordIron", "hit m33", "tick 100");
-            var (x, z) = At(spawned);
+            var (x, z) = HostFixture.At(spawned);
             _host.Do(Walk(x + 25f, z));
             Assert.Contains("got nothing", _host.Do("hold Deer_ragdoll 0.5"));      // 25 m off: beyond the 20 m reach
             Assert.Contains("drops 1", MarksAt(3200f));
