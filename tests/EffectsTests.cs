@@ -11,7 +11,6 @@ namespace ClassObeliskTests
         private readonly HostFixture _host;
         public EffectsTests(HostFixture host) { _host = host; }
 
-
         /// <summary>No class (no free Magic Shot arrows), no other ammunition: a bow with the modelled arrows.</summary>
         private string ClasslessBow()
         {

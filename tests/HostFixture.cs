@@ -35,6 +35,19 @@ namespace ClassObeliskTests
         /// <summary>Types the lines into the host, one after another; gives what they printed.</summary>
         public string Do(params string[] lines) => string.Concat(lines.Select(line => HostSession.Run(Session, Output, line)));
 
+        /// <summary>
+        /// A fresh character whose only class is at level 50: the player dies and comes back, so nothing of its
+        /// last life (status, food, the perks' running state) is left; then the lines are typed.
+        /// </summary>
+        public string Level50(string cls, params string[] lines)
+        {
+            Do("kill Host", "respawn");
+            PlayerClassManager.SetPlayerDataDirectly(1001, new PlayerClassData());
+            Do("class " + cls);
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "CO_AwardClassXP", 1001L, cls, XPConfigManager.GetTotalXPForLevel(50));
+            return Do(new[] { "tick 1" }.Concat(lines).ToArray());
+        }
+
         /// <summary>Where "spawn" put the creature: its x and z.</summary>
         public static (float x, float z) At(string spawned)
         {

@@ -13,7 +13,6 @@ namespace ClassObeliskTests
         private readonly HostFixture _host;
         public Marks2Tests(HostFixture host) { _host = host; }
 
-
         private static readonly Assembly Plugin = typeof(ClassObeliskMod).Assembly;
 
         private static string F(float v) => v.ToString("0.##", CultureInfo.InvariantCulture);

@@ -13,7 +13,6 @@ namespace ClassObeliskTests
         private readonly HostFixture _host;
         public MarksTests(HostFixture host) { _host = host; }
 
-
         private static readonly Assembly Plugin = typeof(ClassObeliskMod).Assembly;
 
         /// <summary>

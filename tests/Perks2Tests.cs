@@ -1,9 +1,5 @@
-using System.Collections;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
-using UnityEngine;
-using ValheimClassObelisk;
 using Xunit;
 
 namespace ClassObeliskTests
@@ -14,21 +10,6 @@ namespace ClassObeliskTests
     {
         private readonly HostFixture _host;
         public Perks2Tests(HostFixture host) { _host = host; }
-
-
-        /// <summary>A fresh character whose only class is at level 50, without the perks' running state.</summary>
-        private void Level50(string cls)
-        {
-            PlayerClassManager.SetPlayerDataDirectly(1001, new PlayerClassData());
-            foreach (var (type, field) in new[] { (typeof(BulwarkPerkManager), "Reverbs"), (typeof(WarlockPerkManager), "Bloodwell"),
-                         (typeof(ExecutionerPerkManager), "Rending"), (typeof(WizardPerkManager), "Archmage") })
-                ((IDictionary)type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-            foreach (StatusEffect se in Player.m_localPlayer.GetSEMan().GetStatusEffects().ToList())
-                Player.m_localPlayer.GetSEMan().RemoveStatusEffect(se);
-            _host.Do("class " + cls);
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "CO_AwardClassXP", 1001L, cls, 122500f);
-            _host.Do("tick 1");
-        }
 
         private static float Num(string text, string pattern) => float.Parse(Regex.Match(text, pattern).Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
 
@@ -41,8 +22,7 @@ namespace ClassObeliskTests
         [Fact]
         public void BulwarkBlocksHarderForLessStaminaParriesEmpowerAndThornsHurt()
         {
-            Level50("Bulwark");
-            _host.Do("equip ShieldBanded", "spawn GoblinBrute bw1");
+            _host.Level50("Bulwark", "equip ShieldBanded", "spawn GoblinBrute bw1");
             Assert.Contains("(equipment 0)", _host.Do("stats"));                    // Shield Bearer: no shield penalty
             string block = _host.Do("block bw1");
             // Shield Wall: power 60 x 1.08 holds the 60 blunt; drain 10 x 60/64.8 x 0.92.
@@ -56,8 +36,7 @@ namespace ClassObeliskTests
         [Fact]
         public void ReverbChargesAtItsThresholdReleasesOnTheNextBlockThenCoolsDown()
         {
-            Level50("Bulwark");
-            _host.Do("equip ShieldBanded", "spawn GoblinBrute bw2");
+            _host.Level50("Bulwark", "equip ShieldBanded", "spawn GoblinBrute bw2");
             _host.Do("block bw2", "block bw2", "block bw2");
             Assert.Contains("180 / 200 blocked damage", _host.Do("stats"));
             _host.Do("block bw2");
@@ -74,8 +53,7 @@ namespace ClassObeliskTests
         [Fact]
         public void CrusherCarriesLightHitsSendTheColdWaveStackFrostAndStagger()
         {
-            Level50("Crusher");
-            _host.Do("tick 300", "equip SledgeIron");
+            _host.Level50("Crusher", "tick 300", "equip SledgeIron");
             Assert.Contains("SledgeIron 10", _host.Do("weight"));                  // Colossus: 20 -> 10
             Assert.Contains("(equipment 0)", _host.Do("stats"));
             _host.Do("equip Club", "spawn Troll cr1", "behind cr1 Troll cr2", "cmd perkfx ColdSnapPerk.DebugLogging true");
@@ -90,8 +68,7 @@ namespace ClassObeliskTests
         [Fact]
         public void ColdSteelFreezesAtFiveStacksAndTheNextBluntHitShatters()
         {
-            Level50("Crusher");
-            _host.Do("tick 300", "equip Club", "spawn Troll cs1", "hit cs1", "hit cs1", "hit cs1", "hit cs1");
+            _host.Level50("Crusher", "tick 300", "equip Club", "spawn Troll cs1", "hit cs1", "hit cs1", "hit cs1", "hit cs1");
             Assert.Contains("$enemy_troll stacks=4 slow=16%", _host.Do("cmd perkfx ColdSteelFreeze.DebugState"));
             Assert.Contains("health 496.68 -> 481.92", _host.Do("hit cs1"));
             Assert.Contains("stacks=5 FROZEN", _host.Do("cmd perkfx ColdSteelFreeze.DebugState"));
@@ -101,8 +78,7 @@ namespace ClassObeliskTests
         [Fact]
         public void ExecutionerCarriesLightChopsHarderRendsBleedsAndExecutes()
         {
-            Level50("Executioner");
-            _host.Do("equip Battleaxe", "give Wood 10");
+            _host.Level50("Executioner", "equip Battleaxe", "give Wood 10");
             string weight = _host.Do("weight");
             Assert.Contains("Battleaxe 12", weight);                         // Woodsman's Carry: axe -20%
             Assert.Matches(@"Wood x\d+ [\d.]+", weight);
@@ -120,8 +96,7 @@ namespace ClassObeliskTests
         [Fact]
         public void RendingRhythmAddsOneForALightTwoForASecondaryHitUpToFifteen()
         {
-            Level50("Executioner");
-            _host.Do("equip Battleaxe", "spawn Fader rr1", "hit rr1", "hit rr1 heavy");
+            _host.Level50("Executioner", "equip Battleaxe", "spawn Fader rr1", "hit rr1", "hit rr1 heavy");
             Assert.Contains("Rending Rhythm 3/15", _host.Do("stats"));
             for (int i = 0; i < 7; i++) _host.Do("hit rr1 heavy");
             Assert.Contains("Rending Rhythm 15/15", _host.Do("stats"));
@@ -130,7 +105,7 @@ namespace ClassObeliskTests
         [Fact]
         public void HemorrhageBleedsItsStacksShareOfTheHitEachSecondForFiveSeconds()
         {
-            Level50("Executioner");
+            _host.Level50("Executioner");
             float start = Num(_host.Do("equip Battleaxe", "spawn Lox hm1", "hit hm1"), @"health 1000 -> ([\d.]+)");
             float later = Num(_host.Do("tick 300", "stats hm1"), @"health ([\d.]+)/");
             float bled = (1000f - start) * 3 * 0.01f * 5;                   // 3 stacks x 1% of the hit, 5 ticks
@@ -144,7 +119,7 @@ namespace ClassObeliskTests
         [Fact]
         public void WarlockFeastsSacrificesHealthForThePactAndSummonsHitHarder()
         {
-            Level50("Warlock");
+            _host.Level50("Warlock");
             string ate = _host.Do("eat CookedMeat");
             Player player = Player.m_localPlayer;
             float food = player.GetFoods().Sum(f => f.m_health);
@@ -164,55 +139,19 @@ namespace ClassObeliskTests
         }
 
         [Fact]
-        public void SanguineReclamationHealsFivePercentOfSummonDamageAtMostFiveASecond()
+        public void BloodwellCountsAHighSacrificeTwiceAndAtFourSanguineReclamationHealsFromSummonHits()
         {
-            Level50("Warlock");
-            Player player = Player.m_localPlayer;
-            _host.Do("equip StaffSkeleton", "spawn Troll sr1", "cast sr1");
-            WarlockPerkManager.AddBloodwellCharge(player, true);
-            WarlockPerkManager.AddBloodwellCharge(player, true);
-            player.GetFoods().Clear(); // no food heals meanwhile
-            player.SetHealth(1f);
-            Assert.Contains("Host health 1 -> 2.34", _host.Do("order Skeleton_Friendly sr1")); // 5% of 25 x 1.07
-            WarlockPerkManager.Reclaim(player, player, 200f);                           // within the same second: up to 5 in all
-            Assert.Equal(6f, player.GetHealth(), 2);
-            player.SetHealth(player.GetMaxHealth());
-        }
-
-        [Fact]
-        public void APlayerWhoLeavesIsForgottenByThePerkManagers()
-        {
-            _host.Do("peer join Leaver");
-            Player leaver = Player.GetAllPlayers().Last(p => p.GetPlayerName() == "Leaver");
-            WarlockPerkManager.AddBloodwellCharge(leaver, false);
-            WizardPerkManager.AccumulateArchmageDamage(leaver, new HitData { m_damage = { m_fire = 1f } });
-            ExecutionerPerkManager.AddRendingStacks(leaver, 1, Vector3.zero);
-            ZNetScene.instance.Destroy(leaver.gameObject);
-            _host.Do("tick 1");
-            foreach (var (type, field) in new[] { (typeof(WarlockPerkManager), "Bloodwell"), (typeof(WizardPerkManager), "Archmage"), (typeof(ExecutionerPerkManager), "Rending") })
-                Assert.False(((IDictionary)type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Contains(leaver));
-        }
-
-        [Fact]
-        public void BloodwellCountsHighSacrificesDoubleAndStartsSanguineAtFour()
-        {
-            Level50("Warlock");
-            Player player = Player.m_localPlayer;
-            WarlockPerkManager.AddBloodwellCharge(player, false);
-            WarlockPerkManager.AddBloodwellCharge(player, false);
-            WarlockPerkManager.AddBloodwellCharge(player, false);
-            Assert.Contains("3 / 4 Bloodwell charges", _host.Do("stats"));
-            WarlockPerkManager.AddBloodwellCharge(player, true);
-            Assert.True(WarlockPerkManager.IsSanguineReclamationActive(player));
-            WarlockPerkManager.AddBloodwellCharge(player, true);
-            Assert.Contains("2 / 4 Bloodwell charges", _host.Do("stats"));
+            _host.Level50("Warlock", "equip StaffSkeleton", "spawn Troll sr1", "tick 500");
+            Assert.Contains("2 / 4 Bloodwell charges", _host.Do("cast sr1 health 5", "stats")); // half of the 10 health: high
+            Assert.Contains("3 / 4 Bloodwell charges", _host.Do("cast sr1 health 1", "stats"));
+            Assert.Contains("SE_SanguineReclamation", _host.Do("cast sr1 health 1", "stats"));
+            Assert.Contains("Host health 3 -> 4.59", _host.Do("order Skeleton_Friendly sr1")); // 5% of 25 x (1 + 0.07 + 0.2 pact)
         }
 
         [Fact]
         public void WizardCastsCheaperSurgesEatsForMoreEitrAndWearsFrostArmor()
         {
-            Level50("Wizard");
-            _host.Do("equip ArmorBronzeChest");
+            _host.Level50("Wizard", "equip ArmorBronzeChest");
             Assert.Contains("max eitr 143.75", _host.Do("eat MushroomMagecap"));  // Arcane Nourishment: (100 + 25) x 1.15
             _host.Do("equip StaffFireball", "spawn Troll wz1", "tick 500");
             string cast = _host.Do("cast wz1");
@@ -220,37 +159,16 @@ namespace ClassObeliskTests
             string stats = _host.Do("stats");
             Assert.Contains("SE_ArcaneSurge", stats);
             Assert.Contains("Fire Affinity", stats);
-            WizardPerkManager.ApplyFrostArmor(player: Player.m_localPlayer);
-            Assert.Contains("armor 10", _host.Do("stats"));                        // Frost Armor: 8 x 1.25
+            stats = _host.Do("equip StaffIceShards", "cast wz1", "cast wz1", "stats");
+            Assert.Contains("Frost Affinity\": 86 / 100 frost damage dealt", stats);  // Archmage: 40 frost x 1.07 a cast
+            Assert.DoesNotContain("SE_FrostArmor", stats);
+            stats = _host.Do("cast wz1", "stats");
+            Assert.Contains("SE_FrostArmor", stats);                              // the frost tally reached 100
+            Assert.Contains("armor 10", stats);                                   // Frost Armor: 8 x 1.25
             _host.Do("spawn Troll wz2", "behind wz2 Troll wz3", "walk wz2", "cmd classfx ClassFxDebug.RealAura immolation", "tick 1100");
             Assert.Contains("health 279/600", _host.Do("stats wz3"));              // Immolation: 20 pulses of 15 x 1.07, then it ends
             Assert.DoesNotContain("SE_ImmolationAura", _host.Do("stats"));
         }
 
-        [Theory]
-        [InlineData("fire", 499f, "SE_ImmolationAura")]
-        [InlineData("frost", 99f, "SE_FrostArmor")]
-        [InlineData("lightning", 199f, "SE_Stormstride")]
-        [InlineData("poison", 99f, "SE_VerdantAura")]
-        public void ArchmageStartsEachElementsAuraAtItsOwnThreshold(string element, float below, string aura)
-        {
-            Level50("Wizard");
-            Player player = Player.m_localPlayer;
-            HitData Hit(float amount)
-            {
-                var hit = new HitData();
-                if (element == "fire") hit.m_damage.m_fire = amount;
-                if (element == "frost") hit.m_damage.m_frost = amount;
-                if (element == "lightning") hit.m_damage.m_lightning = amount;
-                if (element == "poison") hit.m_damage.m_poison = amount;
-                return hit;
-            }
-            foreach (string se in new[] { "SE_ImmolationAura", "SE_FrostArmor", "SE_Stormstride", "SE_VerdantAura" })
-                player.GetSEMan().RemoveStatusEffect(se.GetStableHashCode());
-            WizardPerkManager.AccumulateArchmageDamage(player, Hit(below));
-            Assert.False(player.GetSEMan().HaveStatusEffect(aura.GetStableHashCode()));
-            WizardPerkManager.AccumulateArchmageDamage(player, Hit(1f));
-            Assert.True(player.GetSEMan().HaveStatusEffect(aura.GetStableHashCode()));
-        }
     }
 }

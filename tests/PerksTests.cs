@@ -12,17 +12,6 @@ namespace ClassObeliskTests
         private readonly HostFixture _host;
         public PerksTests(HostFixture host) { _host = host; }
 
-
-        /// <summary>A fresh level-50 character of the class, with the weapon in hand.</summary>
-        private void Level50(string cls, string weapon)
-        {
-            PlayerClassManager.SetPlayerDataDirectly(1001, new PlayerClassData());
-            _host.Do("tick 1100"); // the last fight's buffs and charges run out
-            _host.Do("class " + cls);
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "CO_AwardClassXP", 1001L, cls, XPConfigManager.GetTotalXPForLevel(50));
-            _host.Do("equip " + weapon);
-        }
-
         /// <summary>The damage each attack line dealt (health before minus after).</summary>
         private static float[] Dealt(string output) => Regex.Matches(output, @"health ([\d.]+) -> ([\d.]+)")
             .Select(m => float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) - float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture)).ToArray();
@@ -36,7 +25,7 @@ namespace ClassObeliskTests
         [Fact]
         public void SwordMasterParriesThenStrikesFasterWithFireAndCheaperSwings()
         {
-            Level50("Sword Master", "SwordIron");
+            _host.Level50("Sword Master", "equip SwordIron");
             string swing = _host.Do("spawn Goblin smA", "tick 2", "attack smA");
             Near(55f * 1.07f, Dealt(swing)[0]);
             Assert.Matches("stamina cost 10.8, attack lasted 0.3[46] s at animation speed 1.15", swing);
@@ -51,7 +40,7 @@ namespace ClassObeliskTests
         [Fact]
         public void RiposteWaitsForItsWindowAndAPlainBlockGivesNone()
         {
-            Level50("Sword Master", "SwordIron");
+            _host.Level50("Sword Master", "equip SwordIron");
             Assert.DoesNotContain("SE_RiposteReady", _host.Do("spawn Goblin smB", "tick 2", "block smB", "hud"));
             _host.Do("block perfect smB", "tick 100");
             Assert.DoesNotContain("Riposte!", _host.Do("attack smB"));
@@ -60,7 +49,7 @@ namespace ClassObeliskTests
         [Fact]
         public void ArcherShocksChargesAndSlingsFasterArrows()
         {
-            Level50("Archer", "Bow");
+            _host.Level50("Archer", "equip Bow");
             string shot = _host.Do("equip ArrowWood", "spawn Fader arA", "tick 2", "attack arA from 10");
             Near(44f * 1.22f * 1.12f, Dealt(shot)[0]); // the shock is on from the hit that brings it
             Assert.Contains("Arrow Slinger: 25% faster draw for 6s!", shot);
@@ -77,14 +66,14 @@ namespace ClassObeliskTests
         {
             PlayerClassManager.SetPlayerDataDirectly(1001, new PlayerClassData());
             Near(2f, Seconds(_host.Do("equip CrossbowArbalest", "equip BoltBone", "spawn Troll arC", "tick 2", "attack arC from 10"), "reloaded in"));
-            Level50("Archer", "CrossbowArbalest");
+            _host.Level50("Archer", "equip CrossbowArbalest", "equip BoltBone");
             Near(1.5f, Seconds(_host.Do("attack arC from 10"), "reloaded in"));
         }
 
         [Fact]
         public void DeadeyeAddsItsBonusOnlyPastItsRange()
         {
-            Level50("Archer", "Bow");
+            _host.Level50("Archer", "equip Bow");
             _host.Do("equip ArrowWood", "spawn Troll arB", "tick 2");
             float near = Dealt(_host.Do("attack arB from 20"))[0], far = Dealt(_host.Do("attack arB from 30"))[0];
             Near(44f * 1.22f * 1.12f, near);
@@ -94,7 +83,7 @@ namespace ClassObeliskTests
         [Fact]
         public void AssassinStrikesUnawareTargetsPoisonsAndTwistsTheKnife()
         {
-            Level50("Assassin", "KnifeFlint");
+            _host.Level50("Assassin", "equip KnifeFlint");
             string stealth = _host.Do("spawn Boar asA", "attack asA");
             Assert.Contains("(dead)", stealth);
             Assert.Contains("SE_AssassinationSpeed", _host.Do("hud"));
@@ -112,7 +101,7 @@ namespace ClassObeliskTests
         [Fact]
         public void BrawlerCombosSpiritFistsAndRage()
         {
-            Level50("Brawler", "PlayerUnarmed");
+            _host.Level50("Brawler", "equip PlayerUnarmed");
             float[] hits = Dealt(_host.Do("spawn Troll brA", "tick 2", "attack brA", "attack brA", "attack brA"));
             Near(6f * 1.08f, hits[0]);
             Near(6f * 1.08f * 1.5f, hits[2]);
@@ -123,7 +112,7 @@ namespace ClassObeliskTests
         [Fact]
         public void ComboCountsToThreeAndResetsAfterItsWindow()
         {
-            Level50("Brawler", "PlayerUnarmed");
+            _host.Level50("Brawler", "equip PlayerUnarmed");
             Assert.Contains("\"One-Two Combo\"", _host.Do("spawn Troll brB", "tick 2", "attack brB", "attack brB", "hud"));
             try { Assert.Contains("\"Двоечка\"", _host.Do("lang Russian", "hud")); }
             finally { _host.Do("lang English"); }
@@ -134,7 +123,7 @@ namespace ClassObeliskTests
         [Fact]
         public void RageChargesForTenHitsThenCoolsDown()
         {
-            Level50("Brawler", "PlayerUnarmed");
+            _host.Level50("Brawler", "equip PlayerUnarmed");
             string hits = _host.Do(new[] { "spawn Troll brC", "tick 2" }.Concat(Enumerable.Repeat("attack brC", 10)).Concat(new[] { "hud" }).ToArray());
             Assert.Contains("SE_Rage \"Rage\"", hits);
             Assert.Contains("animation speed 1.2", _host.Do("attack brC"));
@@ -144,7 +133,7 @@ namespace ClassObeliskTests
         [Fact]
         public void LancerStacksSpearStormShocksAndImpalesLongThrows()
         {
-            Level50("Lancer", "SpearFlint");
+            _host.Level50("Lancer", "equip SpearFlint");
             string first = _host.Do("spawn Goblin laA", "tick 2", "attack laA");
             Near(20f * 1.23f * 1.12f, Dealt(first)[0]);
             Assert.Contains("animation speed 1.03", first);
@@ -163,7 +152,7 @@ namespace ClassObeliskTests
         [Fact]
         public void SpearStormStopsAtFiveStacksAndRunsOut()
         {
-            Level50("Lancer", "SpearFlint");
+            _host.Level50("Lancer", "equip SpearFlint");
             string hits = _host.Do(new[] { "spawn Goblin laB", "tick 2" }.Concat(Enumerable.Repeat("attack laB", 7)).ToArray());
             Assert.EndsWith("animation speed 1.15", hits.Trim());
             Assert.Contains("animation speed 1.03", _host.Do("tick 300", "attack laB"));

@@ -14,7 +14,6 @@ namespace ClassObeliskTests
         private readonly HostFixture _host;
         public ProgressionTests(HostFixture host) { _host = host; }
 
-
         [Fact]
         public void ClassXpCreditsHitsPaysKillsHoldsXpForTheDeadAndCreditsSummons()
         {
