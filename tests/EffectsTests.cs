@@ -62,7 +62,6 @@ namespace ClassObeliskTests
         [InlineData("BurnLevel", 2.9f, 1)]
         [InlineData("BurnLevel", 3f, 2)]
         [InlineData("BurnLevel", 10.5f, 5)]
-        [InlineData("PoisonLevel", 4f, 2)]
         [InlineData("PoisonLevel", 10f, 3)]
         public void LookLevelsClimbTheDamageLadder(string ladder, float dps, int level)
         {

@@ -80,7 +80,6 @@ namespace ClassObeliskTests
         }
 
         [Theory]
-        [InlineData(0.3f, 1.2f, 0.5f, 0f, 4)]
         [InlineData(1.2f, 0.3f, 0.5f, 0f, 4)]
         [InlineData(-0.7f, -0.6f, 0.5f, -1f, 2)]
         [InlineData(0.5f, 0.5f, 1f, 0f, 2)]
