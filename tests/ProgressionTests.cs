@@ -73,7 +73,8 @@ namespace ClassObeliskTests
             Assert.Contains("the snapshot to Ed2 holds L50 Rage Duration=11", _host.Do("config L50 Rage Duration 11"));
             string refused = _host.Do("peer rpc Ed2 CO_SyncPerkConfig \"L50 Rage Duration=99\"");
             Assert.Contains("delivered", refused);
-            Assert.DoesNotContain("Server controls perk balance", refused);
+            Assert.Equal(11f, typeof(ClassObeliskMod).Assembly.GetType("ValheimClassObelisk.PerkConfig") // the value the perks read
+                .GetMethod("RawFloat", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { "RAGE_DURATION", 0f }));
 
             // The client half: this game a client of the server peer Srv.
             string client = HostFixture.RunProcess(Path.Combine(_host.Root, "j2"), "--client Srv", "peer join Ed3",
