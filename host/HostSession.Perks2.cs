@@ -27,13 +27,13 @@ namespace ClassObeliskHost
         {
             Player player = Player.m_localPlayer;
             GameObject prefab = ZNetScene.instance.GetPrefab(args[0]);
-            if (prefab == null || (prefab.GetComponent<TreeBase>() == null && prefab.GetComponent<TreeLog>() == null)) return "no tree " + args[0];
+            if (prefab == null || prefab.GetComponent<Wood>() == null) return "no tree " + args[0];
             Vector3 at = player.transform.position + Vector3.forward * 1.2f + Vector3.right * 30f;
             player.transform.position = at - Vector3.forward * 1.2f;
             player.transform.rotation = Quaternion.LookRotation(Vector3.forward);
             player.SetLookDir(Vector3.forward);
             GameObject tree = ZNetScene.instance.Spawn(prefab, at, Quaternion.identity);
-            Func<float> health = () => tree.GetComponent<TreeBase>() is TreeBase t ? t.m_health : tree.GetComponent<TreeLog>().m_health;
+            Func<float> health = () => tree.GetComponent<Wood>().m_health;
             float before = health();
             bool heavy = args.Length > 1 && args[1].Equals("heavy", StringComparison.OrdinalIgnoreCase);
             ItemDrop.ItemData weapon = player.GetCurrentWeapon();

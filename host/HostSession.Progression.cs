@@ -171,7 +171,7 @@ namespace ClassObeliskHost
         /// <summary>Plays on (a minute at the most) until the character may attack again: its last attack over, its weapon loaded, the stamina and eitr there.</summary>
         private static void WaitToAttack(Humanoid humanoid, Attack attack)
         {
-            for (int i = 0; i < 3000 && (humanoid.InAttack() || !humanoid.IsWeaponLoaded() || !humanoid.HaveStamina(attack.m_attackStamina) ||
+            for (int i = 0; i < 3000 && (humanoid.InAttack() || attack.m_requiresReload && !humanoid.IsWeaponLoaded() || !humanoid.HaveStamina(attack.m_attackStamina) ||
                                          attack.m_attackEitr > 0f && !humanoid.HaveEitr(attack.m_attackEitr)); i++)
                 EngineLoop.Step(FrameSeconds);
         }
