@@ -19,7 +19,7 @@ namespace ClassObeliskHost
             GameObject log = Prefab("BeechLog");
             log.AddComponent<ZNetView>();
             BoxCollider body = log.AddComponent<BoxCollider>();
-            body.size = new Vector3(0.8f, 0.8f, 4f);
+            body.size = new Vector3(4f, 0.8f, 0.8f);
             body.center = Vector3.up * 0.4f;
             log.AddComponent<TreeLog>().m_health = 300f;
             scene.m_prefabs.Add(log);

@@ -84,6 +84,7 @@ namespace ClassObeliskTests
             Assert.Matches(@"Wood x\d+ [\d.]+", weight);
             Assert.Contains("(equipment 0)", _host.Do("stats"));
             Assert.Contains("health 200 -> 154", _host.Do("chop Beech1"));         // Chopper's Training: 40 chop +15%
+            Assert.Contains("health 300 -> 254", _host.Do("chop BeechLog"));       // and on a log
             _host.Do("spawn GoblinBrute ex1");
             Assert.Contains("health 800 -> 308", _host.Do("hit ex1"));               // 100 x 1.23, backstab x4
             Assert.Contains("Rending Rhythm 1/15", _host.Do("stats"));
