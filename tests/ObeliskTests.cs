@@ -161,6 +161,8 @@ namespace ClassObeliskTests
                 Assert.Contains("Активные классы светятся золотом", gallery);
                 _host.Do("click Hero_Wizard");
                 Assert.Contains("Улучшения навыков", _host.Do("ui"));
+                _host.Do("click Улучшения навыков", "click -1000");
+                Assert.Contains("reset costs {0} XP", _host.Do("cmd loc Audit")); // the star panel's result line goes through Loc
             }
             finally
             {
