@@ -152,7 +152,7 @@ namespace ClassObeliskHost
                 if (target != null && after == health) after = target.GetHealth();
             }
             float reload = 0f;
-            for (int i = 0; i < 1000 && !humanoid.IsWeaponLoaded(); i++, reload += FrameSeconds) EngineLoop.Step(FrameSeconds);
+            for (int i = 0; i < 1000 && attack.m_requiresReload && !humanoid.IsWeaponLoaded(); i++, reload += FrameSeconds) EngineLoop.Step(FrameSeconds);
             EngineLoop.Step(FrameSeconds);
             string dead = target == null || target.IsDead() ? " (dead)" : "";
             if (measured)
