@@ -20,13 +20,11 @@ namespace ClassObeliskTests
 
         public HostFixture()
         {
-            // A 2 x 2 raw texture (width, height, then RGBA) for the obelisk's surface.
+            // A 2 x 2 PNG for the obelisk's surface, as the start log asks: top row red, bottom row blue.
             string textures = Path.Combine(Root, "BepInEx", "config", "ValheimWeaponClasses");
             Directory.CreateDirectory(textures);
-            var rgba = new byte[8 + 16];
-            rgba[0] = 2; rgba[4] = 2;
-            for (int i = 8; i < rgba.Length; i += 4) { rgba[i] = 200; rgba[i + 1] = 10; rgba[i + 2] = 10; rgba[i + 3] = 255; }
-            File.WriteAllBytes(Path.Combine(textures, "obelisk.rgba"), rgba);
+            File.WriteAllBytes(Path.Combine(textures, "obelisk.png"), Convert.FromBase64String(
+                "iVBORw0KGgoAAAANSUhEUgAAAAIAAAACCAYAAABytg0kAAAAFUlEQVR4nGM4wcX1H4QZuLhO/AdhAD6cB21GqgXEAAAAAElFTkSuQmCC"));
             Session = new HostSession(Output);
             Session.Boot(Root);
             BootLog = Output.ToString();

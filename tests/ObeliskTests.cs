@@ -49,7 +49,7 @@ namespace ClassObeliskTests
             Assert.Equal(4, model.Cast<Transform>().Count(t => t.name.StartsWith("ObeliskCrackLight") && t.GetComponent<Light>() != null));
             Assert.NotEmpty(obelisk.transform.Find("ObeliskCrackSparks").GetComponentsInChildren<ParticleSystem>());
             Assert.True(obelisk.GetComponent<BoxCollider>().size.y > 2f);
-            // The texture file in the config folder is the stone surface.
+            // The PNG in the config folder is the stone surface, bottom row first as the engine holds it.
             var surface = (Texture2D)model.Find("MAT_Stone").GetComponent<Renderer>().sharedMaterial.mainTexture;
             Assert.Equal(2, surface.width);
             Assert.Equal(200, surface.GetPixels32()[3].r);

@@ -113,7 +113,7 @@ namespace ClassObeliskTests
         public void ComboCountsToThreeAndResetsAfterItsWindow()
         {
             _host.Level50("Brawler", "equip PlayerUnarmed");
-            Assert.Contains("\"One-Two Combo\"", _host.Do("spawn Troll brB", "tick 2", "attack brB", "attack brB", "hud"));
+            Assert.Contains("\"One-Two Combo\" icon perk_one_two_combo_2_128", _host.Do("spawn Troll brB", "tick 2", "attack brB", "attack brB", "hud"));
             try { Assert.Contains("\"Двоечка\"", _host.Do("lang Russian", "hud")); }
             finally { _host.Do("lang English"); }
             float[] hits = Dealt(_host.Do("tick 250", "attack brB"));

@@ -484,7 +484,8 @@ namespace UnityEngine
         private readonly List<Object> _assets = new List<Object>();
 
         // Bundles built by the engine's editor cannot be read here. What loads is a text listing,
-        // one asset a line: "Material NAME SHADER" or "Texture2D NAME WIDTH HEIGHT"; else null.
+        // one asset a line: "Material NAME SHADER", "Texture2D NAME WIDTH HEIGHT" or "GameObject NAME"
+        // (an empty prefab); else null.
         public static AssetBundle LoadFromMemory(byte[] binary)
         {
             if (binary == null) return null;
@@ -496,6 +497,8 @@ namespace UnityEngine
                     bundle._assets.Add(new Material(Shader.Find(words[2])) { name = words[1] });
                 else if (words.Length == 4 && words[0] == "Texture2D" && int.TryParse(words[2], out int w) && int.TryParse(words[3], out int h))
                     bundle._assets.Add(new Texture2D(w, h) { name = words[1] });
+                else if (words.Length == 2 && words[0] == "GameObject")
+                    bundle._assets.Add(EngineLoop.Asset(words[1]));
                 else if (words.Length > 0 && !words[0].StartsWith("#")) return null;
             }
             return bundle._assets.Count > 0 ? bundle : null;
