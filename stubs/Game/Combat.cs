@@ -719,6 +719,32 @@ public partial class VisEquipment : MonoBehaviour
     private GameObject m_rightItemInstance;
     private GameObject m_leftItemInstance;
     private List<GameObject> m_shoulderItemInstances = new List<GameObject>();
+
+    /// <summary>Shows what the owner holds (a copy of each held item's model under its hand) and keeps the hashes of its items' prefab names.</summary>
+    internal void UpdateEquipment(Humanoid owner)
+    {
+        List<ItemDrop.ItemData> worn = owner.GetInventory().GetEquippedItems();
+        m_rightItemInstance = Show(m_rightItemInstance, m_rightHand, owner.RightItem);
+        m_leftItemInstance = Show(m_leftItemInstance, m_leftHand, owner.LeftItem);
+        m_currentRightItemHash = Hash(owner.RightItem);
+        m_currentChestItemHash = Hash(worn.Find(item => item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Chest));
+        m_currentLegItemHash = Hash(worn.Find(item => item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Legs));
+    }
+
+    private static int Hash(ItemDrop.ItemData item) => item != null && item.m_dropPrefab != null ? item.m_dropPrefab.name.GetStableHashCode() : 0;
+
+    /// <summary>The hand's copy of the item's model: the prefab's children under an object of its name; another item's copy replaces it.</summary>
+    private static GameObject Show(GameObject shown, Transform hand, ItemDrop.ItemData item)
+    {
+        GameObject prefab = item != null ? item.m_dropPrefab : null;
+        if (shown != null && prefab != null && shown.name == prefab.name) return shown;
+        if (shown != null) Destroy(shown);
+        if (hand == null || prefab == null) return null;
+        var model = new GameObject(prefab.name);
+        model.transform.SetParent(hand, false);
+        foreach (Transform part in prefab.transform) Instantiate(part.gameObject, model.transform, false);
+        return model;
+    }
 }
 
 /// <summary>A destructible object (rock, bush): health falls by its hits.</summary>

@@ -82,6 +82,7 @@ public partial class Humanoid : Character
             return false;
         }
         item.m_equipped = true;
+        if (m_visEquipment != null) m_visEquipment.UpdateEquipment(this);
         m_inventory.UpdateTotalWeight();
         return true;
     }
@@ -92,6 +93,7 @@ public partial class Humanoid : Character
         if (item == m_rightItem) m_rightItem = null;
         if (item == m_leftItem) m_leftItem = null;
         item.m_equipped = false;
+        if (m_visEquipment != null) m_visEquipment.UpdateEquipment(this);
         m_inventory.UpdateTotalWeight();
     }
 
