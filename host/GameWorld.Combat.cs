@@ -1,5 +1,5 @@
 // The example host's combat prefabs: creatures (small, large, a boss, the blood-magic summon), the
-// weapons of every class with their attacks, ammunition and the projectiles they fire.
+// weapons of every class with their attacks and models, ammunition and the projectiles they fire.
 using UnityEngine;
 
 namespace ClassObeliskHost
@@ -90,6 +90,9 @@ namespace ClassObeliskHost
             shared.m_damages = damage;
             shared.m_attack = attack;
             shared.m_secondaryAttack = secondary;
+            // Its model in hand: a haft, on an axe with a thin blade off one side of its head.
+            Mesh haft = Box(prefab + "_mesh", new Vector3(0.04f, 0.04f, 0.7f), new Vector3(0f, 0f, 0.25f));
+            Shape(go, prefab, skill == Skills.SkillType.Axes ? Box(prefab + "_mesh", new Vector3(0.01f, 0.2f, 0.16f), new Vector3(0f, 0.1f, 0.52f), haft) : haft);
             db.m_items.Add(go);
             scene.m_prefabs.Add(go);
             return go;

@@ -107,13 +107,13 @@ namespace ClassObeliskHost
             return go;
         }
 
-        /// <summary>A box of the given size around the centre: 24 corners (4 a face), normals and uvs.</summary>
-        private static Mesh Box(string name, Vector3 size, Vector3 centre)
+        /// <summary>A box of the given size around the centre: 24 corners (4 a face), normals and uvs; with <paramref name="to"/>, added to its boxes.</summary>
+        private static Mesh Box(string name, Vector3 size, Vector3 centre, Mesh to = null)
         {
-            var vertices = new List<Vector3>();
-            var normals = new List<Vector3>();
-            var uvs = new List<Vector2>();
-            var triangles = new List<int>();
+            var vertices = new List<Vector3>(to?.vertices ?? new Vector3[0]);
+            var normals = new List<Vector3>(to?.normals ?? new Vector3[0]);
+            var uvs = new List<Vector2>(to?.uv ?? new Vector2[0]);
+            var triangles = new List<int>(to?.GetTriangles(0) ?? new int[0]);
             Vector3 half = size / 2f;
             Vector3[] axes = { Vector3.right, Vector3.up, Vector3.forward };
             for (int a = 0; a < 3; a++)

@@ -54,7 +54,7 @@ namespace ClassObeliskHost
             GameObject bronze = Weapon(db, scene, "SpearBronze", "$item_spear_bronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Spears,
                 new HitData.DamageTypes { m_pierce = 35f }, Melee(10f, 2f, 1f, 30f), throwing);
             bronze.AddComponent<Rigidbody>().mass = 2f;
-            Shape(bronze, "model", spear);
+            bronze.GetComponentInChildren<MeshFilter>(true).sharedMesh = spear;
             // Fire arrows: the return table gives wood arrows back for them.
             ModelAmmo(db, scene, "ArrowFire", "$item_arrow_fire", "$ammo_arrows", Skills.SkillType.Bows, 22f, "bow_projectile_fire",
                 Box("arrow_fire_mesh", new Vector3(0.02f, 0.02f, 0.8f), new Vector3(0f, 0f, 0.4f)));

@@ -22,6 +22,7 @@ namespace ClassObeliskHost
             shared.m_skillType = Skills.SkillType.Blocking;
             shared.m_blockPower = 20f;
             shared.m_timedBlockBonus = 2f;
+            Shape(shield, "ShieldWood", Box("shield_wood_mesh", new Vector3(0.6f, 0.6f, 0.04f), Vector3.zero));
             db.m_items.Add(shield);
             scene.m_prefabs.Add(shield);
 

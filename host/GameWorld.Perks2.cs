@@ -43,6 +43,7 @@ namespace ClassObeliskHost
             guard.m_blockPower = 60f;
             guard.m_timedBlockBonus = 1.5f;
             guard.m_movementModifier = -0.05f;
+            Shape(shield, "ShieldBanded", Box("shield_banded_mesh", new Vector3(0.7f, 0.7f, 0.05f), Vector3.zero));
             db.m_items.Add(shield);
             scene.m_prefabs.Add(shield);
             GameObject brute = Creature<Humanoid>("GoblinBrute", "$enemy_goblinbrute", 800f, Character.Faction.PlainsMonsters, 0.6f, 2.2f);
