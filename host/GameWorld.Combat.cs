@@ -76,6 +76,7 @@ namespace ClassObeliskHost
             character.m_name = name;
             character.m_health = health;
             character.m_faction = faction;
+            if (character is Humanoid) go.AddComponent<VisEquipment>(); // its hands are set where its rig is made
             go.AddComponent<MonsterAI>();
             return go;
         }

@@ -141,8 +141,9 @@ namespace ClassObeliskHost
         }
 
         /// <summary>
-        /// A skinned body: bones Hips, Spine, Head, and on each side an arm (Arm, ForeArm, Hand) and a leg
-        /// (Leg, LowerLeg, Foot); and one mesh with a box around each bone, weighted wholly to it.
+        /// A skinned body: bones Hips, Spine, Head, and on each side an arm (Arm, ForeArm, Hand: what the
+        /// creature holds hangs from it) and a leg (Leg, LowerLeg, Foot); and one mesh with a box around each
+        /// bone, weighted wholly to it.
         /// </summary>
         private static void SkinnedBody(GameObject creature)
         {
@@ -159,12 +160,14 @@ namespace ClassObeliskHost
             Transform spine = Bone("Spine", hips, new Vector3(0f, 1.05f, 0f));
             var bones = new List<Transform> { hips, spine, Bone("Head", spine, new Vector3(0f, 1.45f, 0f)) };
             var sizes = new List<Vector3> { new Vector3(0.4f, 0.3f, 0.25f), new Vector3(0.45f, 0.4f, 0.28f), new Vector3(0.25f, 0.3f, 0.25f) };
+            VisEquipment equipment = creature.GetComponent<VisEquipment>();
             foreach (float x in new[] { -1f, 1f })
             {
                 string side = x < 0f ? "Left" : "Right";
                 Transform arm = Bone(side + "Arm", spine, new Vector3(0.3f * x, 1.3f, 0f)), foreArm = Bone(side + "ForeArm", arm, new Vector3(0.3f * x, 1.05f, 0f));
                 Transform leg = Bone(side + "Leg", hips, new Vector3(0.12f * x, 0.6f, 0f)), lowerLeg = Bone(side + "LowerLeg", leg, new Vector3(0.12f * x, 0.22f, 0f));
                 Transform hand = Bone(side + "Hand", foreArm, new Vector3(0.3f * x, 0.88f, 0f));
+                if (x < 0f) equipment.m_leftHand = hand; else equipment.m_rightHand = hand;
                 bones.AddRange(new[] { arm, foreArm, hand, leg, lowerLeg, Bone(side + "Foot", lowerLeg, new Vector3(0.12f * x, 0.03f, 0.05f)) });
                 sizes.AddRange(new[] { new Vector3(0.12f, 0.25f, 0.12f), new Vector3(0.11f, 0.25f, 0.11f), new Vector3(0.1f, 0.1f, 0.06f),
                                        new Vector3(0.15f, 0.4f, 0.15f), new Vector3(0.13f, 0.36f, 0.13f), new Vector3(0.12f, 0.06f, 0.2f) });

@@ -143,6 +143,8 @@ namespace ClassObeliskHost
                 centres[b] = model.transform.InverseTransformPoint(creature.transform.position + (child < 0 ? rig[b].at : (rig[b].at + rig[child].at) / 2f));
             }
             BoxSkin(model.transform, bones, centres, rig.Select(r => r.size).ToArray(), false, "skeleton");
+            creature.GetComponent<VisEquipment>().m_leftHand = bones[6];
+            creature.GetComponent<VisEquipment>().m_rightHand = bones[9];
             model.AddComponent<Animator>().avatar = new Avatar { name = "SkeletonAvatar", humanDescription = new HumanDescription { human = human } };
         }
     }

@@ -39,7 +39,7 @@ namespace ClassObeliskHost
             Shared("THSwordKrom").m_animationState = ItemDrop.ItemData.AnimationState.Greatsword;
         }
 
-        /// <summary>The player's visual: an animator with the spine chain and the animation events component.</summary>
+        /// <summary>The player's visual: an animator with the spine chain, the hands its equipment hangs from, and the animation events component.</summary>
         static partial void AddPlayerModel(GameObject player)
         {
             var visual = new GameObject("Visual");
@@ -53,6 +53,14 @@ namespace ClassObeliskHost
                 b.transform.SetParent(parent, false);
                 b.transform.localPosition = Vector3.up * (bone == "Hips" ? 1f : 0.15f);
                 parent = b.transform;
+            }
+            VisEquipment equipment = player.AddComponent<VisEquipment>();
+            foreach (float x in new[] { -1f, 1f })
+            {
+                var hand = new GameObject(x < 0f ? "LeftHand" : "RightHand").transform;
+                hand.SetParent(parent, false);
+                hand.localPosition = new Vector3(0.35f * x, -0.45f, 0.2f); // at the sides, a little ahead
+                if (x < 0f) equipment.m_leftHand = hand; else equipment.m_rightHand = hand;
             }
         }
     }
