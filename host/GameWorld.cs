@@ -20,7 +20,11 @@ namespace ClassObeliskHost
             main.AddComponent<Console>();
             ObjectDB db = main.AddComponent<ObjectDB>();
             ZNetScene scene = main.AddComponent<ZNetScene>();
-            db.m_items.Add(Item("Wood", "$item_wood", 50, 2f));
+            GameObject wood = Item("Wood", "$item_wood", 50, 2f);
+            // The game's drop sparkle: a particle system with its renderer on the drop's root.
+            wood.AddComponent<ParticleSystem>();
+            wood.GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard")) { name = "item_sparkle" };
+            db.m_items.Add(wood);
             db.m_items.Add(Item("Stone", "$item_stone", 50, 2f));
             scene.m_prefabs.AddRange(db.m_items);
             scene.m_prefabs.Add(Ragdoll("Draugr_ragdoll"));
