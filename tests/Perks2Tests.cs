@@ -28,6 +28,7 @@ namespace ClassObeliskTests
             // Shield Wall: power 60 x 1.08 holds the 60 blunt; drain 10 x 60/64.8 x 0.92.
             Assert.Equal(-8.52f, StaminaChange(block), 2);
             Assert.Contains("health 788/800", _host.Do("stats bw1"));              // Thorns: 20% of 60 as pierce
+            Assert.Contains("spikes on shield ShieldBanded", _host.Do("cmd classfx ClassFxDebug.Play spikes"));
             string parry = _host.Do("block perfect bw1");
             Assert.Contains("SE_PerfectGuard", _host.Do("stats"));
             Assert.Equal(8f - 5.68f, StaminaChange(parry), 2);                 // refund 8, drain 60/97.2 x 9.2
@@ -41,6 +42,8 @@ namespace ClassObeliskTests
             Assert.Contains("180 / 200 blocked damage", _host.Do("stats"));
             _host.Do("block bw2");
             Assert.Contains("SE_ReverbCharged", _host.Do("stats"));
+            // The charged outline: a copy of the held shield's renderer, under it.
+            Assert.Matches(@"ShieldBanded\(Clone\) @.*\n +ClassFx_outline_piece @.*\[MeshFilter, MeshRenderer\]", _host.Do("scene ShieldBanded"));
             float before = Num(_host.Do("stats bw2"), @"health ([\d.]+)/");
             _host.Do("block bw2");                                                    // the shockwave: 200 blunt (and Thorns 12)
             Assert.Equal(212f, before - Num(_host.Do("stats bw2"), @"health ([\d.]+)/"), 1);
@@ -101,6 +104,8 @@ namespace ClassObeliskTests
             Assert.Contains("Rending Rhythm 3/15", _host.Do("stats"));
             for (int i = 0; i < 7; i++) _host.Do("hit rr1 heavy");
             Assert.Contains("Rending Rhythm 15/15", _host.Do("stats"));
+            Assert.Matches(@"Battleaxe\(Clone\)\+: bit \d+ pts", _host.Do("cmd classfx ExecutionerFx.DebugEdge")); // along the blade's edge
+            Assert.Matches(@"bits=1 system=True .* emitted=[1-9]", _host.Do("tick 50", "cmd probe DripDebug"));
         }
 
         [Fact]
