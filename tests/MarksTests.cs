@@ -140,6 +140,8 @@ namespace ClassObeliskTests
             _host.Do(Walk(x + 25f, z));
             Assert.Contains("got nothing", _host.Do("hold Deer_ragdoll 0.5"));      // 25 m off: beyond the 20 m reach
             Assert.Contains("drops 1", MarksAt(3200f));
+            Assert.Contains("ClassFx_loot_sparkle @", _host.Do("scene ClassFx_loot_sparkle")); // still to be looted: it sparkles
+            Assert.Contains("parts Transform,ParticleSystemRenderer,ParticleSystem", _host.Do("cmd marks MarksFx.DescribeSparkle"));
             _host.Do(Walk(x - 1.5f, z));
             Assert.Contains("got 2 DeerHide", _host.Do("hold Deer_ragdoll 0.5"));
             Assert.Contains("drops 0", MarksAt(3200f));
@@ -149,12 +151,13 @@ namespace ClassObeliskTests
         public void CreaturesWithoutARagdollLeaveALimpBodyPuddleOrMound()
         {
             Fresh(3400f);
-            _host.Do("spawn Skeleton m34a", "spawn Blob m34b", "spawn Ghost m34c", "kill m34a", "kill m34b", "kill m34c", "tick 5");
+            _host.Do("spawn Skeleton m34a", "spawn Blob m34b", "spawn Ghost m34c", "spawn Greydwarf m34d", "kill m34a", "kill m34b", "kill m34c", "kill m34d", "tick 5");
             string bodies = MarksAt(3400f);
             // Jointed along the rig its avatar names, each limb fitted round its own skin (a 0.11 m thigh: r0.08).
             Assert.Matches("of \\$enemy_skeleton .* 11 parts, 10 joints \\(.*L_Thigh r0.08", bodies);
             Assert.Matches("of \\$enemy_blob .* a puddle", bodies);
             Assert.Matches("of \\$enemy_ghost .* a mound", bodies);
+            Assert.Matches("of \\$enemy_greydwarf .* 10 parts, 9 joints", bodies); // no avatar: a hub, a part on each limb bone that leads on
         }
 
         [Theory]
