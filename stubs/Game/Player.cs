@@ -586,6 +586,7 @@ public partial class Player : Humanoid
         m_inventory.Load(pkg);
         m_rightItem = null;
         m_leftItem = null;
+        if (m_visEquipment != null) m_visEquipment.UpdateEquipment(this);
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
         {
             if (!item.m_equipped) continue;
