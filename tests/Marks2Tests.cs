@@ -23,9 +23,12 @@ namespace ClassObeliskTests
             PlayerClassManager.SetPlayerDataDirectly(1001, new PlayerClassData());
             (float x, _) = HostFixture.At(_host.Do("spawn Bear w37"));
             _host.Do("equip SwordIron", "hit w37", "equip Bow", "equip ArrowWood", "shoot w37");
-            string wounds = _host.Do("scene ClassFx_wounds").Split('\n').First(l => l.StartsWith("ClassFx_wounds @(" + x.ToString("0.00", CultureInfo.InvariantCulture)));
+            string[] scene = _host.Do("scene ClassFx_wound").Split('\n');
+            int at = Array.FindIndex(scene, l => l.StartsWith("ClassFx_wounds @(" + x.ToString("0.00", CultureInfo.InvariantCulture)));
             // The sword's cut lies 0.18 m before the struck point, toward the swordsman; the arrow's hole where it went in.
-            Assert.Matches(@"2 wound\(s\): cut on \w+ at .* length [\d.]+; hole on \w+ at .* length [\d.]+", wounds);
+            Assert.Matches(@"2 wound\(s\): cut on \w+ at .* length [\d.]+; hole on \w+ at .* length [\d.]+", scene[at]);
+            // The cut is drawn on the body's skin from the wound sheet.
+            Assert.StartsWith("  ClassFx_wound_skin", scene[at + 1]);
         }
 
         [Fact]
