@@ -545,16 +545,16 @@ namespace ValheimClassObelisk
             ApplySecondary();
         }
 
-        // Registers a plaque material under the given name.
+        // Registers a plaque material for the given class.
         internal static void RegisterPlaque(string classInternalName, Material material)
         {
             if (string.IsNullOrEmpty(classInternalName) || material == null)
             {
                 return;
             }
-            // Stored under the key exactly as given, matched case-insensitively, replacing any
+            // Stored under "MAT_Emblem_<class>", matched case-insensitively, replacing any
             // earlier entry for it.
-            Plaques[classInternalName] = material;
+            Plaques["MAT_Emblem_" + classInternalName] = material;
         }
 
         internal static int IndexOfClass(string name)
