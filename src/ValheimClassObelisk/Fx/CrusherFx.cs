@@ -147,6 +147,7 @@ namespace ValheimClassObelisk.Fx
                 // The message carries only the victim's network id, with no position or size.
                 if (FxNet.Send(new FxMsg { Id = FxId.Earthshaker, Z1 = FxNet.IdOf(victim) })) return;
             }
+            if (victim == null) return;
             Body b = Body.Of(victim);
             Vector3 ground = Fx.Ground(victim.transform.position);
             GameObject g = Fx.Root("earthshaker", ground + Vector3.up * 0.05f, 2.2f);
