@@ -803,9 +803,9 @@ namespace ValheimClassObelisk.Marks
                 BloodKeep.Claim( this );
             // Block runs once per rest. A null _ownLayers means it has not taken yet.
             if (Resting && !IsOoze && _ownLayers == null) Block();
-            // Support that has gone wakes the body, which clears the support and restores layers
-            // through a later Refresh or Block cycle.
-            if (Resting && SupportGone()) WakeSolid();
+            // Support that has gone restores the body's layers and wakes it, which clears the
+            // support; Block runs again at the next rest.
+            if (Resting && SupportGone()) { Unblock(); WakeSolid(); }
             if (Resting && !_skinsAsleep
                 && _evaporateFrom < 0f
                 && Time.time - _restedAt >= SkinsSleepAfter
