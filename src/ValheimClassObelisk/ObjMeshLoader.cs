@@ -172,11 +172,11 @@ namespace ValheimClassObelisk
                 }
                 part.Vertices.Add(positions[pi]);
                 part.Uvs.Add(ti >= 0 && ti < uvs.Count ? uvs[ti] : Vector2.zero);
-                part.Normals.Add(ni >= 0 && ni < normals.Count ? normals[ni] : Vector3.up);
+                part.Normals.Add(ni >= 0 && ni < normals.Count ? normals[ni] : Vector3.zero);
             }
 
             // Box-projected UVs replace any UVs from the file whenever the face has three or more
-            // corners.
+            // corners, and corners without a normal from the file take the face's.
             if (part.Vertices.Count - first >= 3)
             {
                 Vector3 p0 = part.Vertices[first];
@@ -190,6 +190,10 @@ namespace ValheimClassObelisk
                     for (int v = first; v < part.Vertices.Count; v++)
                     {
                         part.Uvs[v] = ObjPart.BoxUv(faceNormal, part.Vertices[v], 1f);
+                        if (part.Normals[v] == Vector3.zero)
+                        {
+                            part.Normals[v] = faceNormal;
+                        }
                     }
                 }
             }
