@@ -81,7 +81,8 @@ namespace ValheimClassObelisk
                 // SettingChanged fires for every entry in the shared ConfigFile. The
                 // ReferenceEquals check ignores entries that only share a key with a perk entry,
                 // such as one in another section.
-                if (changed == null || !ByKey().TryGetValue(changed.Definition.Key, out ConfigEntryBase entry) || !ReferenceEquals(entry, changed)) return;
+                // Once server values have arrived, local edits do not replace them.
+                if (_receivedValues || changed == null || !ByKey().TryGetValue(changed.Definition.Key, out ConfigEntryBase entry) || !ReferenceEquals(entry, changed)) return;
                 object v = entry.BoxedValue;
                 if (v != null) PerkConfig.SetOverride(PerkConfig.NameOf(entry) ?? changed.Definition.Key, v);
                 PushToAll();
