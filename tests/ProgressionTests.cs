@@ -77,12 +77,16 @@ namespace ClassObeliskTests
                 .GetMethod("RawFloat", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { "RAGE_DURATION", 0f }));
 
             // The client half: this game a client of the server peer Srv.
-            string client = HostFixture.RunProcess(Path.Combine(_host.Root, "j2"), "--client Srv", "peer join Ed3",
-                "peer rpc Ed3 CO_SyncPerkConfig \"L50 Rage Duration=99\"", "peer rpc Srv CO_SyncPerkConfig \"L50 Rage Duration=99\"");
+            string client = HostFixture.RunProcess(Path.Combine(_host.Root, "j2"), "--client Srv",
+                new[] { "peer join Ed3", "peer rpc Ed3 CO_SyncPerkConfig \"L50 Rage Duration=99\"", "peer rpc Srv CO_SyncPerkConfig \"L50 Rage Duration=99\"",
+                    // a local edit after the server's values leaves them in force
+                    "config L50 Rage Duration 12", "class Brawler", "config Creature XP Table Fader:172500", "equip PlayerUnarmed",
+                    "spawn Fader f", "hit f", "kill f", "spawn Troll t", "tick 2" }.Concat(Enumerable.Repeat("attack t", 10)).Append("hud").ToArray());
             Assert.Contains("Requested perk settings from the host", client);
             int plain = client.IndexOf("CO_SyncPerkConfig from Ed3 delivered");
             Assert.DoesNotContain("Server controls perk balance", client.Substring(0, plain));
             Assert.Contains("Server controls perk balance: applied 1 value(s)", client.Substring(plain));
+            Assert.Contains("SE_Rage \"Rage\" icon perk_rage_128, 98.64 s left", client);
         }
 
         [Fact]
