@@ -53,6 +53,8 @@ namespace ClassObeliskTests
             var surface = (Texture2D)model.Find("MAT_Stone").GetComponent<Renderer>().sharedMaterial.mainTexture;
             Assert.Equal(2, surface.width);
             Assert.Equal(200, surface.GetPixels32()[3].r);
+            // The model's file has no normals: the stone's sides face sideways, not up.
+            Assert.Contains(model.Find("MAT_Stone").GetComponent<MeshFilter>().sharedMesh.normals, n => Mathf.Abs(n.y) < 0.1f);
         }
 
         [Fact]
