@@ -32,18 +32,18 @@ namespace ClassObeliskHost
             AddCombatPrefabs(db, scene);
             AddEffectsPrefabs(db, scene);
             AddPerksPrefabs(db, scene);
-            AddPerks2Prefabs(db, scene);
+            AddUpkeepPrefabs(db, scene);
             AddMarksPrefabs(db, scene);
-            AddMarks2Prefabs(db, scene);
+            AddWoundsPrefabs(db, scene);
             main.SetActive(true);
         }
 
         static partial void AddBuildPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddCombatPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddEffectsPrefabs(ObjectDB db, ZNetScene scene);
-        static partial void AddPerks2Prefabs(ObjectDB db, ZNetScene scene);
+        static partial void AddUpkeepPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddMarksPrefabs(ObjectDB db, ZNetScene scene);
-        static partial void AddMarks2Prefabs(ObjectDB db, ZNetScene scene);
+        static partial void AddWoundsPrefabs(ObjectDB db, ZNetScene scene);
         static partial void AddPlayerBody(GameObject player);
         static partial void AddPlayerHitEffects(Player player);
         static partial void AddPerksPrefabs(ObjectDB db, ZNetScene scene);

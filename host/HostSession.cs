@@ -45,20 +45,20 @@ namespace ClassObeliskHost
             AddCommandVerbs();
             AddProgressionVerbs();
             AddEffectsVerbs();
-            AddPerks2Verbs();
+            AddUpkeepVerbs();
             AddPerksVerbs();
             AddMarksVerbs();
-            AddMarks2Verbs();
+            AddWoundsVerbs();
         }
 
         partial void AddObeliskVerbs();
         partial void AddCommandVerbs();
         partial void AddProgressionVerbs();
         partial void AddEffectsVerbs();
-        partial void AddPerks2Verbs();
+        partial void AddUpkeepVerbs();
         partial void AddPerksVerbs();
         partial void AddMarksVerbs();
-        partial void AddMarks2Verbs();
+        partial void AddWoundsVerbs();
 
         /// <summary>What <c>scene</c> adds after a component's name, by the component's type name.</summary>
         private static readonly Dictionary<string, Func<Component, string>> SceneDetails = new Dictionary<string, Func<Component, string>>();

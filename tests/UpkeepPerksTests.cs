@@ -6,10 +6,10 @@ namespace ClassObeliskTests
 {
     /// <summary>The perks of the Bulwark, Crusher, Executioner, Warlock and Wizard, played through the host.</summary>
     [Collection("host")]
-    public class Perks2Tests
+    public class UpkeepPerksTests
     {
         private readonly HostFixture _host;
-        public Perks2Tests(HostFixture host) { _host = host; }
+        public UpkeepPerksTests(HostFixture host) { _host = host; }
 
         private static float Num(string text, string pattern) => float.Parse(Regex.Match(text, pattern).Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
 

@@ -10,7 +10,7 @@ namespace ClassObeliskHost
 {
     public partial class HostSession
     {
-        partial void AddPerks2Verbs()
+        partial void AddUpkeepVerbs()
         {
             _verbs["chop"] = Chop;
             _verbs["eat"] = Eat;

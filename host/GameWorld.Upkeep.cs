@@ -6,7 +6,7 @@ namespace ClassObeliskHost
 {
     public static partial class GameWorld
     {
-        static partial void AddPerks2Prefabs(ObjectDB db, ZNetScene scene)
+        static partial void AddUpkeepPrefabs(ObjectDB db, ZNetScene scene)
         {
             GameObject beech = Prefab("Beech1");
             beech.AddComponent<ZNetView>();

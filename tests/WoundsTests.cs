@@ -8,10 +8,10 @@ using Xunit;
 namespace ClassObeliskTests
 {
     [Collection("host")]
-    public class Marks2Tests
+    public class WoundsTests
     {
         private readonly HostFixture _host;
-        public Marks2Tests(HostFixture host) { _host = host; }
+        public WoundsTests(HostFixture host) { _host = host; }
 
         private static readonly Assembly Plugin = typeof(ClassObeliskMod).Assembly;
 

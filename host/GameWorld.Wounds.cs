@@ -9,7 +9,7 @@ namespace ClassObeliskHost
 {
     public static partial class GameWorld
     {
-        static partial void AddMarks2Prefabs(ObjectDB db, ZNetScene scene)
+        static partial void AddWoundsPrefabs(ObjectDB db, ZNetScene scene)
         {
             GameObject bear = Creature<Humanoid>("Bear", "$enemy_bear", 1000f, Character.Faction.ForestMonsters, 0.8f, 1.4f);
             bear.layer = LayerMask.NameToLayer("character"); // as the game's creatures: no ground for blood

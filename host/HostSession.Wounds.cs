@@ -26,7 +26,7 @@ namespace ClassObeliskHost
             return field != null ? field.GetValue(self) : type.GetProperty(name, Inside).GetValue(self);
         }
 
-        partial void AddMarks2Verbs()
+        partial void AddWoundsVerbs()
         {
             _verbs["swing"] = Swing;
             _verbs["strike"] = args => args.Length > 1 && Find(args[0]) is Character attacker
