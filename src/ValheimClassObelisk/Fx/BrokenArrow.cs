@@ -145,10 +145,10 @@ namespace ValheimClassObelisk.Fx
                     // is removed.
                     if (Keep(end.transform, Open, breakAt, false, true, seed))
                     {
-                        float back, front;
-                        StuckProjectiles.Extent(end.transform, out back,
-                                                out front);
-                        Fall(end, front, breakAt, away,
+                        float front, back;
+                        StuckProjectiles.Extent(end.transform, out front,
+                                                out back);
+                        Fall(end, back, breakAt, away,
                              KickBack, KickUp);
                     }
                     else UnityEngine.Object.Destroy(end);
