@@ -20,7 +20,7 @@ internal sealed class BodySkin : MonoBehaviour
   private int _maxSpots;
   public static BodySkin Add(BodySpots spots, Character owner, FxAttachment attachment, string kind, SkinLook look, float growSeconds, bool spotsLead, bool drawn = true)
   {
-    BodySkin bodySkin = ((Component)spots).gameObject.AddComponent<BodySkin>();
+    BodySkin bodySkin = spots.gameObject.AddComponent<BodySkin>();
     bodySkin._spots = spots;
     bodySkin._attachment = attachment;
     // The 0.05 floor keeps the grow rate in Update from dividing by zero.
@@ -30,8 +30,8 @@ internal sealed class BodySkin : MonoBehaviour
     Material material = drawn ? FxAssets.BodyPatch : null;
     // When drawn is false there is no shell, and only the spots follow the coverage. The serial
     // makes every shell name unique.
-    bodySkin._shell = (material != (Object)null ? FxOutline.AttachMaterial(owner, kind + "skin" + (++_serial).ToString(), material, true) : null);
-    if (bodySkin._shell != (Object)null)
+    bodySkin._shell = (material != null ? FxOutline.AttachMaterial(owner, kind + "skin" + (++_serial).ToString(), material, true) : null);
+    if (bodySkin._shell != null)
     {
       bodySkin._shell.SetTexture("_PatchTex", PatchNoise.Texture);
       bodySkin._shell.SetFloat("_PatchScale", look.Scale);
@@ -61,7 +61,7 @@ internal sealed class BodySkin : MonoBehaviour
   }
   public void SetLook(string property, float value)
   {
-    if (_shell != (Object)null)
+    if (_shell != null)
       _shell.SetFloat(property, value);
   }
   public void SetGoal(float coverage, int maxSpots)
@@ -83,29 +83,29 @@ internal sealed class BodySkin : MonoBehaviour
   }
   public static Vector2 OffsetFor(Character owner, int kind)
   {
-    ZDOID zDOID = (owner != (Object)null) ? owner.GetZDOID() : ZDOID.None;
-    if (zDOID.IsNone())
+    ZDOID id = (owner != null) ? owner.GetZDOID() : ZDOID.None;
+    if (id.IsNone())
     {
-      int num = (owner != (Object)null) ? ((Object)owner).GetInstanceID() : 0;
+      int instance = (owner != null) ? owner.GetInstanceID() : 0;
       // Without a ZDOID, the instance id sets the offset. The kind term shifts both axes, so
       // different kinds on one character get different patterns.
-      return new Vector2(Mathf.Repeat((float)num * 0.6180339f + (float)kind * 0.37f, 1f), Mathf.Repeat((float)num * 0.4142135f + (float)kind * 0.61f, 1f));
+      return new Vector2(Mathf.Repeat(instance * 0.6180339f + kind * 0.37f, 1f), Mathf.Repeat(instance * 0.4142135f + kind * 0.61f, 1f));
     }
     // The multiply mixes the hash bits. The low 16 bits set x and the high 16 bits set y, each
     // divided by 65536 into [0, 1). The same ZDOID always gives the same offset.
-    uint num2 = (uint)(zDOID.GetHashCode() * -1640531535);
-    return new Vector2(Mathf.Repeat((float)(num2 & 65535U) / 65536f + (float)kind * 0.37f, 1f), Mathf.Repeat((float)(num2 >> 16) / 65536f + (float)kind * 0.61f, 1f));
+    uint hash = (uint)(id.GetHashCode() * -1640531535);
+    return new Vector2(Mathf.Repeat((hash & 65535U) / 65536f + kind * 0.37f, 1f), Mathf.Repeat((hash >> 16) / 65536f + kind * 0.61f, 1f));
   }
   private void Update()
   {
-    bool flag = _attachment == (Object)null || _attachment.Stopping;
-    float num = flag ? 0f : _goal;
-    float num2 = (num > _coverage) ? (Mathf.Max(_goal, 0.02f) / _growSeconds) : 1.6f;
-    _coverage = Mathf.MoveTowards(_coverage, num, Time.deltaTime * num2);
-    if (_shell != (Object)null)
+    bool ending = _attachment == null || _attachment.Stopping;
+    float target = ending ? 0f : _goal;
+    float rate = (target > _coverage) ? (Mathf.Max(_goal, 0.02f) / _growSeconds) : FadeRate;
+    _coverage = Mathf.MoveTowards(_coverage, target, Time.deltaTime * rate);
+    if (_shell != null)
     {
       // The shell is hidden once the body is at or beyond the cut distance.
-      _shell.SetVisible(_spots == (Object)null || _spots.Nearness() > 0f);
+      _shell.SetVisible(_spots == null || _spots.Nearness() > 0f);
       if (!Mathf.Approximately(_coverage, _shown))
       {
         _shown = _coverage;
@@ -115,7 +115,7 @@ internal sealed class BodySkin : MonoBehaviour
     // Spots are re-picked only after the coverage drifts 0.02 from the last pick, which keeps
     // Resolve calls rare. No re-pick happens while stopping, so the fade leaves the spots in
     // place.
-    if (!flag && !_spotsLead && Mathf.Abs(_coverage - _picked) >= 0.02f)
+    if (!ending && !_spotsLead && Mathf.Abs(_coverage - _picked) >= RepickStep)
     {
       _picked = _coverage;
       _spots.SetCoverage(_coverage, _maxSpots);
@@ -124,7 +124,7 @@ internal sealed class BodySkin : MonoBehaviour
   private void OnDestroy()
   {
     // The shell sits on its own object, so it is destroyed along with this component.
-    if (_shell != (Object)null)
-      Object.Destroy(((Component)_shell).gameObject);
+    if (_shell != null)
+      Object.Destroy(_shell.gameObject);
   }
 }

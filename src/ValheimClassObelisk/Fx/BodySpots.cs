@@ -57,7 +57,7 @@ internal sealed class BodySpots : MonoBehaviour
   {
     get
     {
-      if (!(_attachment != (Object)null))
+      if (_attachment == null)
         return 0f;
       return _attachment.Age;
     }
@@ -66,7 +66,7 @@ internal sealed class BodySpots : MonoBehaviour
   {
     get
     {
-      if (!(_attachment == (Object)null))
+      if (_attachment != null)
         return _attachment.Stopping;
       return true;
     }
@@ -79,7 +79,7 @@ internal sealed class BodySpots : MonoBehaviour
       return list;
     foreach (BodyAnchors.Anchor anchor in _anchors)
     {
-      if (anchor.Source != (Object)null && !list.Contains(anchor.Source))
+      if (anchor.Source != null && !list.Contains(anchor.Source))
         list.Add(anchor.Source);
     }
     return list;
@@ -97,8 +97,8 @@ internal sealed class BodySpots : MonoBehaviour
   {
     if (_anchors != null)
       return true;
-    BodyAnchors bodyAnchors = (_owner != (Object)null) ? BodyAnchors.Of(_owner, false) : null;
-    if (bodyAnchors == (Object)null)
+    BodyAnchors bodyAnchors = (_owner != null) ? BodyAnchors.Of(_owner, false) : null;
+    if (bodyAnchors == null)
       return false;
     _anchors = bodyAnchors.All;
     _hasUv = bodyAnchors.HasUv;
@@ -113,7 +113,7 @@ internal sealed class BodySpots : MonoBehaviour
     spec.Rate = 0f;
     spec.Shape = FxShape.Point;
     spec.MaxParticles = maxParticles;
-    Stream stream = new Stream{ Name = spec.Name, System = Fx.Layer(((Component)this).gameObject, spec) };
+    Stream stream = new Stream{ Name = spec.Name, System = Fx.Layer(gameObject, spec) };
     _streams.Add(stream);
     return stream;
   }
@@ -129,11 +129,11 @@ internal sealed class BodySpots : MonoBehaviour
   public void SetSpotCount(int count, bool shrink = false)
   {
     // The count only grows unless shrink is set: asking for 5 while at 8 keeps 8.
-    int num = shrink ? Mathf.Max(0, count) : Mathf.Max(_count, count);
+    int wanted = shrink ? Mathf.Max(0, count) : Mathf.Max(_count, count);
     // A null _anchors forces a retry, because an earlier bind may have failed.
-    if (num == _count && _anchors != null)
+    if (wanted == _count && _anchors != null)
       return;
-    _count = num;
+    _count = wanted;
     Resolve();
   }
   public void Scatter()
@@ -142,10 +142,10 @@ internal sealed class BodySpots : MonoBehaviour
   }
   public void Seed(IEnumerable<int> points)
   {
-    foreach (int i2 in points)
+    foreach (int point in points)
     {
-      if (i2 >= 0 && !_fixed.Contains(i2))
-        _fixed.Add(i2);
+      if (point >= 0 && !_fixed.Contains(point))
+        _fixed.Add(point);
     }
   }
   public void Pin(BodyAnchors.Anchor at, float reach)
@@ -176,8 +176,8 @@ internal sealed class BodySpots : MonoBehaviour
   {
     // Two offset noise samples centred on zero warp the lookup. The mirror shift is scaled by
     // anchor.Mirror, so mirrored sides get different veins.
-    Vector2 vector = new Vector2(PatchNoise.Sample(p * 1.7f) - 0.5f, PatchNoise.Sample(p * 1.7f + new Vector2(0.43f, 0.71f)) - 0.5f);
-    return PatchNoise.Sample(p * _veinScale + vector * _veinWarp + _veinMirrorShift * (float)anchor.Mirror);
+    Vector2 warp = new Vector2(PatchNoise.Sample(p * 1.7f) - 0.5f, PatchNoise.Sample(p * 1.7f + new Vector2(0.43f, 0.71f)) - 0.5f);
+    return PatchNoise.Sample(p * _veinScale + warp * _veinWarp + _veinMirrorShift * anchor.Mirror);
   }
   public void SetCoverage(float coverage, int max)
   {
@@ -196,7 +196,7 @@ internal sealed class BodySpots : MonoBehaviour
         TakenAt.Clear();
         foreach (int index in _fixed)
         {
-          if (index >= 0 && index < _anchors.Length && _anchors[index].Bone != (Object)null)
+          if (index >= 0 && index < _anchors.Length && _anchors[index].Bone != null)
             TakenAt.Add(BodyAnchors.Point(_anchors[index]));
         }
         while (_fixed.Count < _count)
@@ -225,10 +225,10 @@ internal sealed class BodySpots : MonoBehaviour
     // This is the patch path without UVs: round(anchors × coverage) clamped to [1, max(1,
     // patchMax)], plus the fixed spots. With 200 anchors, coverage 0.1, max 12 and 3 fixed, that
     // is 12 + 3 = 15.
-    int num = _byPatch ? (Mathf.Clamp(Mathf.RoundToInt((float)_anchors.Length * _coverage), 1, Mathf.Max(1, _patchMax)) + _fixed.Count) : _count;
-    num = Mathf.Min(num, _anchors.Length);
+    int wanted = _byPatch ? (Mathf.Clamp(Mathf.RoundToInt(_anchors.Length * _coverage), 1, Mathf.Max(1, _patchMax)) + _fixed.Count) : _count;
+    wanted = Mathf.Min(wanted, _anchors.Length);
     // Fills in anchor order, so the first fitting anchors win; they are not spread out.
-    for (int j = 0; j < _anchors.Length && _spots.Count < num; j++)
+    for (int j = 0; j < _anchors.Length && _spots.Count < wanted; j++)
     {
       if (!_spots.Contains(j) && Fits(j))
         _spots.Add(j);
@@ -269,26 +269,26 @@ internal sealed class BodySpots : MonoBehaviour
   private int RandomApart()
   {
     int result = -1;
-    float num = -1f;
+    float farthest = -1f;
     for (int i = 0; i < ScatterTries; i++)
     {
       int index = Random.Range(0, _anchors.Length);
-      if (!(_anchors[index].Bone == (Object)null) && Fits(index) && !_fixed.Contains(index))
+      if (_anchors[index].Bone != null && Fits(index) && !_fixed.Contains(index))
       {
         Vector3 point = BodyAnchors.Point(_anchors[index]);
-        float num2 = float.MaxValue;
+        float nearest = float.MaxValue;
         for (int j = 0; j < TakenAt.Count; j++)
-          num2 = Mathf.Min(num2, (TakenAt[j] - point).sqrMagnitude);
-        if (num2 > num)
+          nearest = Mathf.Min(nearest, (TakenAt[j] - point).sqrMagnitude);
+        if (nearest > farthest)
         {
-          num = num2;
+          farthest = nearest;
           result = index;
         }
       }
     }
     for (int k = 0; k < _anchors.Length && result < 0; k++)
     {
-      if (_anchors[k].Bone != (Object)null && Fits(k) && !_fixed.Contains(k))
+      if (_anchors[k].Bone != null && Fits(k) && !_fixed.Contains(k))
         result = k;
     }
     return result;
@@ -297,39 +297,39 @@ internal sealed class BodySpots : MonoBehaviour
   {
     // An anchor qualifies when its noise is at least 1 - coverage; coverage 0.3 needs noise of 0.7
     // or more.
-    float num = 1f - _coverage;
+    float threshold = 1f - _coverage;
     // Fixed spots are already in _spots, so the cap adds them on top of _patchMax.
-    int num2 = _patchMax + _fixed.Count;
-    int num3 = -1;
-    float num4 = -1f;
-    int num5 = -1;
+    int cap = _patchMax + _fixed.Count;
+    int strongest = -1;
+    float strongestNoise = -1f;
+    int offVein = -1;
     for (int i = 0; i < _anchors.Length; i++)
     {
       Vector2 p = _anchors[i].Uv * _patchScale + _patchOffset;
-      float num6 = PatchNoise.Sample(p);
-      if (num6 > num4)
+      float noise = PatchNoise.Sample(p);
+      if (noise > strongestNoise)
       {
-        num4 = num6;
-        num3 = i;
+        strongestNoise = noise;
+        strongest = i;
       }
-      if (!(num6 < num) && !_fixed.Contains(i))
+      if (!(noise < threshold) && !_fixed.Contains(i))
       {
         // Anchors farther than 2.5 × width from the vein centre value 0.5 are rejected. The first
         // one rejected is kept as a fallback.
-        if (_veinScale > 0f && Mathf.Abs(VeinValue(_anchors[i], p) - 0.5f) > _veinWidth * 2.5f)
+        if (_veinScale > 0f && Mathf.Abs(VeinValue(_anchors[i], p) - 0.5f) > _veinWidth * VeinReach)
         {
-          if (num5 < 0)
-            num5 = i;
+          if (offVein < 0)
+            offVein = i;
         }
-        else if (_spots.Count < num2)
+        else if (_spots.Count < cap)
           _spots.Add(i);
       }
     }
-    if (_spots.Count == _fixed.Count && num5 >= 0)
-      _spots.Add(num5);
+    if (_spots.Count == _fixed.Count && offVein >= 0)
+      _spots.Add(offVein);
     // Above about 1% coverage, the highest-noise anchor is always shown, ignoring the threshold.
-    if (_spots.Count == 0 && (double) _coverage > 0.00999999977648258 && num3 >= 0)
-      _spots.Add(num3);
+    if (_spots.Count == 0 && _coverage > 0.01f && strongest >= 0)
+      _spots.Add(strongest);
   }
   public bool Spot(int i, out int index, out BodyAnchors.Anchor anchor)
   {
@@ -339,7 +339,7 @@ internal sealed class BodySpots : MonoBehaviour
       return false;
     index = _spots[i];
     anchor = _anchors[index];
-    return anchor.Bone != (Object)null;
+    return anchor.Bone != null;
   }
   public string DescribeSpots()
   {
@@ -349,7 +349,7 @@ internal sealed class BodySpots : MonoBehaviour
     foreach (int spot in _spots)
     {
       BodyAnchors.Anchor anchor = _anchors[spot];
-      list.Add((anchor.Bone != (Object)null ? ((Object)anchor.Bone).name : "gone") + " girth=" + anchor.Girth.ToString("0.00") + " reach=" + anchor.Reach.ToString("0.00"));
+      list.Add((anchor.Bone != null ? anchor.Bone.name : "gone") + " girth=" + anchor.Girth.ToString("0.00") + " reach=" + anchor.Reach.ToString("0.00"));
     }
     return string.Join(", ", list.ToArray());
   }
@@ -357,13 +357,13 @@ internal sealed class BodySpots : MonoBehaviour
   {
     point = Vector3.zero;
     outward = Vector3.up;
-    int num = _spots.Count + _pins.Count;
-    if (num == 0 || _owner == (Object)null || _anchors == null && _pins.Count == 0)
+    int total = _spots.Count + _pins.Count;
+    if (total == 0 || _owner == null || _anchors == null && _pins.Count == 0)
       return false;
-    int index = Random.Range(0, num);
+    int index = Random.Range(0, total);
     // Spots come first and pins follow them in a single index range.
     BodyAnchors.Anchor anchor = (index < _spots.Count) ? _anchors[_spots[index]] : _pins[index - _spots.Count];
-    if (anchor.Bone == (Object)null)
+    if (anchor.Bone == null)
       return false;
     point = BodyAnchors.Point(anchor);
     outward = BodyAnchors.Outward(anchor);
@@ -371,42 +371,42 @@ internal sealed class BodySpots : MonoBehaviour
   }
   public float Nearness()
   {
-    return NearnessAt(((Component)this).transform.position);
+    return NearnessAt(transform.position);
   }
   public static float NearnessAt(Vector3 position)
   {
     Camera main = Camera.main;
-    if (main == (Object)null)
+    if (main == null)
       return 1f;
-    float magnitude = (position - ((Component)main).transform.position).magnitude;
+    float distance = (position - main.transform.position).magnitude;
     // Returns 1 at FullDistance or nearer, 0 at CutDistance or beyond, and linear in between. With
     // no camera it returns 1.
-    return 1f - Mathf.InverseLerp(BodyFxTune.FullDistance, BodyFxTune.CutDistance, magnitude);
+    return 1f - Mathf.InverseLerp(BodyFxTune.FullDistance, BodyFxTune.CutDistance, distance);
   }
   private void LateUpdate()
   {
-    if (_owner == (Object)null || (_attachment != (Object)null && _attachment.Stopping))
+    if (_owner == null || (_attachment != null && _attachment.Stopping))
       return;
     if (_anchors == null)
       Resolve();
-    int num = _spots.Count + _pins.Count;
-    if (num == 0)
+    int total = _spots.Count + _pins.Count;
+    if (total == 0)
       return;
     // Emission per second is spots × PerSpot × nearness. For example, 10 spots × 3 × 0.5 gives 15
     // per second, or 0.25 per frame at 60 fps; the leftover fraction builds up in Debt.
-    float num2 = Time.deltaTime * (float)num * Nearness();
-    if (num2 <= 0f)
+    float owed = Time.deltaTime * total * Nearness();
+    if (owed <= 0f)
       return;
     foreach (Stream stream in _streams)
     {
-      if (!(stream.System == (Object)null) && !(stream.PerSpot <= 0f))
+      if (stream.System != null && !(stream.PerSpot <= 0f))
       {
         // Debt is capped at 40, so a hitch or long frame can't dump a large burst.
-        stream.Debt = Mathf.Min(stream.Debt + num2 * stream.PerSpot, 40f);
-        int num3 = stream.System.main.maxParticles - stream.System.particleCount;
+        stream.Debt = Mathf.Min(stream.Debt + owed * stream.PerSpot, MaxEmitsPerFrame);
+        int room = stream.System.main.maxParticles - stream.System.particleCount;
         while (stream.Debt >= 1f)
         {
-          if (num3 <= 0)
+          if (room <= 0)
           {
             // When the system is full, whole owed particles are dropped and only the fraction is
             // kept.
@@ -414,31 +414,31 @@ internal sealed class BodySpots : MonoBehaviour
             break;
           }
           stream.Debt -= 1f;
-          int index = Random.Range(0, num);
+          int index = Random.Range(0, total);
           // Pins narrow the disc to their own reach.
-          bool num4 = index < _spots.Count ? Emit(stream, _anchors[_spots[index]], stream.Disc) : Emit(stream, _pins[index - _spots.Count], Mathf.Min(stream.Disc, _pinReach[index - _spots.Count]));
-          if (num4)
-            num3--;
+          bool emitted = index < _spots.Count ? Emit(stream, _anchors[_spots[index]], stream.Disc) : Emit(stream, _pins[index - _spots.Count], Mathf.Min(stream.Disc, _pinReach[index - _spots.Count]));
+          if (emitted)
+            room--;
         }
       }
     }
   }
   private bool Emit(Stream stream, BodyAnchors.Anchor anchor, float disc)
   {
-    if (anchor.Bone == (Object)null)
+    if (anchor.Bone == null)
       return false;
-    Vector3 vector = BodyAnchors.Outward(anchor);
-    Vector3 vector2 = Random.insideUnitSphere * disc;
+    Vector3 outward = BodyAnchors.Outward(anchor);
+    Vector3 offset = Random.insideUnitSphere * disc;
     // The offset is projected across the outward direction, so the spread lies along the surface.
-    vector2 -= vector * Vector3.Dot(vector2, vector);
-    float num = Random.Range(stream.SizeMin, stream.SizeMax);
+    offset -= outward * Vector3.Dot(offset, outward);
+    float size = Random.Range(stream.SizeMin, stream.SizeMax);
     // Lift scales with size, so bigger particles sit higher. The position is used as given,
     // without the shape module.
     ParticleSystem.EmitParams emitParams = new ParticleSystem.EmitParams
     {
-      position = BodyAnchors.Point(anchor) + vector2 + vector * stream.Push + Vector3.up * (num * stream.Lift),
-      velocity = vector * stream.Out + stream.Velocity + Random.insideUnitSphere * stream.Jitter,
-      startSize = num,
+      position = BodyAnchors.Point(anchor) + offset + outward * stream.Push + Vector3.up * (size * stream.Lift),
+      velocity = outward * stream.Out + stream.Velocity + Random.insideUnitSphere * stream.Jitter,
+      startSize = size,
       startLifetime = Random.Range(stream.LifeMin, stream.LifeMax),
       applyShapeToPosition = false
     };
