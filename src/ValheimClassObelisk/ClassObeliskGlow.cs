@@ -13,7 +13,7 @@ namespace ValheimClassObelisk
             MaterialPropertyBlock block = new MaterialPropertyBlock();
             int emisId    = Shader.PropertyToID("_EmissionColor");
             int colourId  = Shader.PropertyToID("_Color");
-            int glowId2   = Shader.PropertyToID("_Glow");
+            int glowId    = Shader.PropertyToID("_Glow");
 
             foreach (ClassObeliskNearby nb in ClassObeliskNearby.All)
             {
@@ -41,9 +41,9 @@ namespace ValheimClassObelisk
                     {
                         sb.Append(" off");
                     }
-                    if (sm != null && sm.HasProperty(glowId2))
+                    if (sm != null && sm.HasProperty(glowId))
                     {
-                        sb.Append(" glow ").Append(sm.GetFloat(glowId2).ToString("0.0"));
+                        sb.Append(" glow ").Append(sm.GetFloat(glowId).ToString("0.0"));
                     }
                     if (r.HasPropertyBlock())
                     {
@@ -51,7 +51,7 @@ namespace ValheimClassObelisk
                         sb.Append(" BLOCK");
                         if (block.HasColor(emisId))   { sb.Append(" emission ").Append(block.GetColor(emisId).ToString()); }
                         if (block.HasColor(colourId)) { sb.Append(" colour ").Append(block.GetColor(colourId).ToString()); }
-                        if (block.HasFloat(glowId2))  { sb.Append(" _Glow ").Append(block.GetFloat(glowId2).ToString("0.0")); }
+                        if (block.HasFloat(glowId))  { sb.Append(" _Glow ").Append(block.GetFloat(glowId).ToString("0.0")); }
                     }
                     sb.Append(';');
                 }

@@ -84,12 +84,12 @@ public static class WizardPerkPatches
         {
             if (WizardPerkManager.HasWizardPerk(__instance, 20))
             {
-                float num = PerkConfig.Float("ARCANE_NOURISHMENT_FOOD_EITR_BONUS", 0.15f);
-                if (num > 0f)
+                float bonus = PerkConfig.Float("ARCANE_NOURISHMENT_FOOD_EITR_BONUS", 0.15f);
+                if (bonus > 0f)
                 {
                     // With a bonus of 0.15, food eitr of 100 becomes 115. A bonus of zero or less
                     // is ignored, so eitr is never reduced.
-                    eitr *= 1f + num;
+                    eitr *= 1f + bonus;
                 }
             }
         }

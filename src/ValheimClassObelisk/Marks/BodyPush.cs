@@ -418,7 +418,7 @@ namespace ValheimClassObelisk.Marks
             if (Touches(__instance, out top, out step)) { _touchedUntil = Time.time + After; _top = top; }
             if (Time.time > _touchedUntil) return;
 
-            float feet = ((Component)__instance).transform.position.y;
+            float feet = __instance.transform.position.y;
             Vector3 velo = body.linearVelocity;
             // Step stays at float.MinValue when nothing lies ahead, which fails this test.
             // Otherwise the part must be more than 0.05 and at most 0.75 above the feet.
@@ -440,7 +440,7 @@ namespace ValheimClassObelisk.Marks
             top = float.MinValue;
             step = float.MinValue;
 
-            Vector3 feet = ((Component)player).transform.position;
+            Vector3 feet = player.transform.position;
             CapsuleCollider capsule = player.GetCollider();
             if (capsule == null) return false;
             if (_mask == 0) _mask = LayerMask.GetMask("Default");
