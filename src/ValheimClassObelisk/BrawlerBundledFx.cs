@@ -62,9 +62,9 @@ namespace ValheimClassObelisk
             }
         }
 
-        private static readonly Slot Spirit = new Slot("spirit_hit", "SpiritBurst", "[IronFist]");
-        private static readonly Slot Rage = new Slot("rage_fx", "RageShell", "[Rage]");
-        private static readonly Slot RageBurstSlot = new Slot("rage_fx", "RageBurst", "[Rage]");
+        private static readonly Slot Spirit = new Slot(SpiritBundleFile, SpiritPrefabName, "[IronFist]");
+        private static readonly Slot Rage = new Slot(RageBundleFile, ShellPrefabName, "[Rage]");
+        private static readonly Slot RageBurstSlot = new Slot(RageBundleFile, BurstPrefabName, "[Rage]");
 
         public static void PlaySpiritHit(Vector3 position)
         {
@@ -73,8 +73,8 @@ namespace ValheimClassObelisk
             try
             {
                 GameObject burst = UnityEngine.Object.Instantiate(Spirit.Prefab, position, Quaternion.identity);
-                burst.transform.localScale = new Vector3(2f, 2f, 2f);
-                UnityEngine.Object.Destroy(burst, 1.2f);
+                burst.transform.localScale = new Vector3(SpiritScale, SpiritScale, SpiritScale);
+                UnityEngine.Object.Destroy(burst, SpiritLifetime);
             }
             catch (Exception ex)
             {
@@ -257,9 +257,9 @@ namespace ValheimClassObelisk
             try
             {
                 string status;
-                AssetBundle bundle = Fx.EmbeddedBundle.Load("rage_outline", out status);
+                AssetBundle bundle = Fx.EmbeddedBundle.Load(OutlineBundleFile, out status);
                 if (bundle == null) { OutlineStatus = status; return null; }
-                _outlineMaterial = bundle.LoadAsset<Material>("RageOutlineMat");
+                _outlineMaterial = bundle.LoadAsset<Material>(OutlineMaterialName);
                 if (_outlineMaterial == null)
                 {
                     // If the named material is absent, the first material in the bundle is used.

@@ -185,7 +185,7 @@ namespace ValheimClassObelisk.Fx
             var veilRenderer = p != null ? p.GetComponent<ParticleSystemRenderer>() : null;
             // The sorting order is set only when both the layer and its renderer were made. over
             // raises it above 3.
-            if (veilRenderer != null) veilRenderer.sortingOrder = 3 + over;
+            if (veilRenderer != null) veilRenderer.sortingOrder = ShadowVeilBody.VeilFxOrder + over;
             return p;
         }
 

@@ -156,7 +156,7 @@ namespace ValheimClassObelisk.Fx
                 Intensity = intensity,
                 Pulse = pulse,
                 Scale = BodyFxTune.SpiritPatchScale,
-                Offset = BodySkin.OffsetFor(c, 3)
+                Offset = BodySkin.OffsetFor(c, RageKind)
             }, 0.8f, true, true);
             // The goal is set after the skin is added, and the skin is returned so the caller can
             // move it later.
@@ -226,7 +226,7 @@ namespace ValheimClassObelisk.Fx
                 Intensity = 1f,
                 Pulse = BodyFxTune.BurnPulse,
                 Scale = BodyFxTune.BurnPatchScale,
-                Offset = BodySkin.OffsetFor(c, 0)
+                Offset = BodySkin.OffsetFor(c, BurnKind)
             }, BodyFxTune.BurnScorchSeconds, true, false);
 
             // The soot is bound to this burn so the char mark follows the fire.

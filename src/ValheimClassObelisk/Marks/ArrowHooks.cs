@@ -53,7 +53,7 @@ namespace ValheimClassObelisk.Marks
                 }
             }
             // Capped, so a stray renderer cannot push the arrow far off its point.
-            return Mathf.Min(front, 2f);
+            return Mathf.Min(front, MostFront);
         }
 
         [HarmonyPatch(typeof(Projectile), "Setup")]
